@@ -1,0 +1,712 @@
+#region Using Directives
+
+using System;
+
+
+using System.Collections.Generic;
+
+using System.DirectoryServices.AccountManagement;
+
+using System.Management;
+
+
+using System.Text;
+
+
+using System.Windows.Forms;
+
+
+
+using ErrorHandling_SQL;
+
+
+
+
+
+#endregion
+
+
+
+
+
+namespace DatabaseUtilCommon_SQL
+
+{
+    public partial class DBConnection
+
+    {
+
+        public bool ExportDBObjects(String s_objName,
+
+
+
+
+
+                          String _name,
+
+
+
+                          String e_location,
+
+
+
+                          Int32 _expMehod,
+
+
+
+                          Int32 _expOption)
+
+        {
+
+            String snm = "";
+
+            try
+
+            {
+
+                string sname = string.Empty;
+
+                if (s_objName.Contains("\\") || s_objName.Contains("//") || s_objName.Contains("|") || s_objName.Contains("*") || s_objName.Contains(":") || s_objName.Contains("?") || s_objName.Contains("<") || s_objName.Contains(">"))
+
+                {
+
+                    foreach (KeyValuePair<string, string> item in Specialchar)
+
+                    {
+
+                        if (s_objName.Contains(item.Key))
+
+                        {
+
+                            sname = s_objName.Replace(item.Key.ToString(), item.Value.ToString());
+
+                        }
+
+                    }
+
+                }
+
+                snm = e_location + @"\" + l_fileNameAlone;
+
+
+
+                if (!System.IO.Directory.Exists(snm))
+
+                {
+
+                    System.IO.Directory.CreateDirectory(snm);
+
+                }
+
+                Logger.Info("Export Location --> " + snm);
+
+                if (string.IsNullOrEmpty(sname))
+
+                {
+
+                    snm = snm + "\\" + l_fileNameAlone + "_" + s_objName;
+
+                }
+
+                else 
+
+                {
+
+                    snm = snm + "\\" + l_fileNameAlone + "_" + sname;
+
+                }
+
+
+
+                if (_expOption == 1)
+
+                {
+
+                    snm = snm + ".sql";
+
+
+
+                }
+
+
+
+                else if (_expOption == 2)
+
+                {
+
+                    snm = snm + ".xls";
+
+                }
+
+
+
+                if (_expMehod == 2 && _expOption == 2)
+
+                {
+
+                    ExportasXLS(snm, s_objName, _name);
+
+                }
+
+
+
+                if (oServer == null)
+
+                {
+
+                    m_errorCode = 125005;
+
+                    throw new Exception("Server object is Null/Empty");
+
+                }
+
+
+
+                dynamic oDatabase = oServer.Databases[l_fileNameAlone];
+
+
+
+                if (oDatabase != null)
+
+                {
+
+                    dynamic oScripter = createScripter(oServer);
+
+
+
+                    if (oScripter == null)
+
+                        throw new Exception("Scripter object is Null/Empty");
+
+
+
+                    oServer.SetDefaultInitFields(true);
+
+                    Logger.Info("Fetching Propertie is over");
+
+
+
+                    dynamic ooptions = createScriptingOptions();
+
+
+
+                    if (ooptions == null)
+
+                        throw new Exception("ScriptingOptions object is Null/Empty");
+
+
+
+                    ooptions.DriAll = true;
+
+                    ooptions.ClusteredIndexes = true;
+
+                    ooptions.Default = true;
+
+                    ooptions.DriAll = true;
+
+                    ooptions.Indexes = true;
+
+                    ooptions.IncludeHeaders = true;
+
+                    ooptions.AppendToFile = false;
+
+
+
+                    ooptions.ToFileOnly = true;
+
+                    ooptions.ScriptData = true;
+
+
+
+                    oScripter.Options = ooptions;
+
+
+
+                    dynamic oUrnCollection = createUrnCollection();
+
+
+
+                    if (oUrnCollection == null)
+
+                        throw new Exception("UrnCollection object is Null/Empty");
+
+
+
+
+
+                    System.IO.StreamWriter file = new System.IO.StreamWriter(snm, true, UnicodeEncoding.Unicode);                                               
+
+
+
+                    if (_expMehod == 1)
+
+                    {
+
+
+
+                        Logger.Info("Wizard going to start export the schema.");
+
+
+
+                        if (_name.CompareTo(TABLE) == 0)
+
+
+
+                        {
+
+
+
+                            foreach (var tb in oDatabase.Tables)
+
+
+
+                            {
+
+
+
+                                if (s_objName.Length > 0 && tb.Name.CompareTo(s_objName) != 0)
+
+                                    continue;
+
+
+
+
+
+                                Logger.Info("Object Name : " + s_objName + " Object Type : " + _name);
+
+
+
+                                foreach (string s in tb.Script())
+
+
+
+                                {
+
+
+
+                                    Logger.Info("data1");
+
+
+
+                                    file.WriteLine(s);
+
+                                    file.WriteLine("GO");
+
+                                    Logger.Info("data2");
+
+
+
+                                }
+
+
+
+                            }
+
+                        }
+
+
+
+                        if (_name.CompareTo(VIEW) == 0)
+
+                        {
+
+
+
+                            oScripter.Options.ScriptSchema = true;
+
+
+
+                            oScripter.Options.ScriptData = false;
+
+
+
+                            oScripter.Options.WithDependencies = true;
+
+
+
+                            oScripter.Options.IncludeIfNotExists = true;
+
+
+
+                            foreach (var vw in oDatabase.Views)
+
+                            {
+
+                                if (s_objName.Length > 0 && vw.Name.CompareTo(s_objName) != 0)
+
+                                    continue;
+
+
+
+                                Logger.Info("Object Name : " + s_objName + " Object Type : " + _name);
+
+
+
+                                foreach (string s in vw.Script())
+
+                                {
+
+
+
+                                    file.WriteLine(s);
+
+                                    file.WriteLine("GO");
+
+
+
+                                }
+
+                            }
+
+
+
+                        }
+
+
+
+                        if (_name.CompareTo(STORED_PROCEDURE) == 0)
+
+
+
+                        {
+
+                            foreach (var sp in oDatabase.StoredProcedures)
+
+
+
+                            {
+
+                                if (s_objName.Length > 0 && sp.Name.CompareTo(s_objName) != 0)
+
+                                    continue;
+
+
+
+                                Logger.Info("Object Name : " + s_objName + " Object Type : " + _name);
+
+
+
+                                foreach (string s in sp.Script())
+
+                                {
+
+
+
+                                    file.WriteLine(s);
+
+                                    file.WriteLine("GO");
+
+
+
+                                }
+
+                            }
+
+
+
+                        }
+
+
+
+                        if (_name.CompareTo(USER) == 0)
+
+
+
+                        {
+
+                            foreach (var usr in oDatabase.Users)
+
+
+
+                            {
+
+                                if (s_objName.Length > 0 && usr.Name.CompareTo(s_objName) != 0)
+
+                                    continue;
+
+                                Logger.Info("Object Name : " + s_objName + " Object Type : " + _name);
+
+                                foreach (string s in usr.Script())
+
+                                {
+
+
+
+                                    file.WriteLine(s);
+
+                                    file.WriteLine("GO");
+
+
+
+                                }
+
+                            }
+
+
+
+                        }
+
+
+
+                    }
+
+
+
+                    else if (_expMehod == 2)
+
+
+
+                    {
+
+                        Logger.Info("Wizard going to start export the data.");
+
+
+
+                        if (_name.CompareTo(TABLE) == 0)
+
+                        {
+
+                            oUrnCollection.Clear();
+
+
+
+                            foreach (var tb in oDatabase.Tables)
+
+                            {
+
+                                if (s_objName.Length > 0 && tb.Name.CompareTo(s_objName) != 0)
+
+                                    continue;
+
+
+
+                                oUrnCollection.Clear();
+
+                                oUrnCollection.Add(tb.Urn);
+
+
+
+                                Logger.Info("Object Name : " + s_objName + " Object Type : " + _name);
+
+
+
+                                try
+
+                                {
+
+
+
+                                    foreach (object s in oScripter.EnumScript((oUrnCollection)))
+
+                                    {
+
+
+
+                                        string data = ((string)(s));
+
+
+
+                                        file.WriteLine(data);
+
+                                    }
+
+
+
+                                }
+
+
+
+                                catch (Exception ex)
+
+
+
+                                {
+
+                                    Logger.Error("Exception occured in writing table data into file -->" + ex);
+
+                                    throw ex;
+
+                                }
+
+                            }
+
+                        }
+
+
+
+                        if (_name.CompareTo(VIEW) == 0)
+
+                        {
+
+
+
+                            oUrnCollection.Clear();
+
+
+
+                            oScripter.Options.ScriptSchema = true;
+
+
+
+                            oScripter.Options.ScriptData = true;
+
+
+
+                            oScripter.Options.WithDependencies = true;
+
+
+
+                            oScripter.Options.IncludeIfNotExists = true;
+
+
+
+                            foreach (var vw in oDatabase.Views)
+                            {
+                                if (s_objName.Length > 0 && vw.Name.CompareTo(s_objName) != 0)
+                                    continue;
+
+
+
+                                oUrnCollection.Clear();
+                                oUrnCollection.Add(vw.Urn);
+
+
+
+                                Logger.Info("Object Name : " + s_objName + " Object Type : " + _name);
+
+                                try
+                                {
+                                    foreach (object s in oScripter.EnumScript(oUrnCollection))
+                                    {
+                                        string data = ((string)(s));
+
+                                        file.WriteLine(data);                                        
+                                    }
+                                }
+                                catch (Exception ex)
+                                {
+                                    Logger.Error("Exception occured in writing views data into file -->" + ex);
+                                    throw ex;
+                                }
+                            }
+
+                        }
+
+
+
+                        if (_name.CompareTo(STORED_PROCEDURE) == 0)
+
+                        {
+
+                            foreach (var sp in oDatabase.StoredProcedures)
+                            {
+                                if (s_objName.Length > 0 && sp.Name.CompareTo(s_objName) != 0)
+
+                                    continue;
+
+                                Logger.Info("Object Name : " + s_objName + " Object Type : " + _name);                                
+
+                                try
+                                {
+                                    foreach (object s in sp.Script())
+                                    {
+                                        string data = ((string)(s));
+
+                                        file.WriteLine(data);
+                                        file.WriteLine("GO");
+                                    }
+                                }
+
+                                catch (Exception ex)
+
+                                {
+
+                                    Logger.Error("Exception occured in writing stored procedure data into file -->" + ex);
+
+                                    throw ex;
+
+                                }
+
+                            }
+
+                        }
+
+
+
+                        if (_name.CompareTo(USER) == 0)
+
+                        {
+
+                            foreach (var usr in oDatabase.Users)
+                            {
+                                if (s_objName.Length > 0 && usr.Name.CompareTo(s_objName) != 0)
+
+                                    continue;
+
+
+
+                                Logger.Info("Object Name : " + s_objName + " Object Type : " + _name);
+
+                                try
+                                {
+                                    foreach (string s in usr.Script())
+                                    {
+                                        string data = ((string)(s));
+
+                                        file.WriteLine(data);
+                                        file.WriteLine("GO");
+                                    }
+                                }
+                                catch (Exception ex)
+                                {
+                                    Logger.Error("Exception occured in writing users data into file -->" + ex);
+                                    throw ex;
+                                }
+
+                            }
+
+                        }
+
+                    }
+
+                    file.Close();
+
+                }
+
+                else
+
+                {
+
+                    Logger.Error("Database is not available in server");
+
+                    m_errorCode = 125043;
+
+                }
+
+            }
+
+            catch (Exception ex)
+
+            {
+
+
+
+                if (m_errorCode == 0)
+
+                    m_errorCode = 125024;
+
+
+
+                Logger.Error("Exception occured while restoring objects as file--> " + ex);
+
+                return false;
+
+            }
+
+            return true;
+
+        }
+
+    }
+
+}

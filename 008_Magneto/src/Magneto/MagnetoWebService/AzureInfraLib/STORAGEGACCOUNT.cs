@@ -1,0 +1,10 @@
+namespace AzureInfraLib {
+    public class STORAGEGACCOUNT {
+        public STORAGEGACCOUNT() { }
+
+        public string StorageAccountName { get; set; }
+        public string Location { get; set; }
+        public string Kind { get; set; }
+        public STORAGESKU Sku { get; set; }
+    }
+}

@@ -1,0 +1,15 @@
+using System.Windows.Forms;
+
+namespace ConvertRtfToPlainText
+{
+    public class ConvertRtf
+    {
+        public static string ConvertRtfData(string rtfData)
+        {
+            RichTextBox obj = new RichTextBox();
+            string rtfString = rtfData;
+            obj.Rtf = rtfString;
+            return obj.Text;
+        }
+    }
+}

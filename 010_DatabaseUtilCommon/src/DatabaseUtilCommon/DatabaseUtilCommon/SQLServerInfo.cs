@@ -1,0 +1,9 @@
+namespace DatabaseUtilCommon
+{
+    public struct SQLServerInfo
+    {
+        public string instanceName;
+        public string version;
+        public bool isLocal;
+    }
+}

@@ -1,0 +1,359 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.DirectoryServices.AccountManagement;
+using System.IO;
+using System.Linq;
+using System.Management;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using System.Text;
+
+namespace DatabaseUtilCommon
+{
+    public class MountSqlDb : IDisposable
+    {
+        private const int DUPLICATE_SHARE = 22;
+        private const int diskDrive = 0;
+        private int m_errorCode;
+
+        public Dictionary<string, string> filePathWithSharedFolderName = new Dictionary<string, string>();
+
+        public Dictionary<string, string> filePathWithMappedDrive = new Dictionary<string, string>();
+
+        public MountSqlDb()
+        {
+        }
+
+        public void MakeShareFolder(string mdfFilePath, string ldfFilePath, out int errorCode)
+        {
+            errorCode = 0;
+            try
+            {
+                ErrorHandling_Share.Logger.Info("Going to enable Guest");
+                using (RunCommandPrompt runCommandPrompt = new RunCommandPrompt(GetEnableGuestCommand()))
+                {
+                    int errorLevel;
+                    try
+                    {
+                        errorLevel = runCommandPrompt.Run();
+                    }
+                    catch (Exception ex)
+                    {
+                        ErrorHandling_Share.Logger.Error("Exception occured while enabling guest using cmd --> " + ex);
+                        m_errorCode = 125008;
+                        throw ex;
+                    }
+                    if (errorLevel != 0)
+                    {
+                        throw new Win32Exception(errorLevel);
+                    }
+                }
+                ErrorHandling_Share.Logger.Info("Going to Share Folders and Files with Guest Permission");
+                SharingFolderAndFilesWithGuestPermission(mdfFilePath, ldfFilePath);
+            }
+            catch (Win32Exception ex3)
+            {
+                ErrorHandling_Share.Logger.Error("Exception throwed as Win32Exception --> " + ex3.ErrorCode);
+                errorCode = 125008;
+                throw new Exception(ex3.Message);
+            }
+            catch (Exception ex4)
+            {
+                ErrorHandling_Share.Logger.Error("Exception occured while adding user permission and sharing folder/file -->" + ex4);
+                errorCode = m_errorCode;
+                throw ex4;
+            }
+        }
+
+        public void MountUNCPath(dynamic server, string serverName, string windowsServerUserName, string windowsServerPassword, out int errorCode)
+        {
+            errorCode = 0;
+            try
+            {
+                string cmdConfig = "EXEC sp_configure 'show advanced options', 1;\r\n RECONFIGURE;\r\n EXEC sp_configure 'xp_cmdshell',1;\r\n RECONFIGURE;";
+                try
+                {
+                    server.ConnectionContext.ExecuteWithResults(cmdConfig);
+                }
+                catch (Exception ex)
+                {
+                    ErrorHandling_Share.Logger.Error("Exception occured while configuring cmdshell --> " + ex);
+                    m_errorCode = 125009;
+                    throw ex;
+                }
+                ErrorHandling_Share.Logger.Info("Going to fetch logical disk letter");
+                string text = string.Empty;
+                string text2 = string.Empty;
+                foreach (KeyValuePair<string, string> item in filePathWithSharedFolderName)
+                {
+                    if (!string.IsNullOrEmpty(text) && Path.GetDirectoryName(text).Equals(Path.GetDirectoryName(item.Key)))
+                    {
+                        filePathWithMappedDrive.Add(item.Key, text2);
+                        break;
+                    }
+                    text = item.Key;
+                    string cmd = "EXEC xp_cmdshell 'wmic logicaldisk get name'";
+                    List<string> list = new List<string>();
+                    try
+                    {
+                        dynamic data = server.ConnectionContext.ExecuteReader(cmd);
+                        while (data.Read())
+                        {
+                            string text3 = data["output"].ToString();
+                            if (text3 != null || text3 != "")
+                            {
+                                if (text3.Trim().Length == 2)
+                                {
+                                    list.Add(text3.Trim());
+                                    ErrorHandling_Share.Logger.Info("DriveLetter Available --> " + text3);
+                                }
+                            }
+                        }
+                        data.Close();
+                    }
+                    catch (Exception ex2)
+                    {
+                        ErrorHandling_Share.Logger.Error("Exception occured while fetching logical disk letter --> " + ex2);
+                        m_errorCode = 125010;
+                        throw ex2;
+                    }
+                    ErrorHandling_Share.Logger.Info("Going to check drive letter to map drive in remote server");
+                    char c = 'Z';
+                    while (list.Contains(string.Concat(c, ":")))
+                    {
+                        c--;
+                    }
+                    text2 = string.Concat(c, ":");
+                    ErrorHandling_Share.Logger.Info("Final mapped drive --> " + text2);
+                    StringBuilder stringBuilder = new StringBuilder();
+                    stringBuilder.AppendFormat("EXEC XP_CMDSHELL 'net use {0} \"\\\\{1}\\{2}\" /user:\"{3}\" \"\"'", text2, Environment.MachineName, item.Value.Replace("'", "''"), GetGuestName().Replace("'", "''"));
+                    try
+                    {
+                        server.ConnectionContext.ExecuteWithResults(stringBuilder.ToString());
+                    }
+                    catch (Exception ex3)
+                    {
+                        ErrorHandling_Share.Logger.Error("Exception occured while mapping drive in remote server -->  " + ex3);
+                        m_errorCode = 125011;
+                        throw ex3;
+                    }
+                    filePathWithMappedDrive.Add(text, text2);
+                }
+
+            }
+            catch (Exception ex4)
+            {
+                errorCode = m_errorCode;
+                throw ex4;
+            }
+
+        }
+
+        private void SharingFolderAndFilesWithGuestPermission(string mdfFilePath, string ldfFilePath)
+        {
+            try
+            {
+                List<string> list = new List<string>();
+                if (Path.GetDirectoryName(mdfFilePath).Equals(Path.GetDirectoryName(ldfFilePath)))
+                {
+                    list.Add(mdfFilePath);
+                }
+                else
+                {
+                    list.Add(mdfFilePath);
+                    list.Add(ldfFilePath);
+                }
+                foreach (string current in list)
+                {
+                    string directoryName = Path.GetDirectoryName(current);
+                    string text = directoryName.Substring(directoryName.LastIndexOf('\\') + 1);
+                    if (string.IsNullOrEmpty(text))
+                    {
+                        text = directoryName.Substring(0, directoryName.LastIndexOf(':'));
+                    }
+                    ErrorHandling_Share.Logger.Info("FolderName -->" + text);
+                    ErrorHandling_Share.Logger.Info("FolderPath -->" + directoryName);
+                    if (CheckSharedNameExistance(text))
+                    {
+                        int num = (int)(DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1))).TotalSeconds;
+                        text = text + "_" + num;
+                    }
+                    AddGuestPermission(directoryName);
+                    filePathWithSharedFolderName.Add(current, text);
+                    ManagementClass managementClass = new ManagementClass("Win32_Share");
+                    ManagementBaseObject methodParameters = managementClass.GetMethodParameters("Create");
+                    methodParameters["Description"] = "This folder is shared by Sytemex Technologies";
+                    methodParameters["Name"] = text;
+                    methodParameters["Path"] = directoryName;
+                    methodParameters["Type"] = 0;
+                    methodParameters["MaximumAllowed"] = null;
+                    methodParameters["Password"] = null;
+                    methodParameters["Access"] = null;
+                    ManagementBaseObject managementBaseObject = managementClass.InvokeMethod("Create", methodParameters, null);
+                    if ((uint)managementBaseObject.Properties["ReturnValue"].Value != 0u)
+                    {
+                        ErrorHandling_Share.Logger.Info("outParameter for sharing directory --> " + managementBaseObject.Properties["ReturnValue"].Value);
+                        if (Convert.ToInt32(managementBaseObject.Properties["ReturnValue"].Value) == DUPLICATE_SHARE)
+                        {
+                            ErrorHandling_Share.Logger.Info("Folder is already shared...");
+                        }
+                        else
+                        {
+                            m_errorCode = 125013;
+                            throw new Exception("Unable to share directory.");
+                        }
+                    }
+                    SecurityIdentifier securityIdentifier = (SecurityIdentifier)new NTAccount("Everyone").Translate(typeof(SecurityIdentifier));
+                    byte[] binaryForm = new byte[securityIdentifier.BinaryLength];
+                    securityIdentifier.GetBinaryForm(binaryForm, 0);
+                    ManagementClass managementClass2 = new ManagementClass(new ManagementPath("Win32_Trustee"), null);
+                    managementClass2["Name"] = "Everyone";
+                    managementClass2["SID"] = binaryForm;
+                    ManagementClass managementClass3 = new ManagementClass(new ManagementPath("Win32_Ace"), null);
+                    managementClass3["AccessMask"] = 2032127;
+                    managementClass3["AceFlags"] = (AceFlags.ObjectInherit | AceFlags.ContainerInherit);
+                    managementClass3["AceType"] = AceType.AccessAllowed;
+                    managementClass3["Trustee"] = managementClass2;
+                    ManagementClass managementClass4 = new ManagementClass(new ManagementPath("Win32_SecurityDescriptor"), null);
+                    managementClass4["ControlFlags"] = 4;
+                    managementClass4["DACL"] = new object[] { managementClass3 };
+                    ManagementObject managementObject = new ManagementObject("Win32_Share.Name='" + text + "'");
+                    managementObject.InvokeMethod("SetShareInfo", new object[] { int.MaxValue, "This folder is shared by Sytemex Technologies", managementClass4 });
+                    if (list.Count == 1)
+                    {
+                        AddGuestPermission(mdfFilePath);
+                        AddGuestPermission(ldfFilePath);
+                        filePathWithSharedFolderName.Add(ldfFilePath, text);
+                    }
+                    else
+                    {
+                        AddGuestPermission(current);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                throw ex;
+            }
+        }
+
+        public void UnShareFolder(Dictionary<string, string> filePathWithSharedFolderName, out int errorCode)
+        {
+            errorCode = 0;
+            ErrorHandling_Share.Logger.Info("Going to unshare folder");
+            string text = string.Empty;
+            foreach (KeyValuePair<string, string> item in filePathWithSharedFolderName)
+            {
+                if (!string.IsNullOrEmpty(text) && text.Equals(item.Value))
+                {
+                    break;
+                }
+                text = item.Value;
+                ErrorHandling_Share.Logger.Info("SharedPath ::" + text);
+                try
+                {
+                    ManagementClass managementClass = new ManagementClass("Win32_Share");
+                    foreach (ManagementObject instance in managementClass.GetInstances())
+                    {
+                        if (instance["Name"].ToString().Equals(text))
+                        {
+                            if (Convert.ToInt32(instance.InvokeMethod("Delete", new object[0])) == 0)
+                            {
+                                ErrorHandling_Share.Logger.Info("Unshare successful");
+                                break;
+                            }
+                            throw new Exception("Failed to unshare sharedPath");
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    ErrorHandling_Share.Logger.Error("Exception occured while unsharing sharedPath --> " + ex);
+                    errorCode = 125026;
+                    throw ex;
+                }
+            }
+        }
+
+        public void RemoveUserPermission(string path, out int errorCode)
+        {
+            ErrorHandling_Share.Logger.Info("Going to Remove User Permission");
+            ErrorHandling_Share.Logger.Info("Path for removing user --> " + path);
+            errorCode = 0;
+            try
+            {
+                FileSecurity accessControl = File.GetAccessControl(path);
+                accessControl.RemoveAccessRule(new FileSystemAccessRule(GetGuestName(), FileSystemRights.FullControl, AccessControlType.Allow));
+                File.SetAccessControl(path, accessControl);
+            }
+            catch (Exception ex)
+            {
+                ErrorHandling_Share.Logger.Error("Exception occured while removing user permission --> " + ex);
+                errorCode = 125027;
+                throw ex;
+            }
+        }
+
+        private void AddGuestPermission(string path)
+        {
+            try
+            {
+                DirectoryInfo directoryInfo = new DirectoryInfo(path);
+                if (directoryInfo == null)
+                {
+                    throw new Exception("Directory is invalid");
+                }
+                DirectorySecurity accessControl = directoryInfo.GetAccessControl();
+                accessControl.AddAccessRule(new FileSystemAccessRule(GetGuestName(), FileSystemRights.FullControl, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.NoPropagateInherit, AccessControlType.Allow));
+                directoryInfo.SetAccessControl(accessControl);
+            }
+            catch (Exception ex)
+            {
+                ErrorHandling_Share.Logger.Error("Exception occured while adding Guest permission to folder/files --> " + ex);
+                m_errorCode = 125012;
+                throw ex;
+            }
+        }
+
+        private string GetEnableGuestCommand()
+        {
+            StringBuilder stringBuilder = new StringBuilder();
+            stringBuilder.AppendFormat("net user \"{0}\" /active:yes", GetGuestName());
+            return stringBuilder.ToString();
+        }
+
+        protected string GetGuestName()
+        {
+            PrincipalContext context = new PrincipalContext(ContextType.Machine);
+            PrincipalSearcher principal = new PrincipalSearcher(new UserPrincipal(context));
+            return principal.FindAll().Single((Principal account) => account.Sid.IsWellKnown(WellKnownSidType.AccountGuestSid)).Name;
+        }
+
+        public string GetDisableGuestCommand()
+        {
+            StringBuilder stringBuilder = new StringBuilder();
+            stringBuilder.AppendFormat("net user \"{0}\" /active:no", GetGuestName());
+            return stringBuilder.ToString();
+        }
+
+        private bool CheckSharedNameExistance(string sharedName)
+        {
+            bool result = false;
+            foreach (ManagementObject instance in new ManagementClass("Win32_Share").GetInstances())
+            {
+                if (instance["Name"].ToString().Equals(sharedName))
+                {
+                    result = true;
+                    break;
+                }
+            }
+            return result;
+        }
+
+        public void Dispose()
+        {
+            m_errorCode = 0;
+        }
+    }
+}
