@@ -1,10 +1,15 @@
-using Microsoft.CobaltCore;
 using ErrorHandling_Share;
 using System;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
+using System.Json;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using System.Net.Sockets;
 using Microsoft.Win32;
 
@@ -29,8 +34,59 @@ namespace WelneTec
 
         public static int startSharePoint()
         {
-
+            // Results go to the output; log lines written to the console go to the error stream
+            TextWriter output = Console.Out;
+            Console.SetOut(Console.Error);
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                if (line.Trim().Length == 0)
+                    continue;
+                object result;
+                try
+                {
+                    result = Invoke(line.Trim());
+                }
+                catch (Exception ex)
+                {
+                    ex = ex is TargetInvocationException ? ex.InnerException : ex;
+                    Logger.Error("Call failed --> " + line, ex);
+                    result = new { isError = 1, message = ex.Message };
+                }
+                output.WriteLine(result as string ?? JsonConvert.SerializeObject(result));
+                output.Flush();
+            }
             return 0;
+        }
+
+        // A call is Namespace.Class.Method followed by a JSON array of its arguments
+        private static object Invoke(string call)
+        {
+            int space = call.IndexOf(' ');
+            string name = space < 0 ? call : call.Substring(0, space);
+            JArray args = space < 0 ? new JArray() : JArray.Parse(call.Substring(space + 1));
+            string typeName = name.Substring(0, name.LastIndexOf('.'));
+            string dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            Type type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(typeName)).FirstOrDefault(t => t != null)
+                ?? Directory.GetFiles(dir, "*.dll").Select(f => Assembly.LoadFrom(f).GetType(typeName)).FirstOrDefault(t => t != null);
+            MethodInfo method = type?.GetMethods(BindingFlags.Public | BindingFlags.Static)
+                .FirstOrDefault(m => m.Name == name.Substring(typeName.Length + 1) && m.GetParameters().Length == args.Count);
+            if (method == null)
+                throw new MissingMethodException("No public static method " + name + " taking " + args.Count + " arguments");
+            ParameterInfo[] parameters = method.GetParameters();
+            object[] values = parameters.Select((p, i) => p.IsOut ? null : args[i].ToObject(p.ParameterType.IsByRef ? p.ParameterType.GetElementType() : p.ParameterType)).ToArray();
+            object result = method.Invoke(null, values);
+            if (result is Task)
+            {
+                ((Task)result).GetAwaiter().GetResult();
+                result = method.ReturnType.IsGenericType ? result.GetType().GetProperty("Result").GetValue(result) : null;
+            }
+            if (!parameters.Any(p => p.ParameterType.IsByRef))
+                return result;
+            JObject withOut = new JObject(new JProperty("result", result == null ? null : JToken.FromObject(result)));
+            foreach (ParameterInfo p in parameters.Where(p => p.ParameterType.IsByRef))
+                withOut[p.Name] = values[p.Position] == null ? null : JToken.FromObject(values[p.Position]);
+            return withOut.ToString(Formatting.None);
         }
 
         public static void Main(string[] args)
@@ -38,6 +94,7 @@ namespace WelneTec
             try
             {
                 SQLServercheck();
+                startSharePoint();
             }
             catch (Exception exceptionObj)
             {
@@ -54,10 +111,12 @@ namespace WelneTec
 
         public static void SQLServercheck()
         {
-            
-                
-
-            
+            JsonValue sqlInfo = JsonValue.Parse(SharePointAPI.GetSqlServerInfo());
+            Logger.Open();
+            Logger.Info("Management studio check returned " + managementstudiochk());
+            if ((int)sqlInfo["isError"] != 0)
+                throw new Exception(sqlInfo.ContainsKey("message") ? (string)sqlInfo["message"] : Exchandling.GetErrorMessage(sqlInfo["errorCode"].ToString()));
+            Logger.Info("SQL Server instances found --> " + sqlInfo["SqlServerInfo"]);
         }
 
         public static int managementstudiochk()

@@ -268,7 +268,7 @@ namespace DatabaseUtilCommon
         {
             try
             {
-                string assemblyPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
+                string assemblyPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
 
                 if (string.IsNullOrEmpty(assemblyPath))
                 {
@@ -277,12 +277,10 @@ namespace DatabaseUtilCommon
                     return;
                 }
 
-                // remove prefix scheme "file:\" 	
-                assemblyPath = assemblyPath.Substring(assemblyPath.IndexOf(@"\") + 1);
 
                 if (SmoDLLPath == string.Empty)
                 {
-                    SmoDLLPath = assemblyPath + "\\Microsoft.SqlServer.Smo.dll";
+                    SmoDLLPath = Path.Combine(assemblyPath, "Microsoft.SqlServer.Smo.dll");
 
                     if (!File.Exists(SmoDLLPath))
                     {
@@ -294,7 +292,7 @@ namespace DatabaseUtilCommon
 
                 if (SmoExtDLLPath == string.Empty)
                 {
-                    SmoExtDLLPath = assemblyPath + "\\Microsoft.SqlServer.SmoExtended.dll";
+                    SmoExtDLLPath = Path.Combine(assemblyPath, "Microsoft.SqlServer.SmoExtended.dll");
 
                     if (!File.Exists(SmoExtDLLPath))
                     {
@@ -305,7 +303,7 @@ namespace DatabaseUtilCommon
 
                 if (SqlEnumDLLPath == string.Empty)
                 {
-                    SqlEnumDLLPath = assemblyPath + "\\Microsoft.SqlServer.SqlEnum.dll";
+                    SqlEnumDLLPath = Path.Combine(assemblyPath, "Microsoft.SqlServer.SqlEnum.dll");
 
                     if (!File.Exists(SqlEnumDLLPath))
                     {
@@ -316,7 +314,7 @@ namespace DatabaseUtilCommon
 
                 if (ConnInfoDLLPath == string.Empty)
                 {
-                    ConnInfoDLLPath = assemblyPath + "\\Microsoft.SqlServer.ConnectionInfo.dll";
+                    ConnInfoDLLPath = Path.Combine(assemblyPath, "Microsoft.SqlServer.ConnectionInfo.dll");
 
                     if (!File.Exists(ConnInfoDLLPath))
                     {
@@ -327,7 +325,7 @@ namespace DatabaseUtilCommon
 
                 if (DmfDLLPath == string.Empty)
                 {
-                    DmfDLLPath = assemblyPath + "\\Microsoft.SqlServer.Dmf.dll";
+                    DmfDLLPath = Path.Combine(assemblyPath, "Microsoft.SqlServer.Dmf.dll");
 
                     if (!File.Exists(DmfDLLPath))
                     {
@@ -338,7 +336,7 @@ namespace DatabaseUtilCommon
 
                 if (SdkSfcDLLPath == string.Empty)
                 {
-                    SdkSfcDLLPath = assemblyPath + "\\Microsoft.SqlServer.Management.Sdk.Sfc.dll";
+                    SdkSfcDLLPath = Path.Combine(assemblyPath, "Microsoft.SqlServer.Management.Sdk.Sfc.dll");
 
                     if (!File.Exists(SdkSfcDLLPath))
                     {
@@ -387,7 +385,7 @@ namespace DatabaseUtilCommon
         {
             try
             {
-                string assemblyPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
+                string assemblyPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
 
                 if (string.IsNullOrEmpty(assemblyPath))
                 {
@@ -396,12 +394,10 @@ namespace DatabaseUtilCommon
                     return;
                 }
 
-                // remove prefix scheme "file:\" 	
-                assemblyPath = assemblyPath.Substring(assemblyPath.IndexOf(@"\") + 1);
 
                 if (SmoDLLPath == string.Empty)
                 {
-                    SmoDLLPath = assemblyPath + "\\Microsoft.SqlServer.Smo.dll";
+                    SmoDLLPath = Path.Combine(assemblyPath, "Microsoft.SqlServer.Smo.dll");
 
                     if (!File.Exists(SmoDLLPath))
                     {
@@ -413,7 +409,7 @@ namespace DatabaseUtilCommon
 
                 if (SmoExtDLLPath == string.Empty)
                 {
-                    SmoExtDLLPath = assemblyPath + "\\Microsoft.SqlServer.SmoExtended.dll";
+                    SmoExtDLLPath = Path.Combine(assemblyPath, "Microsoft.SqlServer.SmoExtended.dll");
 
                     if (!File.Exists(SmoExtDLLPath))
                     {
@@ -424,7 +420,7 @@ namespace DatabaseUtilCommon
 
                 if (SqlEnumDLLPath == string.Empty)
                 {
-                    SqlEnumDLLPath = assemblyPath + "\\Microsoft.SqlServer.SqlEnum.dll";
+                    SqlEnumDLLPath = Path.Combine(assemblyPath, "Microsoft.SqlServer.SqlEnum.dll");
 
                     if (!File.Exists(SqlEnumDLLPath))
                     {
@@ -435,7 +431,7 @@ namespace DatabaseUtilCommon
 
                 if (ConnInfoDLLPath == string.Empty)
                 {
-                    ConnInfoDLLPath = assemblyPath + "\\Microsoft.SqlServer.ConnectionInfo.dll";
+                    ConnInfoDLLPath = Path.Combine(assemblyPath, "Microsoft.SqlServer.ConnectionInfo.dll");
 
                     if (!File.Exists(ConnInfoDLLPath))
                     {
@@ -446,7 +442,7 @@ namespace DatabaseUtilCommon
 
                 if (DmfDLLPath == string.Empty)
                 {
-                    DmfDLLPath = assemblyPath + "\\Microsoft.SqlServer.Dmf.dll";
+                    DmfDLLPath = Path.Combine(assemblyPath, "Microsoft.SqlServer.Dmf.dll");
 
                     if (!File.Exists(DmfDLLPath))
                     {
@@ -457,7 +453,7 @@ namespace DatabaseUtilCommon
 
                 if (SdkSfcDLLPath == string.Empty)
                 {
-                    SdkSfcDLLPath = assemblyPath + "\\Microsoft.SqlServer.Management.Sdk.Sfc.dll";
+                    SdkSfcDLLPath = Path.Combine(assemblyPath, "Microsoft.SqlServer.Management.Sdk.Sfc.dll");
 
                     if (!File.Exists(SdkSfcDLLPath))
                     {

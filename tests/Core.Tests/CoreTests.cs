@@ -1,0 +1,77 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace Core.Tests
+{
+    public class CoreTests
+    {
+        [Fact]
+        public void CSLogWritesLeveledLinesAndChangePathMovesThem()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            string first = Path.Combine(dir, "first.log"), second = Path.Combine(dir, "second.log");
+            var log = new CSLogLib.CSLog(first);
+            log.Info("alpha {0}", 1);
+            log.Error("beta");
+            log.ChangePath(second);
+            log.Warn("gamma");
+            NLog.LogManager.Flush();
+            string firstText = File.ReadAllText(first), secondText = File.ReadAllText(second);
+            Assert.Matches(@"\[I\] \[.*\] alpha 1", firstText);
+            Assert.Contains("[E]", firstText);
+            Assert.DoesNotContain("gamma", firstText);
+            Assert.Matches(@"\[W\] \[.*\] gamma", secondText);
+        }
+
+        [Fact]
+        public void BothLoggersWriteTheirOwnFile()
+        {
+            ErrorHandling_SQL.Logger.Open();
+            ErrorHandling_SQL.Logger.Info("sql info line");
+            ErrorHandling_SQL.Logger.Error("sql error line");
+            ErrorHandling_SQL.Logger.Close();
+            ErrorHandling_Share.Logger.Open();
+            ErrorHandling_Share.Logger.Info("share info line");
+            ErrorHandling_Share.Logger.Error("share error line");
+            ErrorHandling_Share.Logger.Close();
+            string sql = File.ReadAllText("SqlGLR.log"), share = File.ReadAllText("SharepointGLR.log");
+            Assert.Contains("INFO  sql info line", sql);
+            Assert.Contains("ERROR sql error line", sql);
+            Assert.Contains("INFO  share info line", share);
+            Assert.Contains("ERROR share error line", share);
+        }
+
+        [Fact]
+        public void ErrorCodesMapToMessages()
+        {
+            Assert.Contains("Unable to detach the database", ErrorHandling_Share.Exchandling.GetErrorMessage(ErrorHandling_Share.ErrorCode.UNABLE_TO_DETACH));
+            Assert.Equal("999999", ErrorHandling_Share.Exchandling.GetErrorMessage("999999"));
+            Assert.Equal("125004", ErrorHandling_SQL.Exchandling.GetErrorMessage("125004"));
+        }
+
+        [Fact]
+        public void RtfBecomesPlainText()
+        {
+            Assert.Equal("Hello bold world", ConvertRtfToPlainText.ConvertRtf.ConvertRtfData(@"{\rtf1\ansi{\fonttbl{\f0 Arial;}}\f0 Hello {\b bold} world}"));
+        }
+
+        [Fact]
+        public void StartReportsMissingSqlServerAndExits()
+        {
+            string exe = Path.Combine(Path.GetDirectoryName(new Uri(typeof(CoreTests).Assembly.CodeBase).LocalPath), "WelneTec.exe");
+            var start = new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true, WorkingDirectory = Path.GetTempPath() };
+            start.EnvironmentVariables["SMO_SERVERS"] = "";
+            using (Process p = Process.Start(start))
+            {
+                p.StandardInput.WriteLine("ConvertRtfToPlainText.ConvertRtf.ConvertRtfData [\"{\\\\rtf1 x}\"]");
+                p.StandardInput.Close();
+                string output = p.StandardOutput.ReadToEnd();
+                Assert.True(p.WaitForExit(60000));
+                Assert.Contains("Program couldn't run", output);
+                Assert.DoesNotContain("\"x\"", output);
+            }
+        }
+    }
+}
