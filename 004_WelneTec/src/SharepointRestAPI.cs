@@ -77,10 +77,7 @@ namespace WelneTec
 
         private string GetConfigPath()
         {
-            StringBuilder callLocation = new StringBuilder(Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase));
-            callLocation.Append("\\");
-            callLocation.Append(CONFIG_JSON);
-            return new Uri(callLocation.ToString()).LocalPath;
+            return Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), CONFIG_JSON);
         }
 
         public SharepointConfig GetConfiguration()
@@ -797,11 +794,10 @@ namespace WelneTec
                             if (reader != null && reader.HasRows)
                             {
                                 using (Stream stream1 = request.GetRequestStream())
-                                using (StreamWriter sw = new StreamWriter(stream1, Encoding.Unicode))
+                                using (StreamWriter sw = new StreamWriter(stream1, new UnicodeEncoding(false, false)))
                                 {
                                     while (reader.Read())
                                     {
-                                        item.Size = (string)reader["Size"];
                                         addContent = true;
                                         int bufferSize = 1048576;
                                         long outIndex = 0;
@@ -819,6 +815,7 @@ namespace WelneTec
                                         }
 
                                         while (bytesReceived == bufferSize);
+                                        item.Size = reader["Size"].ToString();
                                     }
                                 }
                                 reader.Close();
@@ -867,7 +864,7 @@ namespace WelneTec
                             ShreddedCobaltStream cobaltStream = new ShreddedCobaltStream();
                             Stream stream = cobaltStream.Open(sqlconn, sqlcmd1.CommandTimeout, spFile);
                             using (Stream stream1 = request.GetRequestStream())
-                            using (StreamWriter sw = new StreamWriter(stream1, Encoding.Unicode))
+                            using (StreamWriter sw = new StreamWriter(stream1, new UnicodeEncoding(false, false)))
                             {
                                 stream.Flush();
                                 stream.CopyTo(sw.BaseStream);
@@ -1073,7 +1070,7 @@ namespace WelneTec
                             {
                                 string formDigestValue1 = GetFormDigestValue(spData.TargetSite, spData.Username, spData.Password);
                                 string actionURL2 = spData.TargetSite;
-                                actionURL2 += string.Format("/_api/web/lists/getbytitle('{0}')/items({1})/AttachmentFiles/ add(FileName='{2}'", spData.TargetLibrary, attach_file.Key, spFile.Title);
+                                actionURL2 += string.Format("/_api/web/lists/getbytitle('{0}')/items({1})/AttachmentFiles/add(FileName='{2}')", spData.TargetLibrary, attach_file.Key, spFile.Title);
                                 HttpWebRequest request1 = (HttpWebRequest)WebRequest.Create(actionURL2);
                                 request1.Method = "POST";
                                 request1.Accept = "application/json;odata=verbose";
@@ -1102,7 +1099,7 @@ namespace WelneTec
                                 if (reader1 != null)
                                 {
                                     using (Stream stream1 = request1.GetRequestStream())
-                                    using (StreamWriter sw = new StreamWriter(stream1, Encoding.Unicode))
+                                    using (StreamWriter sw = new StreamWriter(stream1, new UnicodeEncoding(false, false)))
                                     {
                                         while (reader1.Read())
                                         {

@@ -60,7 +60,7 @@ namespace Core.Tests
         [Fact]
         public void StartReportsMissingSqlServerAndExits()
         {
-            string exe = Path.Combine(Path.GetDirectoryName(new Uri(typeof(CoreTests).Assembly.CodeBase).LocalPath), "WelneTec.exe");
+            string exe = typeof(WelneTec.Program).Assembly.Location;
             var start = new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true, WorkingDirectory = Path.GetTempPath() };
             start.EnvironmentVariables["SMO_SERVERS"] = "";
             using (Process p = Process.Start(start))
