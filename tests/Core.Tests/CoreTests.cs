@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using Newtonsoft.Json.Linq;
+using Tests.Shared;
 using Xunit;
 
 namespace Core.Tests
@@ -60,17 +62,44 @@ namespace Core.Tests
         [Fact]
         public void StartReportsMissingSqlServerAndExits()
         {
-            string exe = typeof(WelneTec.Program).Assembly.Location;
-            var start = new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true, WorkingDirectory = Path.GetTempPath() };
-            start.EnvironmentVariables["SMO_SERVERS"] = "";
+            string output = RunProgram("");
+            Assert.Contains("Program couldn't run", output);
+            Assert.DoesNotContain("\"x\"", output);
+        }
+
+        [Fact]
+        public void StartFindsSqlServerAndServesCalls()
+        {
+            using (var server = new SqlServerStub())
+            {
+                string output = RunProgram(server.Server).TrimEnd();
+                Assert.Contains("SQL Server instances found", output);
+                Assert.EndsWith("\n\"x\"", output);
+            }
+        }
+
+        [Fact]
+        public void SharePointApiListsSqlServerInstances()
+        {
+            using (var server = new SqlServerStub())
+            {
+                var info = JObject.Parse(WelneTec.SharePointAPI.GetSqlServerInfo());
+                Assert.Equal(0, (int)info["isError"]);
+                Assert.Contains(info["SqlServerInfo"], i => (string)i["ServerName"] == server.Server && ((string)i["Version"]).StartsWith("15."));
+            }
+        }
+
+        private static string RunProgram(string smoServers)
+        {
+            var start = new ProcessStartInfo("mono", "\"" + typeof(WelneTec.Program).Assembly.Location + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true, WorkingDirectory = Path.GetTempPath() };
+            start.EnvironmentVariables["SMO_SERVERS"] = smoServers;
             using (Process p = Process.Start(start))
             {
                 p.StandardInput.WriteLine("ConvertRtfToPlainText.ConvertRtf.ConvertRtfData [\"{\\\\rtf1 x}\"]");
                 p.StandardInput.Close();
                 string output = p.StandardOutput.ReadToEnd();
                 Assert.True(p.WaitForExit(60000));
-                Assert.Contains("Program couldn't run", output);
-                Assert.DoesNotContain("\"x\"", output);
+                return output;
             }
         }
     }

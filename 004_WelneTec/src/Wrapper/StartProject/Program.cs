@@ -53,7 +53,8 @@ namespace WelneTec
                     Logger.Error("Call failed --> " + line, ex);
                     result = new { isError = 1, message = ex.Message };
                 }
-                output.WriteLine(result as string ?? JsonConvert.SerializeObject(result));
+                string text = result as string;
+                output.WriteLine(text != null && (text.StartsWith("{") || text.StartsWith("[")) ? text : JsonConvert.SerializeObject(result));
                 output.Flush();
             }
             return 0;
@@ -116,7 +117,7 @@ namespace WelneTec
             Logger.Info("Management studio check returned " + managementstudiochk());
             if ((int)sqlInfo["isError"] != 0)
                 throw new Exception(sqlInfo.ContainsKey("message") ? (string)sqlInfo["message"] : Exchandling.GetErrorMessage(sqlInfo["errorCode"].ToString()));
-            Logger.Info("SQL Server instances found --> " + sqlInfo["SqlServerInfo"]);
+            Logger.Info("SQL Server instances found --> " + sqlInfo["SqlServerInfo"].ToString());
         }
 
         public static int managementstudiochk()
