@@ -298,6 +298,11 @@ namespace WelneTec
             {
                 List<SPFile> hashTreeList = new List<SPFile>();
                 Dictionary<int, SPFile> dict_webList = dbObj.GetWebList();
+                //A site comes back from the tree without a list id
+                if (input.ListID == null)
+                {
+                    input.ListID = "";
+                }
 
                 Logger.Info("Attached db --> "+attachedDB);
                 Logger.Info("Expand webid --> "+input.WebID.Length);
@@ -319,6 +324,12 @@ namespace WelneTec
                         hashTreeList.Add(kvp.Value);
                         sp_log = JsonConvert.SerializeObject(hashTreeList);
                         Logger.Info(sp_log);
+                        JsonObject tempJson = new JsonObject();
+                        tempJson.Add("isType", 1);
+                        tempJson.Add("text", kvp.Value.Title);
+                        tempJson.Add("value", JsonValue.Parse(JsonConvert.SerializeObject(kvp.Value)));
+                        tempJson.Add("children", new JsonArray());
+                        childJsonArrayCode.Add(tempJson);
                     }
                 }
                 }
@@ -677,7 +688,7 @@ namespace WelneTec
                             {
                                 Logger.Info("Restore Site --> " + text);
 
-                                string top1 = path + "\\" + attachedDB + "_" + timeStamp + "\\" + text;
+                                string top1 = Path.Combine(path, attachedDB + "_" + timeStamp, text);
                                 isRestoreSuccess = obj.RestoreSiteData(attachedDB, text, input, top1);
                             }
 
@@ -685,7 +696,7 @@ namespace WelneTec
                             {
                                 Logger.Info("Restore Library --> " + text);
 
-                                string top2 = path + "\\" + attachedDB + "_" + timeStamp + "\\" + text;
+                                string top2 = Path.Combine(path, attachedDB + "_" + timeStamp, text);
                                 isRestoreSuccess = obj.RestoreLibraryData(attachedDB, text, input, top2);
                             }
 
@@ -693,7 +704,7 @@ namespace WelneTec
                             {
                                 Logger.Info("Restore file/folder --> " + text);
 
-                                string top3 = path + "\\" + attachedDB + "_" + timeStamp + "\\" + text;
+                                string top3 = Path.Combine(path, attachedDB + "_" + timeStamp, text);
                                 isRestoreSuccess = obj.RestoreFileData(attachedDB, text, input, top3);
                             }
                         }

@@ -1011,7 +1011,7 @@ namespace WelneTec
                                         while (reader.Read())
                                         {
                                             FileStream fs_doc = null;
-                                            string DirectoryPath_1 = CombineWithinFolder(path, Doc.Title) + '\\' + "Attachments";
+                                            string DirectoryPath_1 = Path.Combine(CombineWithinFolder(path, Doc.Title), "Attachments");
                                             if (!File.Exists(DirectoryPath_1))
                                             {
                                                 Directory.CreateDirectory(DirectoryPath_1);
@@ -1071,11 +1071,11 @@ namespace WelneTec
 
         private static string CombineWithinFolder(string folder, string name)
         {
-            string combined = folder + '\\' + name;
-            string baseFull = Path.GetFullPath(folder + '\\');
-            if (!baseFull.EndsWith("\\"))
+            string combined = folder + Path.DirectorySeparatorChar + name;
+            string baseFull = Path.GetFullPath(folder + Path.DirectorySeparatorChar);
+            if (baseFull[baseFull.Length - 1] != Path.DirectorySeparatorChar)
             {
-                baseFull += '\\';
+                baseFull += Path.DirectorySeparatorChar;
             }
             string fullPath = Path.GetFullPath(combined);
             if (!fullPath.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase))

@@ -1425,8 +1425,12 @@ namespace DatabaseUtilCommon
 
                     Logger.Info("UserforNT --> " + drive);
 
-                    AddUsersAndPermissions(l_mdfFileName, drive, FileSystemRights.FullControl, AccessControlType.Allow);
-                    AddUsersAndPermissions(l_ldfFileName, drive, FileSystemRights.FullControl, AccessControlType.Allow);
+                    // NTFS ACLs exist only on Windows
+                    if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                    {
+                        AddUsersAndPermissions(l_mdfFileName, drive, FileSystemRights.FullControl, AccessControlType.Allow);
+                        AddUsersAndPermissions(l_ldfFileName, drive, FileSystemRights.FullControl, AccessControlType.Allow);
+                    }
                 }
                 else
                 {
