@@ -30,6 +30,7 @@ using Newtonsoft.Json;
 using Microsoft.Identity.Client;
 using Newtonsoft.Json.Linq;
 using CSLogLib;
+using DiscUtils;
 
 namespace AzureInfraLib
 {
@@ -2662,7 +2663,7 @@ namespace AzureInfraLib
                 if (!await CheckIfResourceExistAsync(storageAccountName, resourceGroup, AZURE_STORAGE_ACCOUNT))
                 {
                     var parameters = new StorageAccountCreateParameters(
-                   new Azure.ResourceManager.Storage.Models.Sku(SkuName.StandardLRS),
+                   new Azure.ResourceManager.Storage.Models.Sku(Azure.ResourceManager.Storage.Models.SkuName.StandardLRS),
                    Kind.StorageV2,
                    locationRegion);
 
