@@ -1070,7 +1070,7 @@ namespace WelneTec
                             {
                                 string formDigestValue1 = GetFormDigestValue(spData.TargetSite, spData.Username, spData.Password);
                                 string actionURL2 = spData.TargetSite;
-                                actionURL2 += string.Format("/_api/web/lists/getbytitle('{0}')/items({1})/AttachmentFiles/add(FileName='{2}')", spData.TargetLibrary, attach_file.Key, spFile.Title);
+                                actionURL2 += string.Format("/_api/web/lists/getbytitle('{0}')/items({1})/AttachmentFiles/add(FileName='{2}')", spData.TargetLibrary, idOnly, attach_file.Value);
                                 HttpWebRequest request1 = (HttpWebRequest)WebRequest.Create(actionURL2);
                                 request1.Method = "POST";
                                 request1.Accept = "application/json;odata=verbose";

@@ -289,6 +289,7 @@ namespace WelneTec
 
                 foreach (var itemDoc in webLists)
                 {
+                    spData.TargetLibrary = itemDoc.Value.Title;
                     string listId = spRestApi.GetListRestAPI(itemDoc.Value, spData);
                     if (listId.Length > 0)
                     {
@@ -376,6 +377,8 @@ namespace WelneTec
 
                     SiteDetails actualSiteDetails = new SiteDetails();
                     actualSiteDetails = dbConn.GetSiteDetails(inputData.WebID);
+                    SPFile rootFolder = documents.Values.First(d => d.DocID == inputData.RootFolder);
+                    string dbLibraryUrl = rootFolder.DirectoryName + "/" + rootFolder.Title;
 
                     // iterate over the docs in subfolders
                     // calling recursive function:: recursive folder creation and file creation using restore API
@@ -398,12 +401,11 @@ namespace WelneTec
                             string libStr = "";
                             if (spData.TargetLibraryType.Equals("3") || spData.TargetLibraryType.Equals("2") || spData.TargetLibraryType.Equals("1"))
                             {
-                                libStr = TrimMachineNameFromFullUrl(spData.ServerUrl);
+                                libStr = TrimMachineNameFromFullUrl(spData.ServerUrl) + "/" + (spData.TargetLibraryType.Equals("1") ? rootFolder.Title : spData.TargetLibrary);
                                 Logger.Info("FullUrl : " + actualSiteDetails.FullUrl);
                                 Logger.Info("Site String : " + libStr);
                                 Logger.Info("ServerRelativeUrl Initial :: " + serverRelativeUrl);
-                                if (actualSiteDetails.FullUrl.Length > 0)
-                                    serverRelativeUrl = serverRelativeUrl.Replace(actualSiteDetails.FullUrl, libStr);
+                                serverRelativeUrl = serverRelativeUrl.Replace(dbLibraryUrl, libStr);
                             }
                             Logger.Info("ServerRelativeUrl final --> " + serverRelativeUrl);
                             string folderId = spRestApi.GetFolderRestAPI(item.Value, spData, serverRelativeUrl);
@@ -411,7 +413,7 @@ namespace WelneTec
 
                             // call recursive function from backup site url
                             // in the sense arrange the folder , subfolder, and files
-                            collectionRestoreFromAPI(item.Value, spData, serverRelativeUrl, actualSiteDetails.FullUrl, libStr);
+                            collectionRestoreFromAPI(item.Value, spData, serverRelativeUrl, dbLibraryUrl, libStr);
 
 
 
@@ -470,7 +472,7 @@ namespace WelneTec
 
                         string documentlibrary = "/" + item.Value.DirectoryName;
 
-                        if (spData.TargetSiteType == "3")
+                        if (spData.TargetSiteType == "3" || spData.TargetSiteType == "2")
                         {
                             documentlibrary = documentlibrary.Replace(dbFullUrl, newSiteUrl);
                         }
