@@ -128,7 +128,7 @@ namespace SQL_Server_Granular_Level_Recovery
                     return result.ToString();
                 }
 
-                if (!checkConnect.WindowsServerAuthentication(ref errorMessage))
+                if (!checkConnect.WindowsServerAuthentication(out errorMessage))
                 {
                     result.Add("isError", 1);
                     result.Add("errorCode", 125003);
@@ -138,7 +138,7 @@ namespace SQL_Server_Granular_Level_Recovery
                     return result.ToString();
                 }
 
-                if (!checkConnect.SqlServerAuthentication(ref errorMessage))
+                if (!checkConnect.SqlServerAuthentication(out errorMessage))
                 {
                     result.Add("isError", 1);
                     result.Add("errorCode", 125004);
@@ -284,7 +284,7 @@ namespace SQL_Server_Granular_Level_Recovery
             dbCon.Initialize();
             Logger.Info("Going to get Object List");
             List<DBObjects> SQLObjectInDB = null;
-            if(!dbCon.ShowDatabaseObjectinGrid(ref SQLObjectInDB))
+            if(!dbCon.ShowDatabaseObjectinGrid(out SQLObjectInDB))
             {
                 result.Add("isError", 1);
                 result.Add("errorCode", dbCon.GetErrorCode());
@@ -372,7 +372,7 @@ namespace SQL_Server_Granular_Level_Recovery
             }
             else
             {
-                expLocation = expLocation + "\\" + dbCon.l_fileNameAlone + "_" + unixTimestamp;
+                expLocation = Path.Combine(expLocation, dbCon.l_fileNameAlone + "_" + unixTimestamp);
             }
 
             try
@@ -463,7 +463,7 @@ namespace SQL_Server_Granular_Level_Recovery
                 {
                     Logger.Info("Is Staging instance --> " + isStagingInstance);
                     dynamic stringExportObj = null;
-                    if (authentication.Equals("Windows Authentication"))
+                    if (authentication == DBConnection.USE_WINDOWS_AUTHENTICATION)
                     {
                         stringExportObj = dbCon.createConnection(exportInsName,true, "", "");
                     }
@@ -610,7 +610,7 @@ namespace SQL_Server_Granular_Level_Recovery
                 DBConnection dbCon = dbconMap[1];
                 dbCon.Initialize();
                 List<DBObjects> SQLObject = null;
-            if(!dbCon.ShowDatabaseObjectinGrid(ref SQLObject))
+            if(!dbCon.ShowDatabaseObjectinGrid(out SQLObject))
             {
                 result.Add("isError", 1);
                 result.Add("errorCode", dbCon.GetErrorCode());
@@ -682,11 +682,11 @@ namespace SQL_Server_Granular_Level_Recovery
             arr.Add(result);
 
             JsonObject systemDB = new JsonObject();
-            string required_Sysjson = Newtonsoft.Json.JsonConvert.SerializeObject(DBConnection.sysDb);
+            string required_Sysjson = Newtonsoft.Json.JsonConvert.SerializeObject(DBConnection.SystemDatabases);
             Logger.Info(required_Sysjson);
             systemDB.Add("DBList", required_Sysjson);
 
-            DBConnection.sysDb.Clear();
+            DBConnection.SystemDatabases.Clear();
             arr.Add(systemDB);
             Logger.Close();
             return arr.ToString();

@@ -39,9 +39,15 @@ namespace Microsoft.SqlServer.Management.Common
                 {
                     builder.InitialCatalog = DatabaseName;
                 }
-                if (LoginSecure)
+                // Where Windows logins can't be had, SMO_LOGIN / SMO_PASSWORD name the login that stands for the Windows account
+                if (LoginSecure && string.IsNullOrEmpty(System.Environment.GetEnvironmentVariable("SMO_LOGIN")))
                 {
                     builder.IntegratedSecurity = true;
+                }
+                else if (LoginSecure)
+                {
+                    builder.UserID = System.Environment.GetEnvironmentVariable("SMO_LOGIN");
+                    builder.Password = System.Environment.GetEnvironmentVariable("SMO_PASSWORD") ?? "";
                 }
                 else
                 {

@@ -86,7 +86,7 @@ namespace DatabaseUtilCommon_SQL
 
                 }
 
-                snm = e_location + @"\" + l_fileNameAlone;
+                snm = System.IO.Path.Combine(e_location, l_fileNameAlone);
 
 
 
@@ -104,7 +104,7 @@ namespace DatabaseUtilCommon_SQL
 
                 {
 
-                    snm = snm + "\\" + l_fileNameAlone + "_" + s_objName;
+                    snm = System.IO.Path.Combine(snm, l_fileNameAlone + "_" + s_objName);
 
                 }
 
@@ -112,7 +112,7 @@ namespace DatabaseUtilCommon_SQL
 
                 {
 
-                    snm = snm + "\\" + l_fileNameAlone + "_" + sname;
+                    snm = System.IO.Path.Combine(snm, l_fileNameAlone + "_" + sname);
 
                 }
 

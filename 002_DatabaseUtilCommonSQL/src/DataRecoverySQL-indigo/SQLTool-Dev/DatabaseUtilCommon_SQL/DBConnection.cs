@@ -51,7 +51,7 @@ namespace DatabaseUtilCommon_SQL
         protected System.Reflection.Assembly SqlClrProviderDll { get; set; }
         protected System.Type ServerType { get; set; }
         private List<string> dllNotFoundList = new List<string>();
-        protected object oServer;
+        protected dynamic oServer;
         protected Dictionary<string, string> filePathWithSharedFolderName = new Dictionary<string, string>();
         protected Dictionary<string, string> filePathWithMappedDrive = new Dictionary<string, string>();
         public List<Renametabl> renameTableList = new List<Renametabl>();
@@ -102,13 +102,13 @@ namespace DatabaseUtilCommon_SQL
                     Logger.Error(m_errorMessage);
                     return;
                 }
-                string l_applicationPath = l_executingPath.Substring(l_executingPath.IndexOf(@"\") + 1);
+                string l_applicationPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
                 if (MicrosoftSqlServerSmoPath == string.Empty)
                 {
-                    if (File.Exists(l_applicationPath + @"\Microsoft.SqlServer.Smo.dll"))
+                    if (File.Exists(Path.Combine(l_applicationPath, "Microsoft.SqlServer.Smo.dll")))
                     {
-                        MicrosoftSqlServerSmoPath = l_applicationPath + @"\Microsoft.SqlServer.Smo.dll";
+                        MicrosoftSqlServerSmoPath = Path.Combine(l_applicationPath, "Microsoft.SqlServer.Smo.dll");
                     }
                     else
                     {
@@ -118,9 +118,9 @@ namespace DatabaseUtilCommon_SQL
 
                 if (MicrosoftSqlServerSmoExtendedPath == string.Empty)
                 {
-                    if (File.Exists(l_applicationPath + @"\Microsoft.SqlServer.SmoExtended.dll"))
+                    if (File.Exists(Path.Combine(l_applicationPath, "Microsoft.SqlServer.SmoExtended.dll")))
                     {
-                        MicrosoftSqlServerSmoExtendedPath = l_applicationPath + @"\Microsoft.SqlServer.SmoExtended.dll";
+                        MicrosoftSqlServerSmoExtendedPath = Path.Combine(l_applicationPath, "Microsoft.SqlServer.SmoExtended.dll");
                     }
                     else
                     {
@@ -130,9 +130,9 @@ namespace DatabaseUtilCommon_SQL
 
                 if (MicrosoftSqlServerSqlEnumPath == string.Empty)
                 {
-                    if (File.Exists(l_applicationPath + @"\Microsoft.SqlServer.SqlEnum.dll"))
+                    if (File.Exists(Path.Combine(l_applicationPath, "Microsoft.SqlServer.SqlEnum.dll")))
                     {
-                        MicrosoftSqlServerSqlEnumPath = l_applicationPath + @"\Microsoft.SqlServer.SqlEnum.dll";
+                        MicrosoftSqlServerSqlEnumPath = Path.Combine(l_applicationPath, "Microsoft.SqlServer.SqlEnum.dll");
                     }
                     else
                     {
@@ -142,9 +142,9 @@ namespace DatabaseUtilCommon_SQL
 
                 if (MicrosoftSqlServerConnectionInfoPath == string.Empty)
                 {
-                    if (File.Exists(l_applicationPath + @"\Microsoft.SqlServer.ConnectionInfo.dll"))
+                    if (File.Exists(Path.Combine(l_applicationPath, "Microsoft.SqlServer.ConnectionInfo.dll")))
                     {
-                        MicrosoftSqlServerConnectionInfoPath = l_applicationPath + @"\Microsoft.SqlServer.ConnectionInfo.dll";
+                        MicrosoftSqlServerConnectionInfoPath = Path.Combine(l_applicationPath, "Microsoft.SqlServer.ConnectionInfo.dll");
                     }
                     else
                     {
@@ -154,9 +154,9 @@ namespace DatabaseUtilCommon_SQL
 
                 if (MicrosoftSqlServerDmfPath == string.Empty)
                 {
-                    if (File.Exists(l_applicationPath + @"\Microsoft.SqlServer.Dmf.dll"))
+                    if (File.Exists(Path.Combine(l_applicationPath, "Microsoft.SqlServer.Dmf.dll")))
                     {
-                        MicrosoftSqlServerDmfPath = l_applicationPath + @"\Microsoft.SqlServer.Dmf.dll";
+                        MicrosoftSqlServerDmfPath = Path.Combine(l_applicationPath, "Microsoft.SqlServer.Dmf.dll");
                     }
                     else
                     {
@@ -166,9 +166,9 @@ namespace DatabaseUtilCommon_SQL
 
                 if (MicrosoftSqlServerManagementSdkSfcPath == string.Empty)
                 {
-                    if (File.Exists(l_applicationPath + @"\Microsoft.SqlServer.Management.Sdk.Sfc.dll"))
+                    if (File.Exists(Path.Combine(l_applicationPath, "Microsoft.SqlServer.Management.Sdk.Sfc.dll")))
                     {
-                        MicrosoftSqlServerManagementSdkSfcPath = l_applicationPath + @"\Microsoft.SqlServer.Management.Sdk.Sfc.dll";
+                        MicrosoftSqlServerManagementSdkSfcPath = Path.Combine(l_applicationPath, "Microsoft.SqlServer.Management.Sdk.Sfc.dll");
                     }
                     else
                     {
@@ -178,9 +178,9 @@ namespace DatabaseUtilCommon_SQL
 
                 if (MicrosoftSqlServerSqlClrProviderPath == string.Empty)
                 {
-                    if (File.Exists(l_applicationPath + @"\Microsoft.SqlServer.SqlClrProvider.dll"))
+                    if (File.Exists(Path.Combine(l_applicationPath, "Microsoft.SqlServer.SqlClrProvider.dll")))
                     {
-                        MicrosoftSqlServerSqlClrProviderPath = l_applicationPath + @"\Microsoft.SqlServer.SqlClrProvider.dll";
+                        MicrosoftSqlServerSqlClrProviderPath = Path.Combine(l_applicationPath, "Microsoft.SqlServer.SqlClrProvider.dll");
                     }
                     else
                     {
@@ -226,13 +226,13 @@ namespace DatabaseUtilCommon_SQL
                     Logger.Error(m_errorMessage);
                     return;
                 }
-                string l_applicationPath = l_executingPath.Substring(l_executingPath.IndexOf(@"\") + 1);
+                string l_applicationPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
                 if (MicrosoftSqlServerSmoPath == string.Empty)
                 {
-                    if (File.Exists(l_applicationPath + @"\Microsoft.SqlServer.Smo.dll"))
+                    if (File.Exists(Path.Combine(l_applicationPath, "Microsoft.SqlServer.Smo.dll")))
                     {
-                        MicrosoftSqlServerSmoPath = l_applicationPath + @"\Microsoft.SqlServer.Smo.dll";
+                        MicrosoftSqlServerSmoPath = Path.Combine(l_applicationPath, "Microsoft.SqlServer.Smo.dll");
                     }
                     else
                     {
@@ -242,9 +242,9 @@ namespace DatabaseUtilCommon_SQL
 
                 if (MicrosoftSqlServerSmoExtendedPath == string.Empty)
                 {
-                    if (File.Exists(l_applicationPath + @"\Microsoft.SqlServer.SmoExtended.dll"))
+                    if (File.Exists(Path.Combine(l_applicationPath, "Microsoft.SqlServer.SmoExtended.dll")))
                     {
-                        MicrosoftSqlServerSmoExtendedPath = l_applicationPath + @"\Microsoft.SqlServer.SmoExtended.dll";
+                        MicrosoftSqlServerSmoExtendedPath = Path.Combine(l_applicationPath, "Microsoft.SqlServer.SmoExtended.dll");
                     }
                     else
                     {
@@ -254,9 +254,9 @@ namespace DatabaseUtilCommon_SQL
 
                 if (MicrosoftSqlServerSqlEnumPath == string.Empty)
                 {
-                    if (File.Exists(l_applicationPath + @"\Microsoft.SqlServer.SqlEnum.dll"))
+                    if (File.Exists(Path.Combine(l_applicationPath, "Microsoft.SqlServer.SqlEnum.dll")))
                     {
-                        MicrosoftSqlServerSqlEnumPath = l_applicationPath + @"\Microsoft.SqlServer.SqlEnum.dll";
+                        MicrosoftSqlServerSqlEnumPath = Path.Combine(l_applicationPath, "Microsoft.SqlServer.SqlEnum.dll");
                     }
                     else
                     {
@@ -266,9 +266,9 @@ namespace DatabaseUtilCommon_SQL
 
                 if (MicrosoftSqlServerConnectionInfoPath == string.Empty)
                 {
-                    if (File.Exists(l_applicationPath + @"\Microsoft.SqlServer.ConnectionInfo.dll"))
+                    if (File.Exists(Path.Combine(l_applicationPath, "Microsoft.SqlServer.ConnectionInfo.dll")))
                     {
-                        MicrosoftSqlServerConnectionInfoPath = l_applicationPath + @"\Microsoft.SqlServer.ConnectionInfo.dll";
+                        MicrosoftSqlServerConnectionInfoPath = Path.Combine(l_applicationPath, "Microsoft.SqlServer.ConnectionInfo.dll");
                     }
                     else
                     {
@@ -278,9 +278,9 @@ namespace DatabaseUtilCommon_SQL
 
                 if (MicrosoftSqlServerDmfPath == string.Empty)
                 {
-                    if (File.Exists(l_applicationPath + @"\Microsoft.SqlServer.Dmf.dll"))
+                    if (File.Exists(Path.Combine(l_applicationPath, "Microsoft.SqlServer.Dmf.dll")))
                     {
-                        MicrosoftSqlServerDmfPath = l_applicationPath + @"\Microsoft.SqlServer.Dmf.dll";
+                        MicrosoftSqlServerDmfPath = Path.Combine(l_applicationPath, "Microsoft.SqlServer.Dmf.dll");
                     }
                     else
                     {
@@ -290,9 +290,9 @@ namespace DatabaseUtilCommon_SQL
 
                 if (MicrosoftSqlServerManagementSdkSfcPath == string.Empty)
                 {
-                    if (File.Exists(l_applicationPath + @"\Microsoft.SqlServer.Management.Sdk.Sfc.dll"))
+                    if (File.Exists(Path.Combine(l_applicationPath, "Microsoft.SqlServer.Management.Sdk.Sfc.dll")))
                     {
-                        MicrosoftSqlServerManagementSdkSfcPath = l_applicationPath + @"\Microsoft.SqlServer.Management.Sdk.Sfc.dll";
+                        MicrosoftSqlServerManagementSdkSfcPath = Path.Combine(l_applicationPath, "Microsoft.SqlServer.Management.Sdk.Sfc.dll");
                     }
                     else
                     {
@@ -302,9 +302,9 @@ namespace DatabaseUtilCommon_SQL
 
                 if (MicrosoftSqlServerSqlClrProviderPath == string.Empty)
                 {
-                    if (File.Exists(l_applicationPath + @"\Microsoft.SqlServer.SqlClrProvider.dll"))
+                    if (File.Exists(Path.Combine(l_applicationPath, "Microsoft.SqlServer.SqlClrProvider.dll")))
                     {
-                        MicrosoftSqlServerSqlClrProviderPath = l_applicationPath + @"\Microsoft.SqlServer.SqlClrProvider.dll";
+                        MicrosoftSqlServerSqlClrProviderPath = Path.Combine(l_applicationPath, "Microsoft.SqlServer.SqlClrProvider.dll");
                     }
                     else
                     {
