@@ -74,7 +74,7 @@ namespace Core.Tests
             {
                 string output = RunProgram(server.Server).TrimEnd();
                 Assert.Contains("SQL Server instances found", output);
-                Assert.EndsWith("\n\"x\"", output);
+                Assert.EndsWith("--\n\"x\"", output);
             }
         }
 
@@ -91,15 +91,16 @@ namespace Core.Tests
 
         private static string RunProgram(string smoServers)
         {
-            var start = new ProcessStartInfo("mono", "\"" + typeof(WelneTec.Program).Assembly.Location + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true, WorkingDirectory = Path.GetTempPath() };
+            var start = new ProcessStartInfo("mono", "\"" + typeof(WelneTec.Program).Assembly.Location + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, WorkingDirectory = Path.GetTempPath() };
             start.EnvironmentVariables["SMO_SERVERS"] = smoServers;
             using (Process p = Process.Start(start))
             {
                 p.StandardInput.WriteLine("ConvertRtfToPlainText.ConvertRtf.ConvertRtfData [\"{\\\\rtf1 x}\"]");
                 p.StandardInput.Close();
+                var log = p.StandardError.ReadToEndAsync();
                 string output = p.StandardOutput.ReadToEnd();
                 Assert.True(p.WaitForExit(60000));
-                return output;
+                return log.Result + "--\n" + output;
             }
         }
     }

@@ -34,9 +34,6 @@ namespace WelneTec
 
         public static int startSharePoint()
         {
-            // Results go to the output; log lines written to the console go to the error stream
-            TextWriter output = Console.Out;
-            Console.SetOut(Console.Error);
             string line;
             while ((line = Console.ReadLine()) != null)
             {
@@ -90,8 +87,12 @@ namespace WelneTec
             return withOut.ToString(Formatting.None);
         }
 
+        // Results go to the output; log lines written to the console go to the error stream
+        private static readonly TextWriter output = Console.Out;
+
         public static void Main(string[] args)
         {
+            Console.SetOut(Console.Error);
             try
             {
                 SQLServercheck();
