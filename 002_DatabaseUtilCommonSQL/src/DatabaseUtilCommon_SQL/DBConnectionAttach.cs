@@ -20,27 +20,15 @@ namespace DatabaseUtilCommon_SQL
         #region "Common for SQL"
         public dynamic createDatabase(dynamic server, string databaseName)
         {
-            dynamic database = null;
-            var databaseType = SmoDll.GetType("Microsoft.SqlServer.Management.Smo.Database");
-
-            if (databaseType == null)
-            {
-                Logger.Error("Failed to Get Database Type from Runtime Library");
-                m_errorCode = 125044;
-                return database;
-            }
-
-            database = Activator.CreateInstance(databaseType, server, databaseName);
-            if (database == null)
-            {
-                Logger.Error("Failed to Create Instance for Database Type");
-                m_errorCode = 125045;
-            }
-
-            return database;
+            return createDatabase(new object[] { server, databaseName });
         }
 
         public dynamic createDatabase()
+        {
+            return createDatabase(new object[0]);
+        }
+
+        private dynamic createDatabase(object[] constructorArgs)
         {
             dynamic database = null;
             var databaseType = SmoDll.GetType("Microsoft.SqlServer.Management.Smo.Database");
@@ -52,7 +40,7 @@ namespace DatabaseUtilCommon_SQL
                 return database;
             }
 
-            database = Activator.CreateInstance(databaseType);
+            database = Activator.CreateInstance(databaseType, constructorArgs);
             if (database == null)
             {
                 Logger.Error("Failed to Create Instance for Database Type");

@@ -40,13 +40,14 @@ namespace Microsoft.SqlServer.Management.Common
                     builder.InitialCatalog = DatabaseName;
                 }
                 // Where Windows logins can't be had, SMO_LOGIN / SMO_PASSWORD name the login that stands for the Windows account
-                if (LoginSecure && string.IsNullOrEmpty(System.Environment.GetEnvironmentVariable("SMO_LOGIN")))
+                string standInLogin = System.Environment.GetEnvironmentVariable("SMO_LOGIN");
+                if (LoginSecure && string.IsNullOrEmpty(standInLogin))
                 {
                     builder.IntegratedSecurity = true;
                 }
                 else if (LoginSecure)
                 {
-                    builder.UserID = System.Environment.GetEnvironmentVariable("SMO_LOGIN");
+                    builder.UserID = standInLogin;
                     builder.Password = System.Environment.GetEnvironmentVariable("SMO_PASSWORD") ?? "";
                 }
                 else

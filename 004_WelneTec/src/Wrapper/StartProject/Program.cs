@@ -64,9 +64,8 @@ namespace WelneTec
             string name = space < 0 ? call : call.Substring(0, space);
             JArray args = space < 0 ? new JArray() : JArray.Parse(call.Substring(space + 1));
             string typeName = name.Substring(0, name.LastIndexOf('.'));
-            string dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             Type type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(typeName)).FirstOrDefault(t => t != null)
-                ?? Directory.GetFiles(dir, "*.dll").Select(f => Assembly.LoadFrom(f).GetType(typeName)).FirstOrDefault(t => t != null);
+                ?? Directory.GetFiles(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "*.dll").Select(f => Assembly.LoadFrom(f).GetType(typeName)).FirstOrDefault(t => t != null);
             MethodInfo method = type?.GetMethods(BindingFlags.Public | BindingFlags.Static)
                 .FirstOrDefault(m => m.Name == name.Substring(typeName.Length + 1) && m.GetParameters().Length == args.Count);
             if (method == null)

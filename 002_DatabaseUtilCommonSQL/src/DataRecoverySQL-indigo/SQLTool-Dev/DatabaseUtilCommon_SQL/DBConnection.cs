@@ -95,14 +95,14 @@ namespace DatabaseUtilCommon_SQL
 
             try
             {
-                string l_executingPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+                string l_executingPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 if (string.IsNullOrEmpty(l_executingPath))
                 {
                     m_errorMessage = "Granular Application Path is empty";
                     Logger.Error(m_errorMessage);
                     return;
                 }
-                string l_applicationPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                string l_applicationPath = l_executingPath;
 
                 if (MicrosoftSqlServerSmoPath == string.Empty)
                 {
@@ -219,14 +219,14 @@ namespace DatabaseUtilCommon_SQL
             try
             {
               
-                string l_executingPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+                string l_executingPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 if (string.IsNullOrEmpty(l_executingPath))
                 {
                     m_errorMessage = "Granular Application Path is empty";
                     Logger.Error(m_errorMessage);
                     return;
                 }
-                string l_applicationPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                string l_applicationPath = l_executingPath;
 
                 if (MicrosoftSqlServerSmoPath == string.Empty)
                 {
