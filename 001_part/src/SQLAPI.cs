@@ -695,6 +695,7 @@ namespace SQL_Server_Granular_Level_Recovery
         {
             errCode = 0;
             bool result = true;
+            Logger.Open();
             try
             {
                 Logger.Info("Going to validate directory path");

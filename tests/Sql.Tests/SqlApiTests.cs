@@ -4,6 +4,7 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Json;
 using System.Linq;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using DatabaseUtilCommon_SQL;
@@ -131,9 +132,31 @@ namespace Sql.Tests
             Assert.Equal(125025, (int)Json(SQLAPI.TestConnection(server, true, "", "", false, SqlServerStub.User, SqlServerStub.Password, 706, 869))["errorCode"]);
         }
 
+        // DirectoryValidate as a program's first SQLAPI call, in a domain of its own
+        static void ValidateFirst()
+        {
+            AppDomain domain = AppDomain.CurrentDomain;
+            int errCode;
+            domain.SetData("valid", SQLAPI.DirectoryValidate((string)domain.GetData("mdf"), (string)domain.GetData("ldf"), out errCode));
+            domain.SetData("errCode", errCode);
+        }
+
         [Fact]
         public void S3_AttachesUnderANewNameAndRejectsANonMdf()
         {
+            AppDomain first = AppDomain.CreateDomain("first", null, AppDomain.CurrentDomain.SetupInformation);
+            first.SetData("mdf", f.Mdf);
+            first.SetData("ldf", f.Ldf);
+            first.DoCallBack(ValidateFirst);
+            Assert.True((bool)first.GetData("valid"));
+            Assert.Equal(0, (int)first.GetData("errCode"));
+            AppDomain.Unload(first);
+
+            int errCode;
+            Assert.False(SQLAPI.DirectoryValidate(f.Mdf, f.Ldf + ".missing", out errCode));
+            Assert.Equal(125033, errCode);
+            Assert.Equal(125032, (int)Attach(f.Mdf + ".missing.mdf")["errorCode"]);
+
             JsonValue result = Attach();
             Assert.Equal(0, (int)result["isError"]);
             Assert.Equal(0, (int)result["isExcelInstalled"]);
@@ -188,6 +211,7 @@ namespace Sql.Tests
             // a location ending in "/" is named after the .mdf file
             string xlsFile = Export(DBConnection.EXPORTASDATA, DBConnection.EXPORTASXLS, ".xls");
             Assert.Contains(Path.DirectorySeparatorChar + "Sales_", xlsFile);
+            Assert.DoesNotContain("INSERT", Encoding.Unicode.GetString(File.ReadAllBytes(xlsFile)));
             using (FileStream xls = File.OpenRead(xlsFile))
             {
                 var sheet = new HSSFWorkbook(xls).GetSheet("Customers");
@@ -239,6 +263,12 @@ namespace Sql.Tests
         {
             Attach();
             string name = Attached;
+
+            // a second session shares the attached database; the last one to leave detaches it
+            Assert.Equal(0, (int)Attach()["isError"]);
+            Assert.Equal(name, Attached);
+            Assert.Equal(1, (int)Json(SQLAPI.detachDB())["isError"]);
+            Assert.Contains(name, f.Databases());
             Assert.Equal(0, (int)Json(SQLAPI.detachDB())["isError"]);
             Assert.DoesNotContain(name, f.Databases());
             Assert.Equal(125028, (int)Json(SQLAPI.detachDB())["errorCode"]);

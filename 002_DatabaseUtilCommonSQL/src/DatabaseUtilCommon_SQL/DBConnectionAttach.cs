@@ -80,17 +80,24 @@ namespace DatabaseUtilCommon_SQL
         {
             try
             {
+                using (RegistryKey excelKey = Registry.ClassesRoot.OpenSubKey("Excel.Application"))
+                {
+                    isExcelInstalled = excelKey != null;
+                }
+
+                // a shared session (counted by the caller) works on the database the first session attached
+                if (connectionCount > 0)
+                {
+                    Logger.Info("Database already attached --> " + l_fileNameAlone);
+                    return;
+                }
+
                 isLocalInstance = isLocalIns;
                 ServerInstanceDetach = _instanceName;
                 ServerInstanceName = _instanceName;
 
                 m_originalMdfFileName = l_mdfFileName;
                 m_originalLdfFileName = l_ldfFileName;
-
-                using (RegistryKey excelKey = Registry.ClassesRoot.OpenSubKey("Excel.Application"))
-                {
-                    isExcelInstalled = excelKey != null;
-                }
 
                 if (oServer == null)
                 {

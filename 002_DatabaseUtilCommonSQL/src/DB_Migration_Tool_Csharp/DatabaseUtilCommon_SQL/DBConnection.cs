@@ -145,6 +145,7 @@ namespace DatabaseUtilCommon_SQL
                 {
 
                     ExportasXLS(snm, s_objName, _name);
+                    return true;
 
                 }
 
