@@ -395,7 +395,7 @@ namespace SQL_Server_Granular_Level_Recovery
 
                         arr.Add(progress);
 
-                        if (!isError)
+                        if (isError)
                         {
                             progressMap[progressId] = (count + 1) * 100 / totalItems;
                         }
