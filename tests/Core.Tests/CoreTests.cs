@@ -72,9 +72,14 @@ namespace Core.Tests
         {
             using (var server = new SqlServerStub())
             {
+                string log = Path.Combine(Path.GetDirectoryName(typeof(WelneTec.Program).Assembly.Location), "SharepointGLR.log");
+                File.Delete(log);
                 string output = RunProgram(server.Server).TrimEnd();
                 Assert.Contains("SQL Server instances found", output);
-                Assert.EndsWith("--\n\"x\"", output);
+                Assert.Contains("--\n\"x\"\n{\"SqlServerInfo\"", output);
+                // a failed call after an API closed the logger: answered as the APIs answer, and logged to the file
+                Assert.EndsWith("\n{\"isError\": 1, \"message\": \"No public static method ConvertRtfToPlainText.ConvertRtf.ConvertRtfData taking 0 arguments\"}", output);
+                Assert.Contains("Call failed --> ConvertRtfToPlainText.ConvertRtf.ConvertRtfData []", File.ReadAllText(log));
             }
         }
 
@@ -96,6 +101,8 @@ namespace Core.Tests
             using (Process p = Process.Start(start))
             {
                 p.StandardInput.WriteLine("ConvertRtfToPlainText.ConvertRtf.ConvertRtfData [\"{\\\\rtf1 x}\"]");
+                p.StandardInput.WriteLine("WelneTec.SharePointAPI.GetSqlServerInfo []");
+                p.StandardInput.WriteLine("ConvertRtfToPlainText.ConvertRtf.ConvertRtfData []");
                 p.StandardInput.Close();
                 var log = p.StandardError.ReadToEndAsync();
                 string output = p.StandardOutput.ReadToEnd();

@@ -1,5 +1,6 @@
 using ErrorHandling_Share;
 using System;
+using System.Collections.Concurrent;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
@@ -7,6 +8,7 @@ using System.IO.Pipes;
 using System.Json;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -34,27 +36,51 @@ namespace WelneTec
 
         public static int startSharePoint()
         {
-            string line;
-            while ((line = Console.ReadLine()) != null)
+            // Progress is answered at once, also while a call runs; every other call is served in turn, in input order
+            BlockingCollection<string> calls = new BlockingCollection<string>();
+            new Thread(() =>
             {
-                if (line.Trim().Length == 0)
-                    continue;
-                object result;
-                try
+                string line;
+                while ((line = Console.ReadLine()) != null)
                 {
-                    result = Invoke(line.Trim());
+                    if (line.Trim().Length == 0)
+                        continue;
+                    string name = line.Trim().Split(' ')[0];
+                    if (name.EndsWith(".SqlProgress") || name.EndsWith(".GetProgress"))
+                        Answer(line.Trim());
+                    else
+                        calls.Add(line.Trim());
                 }
-                catch (Exception ex)
-                {
-                    ex = ex is TargetInvocationException ? ex.InnerException : ex;
-                    Logger.Error("Call failed --> " + line, ex);
-                    result = new { isError = 1, message = ex.Message };
-                }
-                string text = result as string;
+                calls.CompleteAdding();
+            }) { IsBackground = true }.Start();
+            foreach (string call in calls.GetConsumingEnumerable())
+                Answer(call);
+            return 0;
+        }
+
+        private static void Answer(string call)
+        {
+            object result;
+            try
+            {
+                result = Invoke(call);
+            }
+            catch (Exception ex)
+            {
+                ex = ex is TargetInvocationException ? ex.InnerException : ex;
+                Logger.Open();
+                Logger.Error("Call failed --> " + call, ex);
+                JsonObject error = new JsonObject();
+                error.Add("isError", 1);
+                error.Add("message", ex.Message);
+                result = error.ToString();
+            }
+            string text = result as string;
+            lock (output)
+            {
                 output.WriteLine(text != null && (text.StartsWith("{") || text.StartsWith("[")) ? text : JsonConvert.SerializeObject(result));
                 output.Flush();
             }
-            return 0;
         }
 
         // A call is Namespace.Class.Method followed by a JSON array of its arguments
