@@ -34,7 +34,7 @@ namespace SqlServerStub
     {
         const string Own = "sqlstub_objects";
         static readonly Regex Lx = new Regex(@"(\s+|--[^\n]*|/\*[\s\S]*?\*/)|([Nn]?'(?:[^']|'')*')|(\[(?:[^\]]|\]\])*\]|""(?:[^""]|"""")*"")|(0[xX][0-9a-fA-F]*)|(\d+\.?\d*(?:[eE][-+]?\d+)?|\.\d+)|(@@?[\w#$@]+)|([\p{L}_#][\w#$@]*)|(<>|!=|<=|>=|\|\||\S)", RegexOptions.Compiled);
-        static readonly HashSet<string> Starts = new HashSet<string> { "SELECT", "INSERT", "UPDATE", "DELETE", "CREATE", "ALTER", "DROP", "EXEC", "EXECUTE", "USE", "SET", "RECONFIGURE", "BEGIN", "COMMIT", "ROLLBACK", "TRUNCATE", "DECLARE", "PRINT", "GO", "SAVE", "IF", "KILL" };
+        static readonly HashSet<string> Starts = new HashSet<string> { "SELECT", "INSERT", "UPDATE", "DELETE", "CREATE", "ALTER", "EXEC", "EXECUTE", "USE", "SET", "RECONFIGURE", "DECLARE", "PRINT", "GO", "IF", "KILL" };
         static readonly HashSet<string> TypeNames = new HashSet<string>(Col.Types.Keys.Concat(new[] { "sysname", "datetime2", "smalldatetime", "date", "money", "smallmoney", "xml", "numeric" }));
 
         readonly Session s;
@@ -97,35 +97,11 @@ namespace SqlServerStub
         // T-SQL functions and @@ variables the callers use
         void Functions()
         {
-            c.CreateFunction("at_version", () => $"Microsoft SQL Server {Year()} (RTM) - {Server.Version} (X64) \n\tDeveloper Edition (64-bit) on Linux");
             c.CreateFunction("at_trancount", () => (long)tran);
-            c.CreateFunction("at_servername", () => Environment.MachineName);
-            c.CreateFunction("at_spid", () => (long)s.Spid);
-            c.CreateFunction("serverproperty", (string p) => Property(p));
-            c.CreateFunction("db_name", () => Db.Name);
             c.CreateFunction("db_id", (string n) => (long?)Server.Find(n)?.Id);
             c.CreateFunction("user_name", () => "dbo");
             c.CreateFunction("object_id", (string n) => ObjectId(n));
             c.CreateFunction("object_definition", (long? id) => Definition(id));
-        }
-
-        static string Year()
-        {
-            int major = int.Parse(Server.Version.Split('.')[0]);
-            return major switch { 11 => "2012", 12 => "2014", 13 => "2016", 14 => "2017", 16 => "2022", _ => "2019" };
-        }
-
-        static string Property(string p)
-        {
-            switch (p?.ToLowerInvariant())
-            {
-                case "productversion": return Server.Version;
-                case "productlevel": return "RTM";
-                case "edition": return "Developer Edition (64-bit)";
-                case "machinename": case "servername": return Environment.MachineName;
-                case "collation": return "SQL_Latin1_General_CP1_CI_AS";
-                default: return null;
-            }
         }
 
         public static string Stamp(DateTime d) => d.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
@@ -284,9 +260,6 @@ namespace SqlServerStub
                 case "DELETE":
                     Sql(t, 0xC4);
                     return;
-                case "TRUNCATE":
-                    Sql(Lex("DELETE FROM").Concat(t.Skip(2)).ToList(), 0);
-                    return;
                 case "USE":
                     Use(Need(t[1].T), true);
                     break;
@@ -306,28 +279,12 @@ namespace SqlServerStub
                         }
                     }
                     break;
-                case "BEGIN":
-                    if (u1 != null && u1 != "TRAN" && u1 != "TRANSACTION")
-                    {
-                        throw new SqlErr(102, "Incorrect syntax near 'BEGIN'.");
-                    }
-                    Begin();
-                    break;
-                case "COMMIT":
-                    Commit();
-                    break;
-                case "ROLLBACK":
-                    Rollback();
-                    break;
                 case "EXEC":
                 case "EXECUTE":
                     Exec(t);
                     return;
                 case "CREATE":
                     Create(t, u1);
-                    return;
-                case "DROP":
-                    Drop(t, u1);
                     return;
                 case "ALTER":
                     if (u1 == "TABLE")
@@ -352,8 +309,6 @@ namespace SqlServerStub
                         throw k == null ? new SqlErr(6106, $"Process ID {spid} is not an active process ID.") : new SqlErr(6104, "Cannot use KILL to kill your own process.");
                     }
                     k.Kill();
-                    break;
-                case "SAVE":
                     break;
                 default:
                     Sql(t, 0);
@@ -428,9 +383,6 @@ namespace SqlServerStub
                     int i = t.FindIndex(k => k.U == "LOGIN");
                     Save(name, "S", i > 0 && i + 1 < t.Count ? t[i + 1].T : "");
                     break;
-                case "LOGIN":
-                case "SCHEMA":
-                    break;
                 default:
                     Sql(t, 0);
                     return;
@@ -465,15 +417,6 @@ namespace SqlServerStub
                 }
             }
             Server.Add(name, files[0], files.Count > 1 ? files[1] : null);
-        }
-
-        void Drop(List<Tok> t, string what)
-        {
-            Sql(t, 0);
-            if (what == "VIEW")
-            {
-                Run(c.Handle, $"delete from {Own} where type = 'V' and name = @n", new Dictionary<string, object> { ["@n"] = Parts(t, 2, out _).Last() });
-            }
         }
 
         string Original(List<Tok> t) => text.Substring(t[0].P, t[t.Count - 1].E - t[0].P);
@@ -541,9 +484,6 @@ namespace SqlServerStub
                     break;
                 case "sp_renamedb":
                     Server.Rename(Arg(0, "@dbname"), Arg(1, "@newname"));
-                    break;
-                case "sp_attach_db":
-                    Attach(Arg(0, "@dbname"), args.Skip(1).Select(a => Convert.ToString(a.Value)).ToList());
                     break;
                 case "sp_tablecollations_100":
                 case "sp_tablecollations_90":

@@ -117,9 +117,6 @@ namespace Microsoft.SqlServer.Management.Smo
         {
             var table = new DataTable("SqlServers");
             table.Columns.Add("Name");
-            table.Columns.Add("Server");
-            table.Columns.Add("Instance");
-            table.Columns.Add("IsClustered", typeof(bool));
             table.Columns.Add("Version");
             table.Columns.Add("IsLocal", typeof(bool));
             var names = (Environment.GetEnvironmentVariable("SMO_SERVERS") ?? "").Split(';').Select(s => s.Trim()).Where(s => s.Length > 0);
@@ -140,7 +137,7 @@ namespace Microsoft.SqlServer.Management.Smo
                 {
                     continue;
                 }
-                table.Rows.Add(name, host, "", false, version, isLocal);
+                table.Rows.Add(name, version, isLocal);
             }
             return table;
         }
