@@ -83,6 +83,14 @@ namespace Azure.ResourceManager.Network
             network.Subnets.Add(subnetParameters);
             return Arm.Done(m_Networks.Save(resourceGroupName, virtualNetworkName, network).Subnets.Last());
         }
+
+        public virtual ArmOperation<Response> StartDelete(string resourceGroupName, string virtualNetworkName, string subnetName)
+        {
+            VirtualNetwork network = m_Networks.Get<VirtualNetwork>(resourceGroupName, virtualNetworkName);
+            network.Subnets.Remove(network.Subnets.FirstOrDefault(s => s.Name == subnetName));
+            m_Networks.Save(resourceGroupName, virtualNetworkName, network);
+            return Arm.Done(Arm.Ok);
+        }
     }
 
     public class NetworkSecurityGroupsOperations : ResourceOperations

@@ -45,6 +45,8 @@ namespace Azure.ResourceManager.Resources
 
         public virtual AsyncPageable<ResourceGroup> ListAsync(string filter = null, int? top = null) => Arm.AsyncPages(Arm.List<ResourceGroup>("/subscriptions/" + Sub, Type));
 
+        public virtual Task<Response<ResourceGroup>> GetAsync(string resourceGroupName) => Task.FromResult(Arm.Value(Arm.Get<ResourceGroup>(Arm.Group(Sub, resourceGroupName))));
+
         // A group can be updated but not moved to another region.
         public virtual Task<Response<ResourceGroup>> CreateOrUpdateAsync(string resourceGroupName, ResourceGroup parameters)
         {

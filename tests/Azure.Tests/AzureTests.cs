@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Azure.ResourceManager.Compute;
+using Azure.ResourceManager.Network;
 using Azure.ResourceManager.Network.Models;
+using Azure.ResourceManager.Storage;
+using Azure.ResourceManager.Storage.Models;
 using AzureInfraLib;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -51,18 +54,39 @@ namespace Azure.Tests
         [Fact]
         public void A3_RestoreNetworkIsCreatedFoundAndRolledBack()
         {
+            // Made before the run: a storage account in another group, and a network with one subnet.
+            new StorageManagementClient(Sub, null).StorageAccounts.StartCreateAsync("proxy-rg", "a3taken", new StorageAccountCreateParameters(new Sku(SkuName.StandardLRS), Kind.StorageV2, "East US")).Wait();
+            var network = new VirtualNetwork { Location = "East US", AddressSpace = new AddressSpace() };
+            network.Subnets.Add(new Subnet { Name = "old", AddressPrefix = "10.0.0.0/24" });
+            new NetworkManagementClient(Sub, null).VirtualNetworks.StartCreateOrUpdateAsync("proxy-rg", "a3-old-vnet", network).Wait();
+
             Assert.True(AzureOperations.CreateResourceGroupAsync("a3-rg", "East US").Result);
             Assert.True(AzureOperations.CreateAzNetwork("a3-vnet", "a3-nic", "a3-subnet", "East US", "a3-rg", "a3-nsg", true));
+            Assert.False(AzureOperations.CreateNetworkInterfaceAsync("a3-nic2", "East US", "a3-rg", "a3-vnet", "nosubnet", false).Result);
+            // A taken name is created under a new one; a failing create, also as the retry, answers false.
+            Assert.True(AzureOperations.CreateStorageAccountAsync("a3taken", "a3-rg", "East US").Result);
+            Assert.Matches("^a3taken[0-9a-f]{8}$", AzureOperations.ListStorageAccount("a3-rg", "eastus").Result.Single().StorageAccountName);
+            Assert.False(AzureOperations.CreateStorageAccountAsync("a3store", "a3-rg", "Nowhere").Result);
+            Assert.False(AzureOperations.CreateStorageAccountAsync("a3taken", "a3-rg", "Nowhere").Result);
             // An existing network gets one more subnet with a free address range.
             Assert.True(AzureOperations.CreateVirtualNetworkAsync("a3-vnet", "a3-rg", "East US", "other").Result);
             Assert.Equal(2, AzureOperations.ListVirtualNetworks("a3-rg", "eastus").Result.Single().SubnetList.Select(s => s.Addr).Distinct().Count());
             var created = new[] { ("a3-rg", AzureOperations.AZURE_RESOURCE_GROUP), ("a3-vnet", AzureOperations.AZURE_VIRTUAL_NETWORK),
                 ("a3-nic", AzureOperations.AZURE_NETWORK_INTERFACE), ("a3-nsg", AzureOperations.AZURE_NSG), ("a3-nic", AzureOperations.AZURE_PUBLIC_IP) };
             Assert.All(created, c => Assert.True(Exists(c.Item1, "a3-rg", c.Item2)));
+            Assert.True(Exists("proxy-rg", "", AzureOperations.AZURE_RESOURCE_GROUP));
 
             AzureOperations.RollbackChangesAsync().Wait();
             Assert.All(created, c => Assert.False(Exists(c.Item1, "a3-rg", c.Item2)));
             Assert.True(Exists("proxy-rg", "", AzureOperations.AZURE_RESOURCE_GROUP));
+
+            // A run in the existing group adds a subnet to the existing network; its rollback removes that subnet alone.
+            Assert.True(AzureOperations.CreateResourceGroupAsync("proxy-rg", "East US").Result);
+            Assert.True(AzureOperations.CreateStorageAccountAsync("a3taken", "proxy-rg", "East US").Result);
+            Assert.True(AzureOperations.CreateVirtualNetworkAsync("a3-old-vnet", "proxy-rg", "East US", "other").Result);
+            AzureOperations.RollbackChangesAsync().Wait();
+            Assert.Equal("old", AzureOperations.ListVirtualNetworks("proxy-rg", "eastus").Result.Single().SubnetList.Single().SubnetName);
+            Assert.Equal("a3taken", AzureOperations.ListStorageAccount("proxy-rg", "eastus").Result.Single().StorageAccountName);
         }
 
         [Fact]
@@ -83,8 +107,11 @@ namespace Azure.Tests
             Assert.True(AzureOperations.CreateAzNetwork("a4-vnet", "a4-nic", "a4-subnet", "East US", "a4-rg", "a4-nsg", true));
             AzureOperations.SetAzureStorageAccountName("a4store");
             AzureOperations.SetTargetResourceGroup("a4-rg");
+            // The proxy VM waits for its startup script as the disk VM below does.
+            var proxy = System.Threading.Tasks.Task.Run(() => AzureOperations.CreateProxyVMAsync("a4-proxy", "East US", "a4-rg", "Standard_B2s", "admin", "Pa55word!"));
             AzureOperations.ClearDiskList();
             Assert.True(AzureOperations.CreateManagedDisk("a4-os", "East US", "a4-rg", "", 127, 2, "StandardSSDLRS"));
+            Assert.False(AzureOperations.CreateManagedDisk("a4-bad", "Nowhere", "a4-rg", "", 127, 2, "StandardSSDLRS"));
             // The OS disk as AttachOSDisktoEnableRDP leaves it, and one data disk to import from its VHD.
             AzureOperations.m_OSDiskName = "a4-os";
             AzureOperations.m_OSDiskId = "/subscriptions/" + Sub + "/resourceGroups/a4-rg/providers/Microsoft.Compute/disks/a4-os";
@@ -95,6 +122,8 @@ namespace Azure.Tests
             var vm = machines.Get("a4-rg", "a4-vm").Value;
             Assert.Contains("/disks/a4-vm_osdisk_", vm.StorageProfile.OsDisk.ManagedDisk.Id);
             Assert.Single(vm.StorageProfile.DataDisks);
+            Assert.True(proxy.Result);
+            Assert.Equal("Standard_B2s", machines.Get("a4-rg", "a4-proxy").Value.HardwareProfile.VmSize);
 
             Assert.True(AzureOperations.SetProxyVmAttributes("a4-vm", "a4-rg"));
             // The VHD size check before attaching reads the blob from Blob Storage, which is followed, not run.

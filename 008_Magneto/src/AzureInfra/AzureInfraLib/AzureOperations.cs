@@ -130,7 +130,7 @@ namespace AzureInfraLib
 
         private static List<string> VISWindowsInstallScriptFileUris = new List<string>()
         {
-            { "{m_StorageContainer}/{VIS_version}" }
+            { $"{m_StorageContainer}/{VIS_version}" }
         };
 
 
@@ -1430,7 +1430,7 @@ namespace AzureInfraLib
             {
                 logger.Error("Failed to create network interface. Ex- " + ex.Message);
                 Console.WriteLine(ex);
-                return true;
+                return false;
             }
             return true;
         }
@@ -1471,6 +1471,7 @@ namespace AzureInfraLib
                     op.UpdateStatus();
                 }
                 m_managedDisk = op.Value;
+                diskList.Add(m_managedDisk.Id);
                 IsManagedDiskCreated = true;
                 logger.Info("Managed Disk Creation Completed-status: " + IsManagedDiskCreated);
             }
@@ -1479,7 +1480,6 @@ namespace AzureInfraLib
                 logger.Error("Failed Creating Managed Disk -ex:" + ex.Message);
                 IsManagedDiskCreated = false;
             }
-            diskList.Add(m_managedDisk.Id);
             return IsManagedDiskCreated;
         }
 
@@ -1709,7 +1709,7 @@ namespace AzureInfraLib
             {
                 Console.WriteLine(ex);
                 logger.Error("Failed Creating VM with Managed disk -ex: " + ex.Message);
-                logger.Error(ex.InnerException);
+                logger.Error(ex);
                 logger.Error(ex.ToString());
                 throw ex;
             }
@@ -2187,7 +2187,6 @@ namespace AzureInfraLib
                         ResourceGroup resResult = resList.FirstOrDefault(ResourceGroup => ResourceGroup.Name.Equals(_resourceName, StringComparison.OrdinalIgnoreCase));
                         if (resResult != null)
                         {
-                            m_ResourceGroup = resResult;
                             isExist = true;
                         }
                         break;
@@ -2314,6 +2313,8 @@ namespace AzureInfraLib
                 else
                 {
                     logger.Info("Resource Group already exists.");
+                    m_ResourceGroup = await resourceGroups.GetAsync(rgName);
+                    isNewResourceGroup = false;
                 }
 
             }
@@ -2686,8 +2687,9 @@ namespace AzureInfraLib
                 if (ex.Status == 409) //Conflict
                 {
                     storageAccountName = ResourceNamer.RandomResourceName(storageAccountName, 15);
-                    await CreateStorageAccountAsync(storageAccountName, resourceGroup, locationRegion);
+                    return await CreateStorageAccountAsync(storageAccountName, resourceGroup, locationRegion);
                 }
+                return false;
             }
             catch (Exception ex)
             {
@@ -2867,6 +2869,7 @@ namespace AzureInfraLib
                 {
                     await DeleteResourceGroupAsync();
                 }
+                isNewNetworkInterface = isNewPublicIP = isNewSubnet = isNewNetworkSecurityGroup = isNewVirtualNetwork = isNewStorageAccount = isNewResourceGroup = false;
                 logger.Info("Finished rollback changes.");
             }
             catch (System.Exception ex)
@@ -2946,7 +2949,7 @@ namespace AzureInfraLib
             try
             {
                 logger.Info("Deleting Subnet : " + m_Subnet.Name);
-                m_VirtualNetwork.Subnets.Remove(m_Subnet);
+                m_NetworkClient.Subnets.StartDelete(m_ResourceGroup.Name, m_VirtualNetwork.Name, m_Subnet.Name).WaitForCompletionAsync().AsTask().Wait();
                 logger.Info("Deleted Subnet");
             }
             catch (Exception ex)
