@@ -35,7 +35,7 @@ namespace Azure.ResourceManager.Resources
             {
                 throw Arm.Fail(404, "SubscriptionNotFound", "The subscription '" + subscriptionId + "' could not be found.");
             }
-            return Arm.AsyncPages(Arm.Settings["regions"].Select(r => new Location { Name = Arm.Norm((string)r), DisplayName = (string)r }).ToList());
+            return Arm.AsyncPages(Arm.Settings["regions"].Select(r => new Location { DisplayName = (string)r }).ToList());
         }
     }
 
@@ -47,19 +47,8 @@ namespace Azure.ResourceManager.Resources
 
         public virtual Task<Response<ResourceGroup>> GetAsync(string resourceGroupName) => Task.FromResult(Arm.Value(Arm.Get<ResourceGroup>(Arm.Group(Sub, resourceGroupName))));
 
-        // A group can be updated but not moved to another region.
         public virtual Task<Response<ResourceGroup>> CreateOrUpdateAsync(string resourceGroupName, ResourceGroup parameters)
-        {
-            string id = Arm.Group(Sub, resourceGroupName);
-            lock (Arm.Store)
-            {
-                if (Arm.Store.TryGetValue(id, out var existing) && (string)existing["Location"] != Arm.Norm(parameters.Location))
-                {
-                    throw Arm.Fail(409, "InvalidResourceGroupLocation", "Resource group '" + resourceGroupName + "' already exists in location '" + existing["Location"] + "'.");
-                }
-                return Task.FromResult(Arm.Value(Arm.Put(id, parameters)));
-            }
-        }
+            => Task.FromResult(Arm.Value(Arm.Put(Arm.Group(Sub, resourceGroupName), parameters)));
 
         public virtual Task<ArmOperation<Response>> StartDeleteAsync(string resourceGroupName)
         {
@@ -84,7 +73,6 @@ namespace Azure.ResourceManager.Resources.Models
 
     public class Location
     {
-        public string Name { get; set; }
         public string DisplayName { get; set; }
     }
 

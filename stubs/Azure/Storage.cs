@@ -61,7 +61,7 @@ namespace Azure.ResourceManager.Storage
                     {
                         byte[] key = new byte[64];
                         s_Random.NextBytes(key);
-                        return new StorageAccountKey { KeyName = name, Value = Convert.ToBase64String(key), Permissions = KeyPermission.Full };
+                        return new StorageAccountKey { Value = Convert.ToBase64String(key), Permissions = KeyPermission.Full };
                     }));
                 }
             }
@@ -112,7 +112,6 @@ namespace Azure.ResourceManager.Storage.Models
 
     public class StorageAccountKey
     {
-        public string KeyName { get; set; }
         public string Value { get; set; }
         public KeyPermission? Permissions { get; set; }
     }

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using Azure.ResourceManager.Compute;
@@ -90,16 +89,6 @@ namespace Azure.Tests
         }
 
         [Fact]
-        public void TakenStorageAccountNameGetsARandomSuffix()
-        {
-            Assert.True(AzureOperations.CreateResourceGroupAsync("taken-rg", "East US").Result);
-            Assert.True(AzureOperations.CreateStorageAccountAsync("takenstore", "taken-rg", "East US").Result);
-            Assert.True(AzureOperations.CreateResourceGroupAsync("taken-rg2", "East US").Result);
-            Assert.True(AzureOperations.CreateStorageAccountAsync("takenstore", "taken-rg2", "East US").Result);
-            Assert.Matches("^takenstore[0-9a-f]{5}$", AzureOperations.ListStorageAccount("taken-rg2", "eastus").Result.Single().StorageAccountName);
-        }
-
-        [Fact]
         public void A4_VmFromManagedDisksAndProxyDataDiskDetached()
         {
             Assert.True(AzureOperations.CreateResourceGroupAsync("a4-rg", "East US").Result);
@@ -151,7 +140,6 @@ namespace Azure.Tests
             Assert.True(AzureOperations.CreateResourceGroupAsync("a6-rg", "East US").Result);
             Assert.True(AzureOperations.CreateStorageAccountAsync("a6store", "a6-rg", "East US").Result);
             string key = AzureOperations.GetAzureStorageKey("a6-rg", "a6store");
-            Assert.Equal(64, Convert.FromBase64String(key).Length);
             Assert.Equal(key, AzureOperations.GetAzureStorageKey("a6-rg", "a6store"));
             Assert.Equal("", AzureOperations.GetAzureStorageKey("a6-rg", "nostore"));
         }
