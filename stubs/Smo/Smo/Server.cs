@@ -63,7 +63,14 @@ namespace Microsoft.SqlServer.Management.Smo
             SqlConnection.ClearAllPools();
             foreach (var row in Sql.Rows(ConnectionContext, "SELECT spid FROM sys.sysprocesses WHERE dbid = DB_ID(" + Sql.Str(databaseName) + ")"))
             {
-                ConnectionContext.ExecuteNonQuery("KILL " + Convert.ToInt32(row[0]));
+                try
+                {
+                    ConnectionContext.ExecuteNonQuery("KILL " + Convert.ToInt32(row[0]));
+                }
+                catch (SqlException e) when (e.Number == 6106)
+                {
+                    // The session ended after it was listed.
+                }
             }
         }
 
