@@ -1312,6 +1312,7 @@ namespace DatabaseUtilCommon
 
 
                     dr.Close();
+                    conn.Close();
 
                     if (!attachmentid.Equals(""))
                     {
@@ -1352,6 +1353,7 @@ namespace DatabaseUtilCommon
                     }
 
                     dr.Close();
+                    conn.Close();
                 }
             }
             catch (Exception ex)
