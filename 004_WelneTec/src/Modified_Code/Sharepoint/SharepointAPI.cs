@@ -678,7 +678,7 @@ namespace WelneTec
 
                                 Logger.Info("input file " + sp_JSON);
 
-                                string top = path + attachedDB + "_" + timeStamp;
+                                string top = Path.Combine(path, attachedDB + "_" + timeStamp);
                                 dest_path = top;
 
                                 obj.copyfiletolocal(attachedDB, input, top, text);
