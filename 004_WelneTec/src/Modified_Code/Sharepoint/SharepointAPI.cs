@@ -195,7 +195,6 @@ namespace WelneTec
                         return jsonRespObj.ToString();
                     }
                     dbObj.Initialize(windowsServerUserName, windowsServerPassword, sqlAuthUserName, sqlAuthPassword, useLocalAuthentication);
-                    SharePointAPI.objectMap.Add(1, dbObj);
                     Logger.Info("***********");
                 }
                 else
@@ -204,6 +203,7 @@ namespace WelneTec
                     DatabaseUtilCommon.DBConnection.connectionCount++;
                 }
                 dbObj.Attach(serverName, useLocalAuthentication, windowsServerUserName, windowsServerPassword);
+                SharePointAPI.objectMap[1] = dbObj;
                 isError = true;
                 Logger.Info(" DB IS ATTACHED SUCCESSFULLY");
                 jsonRespObj.Add("isError", 0);
