@@ -611,10 +611,7 @@ namespace WelneTec
                 bool isRestoreSuccess = true;
                 int progressId = 0;
                 string timeStamp = restoreTimestamp;
-                if (!progressMap.ContainsKey(progressId))
-                {
-                    progressMap.Add(progressId, 0);
-                }
+                progressMap[progressId] = 0;
                 //Target type: sharepoint server or local destination
                 if (spServerData.TargetType.Equals("2"))
                 {
@@ -713,6 +710,7 @@ namespace WelneTec
 
                 if (isRestoreSuccess)
                 {
+                    progressMap[progressId] = 100;
                     jsonRespObj.Add("isError", 0);
                     jsonRespObj.Add("restorePath", path.ToString());
                     jsonRespObj.Add("message", "restore Success.");

@@ -333,6 +333,7 @@ namespace WelneTec
                             }
                         }
                     }
+                    SharePointAPI.progressMap[0] = (itemDoc.Key + 1) * 100 / webLists.Count;
                 }
 
                 flag = true;
@@ -559,6 +560,7 @@ namespace WelneTec
                             collectingfunction(attachedDB, itemDoc1.Value.ListID, itemDoc1.Value.DocID, CombineWithinFolder(gPath, itemDoc1.Value.Title), itemDoc1.Value.BaseType, expandText, itemDoc1.Value.DataTypeName);
                         }
                     }
+                    SharePointAPI.progressMap[0] = (itemDoc.Key + 1) * 100 / webLists.Count;
                 }
 
                 retVal = true;
@@ -598,6 +600,7 @@ namespace WelneTec
                             collectingfunction(attachedDB, itemDoc.Value.ListID, itemDoc.Value.DocID, CombineWithinFolder(gPath, itemDoc.Value.Title), itemDoc.Value.BaseType, expandText, itemDoc.Value.DataTypeName);
                         }
                     }
+                    SharePointAPI.progressMap[0] = (itemDoc.Key + 1) * 100 / documents.Count;
                 }
 
                 Logger.Info(" LIBRARY / FOLDER RESTORED ");
