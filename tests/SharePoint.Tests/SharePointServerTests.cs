@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using DatabaseUtilCommon;
 using Newtonsoft.Json.Linq;
 using Tests.Shared;
@@ -74,12 +75,17 @@ namespace SharePoint.Tests
                     sp.CreateSite("sites/hr");
                     sp.CreateSite("sites/finance");
                     sp.CreateLibrary("sites/finance", "Documents");
+                    // each restore below uploads Reports/Q1.bin once; the log lines on the console name every upload
+                    TextWriter console = Console.Out, log = new StringWriter();
+                    Console.SetOut(log);
                     Restore(hr.db, hr.library, sp.Url + "/sites/hr", "1", "1", null);
                     Assert.Equal(Library("sites/hr/Shared Documents/"), Files(sp.DataFolder));
                     Restore(hr.db, hr.site, sp.Url, "1", null, null);
                     Restore(hr.db, hr.site, sp.Url, "3", null, "hr2");
                     Restore(hr.db, hr.library, sp.Url + "/sites/finance", "2", "2", "Documents");
                     Restore(hr.db, hr.library, sp.Url + "/", "3", "3", "Archive");
+                    Console.SetOut(console);
+                    Assert.Equal(5, Regex.Matches(log.ToString(), @"Files/add\(url='Q1\.bin'").Count);
                     var expected = Site("sites/hr/").Concat(Site("hr2/")).Concat(Library("sites/finance/Documents/")).Concat(Library("Archive/"));
                     Assert.Equal(expected.OrderBy(f => f.Key), Files(sp.DataFolder));
                 }

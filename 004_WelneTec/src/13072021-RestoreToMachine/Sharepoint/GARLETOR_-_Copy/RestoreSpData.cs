@@ -300,7 +300,7 @@ namespace WelneTec
 
                         foreach (var itemDoc1 in documents)
                         {
-                            if (itemDoc1.Value.RestoreType.Equals("1"))
+                            if (itemDoc1.Value.DocID.Equals(itemDoc.Value.RootFolder))
                             {
                                 string serverRelativeUrl = "/";
                                 if (itemDoc1.Value.DirectoryName.Length > 0)
@@ -387,7 +387,7 @@ namespace WelneTec
                     {
                         Logger.Info("Inside AllDocs");
                         Logger.Info("DirectoryName : " + item.Value.DirectoryName);
-                        if (item.Value.RestoreType.Equals("1"))
+                        if (item.Value.DocID.Equals(inputData.RootFolder))
                         {
 
                             string serverRelativeUrl = "/";
@@ -555,7 +555,7 @@ namespace WelneTec
                         Logger.Info("--------------------------------------------------------------------------------");
                         Logger.Info("Document LeafName :: ->>> " + itemDoc1.Value.Title);
 
-                        if (itemDoc1.Value.RestoreType.Equals("1"))
+                        if (itemDoc1.Value.DocID.Equals(itemDoc.Value.RootFolder))
                         {
                             collectingfunction(attachedDB, itemDoc1.Value.ListID, itemDoc1.Value.DocID, CombineWithinFolder(gPath, itemDoc1.Value.Title), itemDoc1.Value.BaseType, expandText, itemDoc1.Value.DataTypeName);
                         }
