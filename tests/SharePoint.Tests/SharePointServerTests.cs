@@ -82,8 +82,8 @@ namespace SharePoint.Tests
                     Assert.Equal(Library("sites/hr/Shared Documents/"), Files(sp.DataFolder));
                     Restore(hr.db, hr.site, sp.Url, "1", null, null);
                     Restore(hr.db, hr.site, sp.Url, "3", null, "hr2");
-                    Restore(hr.db, hr.library, sp.Url + "/sites/finance", "2", "2", "Documents");
-                    Restore(hr.db, hr.library, sp.Url + "/", "3", "3", "Archive");
+                    Restore(hr.db, hr.library, sp.Url + "/sites/finance", null, "2", "Documents");
+                    Restore(hr.db, hr.library, sp.Url + "/", "1", "3", "Archive");
                     Console.SetOut(console);
                     Assert.Equal(5, Regex.Matches(log.ToString(), @"Files/add\(url='Q1\.bin'").Count);
                     var expected = Site("sites/hr/").Concat(Site("hr2/")).Concat(Library("sites/finance/Documents/")).Concat(Library("Archive/"));

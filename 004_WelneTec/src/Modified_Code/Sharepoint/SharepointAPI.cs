@@ -647,7 +647,7 @@ namespace WelneTec
                             {
                                 spServerData.TargetLibrary = input.Title;
                             }
-                            else if (spServerData.TargetSiteType.Equals(EXISTING_SITE) || spServerData.TargetSiteType.Equals(NEW_SITE))
+                            else if (spServerData.TargetLibraryType.Equals(EXISTING_LIBRARY) || spServerData.TargetLibraryType.Equals(NEW_LIBRARY))
                             {
                                 input.Title = spServerData.TargetLibrary;
                             }

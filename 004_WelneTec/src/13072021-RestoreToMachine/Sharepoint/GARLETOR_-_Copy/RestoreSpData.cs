@@ -455,7 +455,7 @@ namespace WelneTec
                     {
                         string serverRelativeUrl = "/" + item.Value.DirectoryName + "/" + item.Value.Title;
 
-                        if (spData.TargetSiteType == "3" || spData.TargetSiteType == "2")
+                        if (dbFullUrl.Length > 0)
                         {
                             serverRelativeUrl = serverRelativeUrl.Replace(dbFullUrl, newSiteUrl);
                         }
@@ -473,7 +473,7 @@ namespace WelneTec
 
                         string documentlibrary = "/" + item.Value.DirectoryName;
 
-                        if (spData.TargetSiteType == "3" || spData.TargetSiteType == "2")
+                        if (dbFullUrl.Length > 0)
                         {
                             documentlibrary = documentlibrary.Replace(dbFullUrl, newSiteUrl);
                         }
