@@ -195,7 +195,6 @@ namespace WelneTec
                         return jsonRespObj.ToString();
                     }
                     dbObj.Initialize(windowsServerUserName, windowsServerPassword, sqlAuthUserName, sqlAuthPassword, useLocalAuthentication);
-                    SharePointAPI.objectMap.Add(1, dbObj);
                     Logger.Info("***********");
                 }
                 else
@@ -204,6 +203,7 @@ namespace WelneTec
                     DatabaseUtilCommon.DBConnection.connectionCount++;
                 }
                 dbObj.Attach(serverName, useLocalAuthentication, windowsServerUserName, windowsServerPassword);
+                SharePointAPI.objectMap[1] = dbObj;
                 isError = true;
                 Logger.Info(" DB IS ATTACHED SUCCESSFULLY");
                 jsonRespObj.Add("isError", 0);
@@ -611,10 +611,7 @@ namespace WelneTec
                 bool isRestoreSuccess = true;
                 int progressId = 0;
                 string timeStamp = restoreTimestamp;
-                if (!progressMap.ContainsKey(progressId))
-                {
-                    progressMap.Add(progressId, 0);
-                }
+                progressMap[progressId] = 0;
                 //Target type: sharepoint server or local destination
                 if (spServerData.TargetType.Equals("2"))
                 {
@@ -650,7 +647,7 @@ namespace WelneTec
                             {
                                 spServerData.TargetLibrary = input.Title;
                             }
-                            else if (spServerData.TargetSiteType.Equals(EXISTING_SITE) || spServerData.TargetSiteType.Equals(NEW_SITE))
+                            else if (spServerData.TargetLibraryType.Equals(EXISTING_LIBRARY) || spServerData.TargetLibraryType.Equals(NEW_LIBRARY))
                             {
                                 input.Title = spServerData.TargetLibrary;
                             }
@@ -678,7 +675,7 @@ namespace WelneTec
 
                                 Logger.Info("input file " + sp_JSON);
 
-                                string top = path + attachedDB + "_" + timeStamp;
+                                string top = Path.Combine(path, attachedDB + "_" + timeStamp);
                                 dest_path = top;
 
                                 obj.copyfiletolocal(attachedDB, input, top, text);
@@ -713,6 +710,7 @@ namespace WelneTec
 
                 if (isRestoreSuccess)
                 {
+                    progressMap[progressId] = 100;
                     jsonRespObj.Add("isError", 0);
                     jsonRespObj.Add("restorePath", path.ToString());
                     jsonRespObj.Add("message", "restore Success.");

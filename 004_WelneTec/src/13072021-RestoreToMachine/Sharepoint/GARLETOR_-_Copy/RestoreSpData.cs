@@ -300,7 +300,7 @@ namespace WelneTec
 
                         foreach (var itemDoc1 in documents)
                         {
-                            if (itemDoc1.Value.RestoreType.Equals("1"))
+                            if (itemDoc1.Value.DocID.Equals(itemDoc.Value.RootFolder))
                             {
                                 string serverRelativeUrl = "/";
                                 if (itemDoc1.Value.DirectoryName.Length > 0)
@@ -333,6 +333,7 @@ namespace WelneTec
                             }
                         }
                     }
+                    SharePointAPI.progressMap[0] = (itemDoc.Key + 1) * 100 / webLists.Count;
                 }
 
                 flag = true;
@@ -386,7 +387,7 @@ namespace WelneTec
                     {
                         Logger.Info("Inside AllDocs");
                         Logger.Info("DirectoryName : " + item.Value.DirectoryName);
-                        if (item.Value.RestoreType.Equals("1"))
+                        if (item.Value.DocID.Equals(inputData.RootFolder))
                         {
 
                             string serverRelativeUrl = "/";
@@ -454,7 +455,7 @@ namespace WelneTec
                     {
                         string serverRelativeUrl = "/" + item.Value.DirectoryName + "/" + item.Value.Title;
 
-                        if (spData.TargetSiteType == "3" || spData.TargetSiteType == "2")
+                        if (dbFullUrl.Length > 0)
                         {
                             serverRelativeUrl = serverRelativeUrl.Replace(dbFullUrl, newSiteUrl);
                         }
@@ -472,7 +473,7 @@ namespace WelneTec
 
                         string documentlibrary = "/" + item.Value.DirectoryName;
 
-                        if (spData.TargetSiteType == "3" || spData.TargetSiteType == "2")
+                        if (dbFullUrl.Length > 0)
                         {
                             documentlibrary = documentlibrary.Replace(dbFullUrl, newSiteUrl);
                         }
@@ -554,11 +555,12 @@ namespace WelneTec
                         Logger.Info("--------------------------------------------------------------------------------");
                         Logger.Info("Document LeafName :: ->>> " + itemDoc1.Value.Title);
 
-                        if (itemDoc1.Value.RestoreType.Equals("1"))
+                        if (itemDoc1.Value.DocID.Equals(itemDoc.Value.RootFolder))
                         {
                             collectingfunction(attachedDB, itemDoc1.Value.ListID, itemDoc1.Value.DocID, CombineWithinFolder(gPath, itemDoc1.Value.Title), itemDoc1.Value.BaseType, expandText, itemDoc1.Value.DataTypeName);
                         }
                     }
+                    SharePointAPI.progressMap[0] = (itemDoc.Key + 1) * 100 / webLists.Count;
                 }
 
                 retVal = true;
@@ -598,6 +600,7 @@ namespace WelneTec
                             collectingfunction(attachedDB, itemDoc.Value.ListID, itemDoc.Value.DocID, CombineWithinFolder(gPath, itemDoc.Value.Title), itemDoc.Value.BaseType, expandText, itemDoc.Value.DataTypeName);
                         }
                     }
+                    SharePointAPI.progressMap[0] = (itemDoc.Key + 1) * 100 / documents.Count;
                 }
 
                 Logger.Info(" LIBRARY / FOLDER RESTORED ");
