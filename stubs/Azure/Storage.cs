@@ -57,7 +57,7 @@ namespace Azure.ResourceManager.Storage
             {
                 if (account["Keys"] == null)
                 {
-                    account["Keys"] = JArray.FromObject(new[] { "key1", "key2" }.Select(name =>
+                    account["Keys"] = JArray.FromObject(Enumerable.Range(0, 2).Select(i =>
                     {
                         byte[] key = new byte[64];
                         s_Random.NextBytes(key);

@@ -43,13 +43,14 @@ namespace WelneTec
                 string line;
                 while ((line = Console.ReadLine()) != null)
                 {
-                    if (line.Trim().Length == 0)
+                    string call = line.Trim();
+                    if (call.Length == 0)
                         continue;
-                    string name = line.Trim().Split(' ')[0];
+                    string name = call.Split(' ')[0];
                     if (name.EndsWith(".SqlProgress") || name.EndsWith(".GetProgress"))
-                        Answer(line.Trim());
+                        Answer(call);
                     else
-                        calls.Add(line.Trim());
+                        calls.Add(call);
                 }
                 calls.CompleteAdding();
             }) { IsBackground = true }.Start();
