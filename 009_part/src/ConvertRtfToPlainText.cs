@@ -6,10 +6,12 @@ namespace ConvertRtfToPlainText
     {
         public static string ConvertRtfData(string rtfData)
         {
-            RichTextBox obj = new RichTextBox();
-            string rtfString = rtfData;
-            obj.Rtf = rtfString;
-            return obj.Text;
+            using (RichTextBox obj = new RichTextBox())
+            {
+                string rtfString = rtfData;
+                obj.Rtf = rtfString;
+                return obj.Text;
+            }
         }
     }
 }

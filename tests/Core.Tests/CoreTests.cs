@@ -17,12 +17,14 @@ namespace Core.Tests
             var log = new CSLogLib.CSLog(first);
             log.Info("alpha {0}", 1);
             log.Error("beta");
+            log.Info("{\"k\": 1}");
             log.ChangePath(second);
             log.Warn("gamma");
             NLog.LogManager.Flush();
             string firstText = File.ReadAllText(first), secondText = File.ReadAllText(second);
             Assert.Matches(@"\[I\] \[.*\] alpha 1", firstText);
             Assert.Contains("[E]", firstText);
+            Assert.Contains("] {\"k\": 1}", firstText);
             Assert.DoesNotContain("gamma", firstText);
             Assert.Matches(@"\[W\] \[.*\] gamma", secondText);
         }
@@ -30,19 +32,38 @@ namespace Core.Tests
         [Fact]
         public void BothLoggersWriteTheirOwnFile()
         {
+            File.Delete("SqlGLR.log");
+            File.Delete("SharepointGLR.log");
             ErrorHandling_SQL.Logger.Open();
             ErrorHandling_SQL.Logger.Info("sql info line");
             ErrorHandling_SQL.Logger.Error("sql error line");
+            LogErrorsOnly();
+            ErrorHandling_SQL.Logger.Error("sql error at error level");
+            ErrorHandling_SQL.Logger.Error("sql error with exception", new Exception("sql cause"));
+            ErrorHandling_SQL.Logger.Error(new Exception("sql exception alone"));
             ErrorHandling_SQL.Logger.Close();
             ErrorHandling_Share.Logger.Open();
             ErrorHandling_Share.Logger.Info("share info line");
             ErrorHandling_Share.Logger.Error("share error line");
+            LogErrorsOnly();
+            ErrorHandling_Share.Logger.Error("share error at error level");
             ErrorHandling_Share.Logger.Close();
             string sql = File.ReadAllText("SqlGLR.log"), share = File.ReadAllText("SharepointGLR.log");
             Assert.Contains("INFO  sql info line", sql);
             Assert.Contains("ERROR sql error line", sql);
             Assert.Contains("INFO  share info line", share);
             Assert.Contains("ERROR share error line", share);
+            Assert.Contains("ERROR sql error at error level", sql);
+            Assert.Contains("ERROR sql error with exception\nSystem.Exception: sql cause", sql.Replace("\r", ""));
+            Assert.Contains("ERROR sql exception alone", sql);
+            Assert.Contains("ERROR share error at error level", share);
+        }
+
+        private static void LogErrorsOnly()
+        {
+            var hierarchy = (log4net.Repository.Hierarchy.Hierarchy)log4net.LogManager.GetRepository();
+            hierarchy.Root.Level = log4net.Core.Level.Error;
+            hierarchy.RaiseConfigurationChanged(EventArgs.Empty);
         }
 
         [Fact]

@@ -21,7 +21,7 @@ namespace ErrorHandling_SQL
 
         public static void Error(Object msg)
         {
-            if (Log.IsDebugEnabled)
+            if (Log.IsErrorEnabled)
             {
                 Console.WriteLine(msg);
                 Log.Error(msg);
@@ -30,7 +30,7 @@ namespace ErrorHandling_SQL
 
         public static void Error(Object msg, Exception ex)
         {
-            if (Log.IsDebugEnabled)
+            if (Log.IsErrorEnabled)
             {
                 Console.WriteLine(msg);
                 Console.WriteLine(ex.Message);
@@ -40,7 +40,7 @@ namespace ErrorHandling_SQL
 
         public static void Error(Exception ex)
         {
-            if (Log.IsDebugEnabled)
+            if (Log.IsErrorEnabled)
             {
                 Console.WriteLine(ex.Message);
                 Log.Error(ex.Message, ex);
@@ -57,10 +57,7 @@ namespace ErrorHandling_SQL
         }
         public static void Close()
         {
-            if (Log.IsInfoEnabled || Log.IsDebugEnabled)
-            {
-                Log.Logger.Repository.Shutdown();
-            }
+            Log.Logger.Repository.Shutdown();
         }
     }
 }

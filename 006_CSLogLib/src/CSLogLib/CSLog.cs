@@ -18,7 +18,7 @@ namespace CSLogLib
 
         public CSLog()
         {
-            var pattern = "${date:format=dd-MM-yy hh\\:mm\\:ss} [${level:format=FirstCharacter}] [${callsite:className=true:fileName=false:includeNamespace=false:skipFrames=0:padding=50:fixedLength=true:alignmentOnTruncation=right}] ${message}";
+            var pattern = "${date:format=dd-MM-yy HH\\:mm\\:ss} [${level:format=FirstCharacter}] [${callsite:className=true:fileName=false:includeNamespace=false:skipFrames=0:padding=50:fixedLength=true:alignmentOnTruncation=right}] ${message}";
             var configuration = new LoggingConfiguration();
             var fileTarget = new FileTarget();
             configuration.AddTarget("AsyncWrapper", fileTarget);
@@ -35,7 +35,7 @@ namespace CSLogLib
 
         public CSLog(string path)
         {
-            var pattern = "${date:format=dd-MM-yy hh\\:mm\\:ss} [${level:format=FirstCharacter}] [${callsite:className=true:fileName=false:includeNamespace=false:skipFrames=0:padding=50:fixedLength=true:alignmentOnTruncation=right}] ${message}";
+            var pattern = "${date:format=dd-MM-yy HH\\:mm\\:ss} [${level:format=FirstCharacter}] [${callsite:className=true:fileName=false:includeNamespace=false:skipFrames=0:padding=50:fixedLength=true:alignmentOnTruncation=right}] ${message}";
             var configuration = new LoggingConfiguration();
             var fileTarget = new FileTarget();
             configuration.AddTarget("AsyncWrapper", fileTarget);
@@ -52,7 +52,7 @@ namespace CSLogLib
         public void ChangePath(string path)
         {
             this.logger.Info("Current Log file path changed to {0}", path);
-            var pattern = "${date:format=dd-MM-yy hh\\:mm\\:ss} [${level:format=FirstCharacter}] [${callsite:className=true:fileName=false:includeNamespace=false:skipFrames=0:padding=50:fixedLength=true:alignmentOnTruncation=right}] ${message}";
+            var pattern = "${date:format=dd-MM-yy HH\\:mm\\:ss} [${level:format=FirstCharacter}] [${callsite:className=true:fileName=false:includeNamespace=false:skipFrames=0:padding=50:fixedLength=true:alignmentOnTruncation=right}] ${message}";
             var configuration = new LoggingConfiguration();
             var fileTarget = new FileTarget();
             configuration.AddTarget("AsyncWrapper", fileTarget);
@@ -70,37 +70,37 @@ namespace CSLogLib
         {
             string str = msg.ToString();
             Console.WriteLine("FATAL :: " + str);
-            this.logger.Fatal (string.Format(str, list));
+            this.logger.Fatal (list.Length == 0 ? str : string.Format(str, list));
         }
         public void Error(Object msg, params Object[] list)
         {
             string str = msg.ToString();
             Console.WriteLine("ERROR :: " + str);
-            this.logger.Error(string.Format(str, list));
+            this.logger.Error(list.Length == 0 ? str : string.Format(str, list));
         }
         public void Warn(Object msg, params Object[] list)
         {
             string str = msg.ToString();
             Console.WriteLine("WARN :: " + str);
-            this.logger.Warn(string.Format(str, list));
+            this.logger.Warn(list.Length == 0 ? str : string.Format(str, list));
         }
         public void Info(Object msg, params Object[] list)
         {
             string str = msg.ToString();
             Console.WriteLine("INFO :: " + str);
-            this.logger.Info(string.Format(str, list));
+            this.logger.Info(list.Length == 0 ? str : string.Format(str, list));
         }
         public void Debug(Object msg, params Object[] list)
         {
             string str = msg.ToString();
             Console.WriteLine("DEBUG :: " + str);
-            this.logger.Debug(string.Format(str, list));
+            this.logger.Debug(list.Length == 0 ? str : string.Format(str, list));
         }
         public void Trace(Object msg, params Object[] list)
         {
             string str = msg.ToString();
             Console.WriteLine("TRACE :: " + str);
-            this.logger.Trace(string.Format(str, list));
+            this.logger.Trace(list.Length == 0 ? str : string.Format(str, list));
         }
     }
 }

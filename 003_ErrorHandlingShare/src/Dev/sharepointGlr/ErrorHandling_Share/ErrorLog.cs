@@ -84,7 +84,7 @@ namespace ErrorHandling_Share
         public static void Error(object msg)
         {
             Console.WriteLine(msg);
-            if (Log.IsDebugEnabled)
+            if (Log.IsErrorEnabled)
                 Log.Error(msg);
         }
 
@@ -92,14 +92,14 @@ namespace ErrorHandling_Share
         {
             Console.WriteLine(msg);
             Console.WriteLine(ex);
-            if (Log.IsDebugEnabled)
+            if (Log.IsErrorEnabled)
                 Log.Error(msg, ex);
         }
 
         public static void Error(Exception ex)
         {
             Console.WriteLine(ex);
-            if (Log.IsDebugEnabled)
+            if (Log.IsErrorEnabled)
                 Log.Error(ex.Message, ex);
         }
 
@@ -112,10 +112,7 @@ namespace ErrorHandling_Share
 
         public static void Close()
         {
-            if (Log.IsInfoEnabled || Log.IsDebugEnabled)
-            {
-                Log.Logger.Repository.Shutdown();
-            }
+            Log.Logger.Repository.Shutdown();
         }
     }
 
