@@ -32,6 +32,7 @@ namespace PSLib
         {
             bool isSessionCreated = false;
             _psSessionGuid = Guid.NewGuid().ToString();
+            runspace?.Dispose();
             runspace = RunspaceFactory.CreateRunspace();
             powershell = PowerShell.Create();
             PSCommand cmds = new PSCommand();
@@ -43,7 +44,9 @@ namespace PSLib
             runspace.Open();
             powershell.Runspace = runspace;    
             result = powershell.Invoke();
-            if (GetPowerShellInvokeStatus(ref errorMessage))
+            bool isInvoked = GetPowerShellInvokeStatus(ref errorMessage);
+            powershell.Dispose();
+            if (isInvoked)
             {
                 foreach (PSObject v in result)
                 {
@@ -57,6 +60,7 @@ namespace PSLib
 
         public static bool Host2GuestFileCopy(string pstrSrc, string pstrDest)
         {
+            bool isCopied;
             using (powershell = PowerShell.Create())
             {
                 PSCommand cmds = new PSCommand();
@@ -65,14 +69,15 @@ namespace PSLib
                 powershell.Runspace = runspace;
                 powershell.Invoke();
                 string ErrMsg = "";
-                GetPowerShellInvokeStatus(ref ErrMsg); 
+                isCopied = GetPowerShellInvokeStatus(ref ErrMsg); 
             }
             
-            return true;         
+            return isCopied;         
         }
 
         public static bool Guest2HostFileCopy(string pstrSrc, string pstrDest)
         {            
+            bool isCopied;
             using (powershell = PowerShell.Create())
             {
                 PSCommand cmds = new PSCommand();
@@ -81,9 +86,9 @@ namespace PSLib
                 powershell.Runspace = runspace;
                 powershell.Invoke();
                 string ErrMsg = "";
-                GetPowerShellInvokeStatus(ref ErrMsg);
+                isCopied = GetPowerShellInvokeStatus(ref ErrMsg);
             }
-            return true;
+            return isCopied;
         }
 
         public static int StartGuestProcess(string strExeName, string strArgs)        
@@ -91,9 +96,9 @@ namespace PSLib
             using (powershell = PowerShell.Create())
             {
                 string strguesthProcessObj = "$guestProcess";
-                StringBuilder sbScriptblock = new StringBuilder(string.Format("{0} = Start-Process -FilePath \"{1}\" -PassThru -NoNewWindow -Wait -ArgumentList @(\"{2}\")", 
+                StringBuilder sbScriptblock = new StringBuilder(string.Format("{0} = Start-Process -FilePath \"{1}\" -PassThru -NoNewWindow -ArgumentList @(\"{2}\")", 
                                                 strguesthProcessObj, EscapeForDoubleQuotes(strExeName), EscapeForDoubleQuotes(strArgs)));
-                sbScriptblock.Append(string.Format(";try {{ Wait-Process -Id {0}.Id -ErrorAction Stop -Timeout {1} }} catch{{}}; if( {0}.HasExited ) {{ return {0}.ExitCode }} else {{ return -1 }}", 
+                sbScriptblock.Append(string.Format(";$null = {0}.Handle;try {{ Wait-Process -Id {0}.Id -ErrorAction Stop -Timeout {1} }} catch{{}}; if( {0}.HasExited ) {{ return {0}.ExitCode }} else {{ return -1 }}", 
                                                    strguesthProcessObj, 300));
                 PSCommand cmds = new PSCommand();
                 string strScript = string.Format("Invoke-Command -Session (Get-PSSession -Name {0}) -ScriptBlock {{{1}}}", _psSessionGuid, sbScriptblock.ToString());               
@@ -191,6 +196,7 @@ namespace PSLib
 
         private static bool InvokeCmd(string strSriptBlk)
         {
+            bool isInvoked;
             using (powershell = PowerShell.Create())
             {
                 PSCommand cmds = new PSCommand();
@@ -201,14 +207,14 @@ namespace PSLib
                 powershell.Runspace = runspace;
                 Collection<PSObject> results1 = powershell.Invoke();
                 string ErrMsg = "";
-                GetPowerShellInvokeStatus(ref ErrMsg);
+                isInvoked = GetPowerShellInvokeStatus(ref ErrMsg);
                 foreach (PSObject obj in results1)
                 {
                     if (obj != null)
                         return bool.Parse(obj.ToString());
                 }
             }
-            return true;           
+            return isInvoked;           
         }
 
         private static Collection<PSObject> InvokeCommand(string strSript)
@@ -230,21 +236,23 @@ namespace PSLib
 
         public bool ExecuteScript(string pstrScript)
         {
+            bool isExecuted;
+            AssignSessionObject();
             using (powershell = PowerShell.Create())
             {
-                AssignSessionObject();
                 PSCommand cmds = new PSCommand();
-                cmds.AddScript("Get-Process -Name powershell");
+                cmds.AddScript(pstrScript);
                 powershell.Commands = cmds;
                 powershell.Runspace = runspace;                                                    
                 Collection<PSObject> results1 = powershell.Invoke();
                 foreach (PSObject item in results1)
                 {
-                    var members = item.Members;
+                    var members = item?.Members;
                 }
-
+                string ErrMsg = "";
+                isExecuted = GetPowerShellInvokeStatus(ref ErrMsg);
             }
-            return true;
+            return isExecuted;
         }
 
         private static void AssignSessionObject()
