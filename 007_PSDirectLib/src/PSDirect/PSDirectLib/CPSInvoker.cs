@@ -115,6 +115,7 @@ namespace PSUtils
             }
             catch (Exception)
             {
+                _runspace?.Dispose();
                 throw;
             }
         }
@@ -346,7 +347,7 @@ namespace PSUtils
                 if (pipeline.Error.Count > 0)
                 {
                     var errorList = new List<ErrorRecord>();
-                    for (var i = 0; i < pipeline.Error.Count; i++)
+                    while (pipeline.Error.Count > 0)
                     {
                         var errorObj = pipeline.Error.Read();
 

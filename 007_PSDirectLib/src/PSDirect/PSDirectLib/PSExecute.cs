@@ -44,7 +44,7 @@ namespace PSUtils
                     }
                     else
                     {
-                        _psInvoker = CPSInvoker.ConnectRemote(hostName, hostUser, hostPass, addServerToTrustedHosts: true);
+                        _psInvoker = CPSInvoker.ConnectRemote(hostName, hostUser, hostPass, addServerToTrustedHosts: false);
                     }
                 }
                 catch (Exception)
