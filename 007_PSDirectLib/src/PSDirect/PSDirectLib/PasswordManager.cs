@@ -247,7 +247,7 @@ namespace PSLib
                 Collection<PSObject> results1 = powershell.Invoke();
                 foreach (PSObject item in results1)
                 {
-                    var members = item?.Members;
+                    var members = item.Members;
                 }
                 string ErrMsg = "";
                 isExecuted = GetPowerShellInvokeStatus(ref ErrMsg);
