@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Json;
 using System.IO;
@@ -20,7 +21,7 @@ namespace SQL_Server_Granular_Level_Recovery
         public const float SQL_SERVER_2005 = 9;
 
         public static Dictionary<int, DBConnection> dbconMap = new Dictionary<int, DBConnection>();
-        public static Dictionary<int, int> progressMap = new Dictionary<int, int>();
+        public static ConcurrentDictionary<int, int> progressMap = new ConcurrentDictionary<int, int>();
 
         public const int SQL_SERVER_DATABASE_2008 = 655;
         public const float SQL_SERVER_2008 = 10;
@@ -228,6 +229,7 @@ namespace SQL_Server_Granular_Level_Recovery
                     result.Add("isError", 1);
                     result.Add("errorCode", dbCon.GetErrorCode());
                     result.Add("message", "DB Attachment failed");
+                    detachDB();
                 }
                 else
                 {
@@ -338,11 +340,11 @@ namespace SQL_Server_Granular_Level_Recovery
 
             if (!progressMap.ContainsKey(progressId))
             {
-                progressMap.Add(progressId, progressValue);
+                progressMap.TryAdd(progressId, progressValue);
             }
             else
             {
-                progressId = progressMap[progressId];
+                progressMap[progressId] = progressValue;
             }
 
             JsonObject result = new JsonObject();
@@ -410,7 +412,7 @@ namespace SQL_Server_Granular_Level_Recovery
                 result.Add("errorCode", 125024);
                 result.Add("message", "Error in data restore  " + e.Message);
             }
-            progressMap.Remove(progressId);
+            progressMap.TryRemove(progressId, out _);
             Logger.Close();
             
             // detach database to reset the states
@@ -426,7 +428,7 @@ namespace SQL_Server_Granular_Level_Recovery
             int progressId = 0;
             if (!progressMap.ContainsKey(progressId))
             {
-                progressMap.Add(progressId, 0);
+                progressMap.TryAdd(progressId, 0);
             }
 
             JsonObject result = new JsonObject();
@@ -450,14 +452,13 @@ namespace SQL_Server_Granular_Level_Recovery
             List<string> newExportObject = Newtonsoft.Json.JsonConvert.DeserializeObject<List<string>>(newStr);
             Logger.Info("Total items to export ::: " + exportObject.Count);
 
+            dynamic serverConnObj = null;
             try
             {
 
                 int totalObject = newExportObject.Count;
                 int count = 0;
                 int totalItems = exportObject.Count;
-
-                dynamic serverConnObj = null;
 
                 if (!isStagingInstance)
                 {
@@ -513,17 +514,14 @@ namespace SQL_Server_Granular_Level_Recovery
                     }
                 }
 
-                // Dispose the object after task is completed
-                if (!isStagingInstance)
-                {
-                    serverConnObj.ConnectionContext.Disconnect();
-                }
-
                 result.Add("result", arr);
             }
             catch (SQLException se)
             {
                 Logger.Error(se.Message);
+                result.Add("isError", 1);
+                result.Add("errorCode", dbCon.GetErrorCode() != 0 ? dbCon.GetErrorCode() : 125024);
+                result.Add("message", se.Message);
             }
             catch (Exception e)
             {
@@ -539,7 +537,15 @@ namespace SQL_Server_Granular_Level_Recovery
                 }
                 result.Add("message", e.Message);
             }
-            progressMap.Remove(progressId);
+            finally
+            {
+                // Dispose the object after task is completed
+                if (!isStagingInstance && serverConnObj != null)
+                {
+                    serverConnObj.ConnectionContext.Disconnect();
+                }
+            }
+            progressMap.TryRemove(progressId, out _);
             Logger.Close();
 
             // detach database to reset the states
@@ -745,7 +751,9 @@ namespace SQL_Server_Granular_Level_Recovery
         }
         public static int SqlProgress(int progressId)
         {
-            return progressMap[progressId];
+            int progress;
+            progressMap.TryGetValue(progressId, out progress);
+            return progress;
         }
     }
 }

@@ -220,6 +220,8 @@ namespace Sql.Tests
                 Assert.Equal(2, sheet.GetRow(2).GetCell(0).NumericCellValue);
             }
             Assert.False(SQLAPI.dbconMap.ContainsKey(1));
+            // progress polled once the export is over
+            Assert.Equal(0, SQLAPI.SqlProgress(0));
         }
 
         JsonValue Restore(string objects, string[] names, bool staging, string database, int method)
