@@ -728,23 +728,22 @@ namespace DatabaseUtilCommon
 
             try
             {
-                string conn_str = "Data Source=" + ins_name + ";";
-
-                conn_str = conn_str + "Initial Catalog=" + l_fileNameAlone + ";";
-                conn_str = conn_str + "MultipleActiveResultSets = true;";
+                SqlConnectionStringBuilder conn_str = new SqlConnectionStringBuilder();
+                conn_str.DataSource = ins_name;
+                conn_str.InitialCatalog = l_fileNameAlone;
+                conn_str.MultipleActiveResultSets = true;
 
                 if (sqlUsername.Length > 0 && sqlPassword.Length > 0)
                 {
-                    conn_str = conn_str + "Persist Security Info = True;";
-                    conn_str = conn_str + "User ID = " + sqlUsername + ";";
-                    conn_str = conn_str + " Password = " + sqlPassword + ";";
+                    conn_str.UserID = sqlUsername;
+                    conn_str.Password = sqlPassword;
                 }
                 else
                 {
-                    conn_str = conn_str + "Integrated Security = true;";
+                    conn_str.IntegratedSecurity = true;
                 }
 
-                conn = new SqlConnection(conn_str);
+                conn = new SqlConnection(conn_str.ToString());
             }
             catch (Exception e)
             {
@@ -815,6 +814,8 @@ namespace DatabaseUtilCommon
                 lst_subfiles.Add(i, obj);
                 i = i + 1;
             }
+            rd.Close();
+            con.Close();
 
             return lst_subfiles;
         }
@@ -845,10 +846,13 @@ namespace DatabaseUtilCommon
                     lst_files.Add(i, obj);
                     i = i + 1;
                 }
+                rd.Close();
+                con.Close();
             }
             catch (Exception e)
             {
                 Logger.Error("<DBConnection> GetFileList :: Exception thrown :: " + e);
+                SetErrorCode(126004);
             }
 
             return lst_files;
@@ -1246,6 +1250,7 @@ namespace DatabaseUtilCommon
             catch (Exception ex)
             {
                 Logger.Error("Exception thrown while getting web content list from db --> " + ex.Message);
+                SetErrorCode(126021);
             }
 
             return lst_libraries;
@@ -1282,6 +1287,7 @@ namespace DatabaseUtilCommon
             catch (Exception ex)
             {
                 Logger.Error("Exception occured while getting SubSiteList --> " + ex.Message);
+                SetErrorCode(126002);
             }
 
             return lst_subfiles;
@@ -1378,6 +1384,7 @@ namespace DatabaseUtilCommon
                 while (rd.Read())
                 { }
                 rd.Close();
+                con.Close();
             }
             catch (Exception ex)
             {
@@ -1734,7 +1741,7 @@ namespace DatabaseUtilCommon
         private void GetSqlInstances(bool isLocal, ref HashSet<SQLServerInfo> sqlInfo)
         {
             // Get Microsoft_SqlServer_Management_Smo_SmoApplication type
-            Type Microsoft_SqlServer_Management_Smo_SmoApplication = SmoDll.GetType(
+            Type Microsoft_SqlServer_Management_Smo_SmoApplication = SmoDll?.GetType(
                    "Microsoft.SqlServer.Management.Smo.SmoApplication");
 
             if (Microsoft_SqlServer_Management_Smo_SmoApplication == null)
