@@ -95,9 +95,10 @@ namespace DatabaseUtilCommon
                     text = item.Key;
                     string cmd = "EXEC xp_cmdshell 'wmic logicaldisk get name'";
                     List<string> list = new List<string>();
+                    dynamic data = null;
                     try
                     {
-                        dynamic data = server.ConnectionContext.ExecuteReader(cmd);
+                        data = server.ConnectionContext.ExecuteReader(cmd);
                         while (data.Read())
                         {
                             string text3 = data["output"].ToString();
@@ -115,6 +116,10 @@ namespace DatabaseUtilCommon
                     catch (Exception ex2)
                     {
                         ErrorHandling_Share.Logger.Error("Exception occured while fetching logical disk letter --> " + ex2);
+                        if (data != null)
+                        {
+                            data.Close();
+                        }
                         m_errorCode = 125010;
                         throw ex2;
                     }
@@ -204,11 +209,12 @@ namespace DatabaseUtilCommon
                             throw new Exception("Unable to share directory.");
                         }
                     }
-                    SecurityIdentifier securityIdentifier = (SecurityIdentifier)new NTAccount("Everyone").Translate(typeof(SecurityIdentifier));
+                    string guestName = GetGuestName();
+                    SecurityIdentifier securityIdentifier = (SecurityIdentifier)new NTAccount(guestName).Translate(typeof(SecurityIdentifier));
                     byte[] binaryForm = new byte[securityIdentifier.BinaryLength];
                     securityIdentifier.GetBinaryForm(binaryForm, 0);
                     ManagementClass managementClass2 = new ManagementClass(new ManagementPath("Win32_Trustee"), null);
-                    managementClass2["Name"] = "Everyone";
+                    managementClass2["Name"] = guestName;
                     managementClass2["SID"] = binaryForm;
                     ManagementClass managementClass3 = new ManagementClass(new ManagementPath("Win32_Ace"), null);
                     managementClass3["AccessMask"] = 2032127;
@@ -218,7 +224,7 @@ namespace DatabaseUtilCommon
                     ManagementClass managementClass4 = new ManagementClass(new ManagementPath("Win32_SecurityDescriptor"), null);
                     managementClass4["ControlFlags"] = 4;
                     managementClass4["DACL"] = new object[] { managementClass3 };
-                    ManagementObject managementObject = new ManagementObject("Win32_Share.Name='" + text + "'");
+                    ManagementObject managementObject = new ManagementObject("Win32_Share.Name=\"" + text + "\"");
                     managementObject.InvokeMethod("SetShareInfo", new object[] { int.MaxValue, "This folder is shared by Sytemex Technologies", managementClass4 });
                     if (list.Count == 1)
                     {
@@ -325,9 +331,12 @@ namespace DatabaseUtilCommon
 
         protected string GetGuestName()
         {
-            PrincipalContext context = new PrincipalContext(ContextType.Machine);
-            PrincipalSearcher principal = new PrincipalSearcher(new UserPrincipal(context));
-            return principal.FindAll().Single((Principal account) => account.Sid.IsWellKnown(WellKnownSidType.AccountGuestSid)).Name;
+            using (PrincipalContext context = new PrincipalContext(ContextType.Machine))
+            using (PrincipalSearcher principal = new PrincipalSearcher(new UserPrincipal(context)))
+            using (PrincipalSearchResult<Principal> accounts = principal.FindAll())
+            {
+                return accounts.Single((Principal account) => account.Sid.IsWellKnown(WellKnownSidType.AccountGuestSid)).Name;
+            }
         }
 
         public string GetDisableGuestCommand()
