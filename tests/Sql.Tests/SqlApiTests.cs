@@ -220,6 +220,21 @@ namespace Sql.Tests
                 Assert.Equal(2, sheet.GetRow(2).GetCell(0).NumericCellValue);
             }
             Assert.False(SQLAPI.dbconMap.ContainsKey(1));
+
+            // a name with two different characters a file name can't hold: both are replaced
+            string odd = Path.Combine(f.Folder, "Odd.mdf");
+            File.Copy(f.Mdf, odd, true);
+            Attach(odd);
+            f.Execute(Attached, "CREATE TABLE [dbo].[Q1*Q2?] ([Id] int NOT NULL)");
+            string oddFolder = Path.Combine(f.Folder, "exportOdd");
+            Assert.Equal(0, (int)Json(SQLAPI.ExportDB(Objects("Table:Q1*Q2?"), oddFolder, 1, 1, true))["result"][0]["errorCode"]);
+            Assert.Single(Directory.GetFiles(oddFolder, "*_Q142Q263.sql", SearchOption.AllDirectories));
+
+            // the attached database gone from the server: the export fails
+            Attach();
+            f.Execute("master", "EXEC sp_detach_db N'" + Attached + "'");
+            ErrorHandling_SQL.Logger.Open();
+            Assert.False(SQLAPI.dbconMap[1].ExportDBObjects("Customers", DBConnection.TABLE, oddFolder, 1, 1));
         }
 
         JsonValue Restore(string objects, string[] names, bool staging, string database, int method)

@@ -60,6 +60,8 @@ namespace DatabaseUtilCommon_SQL
 
             String snm = "";
 
+            System.IO.StreamWriter file = null;
+
             try
 
             {
@@ -78,7 +80,7 @@ namespace DatabaseUtilCommon_SQL
 
                         {
 
-                            sname = s_objName.Replace(item.Key.ToString(), item.Value.ToString());
+                            sname = (string.IsNullOrEmpty(sname) ? s_objName : sname).Replace(item.Key.ToString(), item.Value.ToString());
 
                         }
 
@@ -235,7 +237,7 @@ namespace DatabaseUtilCommon_SQL
 
 
 
-                    System.IO.StreamWriter file = new System.IO.StreamWriter(snm, true, UnicodeEncoding.Unicode);                                               
+                    file = new System.IO.StreamWriter(snm, true, UnicodeEncoding.Unicode);                                               
 
 
 
@@ -682,6 +684,8 @@ namespace DatabaseUtilCommon_SQL
 
                     m_errorCode = 125043;
 
+                    return false;
+
                 }
 
             }
@@ -695,6 +699,10 @@ namespace DatabaseUtilCommon_SQL
                 if (m_errorCode == 0)
 
                     m_errorCode = 125024;
+
+                if (file != null)
+
+                    file.Close();
 
 
 
