@@ -258,6 +258,16 @@ namespace Sql.Tests
             Restore(Objects("Table:Customers"), new[] { "Customers" }, true, "RestoreData", 2);
             Assert.Equal(new object[] { "Alice", "Bob" }, f.Column("RestoreData", "SELECT [Name] FROM [dbo].[Customers_restore]"));
             Assert.Equal(2, f.Column("RestoreData", "SELECT [Name] FROM [dbo].[Customers]").Count);
+
+            // a login the target refuses: nothing is restored, and the answer says so
+            Attach();
+            Assert.Equal(125024, (int)Json(SQLAPI.ExportDBToSQLServer(Objects("Table:Orders"), "[\"Orders\"]", 1, server, true, SqlServerStub.User, "wrong", "RestoreWrong", 1))["result"][0]["errorCode"]);
+
+            // the attached database gone from the server: the restore fails
+            Attach();
+            f.Execute("master", "EXEC sp_detach_db N'" + Attached + "'");
+            ErrorHandling_SQL.Logger.Open();
+            Assert.False(SQLAPI.dbconMap[1].RestoreDataToServer("RestoreData", "Customers", DBConnection.TABLE, 1, "Customers", true, null, SqlServerStub.User, SqlServerStub.Password, server, 1));
         }
 
         [Fact]

@@ -174,6 +174,7 @@ namespace DatabaseUtilCommon_SQL
                                             m_errorCode = 125023;
                                     }
 
+                                    throw;
                                 }
                             }
                             else
@@ -187,6 +188,7 @@ namespace DatabaseUtilCommon_SQL
                     {
                         Logger.Error("Database is not available in server");
                         m_errorCode = 125043;
+                        return false;
                     }
                     
 
