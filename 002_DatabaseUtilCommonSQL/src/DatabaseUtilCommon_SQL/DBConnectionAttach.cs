@@ -299,6 +299,7 @@ namespace DatabaseUtilCommon_SQL
                         if (instanceId != null)
                         {
                             version = instanceId.GetValue("CurrentVersion").ToString();
+                            instanceId.Close();
                         }
                         else
                         {
@@ -313,6 +314,7 @@ namespace DatabaseUtilCommon_SQL
                             isLocal = true
                         });
                     }
+                    instanceNames.Close();
                 }
                 else
                 {

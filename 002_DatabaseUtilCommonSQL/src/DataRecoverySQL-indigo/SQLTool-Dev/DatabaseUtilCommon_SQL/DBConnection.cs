@@ -210,7 +210,8 @@ namespace DatabaseUtilCommon_SQL
             catch (Exception ex)
             {
                 Logger.Error(" ERROR :: Exception occured while creating DB connection " + ex.Message);
-
+                m_errorCode = 125001;
+                m_errorMessage = ex.Message;
             }
 
         }
@@ -363,6 +364,8 @@ namespace DatabaseUtilCommon_SQL
             catch (Exception ex)
             {
                 Logger.Error(" ERROR :: Exception occured while creating DB connection " + ex.Message);
+                m_errorCode = 125005;
+                m_errorMessage = ex.Message;
             }
         }
         public void Initialize()

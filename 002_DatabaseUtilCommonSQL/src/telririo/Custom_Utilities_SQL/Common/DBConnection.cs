@@ -43,11 +43,10 @@ namespace DatabaseUtilCommon_SQL
         /// <returns></returns>
         public bool GetDatabaseNamefromServer(bool isStagingInstance, string instanceName, ref List<string> dbList, bool useWindowsAuth, string sqlUserName, string sqlPassword)
         {
+            dynamic server = null;
+            bool isdisconnect = false;
             try
             {
-                dynamic server = null;
-                bool isdisconnect = false;
-
                 if (isStagingInstance)
                 {
                     Logger.Info("Is Staging Instance --> " + isStagingInstance);
@@ -115,6 +114,8 @@ namespace DatabaseUtilCommon_SQL
             {
                 Logger.Error("Exception occured while fetching database list from server --> " + er);
                 m_errorCode = 125022;
+                if (isdisconnect && server != null)
+                    server.ConnectionContext.Disconnect();
                 return false;
             }
             return true;

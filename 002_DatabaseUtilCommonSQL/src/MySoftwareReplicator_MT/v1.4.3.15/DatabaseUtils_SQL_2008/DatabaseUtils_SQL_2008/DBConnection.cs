@@ -48,7 +48,7 @@ namespace DatabaseUtilCommon_SQL
                                 using (SqlBulkCopy sbc = new SqlBulkCopy(destinationConnection, bulkCopyOptions, transaction))
                                 {
                                     Logger.Info("Going to start bulkCopy from source to destination");
-                                    sbc.DestinationTableName = "dbo." + newTableName;
+                                    sbc.DestinationTableName = "[dbo].[" + QuoteBracketIdentifier(newTableName) + "]";
                                     try
                                     {
                                         if (sdrReader != null)

@@ -299,7 +299,7 @@ namespace DatabaseUtilCommon_SQL
                     sd["ControlFlags"] = 4;
                     sd["DACL"] = new object[] { aceEveryone };
 
-                    var share = new ManagementObject("Win32_Share.Name='" + folderName + "'");
+                    var share = new ManagementObject("Win32_Share.Name=\"" + folderName + "\"");
                     share.InvokeMethod("SetShareInfo", new object[] { Int32.MaxValue, "This folder is shared by Sytemex Technologies", sd });
                     #endregion
 
@@ -431,7 +431,12 @@ namespace DatabaseUtilCommon_SQL
         }
         protected string GetGuestName()
         {
-            return (from principal in new PrincipalSearcher(new UserPrincipal(new PrincipalContext(ContextType.Machine))).FindAll() where principal.Sid.IsWellKnown(WellKnownSidType.AccountGuestSid) select principal).Single().Name;
+            using (var context = new PrincipalContext(ContextType.Machine))
+            using (var searcher = new PrincipalSearcher(new UserPrincipal(context)))
+            using (var principals = searcher.FindAll())
+            {
+                return (from principal in principals where principal.Sid.IsWellKnown(WellKnownSidType.AccountGuestSid) select principal).Single().Name;
+            }
         }
         public string GetDisableGuestCommand()
         {
