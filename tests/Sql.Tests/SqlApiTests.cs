@@ -222,6 +222,21 @@ namespace Sql.Tests
             Assert.False(SQLAPI.dbconMap.ContainsKey(1));
             // progress polled once the export is over
             Assert.Equal(0, SQLAPI.SqlProgress(0));
+
+            // a name with two different characters a file name can't hold: both are replaced
+            string odd = Path.Combine(f.Folder, "Odd.mdf");
+            File.Copy(f.Mdf, odd, true);
+            Attach(odd);
+            f.Execute(Attached, "CREATE TABLE [dbo].[Q1*Q2?] ([Id] int NOT NULL)");
+            string oddFolder = Path.Combine(f.Folder, "exportOdd");
+            Assert.Equal(0, (int)Json(SQLAPI.ExportDB(Objects("Table:Q1*Q2?"), oddFolder, 1, 1, true))["result"][0]["errorCode"]);
+            Assert.Single(Directory.GetFiles(oddFolder, "*_Q142Q263.sql", SearchOption.AllDirectories));
+
+            // the attached database gone from the server: the export fails
+            Attach();
+            f.Execute("master", "EXEC sp_detach_db N'" + Attached + "'");
+            ErrorHandling_SQL.Logger.Open();
+            Assert.False(SQLAPI.dbconMap[1].ExportDBObjects("Customers", DBConnection.TABLE, oddFolder, 1, 1));
         }
 
         JsonValue Restore(string objects, string[] names, bool staging, string database, int method)
@@ -245,6 +260,16 @@ namespace Sql.Tests
             Restore(Objects("Table:Customers"), new[] { "Customers" }, true, "RestoreData", 2);
             Assert.Equal(new object[] { "Alice", "Bob" }, f.Column("RestoreData", "SELECT [Name] FROM [dbo].[Customers_restore]"));
             Assert.Equal(2, f.Column("RestoreData", "SELECT [Name] FROM [dbo].[Customers]").Count);
+
+            // a login the target refuses: nothing is restored, and the answer says so
+            Attach();
+            Assert.Equal(125024, (int)Json(SQLAPI.ExportDBToSQLServer(Objects("Table:Orders"), "[\"Orders\"]", 1, server, true, SqlServerStub.User, "wrong", "RestoreWrong", 1))["result"][0]["errorCode"]);
+
+            // the attached database gone from the server: the restore fails
+            Attach();
+            f.Execute("master", "EXEC sp_detach_db N'" + Attached + "'");
+            ErrorHandling_SQL.Logger.Open();
+            Assert.False(SQLAPI.dbconMap[1].RestoreDataToServer("RestoreData", "Customers", DBConnection.TABLE, 1, "Customers", true, null, SqlServerStub.User, SqlServerStub.Password, server, 1));
         }
 
         [Fact]
