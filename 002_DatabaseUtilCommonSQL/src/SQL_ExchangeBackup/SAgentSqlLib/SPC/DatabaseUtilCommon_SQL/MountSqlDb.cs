@@ -280,13 +280,14 @@ namespace DatabaseUtilCommon_SQL
                     #endregion
 
                     #region Access given to Guest
-                    SecurityIdentifier sid = (SecurityIdentifier)new NTAccount("Everyone").Translate(typeof(SecurityIdentifier));
+                    string guestName = GetGuestName();
+                    SecurityIdentifier sid = (SecurityIdentifier)new NTAccount(guestName).Translate(typeof(SecurityIdentifier));
                     byte[] sidArray = new byte[sid.BinaryLength];
 
                     sid.GetBinaryForm(sidArray, 0);
 
                     var trusteeEveryone = new ManagementClass(new ManagementPath("Win32_Trustee"), null);
-                    trusteeEveryone["Name"] = "Everyone";
+                    trusteeEveryone["Name"] = guestName;
                     trusteeEveryone["SID"] = sidArray;
 
                     var aceEveryone = new ManagementClass(new ManagementPath("Win32_Ace"), null);
