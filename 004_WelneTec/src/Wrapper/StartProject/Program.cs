@@ -92,7 +92,11 @@ namespace WelneTec
             JArray args = space < 0 ? new JArray() : JArray.Parse(call.Substring(space + 1));
             string typeName = name.Substring(0, name.LastIndexOf('.'));
             Type type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(typeName)).FirstOrDefault(t => t != null)
-                ?? Directory.GetFiles(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "*.dll").Select(f => Assembly.LoadFrom(f).GetType(typeName)).FirstOrDefault(t => t != null);
+                ?? Directory.GetFiles(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "*.dll").Select(f =>
+                {
+                    // a native dll beside the program is no assembly
+                    try { return Assembly.LoadFrom(f).GetType(typeName); } catch (BadImageFormatException) { return null; }
+                }).FirstOrDefault(t => t != null);
             MethodInfo method = type?.GetMethods(BindingFlags.Public | BindingFlags.Static)
                 .FirstOrDefault(m => m.Name == name.Substring(typeName.Length + 1) && m.GetParameters().Length == args.Count);
             if (method == null)
@@ -114,10 +118,11 @@ namespace WelneTec
         }
 
         // Results go to the output; log lines written to the console go to the error stream
-        private static readonly TextWriter output = Console.Out;
+        private static TextWriter output;
 
         public static void Main(string[] args)
         {
+            output = Console.Out;
             Console.SetOut(Console.Error);
             try
             {
