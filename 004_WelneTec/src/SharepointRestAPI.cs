@@ -151,7 +151,7 @@ namespace WelneTec
                 request.ContentLength = 0;
                 if (requestData.Length > 0)
                 {
-                    request.ContentLength = requestData.Length;
+                    request.ContentLength = Encoding.UTF8.GetByteCount(requestData);
                 }
                 else if (fileData != null)
                 {
@@ -161,7 +161,7 @@ namespace WelneTec
                 {
                     if (requestData.Length > 0)
                     {
-                        using (StreamWriter sw = new StreamWriter(stream, Encoding.ASCII))
+                        using (StreamWriter sw = new StreamWriter(stream, new UTF8Encoding(false)))
                         {
                             sw.Write(requestData);
                         }
@@ -555,8 +555,8 @@ namespace WelneTec
                 using (WebResponse response = webEx.Response)
                 {
                     HttpWebResponse httpResponse = (HttpWebResponse)response;
-                    Logger.Error("Error code -->  " + httpResponse.StatusCode);
-                    if (httpResponse.StatusCode == HttpStatusCode.NotFound)
+                    Logger.Error("Error code -->  " + httpResponse?.StatusCode);
+                    if (httpResponse?.StatusCode == HttpStatusCode.NotFound)
                     {
                         // if page not found return empty list collection id
                         return "";
@@ -582,7 +582,7 @@ namespace WelneTec
                 Logger.Info("Going to get folder id using rest api");
                 string existingFolderId = GetExistingLiveFolderRestAPI(listData, spData, serverRelativeUrl);
                 Logger.Info("Exisiting FolderID : " + existingFolderId);
-                string folderId = CreateFolderRestAPI(listData, spData, serverRelativeUrl);
+                string folderId = existingFolderId.Length > 0 ? existingFolderId : CreateFolderRestAPI(listData, spData, serverRelativeUrl);
                 Logger.Info("New FolderID : " + folderId);
 
                 return folderId;
@@ -590,6 +590,10 @@ namespace WelneTec
             catch (WebException webEx)
             {
                 Logger.Error("Web exception occured while getting folder using rest api");
+                if (webEx.Response == null)
+                {
+                    throw webEx;
+                }
                 using (WebResponse response = webEx.Response)
                 {
                     HttpWebResponse httpResponse = (HttpWebResponse)response;
@@ -1019,15 +1023,17 @@ namespace WelneTec
                             SqlDataReader reader2 = sqlcmd1.ExecuteReader();
                             try
                             {
-                                while (reader2.Read())
-                                {
-                                    htmContent.Add(reader2[item_echchema].ToString());
-                                }
-                                reader2.Close();
+                                // one value per column, from the item's first row, so that the values line up with their fields
+                                htmContent.Add(reader2.Read() ? reader2[item_echchema].ToString() : string.Empty);
                             }
                             catch (Exception er)
                             {
+                                htmContent.Add(string.Empty);
                                 Logger.Error("ERROR :: RRR :: " + er.Message);
+                            }
+                            finally
+                            {
+                                reader2.Close();
                             }
                         }
                         for (int index = 0; index < fieldDN.Count; index++)

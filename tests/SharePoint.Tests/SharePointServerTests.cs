@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -72,6 +73,12 @@ namespace SharePoint.Tests
             {
                 try
                 {
+                    // list item 2 kept in two versions
+                    using (var connection = new SqlConnection(server.Sql.ConnectionString(hr.db) + ";Pooling=false"))
+                    {
+                        connection.Open();
+                        new SqlCommand("INSERT INTO AllUserData SELECT * FROM AllUserData WHERE tp_ID = 2", connection).ExecuteNonQuery();
+                    }
                     sp.CreateSite("sites/hr");
                     sp.CreateSite("sites/finance");
                     sp.CreateLibrary("sites/finance", "Documents");
@@ -83,10 +90,10 @@ namespace SharePoint.Tests
                     Restore(hr.db, hr.site, sp.Url, "1", null, null);
                     Restore(hr.db, hr.site, sp.Url, "3", null, "hr2");
                     Restore(hr.db, hr.library, sp.Url + "/sites/finance", null, "2", "Documents");
-                    Restore(hr.db, hr.library, sp.Url + "/", "1", "3", "Archive");
+                    Restore(hr.db, hr.library, sp.Url + "/", "1", "3", "Archiv\u00e9");
                     Console.SetOut(console);
                     Assert.Equal(5, Regex.Matches(log.ToString(), @"Files/add\(url='Q1\.bin'").Count);
-                    var expected = Site("sites/hr/").Concat(Site("hr2/")).Concat(Library("sites/finance/Documents/")).Concat(Library("Archive/"));
+                    var expected = Site("sites/hr/").Concat(Site("hr2/")).Concat(Library("sites/finance/Documents/")).Concat(Library("Archiv\u00e9/"));
                     Assert.Equal(expected.OrderBy(f => f.Key), Files(sp.DataFolder));
                 }
                 finally

@@ -220,7 +220,10 @@ namespace WelneTec
             {
                 Logger.Error("ERROR :: 222 :: " + ex.Message);
                 jsonRespObj.Add("isError", 1);
-                jsonRespObj.Add("errorCode", dbObj.GetErrorCode());
+                if (dbObj != null)
+                {
+                    jsonRespObj.Add("errorCode", dbObj.GetErrorCode());
+                }
                 jsonRespObj.Add("message", "Exception occured while attaching database ::" + ex.Message);
                 RemoveDB();
             }
@@ -726,10 +729,16 @@ namespace WelneTec
              catch (WebException we)
             {
                 Logger.Error(we);
+                jsonRespObj.Add("isError", 1);
+                jsonRespObj.Add("errorCode", obj.GetErrorCode());
+                jsonRespObj.Add("message", we.Message);
             }
             catch (Exception ex)
             {
                 Logger.Error(ex);
+                jsonRespObj.Add("isError", 1);
+                jsonRespObj.Add("errorCode", obj.GetErrorCode());
+                jsonRespObj.Add("message", ex.Message);
             }
             obj.Dispose();
             Logger.Close();

@@ -507,6 +507,10 @@ namespace WelneTec
                 }
                 catch (WebException e)
                 {
+                    if (e.Response == null)
+                    {
+                        throw e;
+                    }
                     using (WebResponse response = e.Response)
                     {
                         HttpWebResponse httpResponse = (HttpWebResponse)response;
@@ -518,9 +522,9 @@ namespace WelneTec
                             string text = reader.ReadToEnd();
                             Logger.Error(text);
                         }
-                        if ((int)httpResponse.StatusCode == 423)
+                        if ((int)httpResponse.StatusCode == 423 && !needToCheckOut)
                         {
-                            // need to check out file
+                            // need to check out file, once
                             Logger.Error("LOCKED FILE :: GOING TO UNLOCK");
                             RestoreFileWithAPI(item, spData, documentlibrary, true);
                         }
@@ -763,12 +767,12 @@ namespace WelneTec
                                     {
                                         item.HistVersion = (int)reader["Histversion"];
                                     }
-                                    reader.Close();
                                 }
                                 else
                                 {
                                     Logger.Info("No rows found while reading hist version column. ");
                                 }
+                                reader.Close();
 
                                 sqlcomm_1.CommandTimeout = 0;
                                 if (sqlconn.State == ConnectionState.Closed)
@@ -944,15 +948,17 @@ namespace WelneTec
                                 SqlDataReader sqldr = sqlcomm.ExecuteReader();
                                 try
                                 {
-                                    while (sqldr.Read())
-                                    {
-                                        lValues.Add(sqldr[Item1].ToString());
-                                    }
-                                    sqldr.Close();
+                                    // one value per column, from the item's first row, so that the values line up with their fields
+                                    lValues.Add(sqldr.Read() ? sqldr[Item1].ToString() : string.Empty);
                                 }
                                 catch (Exception ex)
                                 {
+                                    lValues.Add(string.Empty);
                                     Logger.Error("Exception occured while reading data of user from AllUserData table --> " + ex.Message);
+                                }
+                                finally
+                                {
+                                    sqldr.Close();
                                 }
                             }
 
@@ -975,11 +981,11 @@ namespace WelneTec
                                 {
                                     Directory.CreateDirectory(DirectoryPath);
                                 }
-                                fs = new FileStream(CombineWithinFolder(DirectoryPath, Doc.Title), FileMode.OpenOrCreate, FileAccess.Write);
+                                fs = new FileStream(CombineWithinFolder(DirectoryPath, Doc.Title), FileMode.Create, FileAccess.Write);
                             }
                             if (listdocAttachments.Count == 0)
                             {
-                                fs = new FileStream(CombineWithinFolder(path, Doc.Title), FileMode.OpenOrCreate, FileAccess.Write);
+                                fs = new FileStream(CombineWithinFolder(path, Doc.Title), FileMode.Create, FileAccess.Write);
                             }
                             StreamWriter sw = new StreamWriter(fs);
                             foreach (KeyValuePair<string, string> item1 in allUserdatavales)

@@ -181,6 +181,11 @@ namespace WelneTec
             }
             else
             {
+                if (reader.RbsId != null)
+                {
+                    // the content lives in remote blob storage, which is not read here: fail rather than restore the file without it
+                    throw new NotSupportedException("Blob " + reader.BSN + " of stream " + reader.StreamId + " is kept in remote blob storage, which cannot be read");
+                }
                 Stream atomContentStream = null;
                 try
                 {
