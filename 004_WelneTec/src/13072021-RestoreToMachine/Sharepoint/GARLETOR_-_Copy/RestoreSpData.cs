@@ -485,11 +485,11 @@ namespace WelneTec
             }
             catch (WebException e)
             {
-                throw e;
+                throw;
             }
             catch (Exception e)
             {
-                throw e;
+                throw;
             }
         }
 
@@ -509,7 +509,7 @@ namespace WelneTec
                 {
                     if (e.Response == null)
                     {
-                        throw e;
+                        throw;
                     }
                     using (WebResponse response = e.Response)
                     {
@@ -530,13 +530,13 @@ namespace WelneTec
                         }
                         else
                         {
-                            throw e;
+                            throw;
                         }
                     }
                 }
                 catch (Exception e)
                 {
-                    throw e;
+                    throw;
                 }
             }
         }
