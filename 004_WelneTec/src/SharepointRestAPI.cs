@@ -184,7 +184,7 @@ namespace WelneTec
                 LoggingWebException(webEx);
                 Logger.Error("Web exception occured while posting rest api call");
                 SetErrorCode(126010);
-                throw;
+                throw webEx;
             }
             catch (Exception ex)
             {
@@ -251,7 +251,7 @@ namespace WelneTec
             {
                 Logger.Error("Web exception occured while getting rest api call");
                 SetErrorCode(126012);
-                throw;
+                throw webEx;
             }
             catch (Exception ex)
             {
@@ -484,7 +484,7 @@ namespace WelneTec
             {
                 Logger.Error("Web exception occured while creating site list using rest api");
                 SetErrorCode(126015);
-                throw;
+                throw webEx;
             }
             catch (Exception ex)
             {
@@ -563,7 +563,7 @@ namespace WelneTec
                     }
                 }
                 SetErrorCode(126016);
-                throw;
+                throw webEx;
             }
             catch (Exception ex)
             {
@@ -592,7 +592,7 @@ namespace WelneTec
                 Logger.Error("Web exception occured while getting folder using rest api");
                 if (webEx.Response == null)
                 {
-                    throw;
+                    throw webEx;
                 }
                 using (WebResponse response = webEx.Response)
                 {
@@ -605,7 +605,7 @@ namespace WelneTec
                         Logger.Error(text);
                     }
                 }
-                throw;
+                throw webEx;
             }
             catch (Exception ex)
             {
@@ -643,7 +643,7 @@ namespace WelneTec
             {
                 Logger.Error("Web exception occured while getting existing live folder using rest api");
                 SetErrorCode(126017);
-                throw;
+                throw webEx;
             }
             catch (Exception ex)
             {
@@ -680,7 +680,7 @@ namespace WelneTec
             {
                 Logger.Error("Web exception occured while creating folder using rest api");
                 SetErrorCode(126018);
-                throw;
+                throw webEx;
             }
             catch (Exception ex)
             {
@@ -704,7 +704,7 @@ namespace WelneTec
             catch (WebException webEx)
             {
                 Logger.Error("Web exception occured while check out response");                
-                throw;
+                throw webEx;
             }
             catch (Exception ex)
             {
@@ -726,7 +726,7 @@ namespace WelneTec
             catch (WebException webEx)
             {
                 Logger.Error("Web exception occured while check in response");
-                throw;
+                throw webEx;
             }
             catch (Exception ex)
             {
@@ -1151,7 +1151,7 @@ namespace WelneTec
             catch (WebException webEx)
             {
                 Logger.Error("Web exception occured while creating file with rest api");
-                throw;
+                throw webEx;
             }
             catch (Exception ex)
             {

@@ -485,11 +485,11 @@ namespace WelneTec
             }
             catch (WebException e)
             {
-                throw;
+                throw e;
             }
             catch (Exception e)
             {
-                throw;
+                throw e;
             }
         }
 
@@ -509,7 +509,7 @@ namespace WelneTec
                 {
                     if (e.Response == null)
                     {
-                        throw;
+                        throw e;
                     }
                     using (WebResponse response = e.Response)
                     {
@@ -530,13 +530,13 @@ namespace WelneTec
                         }
                         else
                         {
-                            throw;
+                            throw e;
                         }
                     }
                 }
                 catch (Exception e)
                 {
-                    throw;
+                    throw e;
                 }
             }
         }
