@@ -1,8 +1,9 @@
 // Stands in for Azure Resource Manager behind the preview management clients: resources are kept in
 // memory by resource id (so per subscription); a get of something absent fails with 404, long-running
-// operations complete at once. The account (subscriptions, regions, VM sizes, the public addresses
-// handed out, resources that already exist) comes from a settings file: the path in the environment
-// variable AZURE_MANAGEMENT_SETTINGS, or azure-management.json beside this assembly.
+// operations complete at once (a failed one throws its failure when waited for or read). The account
+// (subscriptions, regions, VM sizes, the public addresses handed out, resources that already exist)
+// comes from a settings file: the path in the environment variable AZURE_MANAGEMENT_SETTINGS, or
+// azure-management.json beside this assembly.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -165,14 +166,16 @@ namespace Azure.ResourceManager
     public class ArmOperation<T> : Operation<T>
     {
         internal T Result;
+        internal RequestFailedException Failure;
         public override string Id => "";
-        public override T Value => Result;
+        public override T Value => Failure == null ? Result : throw Failure;
         public override bool HasValue => true;
         public override bool HasCompleted => true;
         public override Response GetRawResponse() => Arm.Ok;
         public override Response UpdateStatus(CancellationToken cancellationToken = default) => Arm.Ok;
         public override ValueTask<Response> UpdateStatusAsync(CancellationToken cancellationToken = default) => new ValueTask<Response>(Arm.Ok);
-        public override ValueTask<Response<T>> WaitForCompletionAsync(CancellationToken cancellationToken = default) => new ValueTask<Response<T>>(Arm.Value(Result));
+        public override ValueTask<Response<T>> WaitForCompletionAsync(CancellationToken cancellationToken = default)
+            => Failure == null ? new ValueTask<Response<T>>(Arm.Value(Result)) : new ValueTask<Response<T>>(Task.FromException<Response<T>>(Failure));
         public override ValueTask<Response<T>> WaitForCompletionAsync(TimeSpan pollingInterval, CancellationToken cancellationToken) => WaitForCompletionAsync(cancellationToken);
     }
 

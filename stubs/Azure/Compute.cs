@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Azure.Core;
 using Azure.ResourceManager.Compute.Models;
+using Newtonsoft.Json.Linq;
 
 namespace Azure.ResourceManager.Compute
 {
@@ -148,7 +149,14 @@ namespace Azure.ResourceManager.Compute
         {
             string vm = Id(resourceGroupName, vmName);
             Arm.Raw(vm);
-            return Arm.Done(Arm.Put(vm + "/extensions/" + vmExtensionName, extensionParameters));
+            ArmOperation<VirtualMachineExtension> op = Arm.Done(Arm.Put(vm + "/extensions/" + vmExtensionName, extensionParameters));
+            // The script handler downloads its files: one not given by an absolute address fails the deployment.
+            JToken files = extensionParameters.Settings == null ? null : JObject.FromObject(extensionParameters.Settings)["fileUris"];
+            if (files != null && files.Any(f => !Uri.IsWellFormedUriString((string)f, UriKind.Absolute)))
+            {
+                op.Failure = Arm.Fail(400, "VMExtensionProvisioningError", "Failed to download all specified files: " + string.Join(", ", files));
+            }
+            return op;
         }
     }
 }
@@ -347,12 +355,17 @@ namespace Azure.ResourceManager.Compute.Models
         public string SourceUri { get; set; }
         public string SourceResourceId { get; set; }
 
-        // A copy is made from a disk or snapshot that must exist.
+        // A copy is made from a disk or snapshot that must exist, named by its resource id; a storage
+        // account, where one is named, is named by its resource id too.
         internal void CheckSource()
         {
             if (CreateOption == DiskCreateOption.Copy)
             {
-                Arm.Raw(SourceResourceId ?? SourceUri);
+                Arm.Raw(SourceResourceId);
+            }
+            if (!string.IsNullOrEmpty(StorageAccountId))
+            {
+                Arm.Raw(StorageAccountId);
             }
         }
     }

@@ -67,8 +67,8 @@ namespace Azure.Tests
             Assert.Matches("^a3taken[0-9a-f]{8}$", AzureOperations.ListStorageAccount("a3-rg", "eastus").Result.Single().StorageAccountName);
             Assert.False(AzureOperations.CreateStorageAccountAsync("a3store", "a3-rg", "Nowhere").Result);
             Assert.False(AzureOperations.CreateStorageAccountAsync("a3taken", "a3-rg", "Nowhere").Result);
-            // An existing network gets one more subnet with a free address range.
-            Assert.True(AzureOperations.CreateVirtualNetworkAsync("a3-vnet", "a3-rg", "East US", "other").Result);
+            // An existing network gets the caller's subnet, with a free address range, and the network interface goes in it.
+            Assert.True(AzureOperations.CreateAzNetwork("a3-vnet", "a3-nic3", "other", "East US", "a3-rg", "a3-nsg", false));
             Assert.Equal(2, AzureOperations.ListVirtualNetworks("a3-rg", "eastus").Result.Single().SubnetList.Select(s => s.Addr).Distinct().Count());
             var created = new[] { ("a3-rg", AzureOperations.AZURE_RESOURCE_GROUP), ("a3-vnet", AzureOperations.AZURE_VIRTUAL_NETWORK),
                 ("a3-nic", AzureOperations.AZURE_NETWORK_INTERFACE), ("a3-nsg", AzureOperations.AZURE_NSG), ("a3-nic", AzureOperations.AZURE_PUBLIC_IP) };
@@ -96,10 +96,11 @@ namespace Azure.Tests
             Assert.True(AzureOperations.CreateAzNetwork("a4-vnet", "a4-nic", "a4-subnet", "East US", "a4-rg", "a4-nsg", true));
             AzureOperations.SetAzureStorageAccountName("a4store");
             AzureOperations.SetTargetResourceGroup("a4-rg");
-            // The proxy VM waits for its startup script as the disk VM below does.
+            // The proxy VM's startup script fetches the installer from where the upload put it; with no upload
+            // (Blob Storage is followed, not run) the script extension fails, and so does the proxy VM.
             var proxy = System.Threading.Tasks.Task.Run(() => AzureOperations.CreateProxyVMAsync("a4-proxy", "East US", "a4-rg", "Standard_B2s", "admin", "Pa55word!"));
             AzureOperations.ClearDiskList();
-            Assert.True(AzureOperations.CreateManagedDisk("a4-os", "East US", "a4-rg", "", 127, 2, "StandardSSDLRS"));
+            Assert.True(AzureOperations.CreateManagedDisk("a4-os", "East US", "a4-rg", "https://a4store.blob.core.windows.net/vhds/a4-os.vhd", 127, 2, "StandardSSDLRS"));
             Assert.False(AzureOperations.CreateManagedDisk("a4-bad", "Nowhere", "a4-rg", "", 127, 2, "StandardSSDLRS"));
             // The OS disk as AttachOSDisktoEnableRDP leaves it, and one data disk to import from its VHD.
             AzureOperations.m_OSDiskName = "a4-os";
@@ -111,7 +112,7 @@ namespace Azure.Tests
             var vm = machines.Get("a4-rg", "a4-vm").Value;
             Assert.Contains("/disks/a4-vm_osdisk_", vm.StorageProfile.OsDisk.ManagedDisk.Id);
             Assert.Single(vm.StorageProfile.DataDisks);
-            Assert.True(proxy.Result);
+            Assert.False(proxy.Result);
             Assert.Equal("Standard_B2s", machines.Get("a4-rg", "a4-proxy").Value.HardwareProfile.VmSize);
 
             Assert.True(AzureOperations.SetProxyVmAttributes("a4-vm", "a4-rg"));
@@ -142,6 +143,8 @@ namespace Azure.Tests
             string key = AzureOperations.GetAzureStorageKey("a6-rg", "a6store");
             Assert.Equal(key, AzureOperations.GetAzureStorageKey("a6-rg", "a6store"));
             Assert.Equal("", AzureOperations.GetAzureStorageKey("a6-rg", "nostore"));
+            // Blob Storage is not reached from here, nor is the installer beside the program: the upload fails.
+            Assert.False(AzureOperations.UploadVIStoBLobAsync().Result);
         }
 
         [Fact]
