@@ -673,8 +673,8 @@ namespace AzureInfraLib
             {
                 SetAzureClient(tenantId, subscriptionId, clientId, clientSecret);
 
-                m_ComputeClient.VirtualMachines.StartDeallocateAsync(resourceGroupName, virtualMachineName).Wait();
-                m_ComputeClient.VirtualMachines.StartDeleteAsync(resourceGroupName, virtualMachineName).Wait();
+                m_ComputeClient.VirtualMachines.StartDeallocateAsync(resourceGroupName, virtualMachineName).Result.WaitForCompletionAsync().AsTask().Wait();
+                m_ComputeClient.VirtualMachines.StartDeleteAsync(resourceGroupName, virtualMachineName).Result.WaitForCompletionAsync().AsTask().Wait();
                 logger.Info("Azure VM deleted successfuly. :" + virtualMachineName);
             }
             catch (System.Exception ex)
@@ -993,7 +993,7 @@ namespace AzureInfraLib
                     retry++;
                     Thread.Sleep(10 * 1000);
                 }
-                if (retry == 60)
+                if (!File.Exists(outputfilepath))
                 {
                     logger.Error("FAILED to assign azure roles vm .");
                 }
@@ -1204,7 +1204,7 @@ namespace AzureInfraLib
                     retry++;
                     Thread.Sleep(10 * 1000);
                 }
-                if (retry == 60)
+                if (!File.Exists(outputfilepath))
                 {
                     logger.Error("FAILED to create azure application .");
                 }
@@ -1374,6 +1374,7 @@ namespace AzureInfraLib
             catch (Exception ex)
             {
                 logger.Error("FAILED TO CREATE AZURE NETWORK :: " + ex.Message);
+                return false;
             }
 
             return true;
@@ -1460,7 +1461,7 @@ namespace AzureInfraLib
                 managedDiskData.DiskSizeGB = _iDiskSizeGB;
                 managedDiskData.Sku = _DiskType;
                 managedDiskData.OsType = OperatingSystemTypes.Windows;
-                managedDiskData.CreationData.StorageAccountId = _strStorageURL;
+                managedDiskData.CreationData.StorageAccountId = m_StorageClient.StorageAccounts.GetProperties(_strGroupName, m_StorageAccountName).Value.Id;
                 managedDiskData.CreationData.SourceUri = _strStorageURL;
 
                 DisksCreateOrUpdateOperation op = m_ComputeClient.Disks.StartCreateOrUpdate(_strGroupName, _strDiskName, managedDiskData);
@@ -1748,7 +1749,7 @@ namespace AzureInfraLib
                 Snapshot snapShot = new Snapshot(location);
                 snapShot.CreationData = new CreationData(DiskCreateOption.Copy);
                 snapShot.OsType = OperatingSystemTypes.Windows;
-                snapShot.CreationData.SourceUri = m_OSDiskId;
+                snapShot.CreationData.SourceResourceId = m_OSDiskId;
                 logger.Info("SNAP START :: " + DateTime.Now.ToString());
                 SnapshotsCreateOrUpdateOperation op = m_ComputeClient.Snapshots.StartCreateOrUpdate(resourceGroup, snapShotName, snapShot);
                 while (!op.HasCompleted)
@@ -2636,7 +2637,10 @@ namespace AzureInfraLib
         {
             try
             {
-                await UploadFileToBlobAsync(@".\packages\client\" + VIS_version, VIS_version, VIS_containerName);
+                if (!await UploadFileToBlobAsync(@".\packages\client\" + VIS_version, VIS_version, VIS_containerName))
+                {
+                    return false;
+                }
             }
             catch (Exception ex)
             {
@@ -2706,7 +2710,7 @@ namespace AzureInfraLib
         /// <param name="virtualNetworkName">virtual network getting created</param>
         /// <param name="resourceGroupName">azure resource group name</param>
         /// <param name="locationRegion">azure location region</param>
-        /// <param name="_subnet">azure subnet (default = default99)</param>
+        /// <param name="_subnet">azure subnet, added to the virtual network if that exists already</param>
         public static async Task<bool> CreateVirtualNetworkAsync(string virtualNetworkName, string resourceGroupName, string locationRegion, string _subnet)
         {
             VirtualNetworksOperations virtualNetworks = m_NetworkClient.VirtualNetworks;
@@ -2740,7 +2744,6 @@ namespace AzureInfraLib
                 else
                 {
                     logger.Info("Virtual Network already exists.");
-                    _subnet = "default99";
                     if (!await CheckIfResourceExistAsync(_subnet, resourceGroupName, AZURE_SUBNET, virtualNetworkName))
                     {
                         Console.WriteLine("Subnet doesn't exist creating new one");
@@ -3347,8 +3350,8 @@ namespace AzureInfraLib
                                 { "storageAccountKey", m_StorageAccessKey }
                             }
                 };
-                virtualMachineExtensionsClient
-                    .StartCreateOrUpdate(_resourceGroup, _vmName, windowsCustomScriptExtensionName, virtualMachineExtension);
+                await virtualMachineExtensionsClient
+                    .StartCreateOrUpdate(_resourceGroup, _vmName, windowsCustomScriptExtensionName, virtualMachineExtension).WaitForCompletionAsync();
                 Thread.Sleep(180000);
                 logger.Info("--------Done with script extension-------- ");
                 logger.Info("SUCCESS :: " + DateTime.Now.ToString());
