@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -74,11 +73,7 @@ namespace SharePoint.Tests
                 try
                 {
                     // list item 2 kept in two versions
-                    using (var connection = new SqlConnection(server.Sql.ConnectionString(hr.db) + ";Pooling=false"))
-                    {
-                        connection.Open();
-                        new SqlCommand("INSERT INTO AllUserData SELECT * FROM AllUserData WHERE tp_ID = 2", connection).ExecuteNonQuery();
-                    }
+                    server.Execute(hr.db, "INSERT INTO AllUserData SELECT * FROM AllUserData WHERE tp_ID = 2");
                     sp.CreateSite("sites/hr");
                     sp.CreateSite("sites/finance");
                     sp.CreateLibrary("sites/finance", "Documents");

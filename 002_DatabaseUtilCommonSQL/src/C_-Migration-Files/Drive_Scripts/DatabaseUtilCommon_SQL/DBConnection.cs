@@ -95,7 +95,7 @@ namespace DatabaseUtilCommon_SQL
             {
 
                 // Mount to Driver  based on User Drive Name
-                if (DriveName.Length == 1 && char.ToUpperInvariant(DriveName[0]) >= 'A' && char.ToUpperInvariant(DriveName[0]) <= 'Z')
+                if (DriveName.Length == 1 && char.ToUpperInvariant(DriveName[0]) is >= 'A' and <= 'Z')
                 {
                     // check if the form "A"
                     tmpDriveName = DriveName + ":";
