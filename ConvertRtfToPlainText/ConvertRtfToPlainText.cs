@@ -6,11 +6,10 @@ namespace ConvertRtfToPlainText
     {
         public static string ConvertRtfData(string rtfData)
         {
-            using (RichTextBox obj = new RichTextBox())
+            using (RichTextBox richTextBox = new RichTextBox())
             {
-                string rtfString = rtfData;
-                obj.Rtf = rtfString;
-                return obj.Text;
+                richTextBox.Rtf = rtfData;
+                return richTextBox.Text;
             }
         }
     }
