@@ -28,7 +28,7 @@ namespace SQL_Server_Granular_Level_Recovery
 
         public const int SQL_SERVER_DATABASE_2008_R2 = 661;
         public const int SQL_SERVER_DATABASE_2008_R2_OPT = 660;
-        public const float SQL_SERVER_2008_R2 = (float)10.5;
+        public const float SQL_SERVER_2008_R2 = 10.5f;
 
         public const int SQL_SERVER_DATABASE_2012 = 706;
         public const int SQL_SERVER_DATABASE_2012_CTP1 = 684;
@@ -85,7 +85,7 @@ namespace SQL_Server_Granular_Level_Recovery
             else if (hset.Count == 0)
             {
                 result.Add("isError", 1);
-                result.Add("errorCode", 125002);
+                result.Add("errorCode", ErrorCode.SQL_SERVER_UNAVAILABLE);
                 result.Add("message", "There is no sql server are running in local and remote machine");
                 Logger.Error("There is no sql server are running in local and remote machine");
             }
@@ -122,7 +122,7 @@ namespace SQL_Server_Granular_Level_Recovery
                 if (!checkConnect.CheckSqlDbVersionCompatability())
                 {
                     result.Add("isError", 1);
-                    result.Add("errorCode", 125025);
+                    result.Add("errorCode", ErrorCode.SQL_DB_VERSION_INCOMPATIBLE);
                     result.Add("message", "Db version is not compatible with staging sql server");
                 
                     Logger.Close();
@@ -132,7 +132,7 @@ namespace SQL_Server_Granular_Level_Recovery
                 if (!checkConnect.WindowsServerAuthentication(out errorMessage))
                 {
                     result.Add("isError", 1);
-                    result.Add("errorCode", 125003);
+                    result.Add("errorCode", ErrorCode.WINDOWS_SERVER_VALIDATION_FAILED);
                     result.Add("message", "Windows Server Validation Failed due to Invalid Username/Password ::" + errorMessage);
                     Logger.Error("Windows Server Validation Failed due to Invalid Username/Password ::" + errorMessage);
                     Logger.Close();
@@ -142,7 +142,7 @@ namespace SQL_Server_Granular_Level_Recovery
                 if (!checkConnect.SqlServerAuthentication(out errorMessage))
                 {
                     result.Add("isError", 1);
-                    result.Add("errorCode", 125004);
+                    result.Add("errorCode", ErrorCode.SQL_SERVER_VALIDATION_FAILED);
                     result.Add("message", errorMessage);
                     Logger.Error(errorMessage);
                     Logger.Close();
@@ -156,7 +156,7 @@ namespace SQL_Server_Granular_Level_Recovery
             catch (Exception ex)
             {
                 result.Add("isError", 1);
-                result.Add("errorCode", 125014);
+                result.Add("errorCode", ErrorCode.UNABLE_TO_VALIDATE_CREDENTIALS);
                 result.Add("message", ex.Message);
                 Logger.Error(ex.Message);
             }
@@ -275,7 +275,7 @@ namespace SQL_Server_Granular_Level_Recovery
             if (!dbconMap.ContainsKey(1))
             {
                 result.Add("isError", 1);
-                result.Add("errorCode", 125028);
+                result.Add("errorCode", ErrorCode.EMPTY_DATABASE_OBJECT);
                 result.Add("message", "Database object is empty / Database is not attached yet");
                 Logger.Info("Database object is empty / Database is not attached yet");
                 Logger.Close();
@@ -357,7 +357,7 @@ namespace SQL_Server_Granular_Level_Recovery
             if (!dbconMap.ContainsKey(1))
             {
                 result.Add("isError", 1);
-                result.Add("errorCode", 125028);
+                result.Add("errorCode", ErrorCode.EMPTY_DATABASE_OBJECT);
                 result.Add("message", "Database object is empty / Database is not attached yet");
                 Logger.Info("Database object is empty / Database is not attached yet");
                 Logger.Close();
@@ -390,14 +390,14 @@ namespace SQL_Server_Granular_Level_Recovery
                         JsonObject progress = new JsonObject();
                         dbCon.Initialize();
 
-                        Boolean isError = dbCon.ExportDBObjects(exportedObject[count].datName, exportedObject[count].Name, expLocation, expMethod, expOption);
+                        Boolean isExported = dbCon.ExportDBObjects(exportedObject[count].datName, exportedObject[count].Name, expLocation, expMethod, expOption);
 
                         progress.Add("object_name", exportedObject[count].datName);
                         progress.Add("errorCode", dbCon.GetErrorCode());
 
                         arr.Add(progress);
 
-                        if (isError)
+                        if (isExported)
                         {
                             progressMap[progressId] = (count + 1) * 100 / totalItems;
                         }
@@ -409,7 +409,7 @@ namespace SQL_Server_Granular_Level_Recovery
             {
                 Logger.Error(e);
                 result.Add("isError", 1);
-                result.Add("errorCode", 125024);
+                result.Add("errorCode", ErrorCode.ERROR_IN_RESTORE_OBJECT);
                 result.Add("message", "Error in data restore  " + e.Message);
             }
             progressMap.TryRemove(progressId, out _);
@@ -439,7 +439,7 @@ namespace SQL_Server_Granular_Level_Recovery
             if (!dbconMap.ContainsKey(1))
             {
                 result.Add("isError", 1);
-                result.Add("errorCode", 125028);
+                result.Add("errorCode", ErrorCode.EMPTY_DATABASE_OBJECT);
                 result.Add("message", "Database object is empty / Database is not attached yet");
                 Logger.Info("Database object is empty / Database is not attached yet");
                 Logger.Close();
@@ -452,7 +452,7 @@ namespace SQL_Server_Granular_Level_Recovery
             List<string> newExportObject = Newtonsoft.Json.JsonConvert.DeserializeObject<List<string>>(newStr);
             Logger.Info("Total items to export ::: " + exportObject.Count);
 
-            dynamic serverConnObj = null;
+            dynamic server = null;
             try
             {
 
@@ -463,27 +463,27 @@ namespace SQL_Server_Granular_Level_Recovery
                 if (!isStagingInstance)
                 {
                     Logger.Info("Is Staging instance --> " + isStagingInstance);
-                    dynamic stringExportObj = null;
+                    dynamic serverConnection = null;
                     if (authentication == DBConnection.USE_WINDOWS_AUTHENTICATION)
                     {
-                        stringExportObj = dbCon.createConnection(exportInsName,true, "", "");
+                        serverConnection = dbCon.createConnection(exportInsName,true, "", "");
                     }
                     else
                     {
-                        stringExportObj = dbCon.createConnection(exportInsName,false, userName, password);
+                        serverConnection = dbCon.createConnection(exportInsName,false, userName, password);
                     }
 
-                    if (stringExportObj == null)
+                    if (serverConnection == null)
                     {
                         Logger.Error("ServerConnection Object is Null/Empty");
                         throw new Exception("ServerConnection Object is Null/Empty");
                     }
-                    if (stringExportObj != null)
+                    if (serverConnection != null)
                     {
-                        serverConnObj = dbCon.createServer(stringExportObj);
+                        server = dbCon.createServer(serverConnection);
                     }
 
-                    if (serverConnObj == null)
+                    if (server == null)
                     {
                         Logger.Error("Server Object is Null/Empty");
                         throw new Exception("Server Object is Null/Empty");
@@ -498,7 +498,7 @@ namespace SQL_Server_Granular_Level_Recovery
                     string tableName = newExportObject[index];
                     Logger.Info("PRINT 1 :: Namechange objects::  " + count + "Count :: " + totalObject);
                     Boolean isRestored = dbCon.RestoreDataToServer(database, exportObject[index].datName, exportObject[index].Name,
-                                        exportMethod, tableName, isStagingInstance, serverConnObj, userName, password, exportInsName, authentication);
+                                        exportMethod, tableName, isStagingInstance, server, userName, password, exportInsName, authentication);
 
                     Logger.Info("PRINT 2 :: Namechange objects ::  " + count + "Count :: " + totalObject);
                     count = count + 1;
@@ -520,7 +520,7 @@ namespace SQL_Server_Granular_Level_Recovery
             {
                 Logger.Error(se.Message);
                 result.Add("isError", 1);
-                result.Add("errorCode", dbCon.GetErrorCode() != 0 ? dbCon.GetErrorCode() : 125024);
+                result.Add("errorCode", dbCon.GetErrorCode() != 0 ? dbCon.GetErrorCode() : ErrorCode.ERROR_IN_RESTORE_OBJECT);
                 result.Add("message", se.Message);
             }
             catch (Exception e)
@@ -533,16 +533,16 @@ namespace SQL_Server_Granular_Level_Recovery
                 }
                 else
                 {
-                    result.Add("errorCode", 125024);
+                    result.Add("errorCode", ErrorCode.ERROR_IN_RESTORE_OBJECT);
                 }
                 result.Add("message", e.Message);
             }
             finally
             {
                 // Dispose the object after task is completed
-                if (!isStagingInstance && serverConnObj != null)
+                if (!isStagingInstance && server != null)
                 {
-                    serverConnObj.ConnectionContext.Disconnect();
+                    server.ConnectionContext.Disconnect();
                 }
             }
             progressMap.TryRemove(progressId, out _);
@@ -592,7 +592,7 @@ namespace SQL_Server_Granular_Level_Recovery
             else
             {
                 result.Add("isError", 1);
-                result.Add("errorCode", 125028);
+                result.Add("errorCode", ErrorCode.EMPTY_DATABASE_OBJECT);
                 result.Add("message", "Database is not attached yet");
             }
             Logger.Close();
@@ -606,7 +606,7 @@ namespace SQL_Server_Granular_Level_Recovery
             if (!dbconMap.ContainsKey(1))
             {
                 result.Add("isError", 1);
-                result.Add("errorCode", 125028);
+                result.Add("errorCode", ErrorCode.EMPTY_DATABASE_OBJECT);
                 result.Add("message", "Database object is empty / Database is not attached yet");
                 Logger.Info("Database object is empty / Database is not attached yet");
                 Logger.Close();
@@ -638,7 +638,7 @@ namespace SQL_Server_Granular_Level_Recovery
             if (listSQLObject.Count == 0)
             {
                 result.Add("isError", 1);
-                result.Add("errorCode", 125021);
+                result.Add("errorCode", ErrorCode.OBJECT_NOT_FOUND);
                 result.Add("message", "SQLObject is not available in attached database");
                 Logger.Error("SQLObject is not available in attached database");
             }
@@ -662,7 +662,7 @@ namespace SQL_Server_Granular_Level_Recovery
             if (!dbconMap.ContainsKey(1))
             {
                 result.Add("isError", 1);
-                result.Add("errorCode", 125028);
+                result.Add("errorCode", ErrorCode.EMPTY_DATABASE_OBJECT);
                 result.Add("message", "Database object is empty / Database is not attached yet");
                 Logger.Info("Database object is empty / Database is not attached yet");
                 Logger.Close();
@@ -707,7 +707,7 @@ namespace SQL_Server_Granular_Level_Recovery
                 Logger.Info("Going to validate directory path");
                 if (String.IsNullOrEmpty(m_path) || String.IsNullOrEmpty(l_path))
                 {
-                    errCode = 125015;
+                    errCode = ErrorCode.SOURCE_DIRECTORY_NULL;
                     throw new Exception("Empty Source Directory");
                 }
                 else if (m_path.Length > 0 && l_path.Length > 0)
@@ -717,13 +717,13 @@ namespace SQL_Server_Granular_Level_Recovery
                         string mdfext = Path.GetExtension(m_path);
                         if (!String.Equals(mdfext, ".mdf") && !String.Equals(mdfext, ".MDF"))
                         {
-                            errCode = 125016;
+                            errCode = ErrorCode.INVALID_MDF_FILE;
                             throw new Exception("Invalid Mdf-file name");
                         }
                     }
                     else
                     {
-                        errCode = 125032;
+                        errCode = ErrorCode.MDF_FILE_PATH_NOT_EXISTS;
                         throw new Exception("Mdf filepath not exists in given location");
                     }
                     if (File.Exists(l_path))
@@ -731,13 +731,13 @@ namespace SQL_Server_Granular_Level_Recovery
                         string ldfext = Path.GetExtension(l_path);
                         if (!String.Equals(ldfext, ".ldf") && !String.Equals(ldfext, ".LDF"))
                         {
-                            errCode = 125017;
+                            errCode = ErrorCode.INVALID_LDF_FILE;
                             throw new Exception("Invalid Ldf-file name");
                         }
                     }
                     else
                     {
-                        errCode = 125033;
+                        errCode = ErrorCode.LDF_FILE_PATH_NOT_EXISTS;
                         throw new Exception("Ldf filepath not exists in given location");
                     }
                 }
