@@ -38,13 +38,13 @@ namespace PSUtils
             {
                 const int winRMDefaultPort = 5985;
                 const string shellUri = @"http://schemas.microsoft.com/powershell/Microsoft.PowerShell";
-                const string useSsl = "/wsman";
+                const string appName = "/wsman";
 
                 var connection = new WSManConnectionInfo(
                     useSsl: false,
                     computerName: serverName,
                     port: winRMDefaultPort,
-                    appName: useSsl,
+                    appName: appName,
                     shellUri: shellUri,
                     credential: SecureCredential(userName, password));
 

@@ -95,20 +95,20 @@ namespace PSLib
         { 
             using (powershell = PowerShell.Create())
             {
-                string strguesthProcessObj = "$guestProcess";
+                string strGuestProcessObj = "$guestProcess";
                 StringBuilder sbScriptblock = new StringBuilder(string.Format("{0} = Start-Process -FilePath \"{1}\" -PassThru -NoNewWindow -ArgumentList @(\"{2}\")", 
-                                                strguesthProcessObj, EscapeForDoubleQuotes(strExeName), EscapeForDoubleQuotes(strArgs)));
+                                                strGuestProcessObj, EscapeForDoubleQuotes(strExeName), EscapeForDoubleQuotes(strArgs)));
                 sbScriptblock.Append(string.Format(";$null = {0}.Handle;try {{ Wait-Process -Id {0}.Id -ErrorAction Stop -Timeout {1} }} catch{{}}; if( {0}.HasExited ) {{ return {0}.ExitCode }} else {{ return -1 }}", 
-                                                   strguesthProcessObj, 300));
+                                                   strGuestProcessObj, 300));
                 PSCommand cmds = new PSCommand();
                 string strScript = string.Format("Invoke-Command -Session (Get-PSSession -Name {0}) -ScriptBlock {{{1}}}", _psSessionGuid, sbScriptblock.ToString());               
                 cmds.AddScript(strScript);               
                 powershell.Commands = cmds;
                 powershell.Runspace = runspace;
-                Collection<PSObject> results1 = powershell.Invoke();
+                Collection<PSObject> results = powershell.Invoke();
                 string ErrMsg = "";
                 GetPowerShellInvokeStatus(ref ErrMsg);
-                foreach (PSObject obj in results1)
+                foreach (PSObject obj in results)
                 {
                     if (obj != null)
                         return int.Parse(obj.ToString());
@@ -194,21 +194,21 @@ namespace PSLib
                 .Replace("\u201C", "`\u201C").Replace("\u201D", "`\u201D").Replace("\u201E", "`\u201E");
         }
 
-        private static bool InvokeCmd(string strSriptBlk)
+        private static bool InvokeCmd(string strScriptBlock)
         {
             bool isInvoked;
             using (powershell = PowerShell.Create())
             {
                 PSCommand cmds = new PSCommand();
-                Console.WriteLine("Command to Execute  : {0}", strSriptBlk);
-                string strScript = string.Format("Invoke-Command -Session (Get-PSSession -Name {0}) -ScriptBlock {{{1}}}", _psSessionGuid, strSriptBlk.ToString());
+                Console.WriteLine("Command to Execute  : {0}", strScriptBlock);
+                string strScript = string.Format("Invoke-Command -Session (Get-PSSession -Name {0}) -ScriptBlock {{{1}}}", _psSessionGuid, strScriptBlock.ToString());
                 cmds.AddScript(strScript);
                 powershell.Commands = cmds;
                 powershell.Runspace = runspace;
-                Collection<PSObject> results1 = powershell.Invoke();
+                Collection<PSObject> results = powershell.Invoke();
                 string ErrMsg = "";
                 isInvoked = GetPowerShellInvokeStatus(ref ErrMsg);
-                foreach (PSObject obj in results1)
+                foreach (PSObject obj in results)
                 {
                     if (obj != null)
                         return bool.Parse(obj.ToString());
@@ -217,19 +217,19 @@ namespace PSLib
             return isInvoked;           
         }
 
-        private static Collection<PSObject> InvokeCommand(string strSript)
+        private static Collection<PSObject> InvokeCommand(string strScriptBlock)
         {
             using (powershell = PowerShell.Create())
             {
                 PSCommand cmds = new PSCommand();
-                string strScript = string.Format("Invoke-Command -Session (Get-PSSession -Name {0}) -ScriptBlock {{{1}}}", _psSessionGuid, strSript.ToString());
+                string strScript = string.Format("Invoke-Command -Session (Get-PSSession -Name {0}) -ScriptBlock {{{1}}}", _psSessionGuid, strScriptBlock.ToString());
                 cmds.AddScript(strScript);
                 powershell.Commands = cmds;
                 powershell.Runspace = runspace;
-                Collection<PSObject> results1 = powershell.Invoke();
+                Collection<PSObject> results = powershell.Invoke();
                 string ErrMsg = "";
                 GetPowerShellInvokeStatus(ref ErrMsg);               
-                return results1;
+                return results;
             }
         }
 
@@ -244,8 +244,8 @@ namespace PSLib
                 cmds.AddScript(pstrScript);
                 powershell.Commands = cmds;
                 powershell.Runspace = runspace;                                                    
-                Collection<PSObject> results1 = powershell.Invoke();
-                foreach (PSObject item in results1)
+                Collection<PSObject> results = powershell.Invoke();
+                foreach (PSObject item in results)
                 {
                     var members = item.Members;
                 }
@@ -300,16 +300,16 @@ namespace PSLib
             bool isInvokeFailed = powershell.HadErrors;
             if (isInvokeFailed)
             {
-                PSDataCollection<ErrorRecord> strError = powershell.Streams.Error;
-                if (strError == null)
+                PSDataCollection<ErrorRecord> errors = powershell.Streams.Error;
+                if (errors == null)
                 {
                     Exception error = powershell.InvocationStateInfo.Reason;
                     errorMessage = error.Message;
                 }
                 else
                 {
-                    ErrorRecord[] erro = strError.ToArray();
-                    foreach (ErrorRecord t in erro)
+                    ErrorRecord[] errorRecords = errors.ToArray();
+                    foreach (ErrorRecord t in errorRecords)
                     {
                         Exception err = t.Exception;
                         errorMessage = err.Message;
