@@ -123,9 +123,8 @@ namespace PSUtils
         private static PSCredential SecureCredential(string strUserName, string strPassword)
         {
             var secPassword = new SecureString();
-            var password = strPassword;
 
-            foreach (var t in password)
+            foreach (var t in strPassword)
             {
                 secPassword.AppendChar(t);
             }
@@ -156,10 +155,8 @@ namespace PSUtils
                     }
                     else
                     {
-                        var tmpServerName = serverName;
-
                         invoker.Invoke(string.Format(@"set-item wsman:\localhost\Client\TrustedHosts -value ""{0}"" -force -Concatenate",
-                            EscapeForDoubleQuotes(tmpServerName)));
+                            EscapeForDoubleQuotes(serverName)));
                     }
                 }
             }

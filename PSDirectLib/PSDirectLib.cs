@@ -201,7 +201,7 @@ namespace PSLib
             {
                 PSCommand cmds = new PSCommand();
                 Console.WriteLine("Command to Execute  : {0}", strScriptBlock);
-                string strScript = string.Format("Invoke-Command -Session (Get-PSSession -Name {0}) -ScriptBlock {{{1}}}", _psSessionGuid, strScriptBlock.ToString());
+                string strScript = string.Format("Invoke-Command -Session (Get-PSSession -Name {0}) -ScriptBlock {{{1}}}", _psSessionGuid, strScriptBlock);
                 cmds.AddScript(strScript);
                 powershell.Commands = cmds;
                 powershell.Runspace = runspace;
@@ -222,7 +222,7 @@ namespace PSLib
             using (powershell = PowerShell.Create())
             {
                 PSCommand cmds = new PSCommand();
-                string strScript = string.Format("Invoke-Command -Session (Get-PSSession -Name {0}) -ScriptBlock {{{1}}}", _psSessionGuid, strScriptBlock.ToString());
+                string strScript = string.Format("Invoke-Command -Session (Get-PSSession -Name {0}) -ScriptBlock {{{1}}}", _psSessionGuid, strScriptBlock);
                 cmds.AddScript(strScript);
                 powershell.Commands = cmds;
                 powershell.Runspace = runspace;
@@ -285,9 +285,8 @@ namespace PSLib
         private static PSCredential SecureCredential(string strUserName, string strPassword)
         {
             var secPassword = new SecureString();
-            string password = strPassword;
 
-            foreach (char t in password)
+            foreach (char t in strPassword)
             {
                 secPassword.AppendChar(t);
             }
