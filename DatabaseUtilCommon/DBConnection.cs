@@ -347,7 +347,7 @@ namespace DatabaseUtilCommon
 
                 if (dllNotFound.Count != 0)
                 {
-                    SetErrorCode(125001);
+                    SetErrorCode(ErrorCode.DLL_NOT_FOUND);
                     m_errorMessage = "The following dll's are not found in SQL Server Installation Path\n\n" +
                                      string.Format(string.Join(Environment.NewLine, dllNotFound));
                     Logger.Error(m_errorMessage);
@@ -464,7 +464,7 @@ namespace DatabaseUtilCommon
 
                 if (dllNotFound.Count != 0)
                 {
-                    SetErrorCode(125001);
+                    SetErrorCode(ErrorCode.DLL_NOT_FOUND);
                     m_errorMessage = "The following dll's are not found in SQL Server Installation Path\n\n" +
                                      string.Format(string.Join(Environment.NewLine, dllNotFound));
                     Logger.Error(m_errorMessage);
@@ -549,7 +549,7 @@ namespace DatabaseUtilCommon
                 if (Microsoft_SqlServer_Management_Common_ServerConnection == null)
                 {
                     Logger.Error("Failed to Get ServerConnection Type from Runtime Library");
-                    SetErrorCode(125034);
+                    SetErrorCode(ErrorCode.UNABLE_TO_GET_SERVER_CONN_TYPE);
                     return sqlConnection;
                 }
 
@@ -570,13 +570,13 @@ namespace DatabaseUtilCommon
                 if (sqlConnection == null)
                 {
                     Logger.Error("Failed to Create Instance for ServerConnection Type");
-                    SetErrorCode(125035);
+                    SetErrorCode(ErrorCode.EMPTY_SERVER_CONN_OBJECT);
                 }
             }
             catch (Exception ex)
             {
                 Logger.Error("Error occured while creating server Object" + ex);
-                SetErrorCode(125035);
+                SetErrorCode(ErrorCode.EMPTY_SERVER_CONN_OBJECT);
             }
 
             return sqlConnection;
@@ -600,7 +600,7 @@ namespace DatabaseUtilCommon
                 if (Microsoft_SqlServer_Management_Smo_Server == null)
                 {
                     Logger.Error("Failed to Get Server Type from Runtime Library");
-                    SetErrorCode(125036);
+                    SetErrorCode(ErrorCode.UNABLE_TO_GET_SERVER_TYPE);
                     return server;
                 }
 
@@ -611,13 +611,13 @@ namespace DatabaseUtilCommon
                 if (server == null)
                 {
                     Logger.Error("Failed to Create Instance for Server Type");
-                    SetErrorCode(125005);
+                    SetErrorCode(ErrorCode.EMPTY_SQL_SERVER_OBJECT);
                 }
             }
             catch (Exception ex)
             {
                 Logger.Error("Error occured while creating server Object" + ex);
-                SetErrorCode(125005);
+                SetErrorCode(ErrorCode.EMPTY_SQL_SERVER_OBJECT);
             }
 
             return server;
@@ -748,7 +748,7 @@ namespace DatabaseUtilCommon
             catch (Exception e)
             {
                 Logger.Error("Exception occured While constructing connection string");
-                SetErrorCode(126001);
+                SetErrorCode(ErrorCode.FAILED_TO_CONSTRUCT_CONN_STRING);
                 throw e;
             }
 
@@ -787,7 +787,7 @@ namespace DatabaseUtilCommon
             catch (Exception ex)
             {
                 Logger.Error("Exception occured while getting web list from db");
-                SetErrorCode(126002);
+                SetErrorCode(ErrorCode.FAILED_TO_GET_WEB_LIST);
                 throw ex;
             }
 
@@ -852,7 +852,7 @@ namespace DatabaseUtilCommon
             catch (Exception e)
             {
                 Logger.Error("<DBConnection> GetFileList :: Exception thrown :: " + e);
-                SetErrorCode(126004);
+                SetErrorCode(ErrorCode.FAILED_TO_GET_AVAILABLE_DOC_LIST);
             }
 
             return lst_files;
@@ -907,7 +907,7 @@ namespace DatabaseUtilCommon
             catch (Exception ex)
             {
                 Logger.Error("Exception occured while getting available document list from library");
-                SetErrorCode(126004);
+                SetErrorCode(ErrorCode.FAILED_TO_GET_AVAILABLE_DOC_LIST);
                 throw ex;
             }
 
@@ -957,7 +957,7 @@ namespace DatabaseUtilCommon
             catch (Exception ex)
             {
                 Logger.Error("Exception occured while getting sub document list " + ex.Message);
-                SetErrorCode(126022);
+                SetErrorCode(ErrorCode.UNABLE_TO_GET_SUB_DOCUMENT_LIST_FROM_DB);
                 throw ex;
             }
 
@@ -1003,7 +1003,7 @@ namespace DatabaseUtilCommon
             catch (Exception ex)
             {
                 Logger.Error("Exception occured While getting all libraries from site");
-                SetErrorCode(126003);
+                SetErrorCode(ErrorCode.FAILED_TO_GET_AVAILABLE_LIBRARIES);
                 throw ex;
             }
 
@@ -1049,7 +1049,7 @@ namespace DatabaseUtilCommon
             catch (Exception e)
             {
                 Logger.Error("Exception occured while getting all lists --> " + e);
-                SetErrorCode(126021);
+                SetErrorCode(ErrorCode.UNABLE_TO_GET_ALL_LISTS_FROM_DB);
                 throw e;
             }
 
@@ -1106,7 +1106,7 @@ namespace DatabaseUtilCommon
             catch (Exception ex)
             {
                 Logger.Error("Exception occurred while getting all document list --> " + ex);
-                SetErrorCode(126020);
+                SetErrorCode(ErrorCode.UNABLE_TO_GET_ALL_DOCS_LIST_FROM_DB);
                 throw ex;
             }
 
@@ -1150,7 +1150,7 @@ namespace DatabaseUtilCommon
             catch (Exception ex)
             {
                 Logger.Error("Exception occurred while getting SiteDetails -->  " + ex);
-                SetErrorCode(126019);
+                SetErrorCode(ErrorCode.UNABLE_TO_GET_SITE_DETAILS_FROM_DB);
                 throw ex;
             }
 
@@ -1205,7 +1205,7 @@ namespace DatabaseUtilCommon
             catch (Exception ex)
             {
                 Logger.Error("Exception occurred while getting all document list --> " + ex);
-                SetErrorCode(126020);
+                SetErrorCode(ErrorCode.UNABLE_TO_GET_ALL_DOCS_LIST_FROM_DB);
                 throw ex;
             }
 
@@ -1250,7 +1250,7 @@ namespace DatabaseUtilCommon
             catch (Exception ex)
             {
                 Logger.Error("Exception thrown while getting web content list from db --> " + ex.Message);
-                SetErrorCode(126021);
+                SetErrorCode(ErrorCode.UNABLE_TO_GET_ALL_LISTS_FROM_DB);
             }
 
             return lst_libraries;
@@ -1287,7 +1287,7 @@ namespace DatabaseUtilCommon
             catch (Exception ex)
             {
                 Logger.Error("Exception occured while getting SubSiteList --> " + ex.Message);
-                SetErrorCode(126002);
+                SetErrorCode(ErrorCode.FAILED_TO_GET_WEB_LIST);
             }
 
             return lst_subfiles;
@@ -1330,7 +1330,7 @@ namespace DatabaseUtilCommon
             catch (Exception ex)
             {
                 Logger.Error("Exception thrown in getting attachment id --> " + ex.Message);
-                SetErrorCode(126023);
+                SetErrorCode(ErrorCode.UNABLE_TO_GET_ATTACHMENT_ID);
             }
 
             return lst_attachments;
@@ -1365,7 +1365,7 @@ namespace DatabaseUtilCommon
             catch (Exception ex)
             {
                 Logger.Error("Exception thrown in getting attachments --> " + ex.Message);
-                SetErrorCode(126024);
+                SetErrorCode(ErrorCode.UNABLE_TO_GET_ATTACHMENTS);
             }
 
             return lst_attachments;
@@ -1413,7 +1413,7 @@ namespace DatabaseUtilCommon
                 if (oServer == null)
                 {
                     Logger.Error("Server object is Null/Empty");
-                    m_errorCode = 125005;
+                    m_errorCode = ErrorCode.EMPTY_SQL_SERVER_OBJECT;
                     return;
                 }
 
@@ -1481,7 +1481,7 @@ namespace DatabaseUtilCommon
                                     msd.RemoveUserPermission(m_originalLdfFileName.Substring(0, m_originalLdfFileName.LastIndexOf(@"\")), out m_errorCode);
                                 }
 
-                                if (m_errorCode != 125013)
+                                if (m_errorCode != ErrorCode.UNABLE_TO_SHARE_DIRECTORY)
                                 {
                                     msd.UnShareFolder(filePathWithSharedFolderName, out m_errorCode);
 
@@ -1515,7 +1515,7 @@ namespace DatabaseUtilCommon
                     Logger.Error("Exception occured while attaching database --> " + e);
                     if (m_errorCode == 0)
                     {
-                        m_errorCode = 125007;
+                        m_errorCode = ErrorCode.DB_ATTACH_FAILED;
                     }
                     throw e;
                 }
@@ -1540,7 +1540,7 @@ namespace DatabaseUtilCommon
                 if (oServer == null)
                 {
                     Logger.Error("Server object is Null/Empty");
-                    m_errorCode = 125005;
+                    m_errorCode = ErrorCode.EMPTY_SQL_SERVER_OBJECT;
                     throw new Exception("Server object is Null/Empty");
                 }
 
@@ -1556,7 +1556,7 @@ namespace DatabaseUtilCommon
                 else
                 {
                     Logger.Error("Database is not available in server");
-                    m_errorCode = 125043;
+                    m_errorCode = ErrorCode.DB_NOT_AVAILABLE_IN_SERVER;
                 }
 
                 if (!isLocalInstance)
@@ -1601,7 +1601,7 @@ namespace DatabaseUtilCommon
                     }
                     catch (Exception e)
                     {
-                        m_errorCode = 125019;
+                        m_errorCode = ErrorCode.UNABLE_TO_RUN_UNMOUNTING_CMD;
                         Logger.Error("Exception in running unmount command --> " + e);
                         throw e;
                     }
@@ -1632,7 +1632,7 @@ namespace DatabaseUtilCommon
                         catch (Exception e)
                         {
                             Logger.Error("Exception occured while disabling guest using cmd --> " + e);
-                            m_errorCode = 125008;
+                            m_errorCode = ErrorCode.UNABLE_TO_RUN_GUEST_COMMAND;
                             throw e;
                         }
 
@@ -1646,14 +1646,14 @@ namespace DatabaseUtilCommon
             catch (System.ComponentModel.Win32Exception e)
             {
                 Logger.Error("Exception throwed as Win32Exception --> " + e.ErrorCode);
-                m_errorCode = 125008;
+                m_errorCode = ErrorCode.UNABLE_TO_RUN_GUEST_COMMAND;
                 throw new Exception(e.Message);
             }
             catch (Exception e)
             {
                 if (m_errorCode == 0)
                 {
-                    m_errorCode = 125020;
+                    m_errorCode = ErrorCode.UNABLE_TO_DETACH_DB;
                 }
 
                 Logger.Error("Exception in detaching database --> " + e);
@@ -1747,7 +1747,7 @@ namespace DatabaseUtilCommon
             if (Microsoft_SqlServer_Management_Smo_SmoApplication == null)
             {
                 Logger.Error("Failed to Get SmoApplication Type from Runtime Library");
-                m_errorCode = 125029;
+                m_errorCode = ErrorCode.UNABLE_TO_GET_SMO_APP_INTERFACE_TO_FETCH_REMOTE_SQL_INSTANCE;
                 return;
             }
 
@@ -1760,7 +1760,7 @@ namespace DatabaseUtilCommon
             if (Smo_SmoApplication == null)
             {
                 Logger.Error("Failed to Create Instance for SmoApplication Type");
-                m_errorCode = 125030;
+                m_errorCode = ErrorCode.UNABLE_TO_CREATE_INSTANCE_FOR_SMO_APP_TYPE;
                 return;
             }
 
@@ -1775,7 +1775,7 @@ namespace DatabaseUtilCommon
             if (instances == null)
             {
                 Logger.Error("Empty Network SqlServer Datatable");
-                m_errorCode = 125031;
+                m_errorCode = ErrorCode.UNABLE_TO_FETCH_AVAILABLE_SQL_SERVER_IN_NETWORK;
                 return;
             }
 
@@ -1890,7 +1890,7 @@ namespace DatabaseUtilCommon
             if (oServer == null)
             {
                 Logger.Error("Server Object is Null/Empty");
-                SetErrorCode(125005);
+                SetErrorCode(ErrorCode.EMPTY_SQL_SERVER_OBJECT);
                 throw new Exception("Server Object is Null/Empty");
             }
 
@@ -1913,7 +1913,7 @@ namespace DatabaseUtilCommon
             else
             {
                 Logger.Error("Database is not available in server");
-                SetErrorCode(125043);
+                SetErrorCode(ErrorCode.DB_NOT_AVAILABLE_IN_SERVER);
                 throw new Exception("Database is not available in server");
             }
 
@@ -1974,7 +1974,7 @@ namespace DatabaseUtilCommon
             {
                 Logger.Error("Unable to add user permssion to this file --> " + DirectoryName);
                 Logger.Error("Exception occured while adding user and permission for local instance --> " + ex);
-                SetErrorCode(125048);
+                SetErrorCode(ErrorCode.UNABLE_TO_ADD_USER_PERMISSION_TO_FILE);
                 throw ex;
             }
         }

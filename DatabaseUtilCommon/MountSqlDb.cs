@@ -41,7 +41,7 @@ namespace DatabaseUtilCommon
                     catch (Exception ex)
                     {
                         ErrorHandling_Share.Logger.Error("Exception occured while enabling guest using cmd --> " + ex);
-                        m_errorCode = 125008;
+                        m_errorCode = ErrorHandling_Share.ErrorCode.UNABLE_TO_RUN_GUEST_COMMAND;
                         throw ex;
                     }
                     if (errorLevel != 0)
@@ -55,7 +55,7 @@ namespace DatabaseUtilCommon
             catch (Win32Exception ex3)
             {
                 ErrorHandling_Share.Logger.Error("Exception throwed as Win32Exception --> " + ex3.ErrorCode);
-                errorCode = 125008;
+                errorCode = ErrorHandling_Share.ErrorCode.UNABLE_TO_RUN_GUEST_COMMAND;
                 throw new Exception(ex3.Message);
             }
             catch (Exception ex4)
@@ -79,7 +79,7 @@ namespace DatabaseUtilCommon
                 catch (Exception ex)
                 {
                     ErrorHandling_Share.Logger.Error("Exception occured while configuring cmdshell --> " + ex);
-                    m_errorCode = 125009;
+                    m_errorCode = ErrorHandling_Share.ErrorCode.UNABLE_TO_RUN_CMDSHELL_CONFIG_CMD;
                     throw ex;
                 }
                 ErrorHandling_Share.Logger.Info("Going to fetch logical disk letter");
@@ -120,7 +120,7 @@ namespace DatabaseUtilCommon
                         {
                             data.Close();
                         }
-                        m_errorCode = 125010;
+                        m_errorCode = ErrorHandling_Share.ErrorCode.UNABLE_TO_GET_DRIVELETTERS_FROM_REMOTE_MACHINE;
                         throw ex2;
                     }
                     ErrorHandling_Share.Logger.Info("Going to check drive letter to map drive in remote server");
@@ -140,7 +140,7 @@ namespace DatabaseUtilCommon
                     catch (Exception ex3)
                     {
                         ErrorHandling_Share.Logger.Error("Exception occured while mapping drive in remote server -->  " + ex3);
-                        m_errorCode = 125011;
+                        m_errorCode = ErrorHandling_Share.ErrorCode.UNABLE_TO_RUN_MOUNT_COMMAND;
                         throw ex3;
                     }
                     filePathWithMappedDrive.Add(text, text2);
@@ -205,7 +205,7 @@ namespace DatabaseUtilCommon
                         }
                         else
                         {
-                            m_errorCode = 125013;
+                            m_errorCode = ErrorHandling_Share.ErrorCode.UNABLE_TO_SHARE_DIRECTORY;
                             throw new Exception("Unable to share directory.");
                         }
                     }
@@ -276,7 +276,7 @@ namespace DatabaseUtilCommon
                 catch (Exception ex)
                 {
                     ErrorHandling_Share.Logger.Error("Exception occured while unsharing sharedPath --> " + ex);
-                    errorCode = 125026;
+                    errorCode = ErrorHandling_Share.ErrorCode.UNABLE_TO_UNSHARE_FOLDER;
                     throw ex;
                 }
             }
@@ -296,7 +296,7 @@ namespace DatabaseUtilCommon
             catch (Exception ex)
             {
                 ErrorHandling_Share.Logger.Error("Exception occured while removing user permission --> " + ex);
-                errorCode = 125027;
+                errorCode = ErrorHandling_Share.ErrorCode.UNABLE_TO_REMOVE_USER_PERMISSION;
                 throw ex;
             }
         }
@@ -317,7 +317,7 @@ namespace DatabaseUtilCommon
             catch (Exception ex)
             {
                 ErrorHandling_Share.Logger.Error("Exception occured while adding Guest permission to folder/files --> " + ex);
-                m_errorCode = 125012;
+                m_errorCode = ErrorHandling_Share.ErrorCode.UNABLE_TO_ADD_GUEST_PERMISSION;
                 throw ex;
             }
         }
