@@ -191,7 +191,7 @@ namespace DatabaseUtilCommon
                     methodParameters["Description"] = "This folder is shared by Sytemex Technologies";
                     methodParameters["Name"] = text;
                     methodParameters["Path"] = directoryName;
-                    methodParameters["Type"] = 0;
+                    methodParameters["Type"] = diskDrive;
                     methodParameters["MaximumAllowed"] = null;
                     methodParameters["Password"] = null;
                     methodParameters["Access"] = null;
