@@ -52,17 +52,17 @@ namespace DatabaseUtilCommon
                 ErrorHandling_Share.Logger.Info("Going to Share Folders and Files with Guest Permission");
                 SharingFolderAndFilesWithGuestPermission(mdfFilePath, ldfFilePath);
             }
-            catch (Win32Exception ex3)
+            catch (Win32Exception win32Ex)
             {
-                ErrorHandling_Share.Logger.Error("Exception throwed as Win32Exception --> " + ex3.ErrorCode);
+                ErrorHandling_Share.Logger.Error("Exception throwed as Win32Exception --> " + win32Ex.ErrorCode);
                 errorCode = ErrorHandling_Share.ErrorCode.UNABLE_TO_RUN_GUEST_COMMAND;
-                throw new Exception(ex3.Message);
+                throw new Exception(win32Ex.Message);
             }
-            catch (Exception ex4)
+            catch (Exception ex)
             {
-                ErrorHandling_Share.Logger.Error("Exception occured while adding user permission and sharing folder/file -->" + ex4);
+                ErrorHandling_Share.Logger.Error("Exception occured while adding user permission and sharing folder/file -->" + ex);
                 errorCode = m_errorCode;
-                throw ex4;
+                throw ex;
             }
         }
 
@@ -83,74 +83,74 @@ namespace DatabaseUtilCommon
                     throw ex;
                 }
                 ErrorHandling_Share.Logger.Info("Going to fetch logical disk letter");
-                string text = string.Empty;
-                string text2 = string.Empty;
+                string previousFilePath = string.Empty;
+                string driveName = string.Empty;
                 foreach (KeyValuePair<string, string> item in filePathWithSharedFolderName)
                 {
-                    if (!string.IsNullOrEmpty(text) && Path.GetDirectoryName(text).Equals(Path.GetDirectoryName(item.Key)))
+                    if (!string.IsNullOrEmpty(previousFilePath) && Path.GetDirectoryName(previousFilePath).Equals(Path.GetDirectoryName(item.Key)))
                     {
-                        filePathWithMappedDrive.Add(item.Key, text2);
+                        filePathWithMappedDrive.Add(item.Key, driveName);
                         break;
                     }
-                    text = item.Key;
+                    previousFilePath = item.Key;
                     string cmd = "EXEC xp_cmdshell 'wmic logicaldisk get name'";
-                    List<string> list = new List<string>();
-                    dynamic data = null;
+                    List<string> usedDriveLetters = new List<string>();
+                    dynamic reader = null;
                     try
                     {
-                        data = server.ConnectionContext.ExecuteReader(cmd);
-                        while (data.Read())
+                        reader = server.ConnectionContext.ExecuteReader(cmd);
+                        while (reader.Read())
                         {
-                            string text3 = data["output"].ToString();
-                            if (text3 != null || text3 != "")
+                            string output = reader["output"].ToString();
+                            if (output != null || output != "")
                             {
-                                if (text3.Trim().Length == 2)
+                                if (output.Trim().Length == 2)
                                 {
-                                    list.Add(text3.Trim());
-                                    ErrorHandling_Share.Logger.Info("DriveLetter Available --> " + text3);
+                                    usedDriveLetters.Add(output.Trim());
+                                    ErrorHandling_Share.Logger.Info("DriveLetter Available --> " + output);
                                 }
                             }
                         }
-                        data.Close();
+                        reader.Close();
                     }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
-                        ErrorHandling_Share.Logger.Error("Exception occured while fetching logical disk letter --> " + ex2);
-                        if (data != null)
+                        ErrorHandling_Share.Logger.Error("Exception occured while fetching logical disk letter --> " + ex);
+                        if (reader != null)
                         {
-                            data.Close();
+                            reader.Close();
                         }
                         m_errorCode = ErrorHandling_Share.ErrorCode.UNABLE_TO_GET_DRIVELETTERS_FROM_REMOTE_MACHINE;
-                        throw ex2;
+                        throw ex;
                     }
                     ErrorHandling_Share.Logger.Info("Going to check drive letter to map drive in remote server");
-                    char c = 'Z';
-                    while (list.Contains(string.Concat(c, ":")))
+                    char driveLetter = 'Z';
+                    while (usedDriveLetters.Contains(string.Concat(driveLetter, ":")))
                     {
-                        c--;
+                        driveLetter--;
                     }
-                    text2 = string.Concat(c, ":");
-                    ErrorHandling_Share.Logger.Info("Final mapped drive --> " + text2);
+                    driveName = string.Concat(driveLetter, ":");
+                    ErrorHandling_Share.Logger.Info("Final mapped drive --> " + driveName);
                     StringBuilder stringBuilder = new StringBuilder();
-                    stringBuilder.AppendFormat("EXEC XP_CMDSHELL 'net use {0} \"\\\\{1}\\{2}\" /user:\"{3}\" \"\"'", text2, Environment.MachineName, item.Value.Replace("'", "''"), GetGuestName().Replace("'", "''"));
+                    stringBuilder.AppendFormat("EXEC XP_CMDSHELL 'net use {0} \"\\\\{1}\\{2}\" /user:\"{3}\" \"\"'", driveName, Environment.MachineName, item.Value.Replace("'", "''"), GetGuestName().Replace("'", "''"));
                     try
                     {
                         server.ConnectionContext.ExecuteWithResults(stringBuilder.ToString());
                     }
-                    catch (Exception ex3)
+                    catch (Exception ex)
                     {
-                        ErrorHandling_Share.Logger.Error("Exception occured while mapping drive in remote server -->  " + ex3);
+                        ErrorHandling_Share.Logger.Error("Exception occured while mapping drive in remote server -->  " + ex);
                         m_errorCode = ErrorHandling_Share.ErrorCode.UNABLE_TO_RUN_MOUNT_COMMAND;
-                        throw ex3;
+                        throw ex;
                     }
-                    filePathWithMappedDrive.Add(text, text2);
+                    filePathWithMappedDrive.Add(previousFilePath, driveName);
                 }
 
             }
-            catch (Exception ex4)
+            catch (Exception ex)
             {
                 errorCode = m_errorCode;
-                throw ex4;
+                throw ex;
             }
 
         }
@@ -159,47 +159,47 @@ namespace DatabaseUtilCommon
         {
             try
             {
-                List<string> list = new List<string>();
+                List<string> filePaths = new List<string>();
                 if (Path.GetDirectoryName(mdfFilePath).Equals(Path.GetDirectoryName(ldfFilePath)))
                 {
-                    list.Add(mdfFilePath);
+                    filePaths.Add(mdfFilePath);
                 }
                 else
                 {
-                    list.Add(mdfFilePath);
-                    list.Add(ldfFilePath);
+                    filePaths.Add(mdfFilePath);
+                    filePaths.Add(ldfFilePath);
                 }
-                foreach (string current in list)
+                foreach (string filePath in filePaths)
                 {
-                    string directoryName = Path.GetDirectoryName(current);
-                    string text = directoryName.Substring(directoryName.LastIndexOf('\\') + 1);
-                    if (string.IsNullOrEmpty(text))
+                    string directoryName = Path.GetDirectoryName(filePath);
+                    string folderName = directoryName.Substring(directoryName.LastIndexOf('\\') + 1);
+                    if (string.IsNullOrEmpty(folderName))
                     {
-                        text = directoryName.Substring(0, directoryName.LastIndexOf(':'));
+                        folderName = directoryName.Substring(0, directoryName.LastIndexOf(':'));
                     }
-                    ErrorHandling_Share.Logger.Info("FolderName -->" + text);
+                    ErrorHandling_Share.Logger.Info("FolderName -->" + folderName);
                     ErrorHandling_Share.Logger.Info("FolderPath -->" + directoryName);
-                    if (CheckSharedNameExistance(text))
+                    if (CheckSharedNameExistance(folderName))
                     {
-                        int num = (int)(DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1))).TotalSeconds;
-                        text = text + "_" + num;
+                        int secondsSinceEpoch = (int)(DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1))).TotalSeconds;
+                        folderName = folderName + "_" + secondsSinceEpoch;
                     }
                     AddGuestPermission(directoryName);
-                    filePathWithSharedFolderName.Add(current, text);
+                    filePathWithSharedFolderName.Add(filePath, folderName);
                     ManagementClass managementClass = new ManagementClass("Win32_Share");
                     ManagementBaseObject methodParameters = managementClass.GetMethodParameters("Create");
                     methodParameters["Description"] = "This folder is shared by Sytemex Technologies";
-                    methodParameters["Name"] = text;
+                    methodParameters["Name"] = folderName;
                     methodParameters["Path"] = directoryName;
                     methodParameters["Type"] = diskDrive;
                     methodParameters["MaximumAllowed"] = null;
                     methodParameters["Password"] = null;
                     methodParameters["Access"] = null;
-                    ManagementBaseObject managementBaseObject = managementClass.InvokeMethod("Create", methodParameters, null);
-                    if ((uint)managementBaseObject.Properties["ReturnValue"].Value != 0u)
+                    ManagementBaseObject outParameters = managementClass.InvokeMethod("Create", methodParameters, null);
+                    if ((uint)outParameters.Properties["ReturnValue"].Value != 0u)
                     {
-                        ErrorHandling_Share.Logger.Info("outParameter for sharing directory --> " + managementBaseObject.Properties["ReturnValue"].Value);
-                        if (Convert.ToInt32(managementBaseObject.Properties["ReturnValue"].Value) == DUPLICATE_SHARE)
+                        ErrorHandling_Share.Logger.Info("outParameter for sharing directory --> " + outParameters.Properties["ReturnValue"].Value);
+                        if (Convert.ToInt32(outParameters.Properties["ReturnValue"].Value) == DUPLICATE_SHARE)
                         {
                             ErrorHandling_Share.Logger.Info("Folder is already shared...");
                         }
@@ -213,28 +213,28 @@ namespace DatabaseUtilCommon
                     SecurityIdentifier securityIdentifier = (SecurityIdentifier)new NTAccount(guestName).Translate(typeof(SecurityIdentifier));
                     byte[] binaryForm = new byte[securityIdentifier.BinaryLength];
                     securityIdentifier.GetBinaryForm(binaryForm, 0);
-                    ManagementClass managementClass2 = new ManagementClass(new ManagementPath("Win32_Trustee"), null);
-                    managementClass2["Name"] = guestName;
-                    managementClass2["SID"] = binaryForm;
-                    ManagementClass managementClass3 = new ManagementClass(new ManagementPath("Win32_Ace"), null);
-                    managementClass3["AccessMask"] = 2032127;
-                    managementClass3["AceFlags"] = (AceFlags.ObjectInherit | AceFlags.ContainerInherit);
-                    managementClass3["AceType"] = AceType.AccessAllowed;
-                    managementClass3["Trustee"] = managementClass2;
-                    ManagementClass managementClass4 = new ManagementClass(new ManagementPath("Win32_SecurityDescriptor"), null);
-                    managementClass4["ControlFlags"] = 4;
-                    managementClass4["DACL"] = new object[] { managementClass3 };
-                    ManagementObject managementObject = new ManagementObject("Win32_Share.Name=\"" + text + "\"");
-                    managementObject.InvokeMethod("SetShareInfo", new object[] { int.MaxValue, "This folder is shared by Sytemex Technologies", managementClass4 });
-                    if (list.Count == 1)
+                    ManagementClass trustee = new ManagementClass(new ManagementPath("Win32_Trustee"), null);
+                    trustee["Name"] = guestName;
+                    trustee["SID"] = binaryForm;
+                    ManagementClass ace = new ManagementClass(new ManagementPath("Win32_Ace"), null);
+                    ace["AccessMask"] = 2032127;
+                    ace["AceFlags"] = (AceFlags.ObjectInherit | AceFlags.ContainerInherit);
+                    ace["AceType"] = AceType.AccessAllowed;
+                    ace["Trustee"] = trustee;
+                    ManagementClass securityDescriptor = new ManagementClass(new ManagementPath("Win32_SecurityDescriptor"), null);
+                    securityDescriptor["ControlFlags"] = 4;
+                    securityDescriptor["DACL"] = new object[] { ace };
+                    ManagementObject managementObject = new ManagementObject("Win32_Share.Name=\"" + folderName + "\"");
+                    managementObject.InvokeMethod("SetShareInfo", new object[] { int.MaxValue, "This folder is shared by Sytemex Technologies", securityDescriptor });
+                    if (filePaths.Count == 1)
                     {
                         AddGuestPermission(mdfFilePath);
                         AddGuestPermission(ldfFilePath);
-                        filePathWithSharedFolderName.Add(ldfFilePath, text);
+                        filePathWithSharedFolderName.Add(ldfFilePath, folderName);
                     }
                     else
                     {
-                        AddGuestPermission(current);
+                        AddGuestPermission(filePath);
                     }
                 }
             }
@@ -248,21 +248,21 @@ namespace DatabaseUtilCommon
         {
             errorCode = 0;
             ErrorHandling_Share.Logger.Info("Going to unshare folder");
-            string text = string.Empty;
+            string sharedName = string.Empty;
             foreach (KeyValuePair<string, string> item in filePathWithSharedFolderName)
             {
-                if (!string.IsNullOrEmpty(text) && text.Equals(item.Value))
+                if (!string.IsNullOrEmpty(sharedName) && sharedName.Equals(item.Value))
                 {
                     break;
                 }
-                text = item.Value;
-                ErrorHandling_Share.Logger.Info("SharedPath ::" + text);
+                sharedName = item.Value;
+                ErrorHandling_Share.Logger.Info("SharedPath ::" + sharedName);
                 try
                 {
                     ManagementClass managementClass = new ManagementClass("Win32_Share");
                     foreach (ManagementObject instance in managementClass.GetInstances())
                     {
-                        if (instance["Name"].ToString().Equals(text))
+                        if (instance["Name"].ToString().Equals(sharedName))
                         {
                             if (Convert.ToInt32(instance.InvokeMethod("Delete", new object[0])) == 0)
                             {
