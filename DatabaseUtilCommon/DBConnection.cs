@@ -1953,9 +1953,8 @@ namespace DatabaseUtilCommon
                 {
                     if (rule.IdentityReference.Value.Equals(winIdentityCurrent))
                     {
-                        FileSystemAccessRule accessRule = rule;
-                        if (accessRule.AccessControlType != AccessControlType.Allow ||
-                            !accessRule.FileSystemRights.HasFlag(FileSystemRights.FullControl))
+                        if (rule.AccessControlType != AccessControlType.Allow ||
+                            !rule.FileSystemRights.HasFlag(FileSystemRights.FullControl))
                         {
                             DirectoryInfo spDinfo = new DirectoryInfo(DirectoryName);
                             DirectorySecurity spDirSecurity = spDinfo.GetAccessControl();
@@ -1999,18 +1998,16 @@ namespace DatabaseUtilCommon
                 {
                     if (rule.IdentityReference.Value.Equals(winIdentityCurrent))
                     {
-                        FileSystemAccessRule accessRule = rule;
-                        if (accessRule.AccessControlType == AccessControlType.Allow &&
-                            accessRule.FileSystemRights.HasFlag(FileSystemRights.FullControl))
+                        if (rule.AccessControlType == AccessControlType.Allow &&
+                            rule.FileSystemRights.HasFlag(FileSystemRights.FullControl))
                         {
                             isIdentityPresent = true;
                         }
                     }
                     else if (rule.IdentityReference.Value.Equals(UserAccount))
                     {
-                        FileSystemAccessRule accessRule = rule;
-                        if (accessRule.AccessControlType == AccessControlType.Allow &&
-                            accessRule.FileSystemRights.HasFlag(FileSystemRights.FullControl))
+                        if (rule.AccessControlType == AccessControlType.Allow &&
+                            rule.FileSystemRights.HasFlag(FileSystemRights.FullControl))
                         {
                             isUserAccountPresent = true;
                         }
