@@ -158,10 +158,10 @@ namespace DatabaseUtilCommon
         private string GetServerNameAlone(string instanceName)
         {
             string serverName = instanceName;
-            int serverSlashCount = serverName.IndexOf(@"\");
-            if (serverSlashCount > 0)
+            int slashIndex = serverName.IndexOf(@"\");
+            if (slashIndex > 0)
             {
-                return serverName.Substring(0, serverSlashCount);
+                return serverName.Substring(0, slashIndex);
             }
             return serverName;
         }
