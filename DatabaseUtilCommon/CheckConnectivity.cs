@@ -157,13 +157,12 @@ namespace DatabaseUtilCommon
         /// <returns>Server Name</returns>
         private string GetServerNameAlone(string instanceName)
         {
-            string serverName = instanceName;
-            int slashIndex = serverName.IndexOf(@"\");
+            int slashIndex = instanceName.IndexOf(@"\");
             if (slashIndex > 0)
             {
-                return serverName.Substring(0, slashIndex);
+                return instanceName.Substring(0, slashIndex);
             }
-            return serverName;
+            return instanceName;
         }
         #endregion
     }
