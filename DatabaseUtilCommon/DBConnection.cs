@@ -683,10 +683,10 @@ namespace DatabaseUtilCommon
                 Type Microsoft_SqlServer_Management_Smo_Table = SmoDll.GetType(
                     "Microsoft.SqlServer.Management.Smo.Table");
 
-                object database = Activator.CreateInstance(Microsoft_SqlServer_Management_Smo_Table);
+                object table = Activator.CreateInstance(Microsoft_SqlServer_Management_Smo_Table);
                 Logger.Info("<DBConnection> createTable :: Object created of type :: " +
                             Microsoft_SqlServer_Management_Smo_Table.ToString());
-                return database;
+                return table;
             }
             catch (Exception ex)
             {
