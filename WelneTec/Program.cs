@@ -15,17 +15,6 @@ using Newtonsoft.Json.Linq;
 using System.Net.Sockets;
 using Microsoft.Win32;
 
-public static class CobaltStatistics
-    {
-        #region Properties
-
-        public static double ReadBlobTime { get; set; }
-        public static Int64 ReadsCount { get; set; }
-        public static double BlobParseTime { get; set; }
-
-        #endregion
-    }
-
 namespace WelneTec
 {
     public class Program
