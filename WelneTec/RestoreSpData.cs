@@ -194,7 +194,7 @@ namespace WelneTec
             catch (Exception ex)
             {
                 Logger.Error("Exception occured while getting full site url path");
-                SetErrorCode(126005);
+                SetErrorCode(ErrorCode.FAILED_TO_GET_FULL_SITE_URL);
                 throw ex;
             }
         }

@@ -62,7 +62,7 @@ namespace WelneTec
             else if (instanceList.Count == 0)
             {
                 jsonRespObj.Add("isError", 1);
-                jsonRespObj.Add("errorCode", 125002);
+                jsonRespObj.Add("errorCode", ErrorCode.SQL_SERVER_UNAVAILABLE);
                 jsonRespObj.Add("message", "There is no sql server are running in local and remote machine");
                 Logger.Error("There is no sql server are running in local and remote machine");
             }
@@ -100,7 +100,7 @@ namespace WelneTec
                 if (!isValid)
                 {
                     jsonRespObj.Add("isError", 1);
-                    jsonRespObj.Add("errorCode", 125025);
+                    jsonRespObj.Add("errorCode", ErrorCode.SQL_DB_VERSION_INCOMPATIBLE);
                     jsonRespObj.Add("message", "Db version is not compatible with staging sql server");
                     Logger.Close();
                     return jsonRespObj.ToString();
@@ -110,7 +110,7 @@ namespace WelneTec
                 if (!isValid)
                 {
                     jsonRespObj.Add("isError", 1);
-                    jsonRespObj.Add("errorCode", 125003);
+                    jsonRespObj.Add("errorCode", ErrorCode.WINDOWS_SERVER_VALIDATION_FAILED);
                     jsonRespObj.Add("message", "Windows Server Validation Failed due to Invalid Username/Password ::" + errorMesage);
                     Logger.Error("Windows Server Validation Failed due to Invalid Username/Password ::" + errorMesage);
                     Logger.Close();
@@ -122,7 +122,7 @@ namespace WelneTec
                 if (!isValid)
                 {
                     jsonRespObj.Add("isError", 1);
-                    jsonRespObj.Add("errorCode", 125004);
+                    jsonRespObj.Add("errorCode", ErrorCode.SQL_SERVER_VALIDATION_FAILED);
                     jsonRespObj.Add("message", errorMesage);
                     Logger.Error(errorMesage);
                     Logger.Close();
@@ -136,7 +136,7 @@ namespace WelneTec
             catch (Exception ex)
             {
                 jsonRespObj.Add("isError", 1);
-                jsonRespObj.Add("errorCode", 125014);
+                jsonRespObj.Add("errorCode", ErrorCode.UNABLE_TO_VALIDATE_CREDENTIALS);
                 jsonRespObj.Add("message", ex.Message);
                 Logger.Error(ex.Message);
             }
@@ -286,7 +286,7 @@ namespace WelneTec
             if (!objectMap.ContainsKey(1))
             {
                 jsonRespObj.Add("isError", 1);
-                jsonRespObj.Add("errorCode", 125028);
+                jsonRespObj.Add("errorCode", ErrorCode.EMPTY_DATABASE_OBJECT);
                 jsonRespObj.Add("message", "Database object is empty / Database is not attached yet");
                 Logger.Info("Database object is empty / Database is not attached yet");
                 Logger.Close();
@@ -422,7 +422,7 @@ namespace WelneTec
             {
                 if (( String.IsNullOrEmpty(m_path) || String.IsNullOrEmpty(l_path)))
                 {
-                    errCode = 125015;
+                    errCode = ErrorCode.SOURCE_DIRECTORY_NULL;
                     throw new Exception("Empty Source Directory");
                 }
 
@@ -434,13 +434,13 @@ namespace WelneTec
                         string ext = Path.GetExtension(m_path);
                         if (ext != ".mdf" && ext != ".MDF")
                         {
-                            errCode = 125016;
+                            errCode = ErrorCode.INVALID_MDF_FILE;
                             throw new Exception("Invalid Mdf-file name");
                         }
                     }
                     else
                     {
-                        errCode = 125032;
+                        errCode = ErrorCode.MDF_FILE_PATH_NOT_EXISTS;
                         throw new Exception("Mdf filepath not exists in given location");
                     }
                     //LDF Validation
@@ -449,14 +449,14 @@ namespace WelneTec
                         string ext = Path.GetExtension(l_path);
                         if (ext != ".ldf" && ext != ".LDF")
                         {
-                            errCode = 125017;
+                            errCode = ErrorCode.INVALID_LDF_FILE;
                             throw new Exception("Invalid Ldf-file name");
                         }
 
                     }
                     else
                     {
-                        errCode = 125033;
+                        errCode = ErrorCode.LDF_FILE_PATH_NOT_EXISTS;
                         throw new Exception("Ldf filepath not exists in given location");
                     }
                 }
@@ -505,7 +505,7 @@ namespace WelneTec
             else
             {
                 jsonRespObj.Add("isError", 1);
-                jsonRespObj.Add("errorCode", 125028);
+                jsonRespObj.Add("errorCode", ErrorCode.EMPTY_DATABASE_OBJECT);
                 jsonRespObj.Add("message", "Database is not attached yet");
             }
             Logger.Close();
@@ -526,7 +526,7 @@ namespace WelneTec
             if (!objectMap.ContainsKey(1))
             {
                 jsonRespObj.Add("isError", 1);
-                jsonRespObj.Add("errorCode", 125028);
+                jsonRespObj.Add("errorCode", ErrorCode.EMPTY_DATABASE_OBJECT);
                 jsonRespObj.Add("message", "Database object is empty / Database is not attached yet");
                 Logger.Info("Database object is empty / Database is not attached yet");
                 Logger.Close();
@@ -574,7 +574,7 @@ namespace WelneTec
                 else
                 {
                     jsonRespObj.Add("valid", 0);
-                    jsonRespObj.Add("errorCode", 126006);
+                    jsonRespObj.Add("errorCode", ErrorCode.UNABLE_TO_CONNECT_TO_GIVEN_SITE);
                 }
             }
             catch (Exception e)
@@ -600,7 +600,7 @@ namespace WelneTec
             if (!objectMap.ContainsKey(1))
             {
                 jsonRespObj.Add("isError", 1);
-                jsonRespObj.Add("errorCode", 125028);
+                jsonRespObj.Add("errorCode", ErrorCode.EMPTY_DATABASE_OBJECT);
                 jsonRespObj.Add("message", "Database object is empty / Database is not attached yet");
                 Logger.Info("Database object is empty / Database is not attached yet");
                 Logger.Close();

@@ -97,7 +97,7 @@ namespace WelneTec
             catch (Exception ex)
             {
                 Logger.Error("Exception occured while getting sharepoint configuration");
-                SetErrorCode(126007);
+                SetErrorCode(ErrorCode.UNABLE_TO_GET_SP_CONFIGURATION);
                 throw ex;
             }
             return sharepointConfig;
@@ -125,7 +125,7 @@ namespace WelneTec
             catch (Exception ex)
             {
                 Logger.Error("Exception occured while getting web template configuration value");
-                SetErrorCode(126011);
+                SetErrorCode(ErrorCode.FAILED_TO_GET_WEB_TEMPLATE_CONF_VALUE);
                 throw ex;
             }
 
@@ -183,13 +183,13 @@ namespace WelneTec
             {
                 LoggingWebException(webEx);
                 Logger.Error("Web exception occured while posting rest api call");
-                SetErrorCode(126010);
+                SetErrorCode(ErrorCode.EXCEPTION_OCCURED_IN_POST_CALL_REST_API);
                 throw webEx;
             }
             catch (Exception ex)
             {
                 Logger.Error("Exception occured while posting rest api call");
-                SetErrorCode(126010);
+                SetErrorCode(ErrorCode.EXCEPTION_OCCURED_IN_POST_CALL_REST_API);
                 throw ex;
             }
 
@@ -250,13 +250,13 @@ namespace WelneTec
             catch (WebException webEx)
             {
                 Logger.Error("Web exception occured while getting rest api call");
-                SetErrorCode(126012);
+                SetErrorCode(ErrorCode.UNABLE_TO_GET_REST_API_CALL);
                 throw webEx;
             }
             catch (Exception ex)
             {
                 Logger.Error("Exception occured while getting rest api call");
-                SetErrorCode(126012);
+                SetErrorCode(ErrorCode.UNABLE_TO_GET_REST_API_CALL);
                 throw ex;
             }
             return json;
@@ -284,7 +284,7 @@ namespace WelneTec
             catch (Exception ex)
             {
                 Logger.Error("Exception occured while getting form digestValue");
-                SetErrorCode(126009);
+                SetErrorCode(ErrorCode.FAILED_TO_GET_FORM_DIGEST_VALUE);
                 throw ex;
             }
             return formDigestValue;
@@ -328,7 +328,7 @@ namespace WelneTec
             catch (Exception ex)
             {
                 Logger.Error("Exception occured while getting network credentials");
-                SetErrorCode(126008);
+                SetErrorCode(ErrorCode.FAILED_TO_GET_NETWORK_CREDENTAILS);
                 throw ex;
             }
 
@@ -371,7 +371,7 @@ namespace WelneTec
             catch (Exception ex)
             {
                 Logger.Error("Exception occured while creating site using rest api");
-                SetErrorCode(126013);
+                SetErrorCode(ErrorCode.UNABLE_TO_CREATE_SITE_USING_REST_API);
                 throw ex;
             }
             return webId;
@@ -405,7 +405,7 @@ namespace WelneTec
             catch (Exception ex)
             {
                 Logger.Error("Exception occured while getting site using rest api");
-                SetErrorCode(126014);
+                SetErrorCode(ErrorCode.UNABLE_TO_GET_SITE);
                 throw ex;
             }
 
@@ -434,14 +434,14 @@ namespace WelneTec
             {
                 Logger.Error("Web Exception -->" + webEx.ToString());
                 Logger.Error("Web exception occured while getting site");
-                SetErrorCode(126014);
+                SetErrorCode(ErrorCode.UNABLE_TO_GET_SITE);
                 isExist = false;
             }
             catch (Exception ex)
             {
                 Logger.Error("Exception -->" + ex);
                 Logger.Error("Exception occured while getting site");
-                SetErrorCode(126014);
+                SetErrorCode(ErrorCode.UNABLE_TO_GET_SITE);
                 isExist = false;
             }
             return response;
@@ -483,13 +483,13 @@ namespace WelneTec
             catch(WebException webEx)
             {
                 Logger.Error("Web exception occured while creating site list using rest api");
-                SetErrorCode(126015);
+                SetErrorCode(ErrorCode.UNABLE_TO_CREATE_LIST_USING_API);
                 throw webEx;
             }
             catch (Exception ex)
             {
                 Logger.Error("Exception occured while creating site list using rest api");
-                SetErrorCode(126015);
+                SetErrorCode(ErrorCode.UNABLE_TO_CREATE_LIST_USING_API);
                 throw ex;
             }
             return listId;
@@ -562,13 +562,13 @@ namespace WelneTec
                         return "";
                     }
                 }
-                SetErrorCode(126016);
+                SetErrorCode(ErrorCode.UNABLE_TO_CHECK_LIST_EXISTANCE);
                 throw webEx;
             }
             catch (Exception ex)
             {
                 Logger.Error("Exception occured while checking list existance");
-                SetErrorCode(126016);
+                SetErrorCode(ErrorCode.UNABLE_TO_CHECK_LIST_EXISTANCE);
                 throw ex;
             }
 
@@ -642,13 +642,13 @@ namespace WelneTec
             catch (WebException webEx)
             {
                 Logger.Error("Web exception occured while getting existing live folder using rest api");
-                SetErrorCode(126017);
+                SetErrorCode(ErrorCode.UNABLE_TO_GET_EXIST_LIVE_FOLDER);
                 throw webEx;
             }
             catch (Exception ex)
             {
                 Logger.Error("Exception occured while getting existing live folder using rest api");
-                SetErrorCode(126017);
+                SetErrorCode(ErrorCode.UNABLE_TO_GET_EXIST_LIVE_FOLDER);
                 throw ex;
             }
         }
@@ -679,13 +679,13 @@ namespace WelneTec
             catch (WebException webEx)
             {
                 Logger.Error("Web exception occured while creating folder using rest api");
-                SetErrorCode(126018);
+                SetErrorCode(ErrorCode.UNABLE_TO_CREATE_FOLDER_USING_API);
                 throw webEx;
             }
             catch (Exception ex)
             {
                 Logger.Error("Exception occured while creating folder using rest api");
-                SetErrorCode(126018);
+                SetErrorCode(ErrorCode.UNABLE_TO_CREATE_FOLDER_USING_API);
                 throw ex;
             }
             return uniqueId;
