@@ -258,7 +258,7 @@ namespace WelneTec
 
                 SiteDetails DBsData = dbConn.GetSiteDetails(inputData.WebID);
 
-                if (spData.TargetSiteType == "1")
+                if (spData.TargetSiteType == SharePointAPI.ORIGINAL_SITE)
                 {
                     if (DBsData.FullUrl.LastIndexOf("/") >= 0)
                     {
@@ -275,11 +275,11 @@ namespace WelneTec
                 bool isSiteCreated;
                 siteId = spRestApi.GetSiteRestAPI(DBsData, spData, out isSiteCreated);
 
-                if (!isSiteCreated && spData.TargetSiteType == "1")
+                if (!isSiteCreated && spData.TargetSiteType == SharePointAPI.ORIGINAL_SITE)
                 {
                     spData.TargetSite = GetNewlyCreatedSiteUrlFromServerUrl(spData.ServerUrl, DBsData.FullUrl);
                     Logger.Info("Changed TargetSite URL -->" + spData.TargetSite);
-                    spData.TargetSiteType = "3";
+                    spData.TargetSiteType = SharePointAPI.NEW_SITE;
                 }
 
                 Dictionary<int, SPFile> webLists = dbConn.GetAllLists(inputData.WebID);
@@ -312,7 +312,7 @@ namespace WelneTec
 
                                 // split from fullurl
                                 string libStr = "";
-                                if ((spData.TargetSiteType == "3") || (spData.TargetSiteType == "1"))
+                                if ((spData.TargetSiteType == SharePointAPI.NEW_SITE) || (spData.TargetSiteType == SharePointAPI.ORIGINAL_SITE))
                                 {
                                     libStr = TrimMachineNameFromFullUrl(spData.TargetSite);
                                     Logger.Info("FullUrl : " + actualSiteDetails.FullUrl);
@@ -400,9 +400,9 @@ namespace WelneTec
 
                             // split from fullurl
                             string libStr = "";
-                            if (spData.TargetLibraryType.Equals("3") || spData.TargetLibraryType.Equals("2") || spData.TargetLibraryType.Equals("1"))
+                            if (spData.TargetLibraryType.Equals(SharePointAPI.NEW_LIBRARY) || spData.TargetLibraryType.Equals(SharePointAPI.EXISTING_LIBRARY) || spData.TargetLibraryType.Equals(SharePointAPI.ORIGINAL_LIBRARY))
                             {
-                                libStr = TrimMachineNameFromFullUrl(spData.ServerUrl) + "/" + (spData.TargetLibraryType.Equals("1") ? rootFolder.Title : spData.TargetLibrary);
+                                libStr = TrimMachineNameFromFullUrl(spData.ServerUrl) + "/" + (spData.TargetLibraryType.Equals(SharePointAPI.ORIGINAL_LIBRARY) ? rootFolder.Title : spData.TargetLibrary);
                                 Logger.Info("FullUrl : " + actualSiteDetails.FullUrl);
                                 Logger.Info("Site String : " + libStr);
                                 Logger.Info("ServerRelativeUrl Initial :: " + serverRelativeUrl);
@@ -451,7 +451,7 @@ namespace WelneTec
                 Dictionary<int, SPFile> dbChildData = dbConn.GetSubDocumentsList(listData.ListID, listData.DocID, listData.BaseType, listData.DataTypeName);
                 foreach (var item in dbChildData)
                 {
-                    if (item.Value.RestoreType.Equals("1"))
+                    if (item.Value.RestoreType.Equals(SharePointAPI.FOLDER_RESTORE_TYPE))
                     {
                         string serverRelativeUrl = "/" + item.Value.DirectoryName + "/" + item.Value.Title;
 
@@ -468,7 +468,7 @@ namespace WelneTec
                         // recursive call to get files and subfolders whose folder are created
                         collectionRestoreFromAPI(item.Value, spData, inputFullUrl, dbFullUrl, newSiteUrl);
                     }
-                    else if (item.Value.RestoreType.Equals("0"))
+                    else if (item.Value.RestoreType.Equals(SharePointAPI.FILE_RESTORE_TYPE))
                     {
 
                         string documentlibrary = "/" + item.Value.DirectoryName;
@@ -594,12 +594,12 @@ namespace WelneTec
                         Logger.Info("--------------------------------------------------------------------------------");
                         Logger.Info("Document LeafName :: ->>> " + itemDoc.Value.Title);
 
-                        if (itemDoc.Value.RestoreType.Equals("0"))
+                        if (itemDoc.Value.RestoreType.Equals(SharePointAPI.FILE_RESTORE_TYPE))
                         {
                             Logger.Info("Inside sharepoint API ::: restore data");
                             copyfiletolocal(attachedDB, itemDoc.Value, gPath, expandText);
                         }
-                        else if (itemDoc.Value.RestoreType.Equals("1"))
+                        else if (itemDoc.Value.RestoreType.Equals(SharePointAPI.FOLDER_RESTORE_TYPE))
                         {
                             collectingfunction(attachedDB, itemDoc.Value.ListID, itemDoc.Value.DocID, CombineWithinFolder(gPath, itemDoc.Value.Title), itemDoc.Value.BaseType, expandText, itemDoc.Value.DataTypeName);
                         }
@@ -635,7 +635,7 @@ namespace WelneTec
                     Logger.Info("--------------------------------------------------------------------------------");
                     Logger.Info("Document LeafName :: ->>> " + itemDoc.Value.Title);
 
-                    if (itemDoc.Value.RestoreType.Equals("0"))
+                    if (itemDoc.Value.RestoreType.Equals(SharePointAPI.FILE_RESTORE_TYPE))
                     {
                         Logger.Info("Inside sharepoint API ::: restore data");
                         copyfiletolocal(attachedDB, itemDoc.Value, gPath, expandText);
@@ -664,12 +664,12 @@ namespace WelneTec
                 string path = globalpath;
                 foreach (var item in Files)
                 {
-                    if (item.Value.RestoreType.Equals("1"))
+                    if (item.Value.RestoreType.Equals(SharePointAPI.FOLDER_RESTORE_TYPE))
                     {
                         path = CombineWithinFolder(globalpath, item.Value.Title);
                         collectingfunction(attachedDB, item.Value.ListID, item.Value.DocID, path, item.Value.BaseType, Title, TypeName);
                     }
-                    else if (item.Value.RestoreType.Equals("0"))
+                    else if (item.Value.RestoreType.Equals(SharePointAPI.FILE_RESTORE_TYPE))
                     {
                         path = globalpath;
                         copyfiletolocal(attachedDB, item.Value, path, Title);

@@ -246,7 +246,7 @@ namespace WelneTec
                     tempJson.Add("text", kvp.Value.Title);
                     tempJson.Add("value", JsonValue.Parse(serializedData));
                     tempJson.Add("children", new JsonArray());
-                    tempJson.Add("isType", 1);
+                    tempJson.Add("isType", SP_SITE);
                     if (kvp.Value.ParentWebId.Length == 0)
                     {
                         tempJson.Add("isSubsite", 0);
@@ -328,7 +328,7 @@ namespace WelneTec
                         sp_log = JsonConvert.SerializeObject(hashTreeList);
                         Logger.Info(sp_log);
                         JsonObject tempJson = new JsonObject();
-                        tempJson.Add("isType", 1);
+                        tempJson.Add("isType", SP_SITE);
                         tempJson.Add("text", kvp.Value.Title);
                         tempJson.Add("value", JsonValue.Parse(JsonConvert.SerializeObject(kvp.Value)));
                         tempJson.Add("children", new JsonArray());
@@ -351,7 +351,7 @@ namespace WelneTec
                         }
                         hashTreeList.Add(kvp.Value);
                         JsonObject tempJson = new JsonObject();
-                        tempJson.Add("isType", 2);
+                        tempJson.Add("isType", SP_CONTENT);
                         tempJson.Add("text", kvp.Value.Title);
                         sp_log = JsonConvert.SerializeObject(kvp.Value);
                         tempJson.Add("value", JsonValue.Parse(sp_log));
@@ -370,7 +370,7 @@ namespace WelneTec
                         {
                             hashTreeList.Add(kvp.Value);
                             JsonObject tempJson = new JsonObject();
-                            tempJson.Add("isType", 4);
+                            tempJson.Add("isType", SP_FILE);
                             tempJson.Add("text", kvp.Value.Title);
                             sp_log = JsonConvert.SerializeObject(kvp.Value);
                             tempJson.Add("value", JsonValue.Parse(sp_log));
@@ -394,7 +394,7 @@ namespace WelneTec
                     sp_log = JsonConvert.SerializeObject(tempObj);
                     tempJson.Add("value", JsonValue.Parse(sp_log));
                     tempJson.Add("children", new JsonArray());
-                    tempJson.Add("isType", 3);
+                    tempJson.Add("isType", SP_FOLDER);
                     childJsonArrayCode.Add(tempJson);
                     hashTreeList.Add(tempObj);
                 }
@@ -616,7 +616,7 @@ namespace WelneTec
                 string timeStamp = restoreTimestamp;
                 progressMap[progressId] = 0;
                 //Target type: sharepoint server or local destination
-                if (spServerData.TargetType.Equals("2"))
+                if (spServerData.TargetType.Equals(EXPORT_TO_SHAREPOINT_SERVER))
                 {
                     //Case Import to sharepoint server
                     spServerData.ServerUrl = spServerData.ServerUrl.TrimEnd();
