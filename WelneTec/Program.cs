@@ -151,8 +151,8 @@ namespace WelneTec
             else
             {
                 Logger.Info("Management studio was not found in the default location for SQL servers 2012-2017. Going to check registry");
-                var hklmRegistryKey = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
-                using (RegistryKey regkey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, hklmRegistryKey))
+                var registryView = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
+                using (RegistryKey regkey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, registryView))
                 {
                     string common_path = @"Software\Microsoft\SQL Server Management Studio\";
                     string reg_path = "";

@@ -272,10 +272,10 @@ namespace WelneTec
                 }
 
                 string siteId;
-                bool isSiteCreated;
-                siteId = spRestApi.GetSiteRestAPI(DBsData, spData, out isSiteCreated);
+                bool siteExists;
+                siteId = spRestApi.GetSiteRestAPI(DBsData, spData, out siteExists);
 
-                if (!isSiteCreated && spData.TargetSiteType == SharePointAPI.ORIGINAL_SITE)
+                if (!siteExists && spData.TargetSiteType == SharePointAPI.ORIGINAL_SITE)
                 {
                     spData.TargetSite = GetNewlyCreatedSiteUrlFromServerUrl(spData.ServerUrl, DBsData.FullUrl);
                     Logger.Info("Changed TargetSite URL -->" + spData.TargetSite);

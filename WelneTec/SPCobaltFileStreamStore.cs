@@ -172,19 +172,19 @@ namespace WelneTec
         /// <summary>
         /// Used to get atom from docs stream table
         /// </summary>
-        private Atom GetAtomFromRow(DocsStreamsRow reader)
+        private Atom GetAtomFromRow(DocsStreamsRow row)
         {
-            if (reader.Content != null)
+            if (row.Content != null)
             {
                 // we have the content in the row, create the atom directly
-                return Atom.CreateFromArray(reader.Content);
+                return Atom.CreateFromArray(row.Content);
             }
             else
             {
-                if (reader.RbsId != null)
+                if (row.RbsId != null)
                 {
                     // the content lives in remote blob storage, which is not read here: fail rather than restore the file without it
-                    throw new NotSupportedException("Blob " + reader.BSN + " of stream " + reader.StreamId + " is kept in remote blob storage, which cannot be read");
+                    throw new NotSupportedException("Blob " + row.BSN + " of stream " + row.StreamId + " is kept in remote blob storage, which cannot be read");
                 }
                 Stream atomContentStream = null;
                 try

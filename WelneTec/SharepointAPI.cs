@@ -152,7 +152,7 @@ namespace WelneTec
             Logger.Open();
             JsonObject jsonRespObj = new JsonObject();
             DatabaseUtilCommon.DBConnection dbObj = null;
-            bool isError = false;
+            bool isAttached = false;
             string newDBName = "";
             try
             {
@@ -204,7 +204,7 @@ namespace WelneTec
                 }
                 dbObj.Attach(serverName, useLocalAuthentication, windowsServerUserName, windowsServerPassword);
                 SharePointAPI.objectMap[1] = dbObj;
-                isError = true;
+                isAttached = true;
                 Logger.Info(" DB IS ATTACHED SUCCESSFULLY");
                 jsonRespObj.Add("isError", 0);
                 jsonRespObj.Add("message", "DB Attached successfully");
@@ -227,7 +227,7 @@ namespace WelneTec
                 jsonRespObj.Add("message", "Exception occured while attaching database ::" + ex.Message);
                 RemoveDB();
             }
-            if (!isError)
+            if (!isAttached)
             {
                 Logger.Close();
                 return jsonRespObj.ToString();

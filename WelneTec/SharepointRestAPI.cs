@@ -946,11 +946,11 @@ namespace WelneTec
                             {
                                 while (reader1.Read())
                                 {
-                                    SqlBytes skyfishBytes = reader1.GetSqlBytes(reader1.GetOrdinal("tp_Fields"));
-                                    Stream skyfishStream = skyfishBytes.Stream;
+                                    SqlBytes tpFieldsBytes = reader1.GetSqlBytes(reader1.GetOrdinal("tp_Fields"));
+                                    Stream tpFieldsStream = tpFieldsBytes.Stream;
                                     for (int i = 0; i < 14; i++)
-                                        skyfishStream.ReadByte();
-                                    DeflateStream df = new DeflateStream(skyfishStream, CompressionMode.Decompress, true);
+                                        tpFieldsStream.ReadByte();
+                                    DeflateStream df = new DeflateStream(tpFieldsStream, CompressionMode.Decompress, true);
                                     StreamReader sr1 = new StreamReader(df);
                                     tpFields = "<Root>" + sr1.ReadToEnd() + "</Root>";
 
@@ -999,17 +999,17 @@ namespace WelneTec
                             sqlconn.Close();
                         }
 
-                        foreach (string item_echchema in fieldCN)
+                        foreach (string columnName in fieldCN)
                         {
                             SqlCommand sqlcmd1=null;
                             if (spFile.DataTypeName.Equals("varbinary"))
                             {
-                                 sqlcmd1 = new SqlCommand("select " + item_echchema + "  from dbo.AllUserData where tp_DocId=@docId");
+                                 sqlcmd1 = new SqlCommand("select " + columnName + "  from dbo.AllUserData where tp_DocId=@docId");
                                  sqlcmd1.Parameters.AddWithValue("@docId", spFile.DocID);
                             }
                             else
                             {
-                                 sqlcmd1 = new SqlCommand("select " + item_echchema + "  from dbo.AllUserData where tp_LeafName=@leafName and tp_ListId=@listId");
+                                 sqlcmd1 = new SqlCommand("select " + columnName + "  from dbo.AllUserData where tp_LeafName=@leafName and tp_ListId=@listId");
                                  sqlcmd1.Parameters.AddWithValue("@leafName", (object)spFile.Title ?? DBNull.Value);
                                  sqlcmd1.Parameters.AddWithValue("@listId", (object)spFile.ListID ?? DBNull.Value);
                             }
@@ -1024,7 +1024,7 @@ namespace WelneTec
                             try
                             {
                                 // one value per column, from the item's first row, so that the values line up with their fields
-                                htmContent.Add(reader2.Read() ? reader2[item_echchema].ToString() : string.Empty);
+                                htmContent.Add(reader2.Read() ? reader2[columnName].ToString() : string.Empty);
                             }
                             catch (Exception er)
                             {
@@ -1049,8 +1049,8 @@ namespace WelneTec
                         foreach (KeyValuePair<string, string> item_data in attachmentDictionary)
                         {
                             RestoreSpData obj = new RestoreSpData();
-                            string ccc = obj.GetPlainTextFromHtml(item_data.Value);
-                            string item_content = item_data.Key + ":" + ccc;
+                            string plainText = obj.GetPlainTextFromHtml(item_data.Value);
+                            string item_content = item_data.Key + ":" + plainText;
                             content_length += item_content.Length;
                             Logger.Info("CONTENT LENGTH - " + content_length);
                         }
@@ -1061,8 +1061,8 @@ namespace WelneTec
                             RestoreSpData obj = new RestoreSpData();
                             foreach (KeyValuePair<string, string> item_data in attachmentDictionary)
                             {
-                                string ccc = obj.GetPlainTextFromHtml(item_data.Value);
-                                string item_content = item_data.Key + ":" + ccc;
+                                string plainText = obj.GetPlainTextFromHtml(item_data.Value);
+                                string item_content = item_data.Key + ":" + plainText;
                                 Logger.Info("CONTENT - " + item_content);
                                 sw.WriteLine(item_content);
                             }
