@@ -295,8 +295,7 @@ namespace WelneTec
                     {
                         Dictionary<int, SPFile> documents = dbConn.GetAllDocs(itemDoc.Value.WebID, itemDoc.Value.ListID, itemDoc.Value.BaseType, itemDoc.Value.ServerTemplate, itemDoc.Value.DataTypeName);
 
-                        SiteDetails actualSiteDetails = new SiteDetails();
-                        actualSiteDetails = dbConn.GetSiteDetails(inputData.WebID);
+                        SiteDetails actualSiteDetails = dbConn.GetSiteDetails(inputData.WebID);
 
                         foreach (var itemDoc1 in documents)
                         {
@@ -376,8 +375,7 @@ namespace WelneTec
                 {
                     Dictionary<int, SPFile> documents = dbConn.GetAllDocs(inputData.WebID, inputData.ListID, inputData.BaseType, inputData.ServerTemplate, inputData.DataTypeName);
 
-                    SiteDetails actualSiteDetails = new SiteDetails();
-                    actualSiteDetails = dbConn.GetSiteDetails(inputData.WebID);
+                    SiteDetails actualSiteDetails = dbConn.GetSiteDetails(inputData.WebID);
                     SPFile rootFolder = documents.Values.First(d => d.DocID == inputData.RootFolder);
                     string dbLibraryUrl = rootFolder.DirectoryName + "/" + rootFolder.Title;
 
@@ -702,8 +700,7 @@ namespace WelneTec
                 {
                     contentDbCheck = dbConn.ContentDBCheck();
                     SPFile Doc = item;
-                    SqlConnection sqlconn = null;
-                    sqlconn = dbConn.ConnectSQLString("");
+                    SqlConnection sqlconn = dbConn.ConnectSQLString("");
 
                     if (Doc.DocID != null)
                     {

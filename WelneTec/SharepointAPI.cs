@@ -383,20 +383,16 @@ namespace WelneTec
                 //Add default knockout element expand pointer to all items. Without pointer expand button not displayed in UI
                 else if (!(input.ListID.Length == 0)  && !(input.RootFolder.Length == 0))
                 {
-                    SPFile tempObj = new SPFile();
-                    tempObj = input;
-                    tempObj.WebID = input.WebID;
-                    tempObj.Title = input.Title;
-                    tempObj.RestoreType = "LibraryExpand";
+                    input.RestoreType = "LibraryExpand";
 
                     JsonObject tempJson = new JsonObject();
-                    tempJson.Add("text", tempObj.Title);
-                    sp_log = JsonConvert.SerializeObject(tempObj);
+                    tempJson.Add("text", input.Title);
+                    sp_log = JsonConvert.SerializeObject(input);
                     tempJson.Add("value", JsonValue.Parse(sp_log));
                     tempJson.Add("children", new JsonArray());
                     tempJson.Add("isType", SP_FOLDER);
                     childJsonArrayCode.Add(tempJson);
-                    hashTreeList.Add(tempObj);
+                    hashTreeList.Add(input);
                 }
             }
             catch (Exception err)
@@ -613,7 +609,6 @@ namespace WelneTec
                 Logger.Info("Going to restore sharepoint data.");
                 bool isRestoreSuccess = true;
                 int progressId = 0;
-                string timeStamp = restoreTimestamp;
                 progressMap[progressId] = 0;
                 //Target type: sharepoint server or local destination
                 if (spServerData.TargetType.Equals(EXPORT_TO_SHAREPOINT_SERVER))
@@ -678,7 +673,7 @@ namespace WelneTec
 
                                 Logger.Info("input file " + sp_JSON);
 
-                                string top = Path.Combine(path, attachedDB + "_" + timeStamp);
+                                string top = Path.Combine(path, attachedDB + "_" + restoreTimestamp);
                                 dest_path = top;
 
                                 obj.copyfiletolocal(attachedDB, input, top, text);
@@ -688,7 +683,7 @@ namespace WelneTec
                             {
                                 Logger.Info("Restore Site --> " + text);
 
-                                string top1 = Path.Combine(path, attachedDB + "_" + timeStamp, text);
+                                string top1 = Path.Combine(path, attachedDB + "_" + restoreTimestamp, text);
                                 isRestoreSuccess = obj.RestoreSiteData(attachedDB, text, input, top1);
                             }
 
@@ -696,7 +691,7 @@ namespace WelneTec
                             {
                                 Logger.Info("Restore Library --> " + text);
 
-                                string top2 = Path.Combine(path, attachedDB + "_" + timeStamp, text);
+                                string top2 = Path.Combine(path, attachedDB + "_" + restoreTimestamp, text);
                                 isRestoreSuccess = obj.RestoreLibraryData(attachedDB, text, input, top2);
                             }
 
@@ -704,7 +699,7 @@ namespace WelneTec
                             {
                                 Logger.Info("Restore file/folder --> " + text);
 
-                                string top3 = Path.Combine(path, attachedDB + "_" + timeStamp, text);
+                                string top3 = Path.Combine(path, attachedDB + "_" + restoreTimestamp, text);
                                 isRestoreSuccess = obj.RestoreFileData(attachedDB, text, input, top3);
                             }
                         }

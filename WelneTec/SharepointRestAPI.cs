@@ -753,9 +753,7 @@ namespace WelneTec
                 Logger.Info("Inside CreateFileWithRestAPI ");
                 isContentDB = dbconn.ContentDBCheck();
                 SPFile spFile = item;
-                SqlConnection sqlconn = null;
-                string flag = "";
-                sqlconn = dbconn.ConnectSQLString(flag);
+                SqlConnection sqlconn = dbconn.ConnectSQLString("");
                 string formDigestValue = GetFormDigestValue(spData.TargetSite, spData.Username, spData.Password);
                 Logger.Info("Document DIRECTORY ---> " + documentlibrary);
                 string actionURL = spData.TargetSite;
