@@ -15,17 +15,6 @@ using Newtonsoft.Json.Linq;
 using System.Net.Sockets;
 using Microsoft.Win32;
 
-public static class CobaltStatistics
-    {
-        #region Properties
-
-        public static double ReadBlobTime { get; set; }
-        public static Int64 ReadsCount { get; set; }
-        public static double BlobParseTime { get; set; }
-
-        #endregion
-    }
-
 namespace WelneTec
 {
     public class Program
@@ -162,8 +151,8 @@ namespace WelneTec
             else
             {
                 Logger.Info("Management studio was not found in the default location for SQL servers 2012-2017. Going to check registry");
-                var hklmRegistryKey = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
-                using (RegistryKey regkey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, hklmRegistryKey))
+                var registryView = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
+                using (RegistryKey regkey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, registryView))
                 {
                     string common_path = @"Software\Microsoft\SQL Server Management Studio\";
                     string reg_path = "";

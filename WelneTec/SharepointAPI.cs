@@ -62,7 +62,7 @@ namespace WelneTec
             else if (instanceList.Count == 0)
             {
                 jsonRespObj.Add("isError", 1);
-                jsonRespObj.Add("errorCode", 125002);
+                jsonRespObj.Add("errorCode", ErrorCode.SQL_SERVER_UNAVAILABLE);
                 jsonRespObj.Add("message", "There is no sql server are running in local and remote machine");
                 Logger.Error("There is no sql server are running in local and remote machine");
             }
@@ -100,7 +100,7 @@ namespace WelneTec
                 if (!isValid)
                 {
                     jsonRespObj.Add("isError", 1);
-                    jsonRespObj.Add("errorCode", 125025);
+                    jsonRespObj.Add("errorCode", ErrorCode.SQL_DB_VERSION_INCOMPATIBLE);
                     jsonRespObj.Add("message", "Db version is not compatible with staging sql server");
                     Logger.Close();
                     return jsonRespObj.ToString();
@@ -110,7 +110,7 @@ namespace WelneTec
                 if (!isValid)
                 {
                     jsonRespObj.Add("isError", 1);
-                    jsonRespObj.Add("errorCode", 125003);
+                    jsonRespObj.Add("errorCode", ErrorCode.WINDOWS_SERVER_VALIDATION_FAILED);
                     jsonRespObj.Add("message", "Windows Server Validation Failed due to Invalid Username/Password ::" + errorMesage);
                     Logger.Error("Windows Server Validation Failed due to Invalid Username/Password ::" + errorMesage);
                     Logger.Close();
@@ -122,7 +122,7 @@ namespace WelneTec
                 if (!isValid)
                 {
                     jsonRespObj.Add("isError", 1);
-                    jsonRespObj.Add("errorCode", 125004);
+                    jsonRespObj.Add("errorCode", ErrorCode.SQL_SERVER_VALIDATION_FAILED);
                     jsonRespObj.Add("message", errorMesage);
                     Logger.Error(errorMesage);
                     Logger.Close();
@@ -136,7 +136,7 @@ namespace WelneTec
             catch (Exception ex)
             {
                 jsonRespObj.Add("isError", 1);
-                jsonRespObj.Add("errorCode", 125014);
+                jsonRespObj.Add("errorCode", ErrorCode.UNABLE_TO_VALIDATE_CREDENTIALS);
                 jsonRespObj.Add("message", ex.Message);
                 Logger.Error(ex.Message);
             }
@@ -152,7 +152,7 @@ namespace WelneTec
             Logger.Open();
             JsonObject jsonRespObj = new JsonObject();
             DatabaseUtilCommon.DBConnection dbObj = null;
-            bool isError = false;
+            bool isAttached = false;
             string newDBName = "";
             try
             {
@@ -204,7 +204,7 @@ namespace WelneTec
                 }
                 dbObj.Attach(serverName, useLocalAuthentication, windowsServerUserName, windowsServerPassword);
                 SharePointAPI.objectMap[1] = dbObj;
-                isError = true;
+                isAttached = true;
                 Logger.Info(" DB IS ATTACHED SUCCESSFULLY");
                 jsonRespObj.Add("isError", 0);
                 jsonRespObj.Add("message", "DB Attached successfully");
@@ -227,7 +227,7 @@ namespace WelneTec
                 jsonRespObj.Add("message", "Exception occured while attaching database ::" + ex.Message);
                 RemoveDB();
             }
-            if (!isError)
+            if (!isAttached)
             {
                 Logger.Close();
                 return jsonRespObj.ToString();
@@ -246,7 +246,7 @@ namespace WelneTec
                     tempJson.Add("text", kvp.Value.Title);
                     tempJson.Add("value", JsonValue.Parse(serializedData));
                     tempJson.Add("children", new JsonArray());
-                    tempJson.Add("isType", 1);
+                    tempJson.Add("isType", SP_SITE);
                     if (kvp.Value.ParentWebId.Length == 0)
                     {
                         tempJson.Add("isSubsite", 0);
@@ -286,7 +286,7 @@ namespace WelneTec
             if (!objectMap.ContainsKey(1))
             {
                 jsonRespObj.Add("isError", 1);
-                jsonRespObj.Add("errorCode", 125028);
+                jsonRespObj.Add("errorCode", ErrorCode.EMPTY_DATABASE_OBJECT);
                 jsonRespObj.Add("message", "Database object is empty / Database is not attached yet");
                 Logger.Info("Database object is empty / Database is not attached yet");
                 Logger.Close();
@@ -328,7 +328,7 @@ namespace WelneTec
                         sp_log = JsonConvert.SerializeObject(hashTreeList);
                         Logger.Info(sp_log);
                         JsonObject tempJson = new JsonObject();
-                        tempJson.Add("isType", 1);
+                        tempJson.Add("isType", SP_SITE);
                         tempJson.Add("text", kvp.Value.Title);
                         tempJson.Add("value", JsonValue.Parse(JsonConvert.SerializeObject(kvp.Value)));
                         tempJson.Add("children", new JsonArray());
@@ -351,7 +351,7 @@ namespace WelneTec
                         }
                         hashTreeList.Add(kvp.Value);
                         JsonObject tempJson = new JsonObject();
-                        tempJson.Add("isType", 2);
+                        tempJson.Add("isType", SP_CONTENT);
                         tempJson.Add("text", kvp.Value.Title);
                         sp_log = JsonConvert.SerializeObject(kvp.Value);
                         tempJson.Add("value", JsonValue.Parse(sp_log));
@@ -370,7 +370,7 @@ namespace WelneTec
                         {
                             hashTreeList.Add(kvp.Value);
                             JsonObject tempJson = new JsonObject();
-                            tempJson.Add("isType", 4);
+                            tempJson.Add("isType", SP_FILE);
                             tempJson.Add("text", kvp.Value.Title);
                             sp_log = JsonConvert.SerializeObject(kvp.Value);
                             tempJson.Add("value", JsonValue.Parse(sp_log));
@@ -383,20 +383,16 @@ namespace WelneTec
                 //Add default knockout element expand pointer to all items. Without pointer expand button not displayed in UI
                 else if (!(input.ListID.Length == 0)  && !(input.RootFolder.Length == 0))
                 {
-                    SPFile tempObj = new SPFile();
-                    tempObj = input;
-                    tempObj.WebID = input.WebID;
-                    tempObj.Title = input.Title;
-                    tempObj.RestoreType = "LibraryExpand";
+                    input.RestoreType = "LibraryExpand";
 
                     JsonObject tempJson = new JsonObject();
-                    tempJson.Add("text", tempObj.Title);
-                    sp_log = JsonConvert.SerializeObject(tempObj);
+                    tempJson.Add("text", input.Title);
+                    sp_log = JsonConvert.SerializeObject(input);
                     tempJson.Add("value", JsonValue.Parse(sp_log));
                     tempJson.Add("children", new JsonArray());
-                    tempJson.Add("isType", 3);
+                    tempJson.Add("isType", SP_FOLDER);
                     childJsonArrayCode.Add(tempJson);
-                    hashTreeList.Add(tempObj);
+                    hashTreeList.Add(input);
                 }
             }
             catch (Exception err)
@@ -422,7 +418,7 @@ namespace WelneTec
             {
                 if (( String.IsNullOrEmpty(m_path) || String.IsNullOrEmpty(l_path)))
                 {
-                    errCode = 125015;
+                    errCode = ErrorCode.SOURCE_DIRECTORY_NULL;
                     throw new Exception("Empty Source Directory");
                 }
 
@@ -434,13 +430,13 @@ namespace WelneTec
                         string ext = Path.GetExtension(m_path);
                         if (ext != ".mdf" && ext != ".MDF")
                         {
-                            errCode = 125016;
+                            errCode = ErrorCode.INVALID_MDF_FILE;
                             throw new Exception("Invalid Mdf-file name");
                         }
                     }
                     else
                     {
-                        errCode = 125032;
+                        errCode = ErrorCode.MDF_FILE_PATH_NOT_EXISTS;
                         throw new Exception("Mdf filepath not exists in given location");
                     }
                     //LDF Validation
@@ -449,14 +445,14 @@ namespace WelneTec
                         string ext = Path.GetExtension(l_path);
                         if (ext != ".ldf" && ext != ".LDF")
                         {
-                            errCode = 125017;
+                            errCode = ErrorCode.INVALID_LDF_FILE;
                             throw new Exception("Invalid Ldf-file name");
                         }
 
                     }
                     else
                     {
-                        errCode = 125033;
+                        errCode = ErrorCode.LDF_FILE_PATH_NOT_EXISTS;
                         throw new Exception("Ldf filepath not exists in given location");
                     }
                 }
@@ -505,7 +501,7 @@ namespace WelneTec
             else
             {
                 jsonRespObj.Add("isError", 1);
-                jsonRespObj.Add("errorCode", 125028);
+                jsonRespObj.Add("errorCode", ErrorCode.EMPTY_DATABASE_OBJECT);
                 jsonRespObj.Add("message", "Database is not attached yet");
             }
             Logger.Close();
@@ -526,7 +522,7 @@ namespace WelneTec
             if (!objectMap.ContainsKey(1))
             {
                 jsonRespObj.Add("isError", 1);
-                jsonRespObj.Add("errorCode", 125028);
+                jsonRespObj.Add("errorCode", ErrorCode.EMPTY_DATABASE_OBJECT);
                 jsonRespObj.Add("message", "Database object is empty / Database is not attached yet");
                 Logger.Info("Database object is empty / Database is not attached yet");
                 Logger.Close();
@@ -574,7 +570,7 @@ namespace WelneTec
                 else
                 {
                     jsonRespObj.Add("valid", 0);
-                    jsonRespObj.Add("errorCode", 126006);
+                    jsonRespObj.Add("errorCode", ErrorCode.UNABLE_TO_CONNECT_TO_GIVEN_SITE);
                 }
             }
             catch (Exception e)
@@ -600,7 +596,7 @@ namespace WelneTec
             if (!objectMap.ContainsKey(1))
             {
                 jsonRespObj.Add("isError", 1);
-                jsonRespObj.Add("errorCode", 125028);
+                jsonRespObj.Add("errorCode", ErrorCode.EMPTY_DATABASE_OBJECT);
                 jsonRespObj.Add("message", "Database object is empty / Database is not attached yet");
                 Logger.Info("Database object is empty / Database is not attached yet");
                 Logger.Close();
@@ -613,10 +609,9 @@ namespace WelneTec
                 Logger.Info("Going to restore sharepoint data.");
                 bool isRestoreSuccess = true;
                 int progressId = 0;
-                string timeStamp = restoreTimestamp;
                 progressMap[progressId] = 0;
                 //Target type: sharepoint server or local destination
-                if (spServerData.TargetType.Equals("2"))
+                if (spServerData.TargetType.Equals(EXPORT_TO_SHAREPOINT_SERVER))
                 {
                     //Case Import to sharepoint server
                     spServerData.ServerUrl = spServerData.ServerUrl.TrimEnd();
@@ -678,7 +673,7 @@ namespace WelneTec
 
                                 Logger.Info("input file " + sp_JSON);
 
-                                string top = Path.Combine(path, attachedDB + "_" + timeStamp);
+                                string top = Path.Combine(path, attachedDB + "_" + restoreTimestamp);
                                 dest_path = top;
 
                                 obj.copyfiletolocal(attachedDB, input, top, text);
@@ -688,7 +683,7 @@ namespace WelneTec
                             {
                                 Logger.Info("Restore Site --> " + text);
 
-                                string top1 = Path.Combine(path, attachedDB + "_" + timeStamp, text);
+                                string top1 = Path.Combine(path, attachedDB + "_" + restoreTimestamp, text);
                                 isRestoreSuccess = obj.RestoreSiteData(attachedDB, text, input, top1);
                             }
 
@@ -696,7 +691,7 @@ namespace WelneTec
                             {
                                 Logger.Info("Restore Library --> " + text);
 
-                                string top2 = Path.Combine(path, attachedDB + "_" + timeStamp, text);
+                                string top2 = Path.Combine(path, attachedDB + "_" + restoreTimestamp, text);
                                 isRestoreSuccess = obj.RestoreLibraryData(attachedDB, text, input, top2);
                             }
 
@@ -704,7 +699,7 @@ namespace WelneTec
                             {
                                 Logger.Info("Restore file/folder --> " + text);
 
-                                string top3 = Path.Combine(path, attachedDB + "_" + timeStamp, text);
+                                string top3 = Path.Combine(path, attachedDB + "_" + restoreTimestamp, text);
                                 isRestoreSuccess = obj.RestoreFileData(attachedDB, text, input, top3);
                             }
                         }
