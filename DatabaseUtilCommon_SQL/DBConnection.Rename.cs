@@ -23,7 +23,7 @@ namespace DatabaseUtilCommon_SQL
         public static string authUserName = "";
         public static string authPassword = "";
 
-        public bool Rnameobjcheck(String Instance, String DatabaseName, List<Renametabl> oldTableName)
+        public bool Rnameobjcheck(String Instance, String DatabaseName, List<RenameTable> oldTableName)
         {
             renameTableList = oldTableName;
             oServer = createServer(Instance);
@@ -35,7 +35,7 @@ namespace DatabaseUtilCommon_SQL
             bool retVal = false;
             if (oServer.Databases.Contains(DatabaseName)) {
                 databaseDoesNotExist = false;
-                foreach (Renametabl table in renameTableList) {
+                foreach (RenameTable table in renameTableList) {
                     if (database.Tables.Contains(table.New_Name) 
                         || database.Views.Contains(table.New_Name) 
                         || database.StoredProcedures.Contains(table.New_Name) 
@@ -50,8 +50,8 @@ namespace DatabaseUtilCommon_SQL
             return retVal;
         }
 
-        public void RenameTableNameAuto(List<Renametabl> tableName) {
-            foreach (Renametabl table in tableName)
+        public void RenameTableNameAuto(List<RenameTable> tableName) {
+            foreach (RenameTable table in tableName)
             {
                 if (matchingTable.Contains(table.New_Name))
                 {

@@ -54,7 +54,7 @@ namespace DatabaseUtilCommon_SQL
         protected dynamic oServer;
         protected Dictionary<string, string> filePathWithSharedFolderName = new Dictionary<string, string>();
         protected Dictionary<string, string> filePathWithMappedDrive = new Dictionary<string, string>();
-        public List<Renametabl> renameTableList = new List<Renametabl>();
+        public List<RenameTable> renameTableList = new List<RenameTable>();
         private List<string> matchingTable = new List<string>();
         private static string ServerInstanceName;
         private string microsoftSqlServerSmoPath = "";

@@ -307,7 +307,7 @@ namespace Sql.Tests
             f.Execute("master", "CREATE DATABASE [Target10]");
             f.Execute("Target10", "CREATE TABLE [dbo].[Customers] ([Id] int NOT NULL)");
             ErrorHandling_SQL.Logger.Open();
-            var names = new List<Renametabl> { new Renametabl { Org_Name = "Customers", New_Name = "Customers" }, new Renametabl { Org_Name = "Orders", New_Name = "Orders" } };
+            var names = new List<RenameTable> { new RenameTable { Org_Name = "Customers", New_Name = "Customers" }, new RenameTable { Org_Name = "Orders", New_Name = "Orders" } };
             var db = new DBConnection();
             Assert.True(db.Rnameobjcheck(server, "Target10", names));
             db.RenameTableNameAuto(names);
