@@ -23,7 +23,7 @@ namespace DatabaseUtilCommon_SQL
         public static string authUserName = "";
         public static string authPassword = "";
 
-        public bool Rnameobjcheck(String Instance, String DatabaseName, List<RenameTable> oldTableName)
+        public bool RenameObjectCheck(String Instance, String DatabaseName, List<RenameTable> oldTableName)
         {
             renameTableList = oldTableName;
             oServer = createServer(Instance);

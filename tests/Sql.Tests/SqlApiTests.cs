@@ -309,10 +309,10 @@ namespace Sql.Tests
             ErrorHandling_SQL.Logger.Open();
             var names = new List<RenameTable> { new RenameTable { Org_Name = "Customers", New_Name = "Customers" }, new RenameTable { Org_Name = "Orders", New_Name = "Orders" } };
             var db = new DBConnection();
-            Assert.True(db.Rnameobjcheck(server, "Target10", names));
+            Assert.True(db.RenameObjectCheck(server, "Target10", names));
             db.RenameTableNameAuto(names);
             Assert.Equal(new[] { "Customers_restore", "Orders" }, names.Select(n => n.New_Name));
-            Assert.False(db.Rnameobjcheck(server, "Missing10", names));
+            Assert.False(db.RenameObjectCheck(server, "Missing10", names));
             Assert.True(db.databaseDoesNotExist);
         }
 
