@@ -36,7 +36,7 @@ namespace DatabaseUtilCommon_SQL
             if (databaseType == null)
             {
                 Logger.Error("Failed to Get Database Type from Runtime Library");
-                m_errorCode = 125044;
+                m_errorCode = ErrorCode.UNABLE_TO_GET_DB_TYPE;
                 return database;
             }
 
@@ -44,7 +44,7 @@ namespace DatabaseUtilCommon_SQL
             if (database == null)
             {
                 Logger.Error("Failed to Create Instance for Database Type");
-                m_errorCode = 125045;
+                m_errorCode = ErrorCode.EMPTY_DB_TYPE_OBJECT;
             }
 
             return database;
@@ -58,7 +58,7 @@ namespace DatabaseUtilCommon_SQL
             if (scripterType == null)
             {
                 Logger.Error("Failed to Get Scripter Type from Runtime Library");
-                m_errorCode = 125037;
+                m_errorCode = ErrorCode.UNABLE_TO_GET_SCRIPTER_TYPE;
                 return scripter;
             }
 
@@ -66,7 +66,7 @@ namespace DatabaseUtilCommon_SQL
             if (scripter == null)
             {
                 Logger.Error("Failed to Create Instance for Scripter Type");
-                m_errorCode = 125038;
+                m_errorCode = ErrorCode.EMPTY_SCRIPTER_OBJECT;
             }
 
             return scripter;
@@ -102,7 +102,7 @@ namespace DatabaseUtilCommon_SQL
                 if (oServer == null)
                 {
                     Logger.Error("Server object is Null/Empty");
-                    m_errorCode = 125005;
+                    m_errorCode = ErrorCode.EMPTY_SQL_SERVER_OBJECT;
                     return;
                 }
 
@@ -170,7 +170,7 @@ namespace DatabaseUtilCommon_SQL
                                     msd.RemoveUserPermission(m_originalLdfFileName.Substring(0, m_originalLdfFileName.LastIndexOf(@"\")), out m_errorCode);
                                 }
 
-                                if (m_errorCode != 125013)
+                                if (m_errorCode != ErrorCode.UNABLE_TO_SHARE_DIRECTORY)
                                 {
                                     msd.UnShareFolder(filePathWithSharedFolderName, out m_errorCode);
 
@@ -203,7 +203,7 @@ namespace DatabaseUtilCommon_SQL
                     Logger.Error("Exception occured while attaching database --> " + e);
                     if (m_errorCode == 0)
                     {
-                        m_errorCode = 125007;
+                        m_errorCode = ErrorCode.DB_ATTACH_FAILED;
                     }
                     throw e;
                 }
@@ -251,7 +251,7 @@ namespace DatabaseUtilCommon_SQL
             {
                 Logger.Error("Unable to add user permssion to this file --> " + DirectoryName);
                 Logger.Error("Exception occured while adding user and permission for local instance --> " + ex);
-                m_errorCode = 125048;
+                m_errorCode = ErrorCode.UNABLE_TO_ADD_USER_PERMISSION_TO_FILE;
                 throw ex;
             }
         }
@@ -331,7 +331,7 @@ namespace DatabaseUtilCommon_SQL
             if (smoApplicationType == null)
             {
                 Logger.Error("Failed to Get SmoApplication Type from Runtime Library");
-                m_errorCode = 125029;
+                m_errorCode = ErrorCode.UNABLE_TO_GET_SMO_APP_INTERFACE_TO_FETCH_REMOTE_SQL_INSTANCE;
                 return;
             }
 
@@ -342,7 +342,7 @@ namespace DatabaseUtilCommon_SQL
             if (smoApplication == null)
             {
                 Logger.Error("Failed to Create Instance for SmoApplication Type");
-                m_errorCode = 125030;
+                m_errorCode = ErrorCode.UNABLE_TO_CREATE_INSTANCE_FOR_SMO_APP_TYPE;
                 return;
             }
 
@@ -352,7 +352,7 @@ namespace DatabaseUtilCommon_SQL
             if (instances == null)
             {
                 Logger.Error("Empty Network SqlServer Datatable");
-                m_errorCode = 125031;
+                m_errorCode = ErrorCode.UNABLE_TO_FETCH_AVAILABLE_SQL_SERVER_IN_NETWORK;
                 return;
             }
 

@@ -20,7 +20,7 @@ namespace DatabaseUtilCommon_SQL
             {
                 obj = null;
                 Logger.Error(ex);
-                throw new SQLException("EX005");
+                throw new SQLException(ErrorCode.EXCEPTION_IN_RELEASE);
 
             }
             finally
@@ -104,7 +104,7 @@ namespace DatabaseUtilCommon_SQL
                 }
                 else
                 {
-                    m_errorCode = 125005;
+                    m_errorCode = ErrorCode.EMPTY_SQL_SERVER_OBJECT;
                     Logger.Error("Server Object is Null/Empty");
                     return false;
                 }
@@ -113,7 +113,7 @@ namespace DatabaseUtilCommon_SQL
             catch (Exception er)
             {
                 Logger.Error("Exception occured while fetching database list from server --> " + er);
-                m_errorCode = 125022;
+                m_errorCode = ErrorCode.UNABLE_TO_LIST_DB_LIST;
                 if (isdisconnect && server != null)
                     server.ConnectionContext.Disconnect();
                 return false;

@@ -24,7 +24,7 @@ namespace DatabaseUtilCommon_SQL
                 {
                     Logger.Error("Server object is Null/Empty");
 
-                    m_errorCode = 125005;
+                    m_errorCode = ErrorCode.EMPTY_SQL_SERVER_OBJECT;
                     throw new Exception("Server object is Null/Empty");
                 }
 
@@ -44,7 +44,7 @@ namespace DatabaseUtilCommon_SQL
                 {
                     Logger.Error("Database is not available in server");
 
-                    m_errorCode = 125043;
+                    m_errorCode = ErrorCode.DB_NOT_AVAILABLE_IN_SERVER;
                 }
 
                 if (!isLocalInstance)
@@ -93,7 +93,7 @@ namespace DatabaseUtilCommon_SQL
                     }
                     catch (Exception ex)
                     {
-                        m_errorCode = 125019;
+                        m_errorCode = ErrorCode.UNABLE_TO_RUN_UNMOUNTING_CMD;
                         Logger.Error("Exception in running unmount command --> " + ex);
                         throw ex;
                     }
@@ -124,7 +124,7 @@ namespace DatabaseUtilCommon_SQL
                         {
                             Logger.Error("Exception occured while disabling guest using cmd --> " + e);
 
-                            m_errorCode = 125008;
+                            m_errorCode = ErrorCode.UNABLE_TO_RUN_GUEST_COMMAND;
                             throw e;
                         }
 
@@ -142,14 +142,14 @@ namespace DatabaseUtilCommon_SQL
             {
                 Logger.Error("Exception throwed as Win32Exception --> " + wex.ErrorCode.ToString());
 
-                m_errorCode = 125008;
+                m_errorCode = ErrorCode.UNABLE_TO_RUN_GUEST_COMMAND;
                 throw new Exception(wex.Message);
             }
             catch (Exception ex)
             {
                 if (m_errorCode == 0)
                 {
-                    m_errorCode = 125020;
+                    m_errorCode = ErrorCode.UNABLE_TO_DETACH_DB;
                 }
 
                 Logger.Error("Exception in detaching database --> " + ex);

@@ -157,7 +157,7 @@ namespace DatabaseUtilCommon_SQL
 
                 {
 
-                    m_errorCode = 125005;
+                    m_errorCode = ErrorCode.EMPTY_SQL_SERVER_OBJECT;
 
                     throw new Exception("Server object is Null/Empty");
 
@@ -682,7 +682,7 @@ namespace DatabaseUtilCommon_SQL
 
                     Logger.Error("Database is not available in server");
 
-                    m_errorCode = 125043;
+                    m_errorCode = ErrorCode.DB_NOT_AVAILABLE_IN_SERVER;
 
                     return false;
 
@@ -698,7 +698,7 @@ namespace DatabaseUtilCommon_SQL
 
                 if (m_errorCode == 0)
 
-                    m_errorCode = 125024;
+                    m_errorCode = ErrorCode.ERROR_IN_RESTORE_OBJECT;
 
                 if (file != null)
 

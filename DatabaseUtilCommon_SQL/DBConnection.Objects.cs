@@ -24,7 +24,7 @@ namespace DatabaseUtilCommon_SQL
             {
                 if (oServer == null)
                 {
-                    m_errorCode = 125005;
+                    m_errorCode = ErrorCode.EMPTY_SQL_SERVER_OBJECT;
                     Logger.Error("Server Object is Null/Empty");
                     return false;
                 }
@@ -97,7 +97,7 @@ namespace DatabaseUtilCommon_SQL
             }
             catch (Exception ex)
             {
-                m_errorCode = 125018;
+                m_errorCode = ErrorCode.UNABLE_TO_LIST_DB_OBJECTS;
                 Logger.Error("Exception occured while fetching sql object from attached db --> " + ex);
                 return false;
             }

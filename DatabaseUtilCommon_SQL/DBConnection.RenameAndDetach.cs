@@ -56,7 +56,7 @@ namespace DatabaseUtilCommon_SQL
             catch (Exception ex)
             {
                 ErrorHandling_SQL.Logger.Error(ex);
-                throw new SQLException("GE016");
+                throw new SQLException(ErrorCode.UNABLE_TO_DETACH);
             }
         }
     }

@@ -146,32 +146,32 @@ namespace DatabaseUtilCommon_SQL
                                         refDbs = newServer;
 
                                     if (refDbs == null)
-                                        m_errorCode = 125005;
+                                        m_errorCode = ErrorCode.EMPTY_SQL_SERVER_OBJECT;
 
                                     dynamic restoreDB = refDbs.Databases[destDb.Name];
 
                                     if (parentName.CompareTo(TABLE) == 0)
                                     {
                                         if (restoreDB.Tables.Contains(objName))
-                                            m_errorCode = 125023;
+                                            m_errorCode = ErrorCode.OBJECT_ALREADY_EXISTS;
                                     }
                                     else if (parentName.CompareTo(VIEW) == 0)
                                     {
                                         if (restoreDB.Views.Contains(objName))
-                                            m_errorCode = 125023;
+                                            m_errorCode = ErrorCode.OBJECT_ALREADY_EXISTS;
                                     }
 
                                     else if (parentName.CompareTo(STORED_PROCEDURE) == 0)
                                     {
                                         if (restoreDB.StoredProcedures.Contains(objName))
-                                            m_errorCode = 125023;
+                                            m_errorCode = ErrorCode.OBJECT_ALREADY_EXISTS;
                                     }
 
                                     else if (parentName.CompareTo(USER) == 0)
                                     {
                                         bool isUserName = restoreDB.UserName.Contains(objName);
                                         if (restoreDB.Users.Contains(objName))
-                                            m_errorCode = 125023;
+                                            m_errorCode = ErrorCode.OBJECT_ALREADY_EXISTS;
                                     }
 
                                     throw;
@@ -187,7 +187,7 @@ namespace DatabaseUtilCommon_SQL
                     else
                     {
                         Logger.Error("Database is not available in server");
-                        m_errorCode = 125043;
+                        m_errorCode = ErrorCode.DB_NOT_AVAILABLE_IN_SERVER;
                         return false;
                     }
                     
@@ -196,7 +196,7 @@ namespace DatabaseUtilCommon_SQL
                 else
                 {
                     Logger.Error("Server object is Null/Empty");
-                    m_errorCode = 125005;
+                    m_errorCode = ErrorCode.EMPTY_SQL_SERVER_OBJECT;
                     return false;
                 }
             }
@@ -204,7 +204,7 @@ namespace DatabaseUtilCommon_SQL
             catch (Exception ex)
             {
                 if (m_errorCode == 0)
-                    m_errorCode = 125024;
+                    m_errorCode = ErrorCode.ERROR_IN_RESTORE_OBJECT;
 
                 Logger.Error("Exception occured in RestoreData to Server --> " + ex);
                 return false;

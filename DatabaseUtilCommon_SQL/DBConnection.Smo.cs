@@ -16,7 +16,7 @@ namespace DatabaseUtilCommon_SQL
                 if (serverConnType == null)
                 {
                     Logger.Error("Failed to Get ServerConnection Type from Runtime Library");
-                    m_errorCode = 125034;
+                    m_errorCode = ErrorCode.UNABLE_TO_GET_SERVER_CONN_TYPE;
                     return serverConnection;
                 }
 
@@ -27,7 +27,7 @@ namespace DatabaseUtilCommon_SQL
                     if (serverConnection == null)
                     {
                         Logger.Error("Failed to Create Instance for ServerConnection Type");
-                        m_errorCode = 125035;
+                        m_errorCode = ErrorCode.EMPTY_SERVER_CONN_OBJECT;
                     }
                 }
                 //Windows authetication
@@ -38,7 +38,7 @@ namespace DatabaseUtilCommon_SQL
                     if (serverConnection == null)
                     {
                         Logger.Error("Failed to Create Instance for ServerConnection Type");
-                        m_errorCode = 125035;
+                        m_errorCode = ErrorCode.EMPTY_SERVER_CONN_OBJECT;
                     }
                 }
 
@@ -46,7 +46,7 @@ namespace DatabaseUtilCommon_SQL
             catch(Exception ex)
             {
                 Logger.Error("Error occured while creating server Object" + ex);
-                m_errorCode = 125035;
+                m_errorCode = ErrorCode.EMPTY_SERVER_CONN_OBJECT;
 
             }
 
@@ -64,7 +64,7 @@ namespace DatabaseUtilCommon_SQL
                 if (serverType == null)
                 {
                     Logger.Error("Failed to Get Server Type from Runtime Library");
-                    m_errorCode = 125036;
+                    m_errorCode = ErrorCode.UNABLE_TO_GET_SERVER_TYPE;
                     return server;
                 }
 
@@ -72,13 +72,13 @@ namespace DatabaseUtilCommon_SQL
                 if (server == null)
                 {
                     Logger.Error("Failed to Create Instance for Server Type");
-                    m_errorCode = 125005;
+                    m_errorCode = ErrorCode.EMPTY_SQL_SERVER_OBJECT;
                 }
             }
             catch (Exception ex)
             {
                 Logger.Error("Error occured while creating server Object" + ex);
-                m_errorCode = 125005;
+                m_errorCode = ErrorCode.EMPTY_SQL_SERVER_OBJECT;
 
             }
 
@@ -103,7 +103,7 @@ namespace DatabaseUtilCommon_SQL
             if (urnCollectionType == null)
             {
                 Logger.Error("Failed to Get UrnCollection Type from Runtime Library");
-                m_errorCode = 125041;
+                m_errorCode = ErrorCode.UNABLE_TO_GET_URN_COLLECTION_TYPE;
                 return sqlUrnCollection;
             }
 
@@ -111,7 +111,7 @@ namespace DatabaseUtilCommon_SQL
             if (sqlUrnCollection == null)
             {
                 Logger.Error("Failed to Create Instance for UrnCollection Type");
-                m_errorCode = 125042;
+                m_errorCode = ErrorCode.EMPTY_URN_COLLECTION_OBJECT;
             }
 
             return sqlUrnCollection;
@@ -124,7 +124,7 @@ namespace DatabaseUtilCommon_SQL
             if (transferType == null)
             {
                 Logger.Error("Failed to Get UrnCollection Type from Runtime Library");
-                m_errorCode = 125046;
+                m_errorCode = ErrorCode.UNABLE_TO_GET_TRANSFER_TYPE;
                 return transfer;
             }
 
@@ -132,7 +132,7 @@ namespace DatabaseUtilCommon_SQL
             if (transfer == null)
             {
                 Logger.Error("Failed to Create Instance for UrnCollection Type");
-                m_errorCode = 125047;
+                m_errorCode = ErrorCode.EMPTY_TRANSFER_TYPE_OBJECT;
             }
 
             return transfer;
@@ -145,7 +145,7 @@ namespace DatabaseUtilCommon_SQL
             if (scriptingOptionsType == null)
             {
                 Logger.Error("Failed to Get ScriptingOptions Type from Runtime Library");
-                m_errorCode = 125039;
+                m_errorCode = ErrorCode.UNABLE_TO_GET_SCRPTING_OPT_TYPE;
                 return scriptOptions;
             }
 
@@ -153,7 +153,7 @@ namespace DatabaseUtilCommon_SQL
             if (scriptOptions == null)
             {
                 Logger.Error("Failed to Create Instance for ScriptingOptions Type");
-                m_errorCode = 125040;
+                m_errorCode = ErrorCode.EMPTY_SCRIPT_OPT_OBJECT;
             }
 
             return scriptOptions;

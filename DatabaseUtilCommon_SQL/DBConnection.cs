@@ -190,7 +190,7 @@ namespace DatabaseUtilCommon_SQL
 
                 if (dllNotFoundList.Count != 0)
                 {
-                    m_errorCode = 125001;
+                    m_errorCode = ErrorCode.DLL_NOT_FOUND;
                     m_errorMessage = "The following dll's are not found in SQL Server Installation Path" + "\n\n"
                                         + string.Format(string.Join(Environment.NewLine, dllNotFoundList));
                     Logger.Error(m_errorMessage);
@@ -210,7 +210,7 @@ namespace DatabaseUtilCommon_SQL
             catch (Exception ex)
             {
                 Logger.Error(" ERROR :: Exception occured while creating DB connection " + ex.Message);
-                m_errorCode = 125001;
+                m_errorCode = ErrorCode.DLL_NOT_FOUND;
                 m_errorMessage = ex.Message;
             }
 
@@ -315,7 +315,7 @@ namespace DatabaseUtilCommon_SQL
 
                 if (dllNotFoundList.Count != 0)
                 {
-                    m_errorCode = 125001;
+                    m_errorCode = ErrorCode.DLL_NOT_FOUND;
                     m_errorMessage = "The following dll's are not found in SQL Server Installation Path" + "\n\n"
                                         + string.Format(string.Join(Environment.NewLine, dllNotFoundList));
                     Logger.Error(m_errorMessage);
@@ -364,7 +364,7 @@ namespace DatabaseUtilCommon_SQL
             catch (Exception ex)
             {
                 Logger.Error(" ERROR :: Exception occured while creating DB connection " + ex.Message);
-                m_errorCode = 125005;
+                m_errorCode = ErrorCode.EMPTY_SQL_SERVER_OBJECT;
                 m_errorMessage = ex.Message;
             }
         }
