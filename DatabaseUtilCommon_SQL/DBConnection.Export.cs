@@ -120,7 +120,7 @@ namespace DatabaseUtilCommon_SQL
 
 
 
-                if (_expOption == 1)
+                if (_expOption == EXPORTASSQL)
 
                 {
 
@@ -132,7 +132,7 @@ namespace DatabaseUtilCommon_SQL
 
 
 
-                else if (_expOption == 2)
+                else if (_expOption == EXPORTASXLS)
 
                 {
 
@@ -142,7 +142,7 @@ namespace DatabaseUtilCommon_SQL
 
 
 
-                if (_expMehod == 2 && _expOption == 2)
+                if (_expMehod == EXPORTASDATA && _expOption == EXPORTASXLS)
 
                 {
 
@@ -241,7 +241,7 @@ namespace DatabaseUtilCommon_SQL
 
 
 
-                    if (_expMehod == 1)
+                    if (_expMehod == EXPORTSCHEMA)
 
                     {
 
@@ -455,7 +455,7 @@ namespace DatabaseUtilCommon_SQL
 
 
 
-                    else if (_expMehod == 2)
+                    else if (_expMehod == EXPORTASDATA)
 
 
 

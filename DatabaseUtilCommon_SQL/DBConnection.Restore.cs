@@ -47,7 +47,7 @@ namespace DatabaseUtilCommon_SQL
                                 Logger.Info("Going to create new table for existing table case");
                                 string sqlTableToBcpCmd;
                                 CreateNewTable(parentName, objName, odb, destDb, out sqlTableToBcpCmd);
-                                if (expmethod == 2)
+                                if (expmethod == EXPORTASDATA)
                                 {
                                     Logger.Info("Going to restore data by SqlBulkCopy");
                                     RestoreDataBySqlBulkCopyTransaction(oServer, objName, _auth, _istanceName, _userName, _passWord, dest_db, sqlTableToBcpCmd);
@@ -80,7 +80,7 @@ namespace DatabaseUtilCommon_SQL
                                 transfer.Options.Permissions = true; //include database object level permissions
                                 transfer.Options.ScriptOwner = true; //include database object level permission owner
 
-                                if (_auth == 0)
+                                if (_auth == USE_WINDOWS_AUTHENTICATION)
                                 {
                                     transfer.DestinationLoginSecure = true;//uses windows authentication credentials for login
                                     Logger.Info("configured with windows Authentication.");
@@ -96,10 +96,10 @@ namespace DatabaseUtilCommon_SQL
 
                                 transfer.CopySchema = true;
 
-                                if (expmethod == 1)
+                                if (expmethod == EXPORTSCHEMA)
                                     transfer.CopyData = false;
 
-                                if (expmethod == 2)
+                                if (expmethod == EXPORTASDATA)
                                     transfer.CopyData = true;
 
                                 transfer.Options.ContinueScriptingOnError = true; //any errors that are encountered during scripting will write their exception but will not stop the rest of the script

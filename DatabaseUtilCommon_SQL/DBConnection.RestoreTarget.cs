@@ -76,7 +76,7 @@ namespace DatabaseUtilCommon_SQL
             SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder();
             builder.DataSource = instanceName ?? String.Empty;
             builder.InitialCatalog = dbName ?? String.Empty;
-            if (auth != 0)
+            if (auth != USE_WINDOWS_AUTHENTICATION)
             {
                 builder.UserID = userName ?? String.Empty;
                 builder.Password = password ?? String.Empty;
