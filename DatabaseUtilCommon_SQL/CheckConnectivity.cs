@@ -65,12 +65,12 @@ namespace DatabaseUtilCommon_SQL
                 try
                 {
                     string instanceName = this.GetServerNameAlone(this.serverName.Trim());
-                    var connetionoption = new ConnectionOptions();
-                    connetionoption.Username = this.windowsUserName;
-                    connetionoption.Password = this.windowsPassword;
-                    StringBuilder winRegistry = new StringBuilder();
-                    winRegistry.AppendFormat(@"\\{0}\root\cimv2", instanceName);
-                    System.Management.ManagementScope objScope = new ManagementScope(winRegistry.ToString(), connetionoption);
+                    var connectionOptions = new ConnectionOptions();
+                    connectionOptions.Username = this.windowsUserName;
+                    connectionOptions.Password = this.windowsPassword;
+                    StringBuilder scopePath = new StringBuilder();
+                    scopePath.AppendFormat(@"\\{0}\root\cimv2", instanceName);
+                    System.Management.ManagementScope objScope = new ManagementScope(scopePath.ToString(), connectionOptions);
                     
                     objScope.Connect();
                     ErrorHandling_SQL.Logger.Info("Login successfully");

@@ -108,26 +108,26 @@ namespace DatabaseUtilCommon_SQL
 
                 if (isLocalInstance)
                 {
-                    string drive = string.Empty;
+                    string serviceAccount = string.Empty;
                     Logger.Info("ServerInstance Name --> " + ServerInstanceDetach);
                     int iBackslash = ServerInstanceDetach.IndexOf("\\");
 
                     if (iBackslash > 0)
                     {
-                        drive = "NT Service\\MSSQL$" + ServerInstanceDetach.Substring(iBackslash + 1);
+                        serviceAccount = "NT Service\\MSSQL$" + ServerInstanceDetach.Substring(iBackslash + 1);
                     }
                     else
                     {
-                        drive = "NT Service\\MSSQLSERVER";
+                        serviceAccount = "NT Service\\MSSQLSERVER";
                     }
 
-                    Logger.Info("UserforNT --> " + drive);
+                    Logger.Info("UserforNT --> " + serviceAccount);
 
                     // NTFS permissions for the SQL Server service account exist on Windows only
                     if (Environment.OSVersion.Platform == PlatformID.Win32NT)
                     {
-                        AddUsersAndPermissions(l_mdfFileName, drive, FileSystemRights.FullControl, AccessControlType.Allow);
-                        AddUsersAndPermissions(l_ldfFileName, drive, FileSystemRights.FullControl, AccessControlType.Allow);
+                        AddUsersAndPermissions(l_mdfFileName, serviceAccount, FileSystemRights.FullControl, AccessControlType.Allow);
+                        AddUsersAndPermissions(l_ldfFileName, serviceAccount, FileSystemRights.FullControl, AccessControlType.Allow);
                     }
                 }
                 else

@@ -82,17 +82,17 @@ namespace DatabaseUtilCommon_SQL
                 {
                     
                     Logger.Info("Going to fetch database list from server");
-                    foreach (dynamic sServer in server.Databases)
+                    foreach (dynamic database in server.Databases)
                     {
                         //159297: STIG RED HAT::database matching 'l_fileNameAlone' is skipped -- start
-                        if (!(l_fileNameAlone != string.Empty && l_fileNameAlone.CompareTo(sServer.Name) == 0))
+                        if (!(l_fileNameAlone != string.Empty && l_fileNameAlone.CompareTo(database.Name) == 0))
                         {
-                            if (sServer.IsSystemObject == false)
-                                dbList.Add(sServer.Name);
+                            if (database.IsSystemObject == false)
+                                dbList.Add(database.Name);
                             else
                             {
                                 //161285: STIG SQL : Changes for WHERE clause getting changed in code -- start
-                                SystemDatabases.Add(sServer.Name);
+                                SystemDatabases.Add(database.Name);
                                 //161285: STIG SQL : Changes for WHERE clause getting changed in code -- end
                             }
                         }

@@ -50,7 +50,7 @@ namespace DatabaseUtilCommon_SQL
 
 
 
-                          Int32 _expMehod,
+                          Int32 _expMethod,
 
 
 
@@ -142,7 +142,7 @@ namespace DatabaseUtilCommon_SQL
 
 
 
-                if (_expMehod == EXPORTASDATA && _expOption == EXPORTASXLS)
+                if (_expMethod == EXPORTASDATA && _expOption == EXPORTASXLS)
 
                 {
 
@@ -241,7 +241,7 @@ namespace DatabaseUtilCommon_SQL
 
 
 
-                    if (_expMehod == EXPORTSCHEMA)
+                    if (_expMethod == EXPORTSCHEMA)
 
                     {
 
@@ -455,7 +455,7 @@ namespace DatabaseUtilCommon_SQL
 
 
 
-                    else if (_expMehod == EXPORTASDATA)
+                    else if (_expMethod == EXPORTASDATA)
 
 
 

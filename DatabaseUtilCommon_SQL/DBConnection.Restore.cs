@@ -12,7 +12,7 @@ namespace DatabaseUtilCommon_SQL
 {
     public partial class DBConnection
     {
-        public bool RestoreDataToServer(string dest_db, string objName, string parentName, int expmethod, string Newname, bool isStagingInstance, Object newServer, string _userName, string _passWord, string _istanceName,int _auth)
+        public bool RestoreDataToServer(string dest_db, string objName, string parentName, int expmethod, string Newname, bool isStagingInstance, Object newServer, string _userName, string _passWord, string _instanceName,int _auth)
         {
             try
             {
@@ -45,12 +45,12 @@ namespace DatabaseUtilCommon_SQL
                             {
                                 isNewTable = false;
                                 Logger.Info("Going to create new table for existing table case");
-                                string sqlTableToBcpCmd;
-                                CreateNewTable(parentName, objName, odb, destDb, out sqlTableToBcpCmd);
+                                string newTableName;
+                                CreateNewTable(parentName, objName, odb, destDb, out newTableName);
                                 if (expmethod == EXPORTASDATA)
                                 {
                                     Logger.Info("Going to restore data by SqlBulkCopy");
-                                    RestoreDataBySqlBulkCopyTransaction(oServer, objName, _auth, _istanceName, _userName, _passWord, dest_db, sqlTableToBcpCmd);
+                                    RestoreDataBySqlBulkCopyTransaction(oServer, objName, _auth, _instanceName, _userName, _passWord, dest_db, newTableName);
                                     Logger.Info("Data Restored Successfully by SqlBulkCopy");
                                 }
                                 
@@ -75,7 +75,7 @@ namespace DatabaseUtilCommon_SQL
                                 transfer.Options.EnforceScriptingOptions = true;
                                 transfer.DestinationDatabase = destDb.Name;
 
-                                transfer.DestinationServer = _istanceName;
+                                transfer.DestinationServer = _instanceName;
 
                                 transfer.Options.Permissions = true; //include database object level permissions
                                 transfer.Options.ScriptOwner = true; //include database object level permission owner
