@@ -135,9 +135,8 @@ namespace DatabaseUtilCommon_SQL
 
         private string GetServerNameAlone(string instanceName)
         {
-            string ch = instanceName;
-            int index = ch.IndexOf(@"\");
-            return index > 0 ? ch.Substring(0, index) : ch;
+            int index = instanceName.IndexOf(@"\");
+            return index > 0 ? instanceName.Substring(0, index) : instanceName;
         }
     }
 }

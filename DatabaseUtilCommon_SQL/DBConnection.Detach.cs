@@ -130,8 +130,7 @@ namespace DatabaseUtilCommon_SQL
 
                         if (cmdDisableGuestReturn != 0)
                         {
-                            Win32Exception customException = new Win32Exception(cmdDisableGuestReturn);
-                            throw customException;
+                            throw new Win32Exception(cmdDisableGuestReturn);
                         }
                     }
 

@@ -80,7 +80,7 @@ namespace DatabaseUtilCommon_SQL
 
                         {
 
-                            sname = (string.IsNullOrEmpty(sname) ? s_objName : sname).Replace(item.Key.ToString(), item.Value.ToString());
+                            sname = (string.IsNullOrEmpty(sname) ? s_objName : sname).Replace(item.Key, item.Value);
 
                         }
 
@@ -499,17 +499,13 @@ namespace DatabaseUtilCommon_SQL
 
 
 
-                                    foreach (object s in oScripter.EnumScript((oUrnCollection)))
+                                    foreach (object s in oScripter.EnumScript(oUrnCollection))
 
                                     {
 
 
 
-                                        string data = ((string)(s));
-
-
-
-                                        file.WriteLine(data);
+                                        file.WriteLine((string)s);
 
                                     }
 
@@ -581,9 +577,7 @@ namespace DatabaseUtilCommon_SQL
                                 {
                                     foreach (object s in oScripter.EnumScript(oUrnCollection))
                                     {
-                                        string data = ((string)(s));
-
-                                        file.WriteLine(data);                                        
+                                        file.WriteLine((string)s);                                        
                                     }
                                 }
                                 catch (Exception ex)
@@ -613,9 +607,7 @@ namespace DatabaseUtilCommon_SQL
                                 {
                                     foreach (object s in sp.Script())
                                     {
-                                        string data = ((string)(s));
-
-                                        file.WriteLine(data);
+                                        file.WriteLine((string)s);
                                         file.WriteLine("GO");
                                     }
                                 }
@@ -654,9 +646,7 @@ namespace DatabaseUtilCommon_SQL
                                 {
                                     foreach (string s in usr.Script())
                                     {
-                                        string data = ((string)(s));
-
-                                        file.WriteLine(data);
+                                        file.WriteLine(s);
                                         file.WriteLine("GO");
                                     }
                                 }

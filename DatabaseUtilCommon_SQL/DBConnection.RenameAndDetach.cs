@@ -33,12 +33,7 @@ namespace DatabaseUtilCommon_SQL
                             oServer.KillAllProcesses(dbTempNamesToDetach.ElementAt(index));
 
                             String command = "exec sp_renamedb N'" + (dbTempNamesToDetach.ElementAt(index) ?? "").Replace("'", "''") + "', N'" + (dbNamesToDetach.ElementAt(index) ?? "").Replace("'", "''") + "' ;";
-                            using (SqlCommand cmd = new SqlCommand(command))
-                            {
-
-                                oDatabase.ExecuteWithResults(command);
-
-                            }
+                            oDatabase.ExecuteWithResults(command);
                             oDatabase.Refresh();
 
                             oServer.DetachDatabase(dbNamesToDetach.ElementAt(index), false);

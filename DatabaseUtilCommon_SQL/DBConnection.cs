@@ -95,14 +95,13 @@ namespace DatabaseUtilCommon_SQL
 
             try
             {
-                string l_executingPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                if (string.IsNullOrEmpty(l_executingPath))
+                string l_applicationPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                if (string.IsNullOrEmpty(l_applicationPath))
                 {
                     m_errorMessage = "Granular Application Path is empty";
                     Logger.Error(m_errorMessage);
                     return;
                 }
-                string l_applicationPath = l_executingPath;
 
                 if (MicrosoftSqlServerSmoPath == string.Empty)
                 {
@@ -192,7 +191,7 @@ namespace DatabaseUtilCommon_SQL
                 {
                     m_errorCode = ErrorCode.DLL_NOT_FOUND;
                     m_errorMessage = "The following dll's are not found in SQL Server Installation Path" + "\n\n"
-                                        + string.Format(string.Join(Environment.NewLine, dllNotFoundList));
+                                        + string.Join(Environment.NewLine, dllNotFoundList);
                     Logger.Error(m_errorMessage);
                     dllNotFoundList.Clear();
                     return;
@@ -220,14 +219,13 @@ namespace DatabaseUtilCommon_SQL
             try
             {
               
-                string l_executingPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                if (string.IsNullOrEmpty(l_executingPath))
+                string l_applicationPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                if (string.IsNullOrEmpty(l_applicationPath))
                 {
                     m_errorMessage = "Granular Application Path is empty";
                     Logger.Error(m_errorMessage);
                     return;
                 }
-                string l_applicationPath = l_executingPath;
 
                 if (MicrosoftSqlServerSmoPath == string.Empty)
                 {
@@ -317,7 +315,7 @@ namespace DatabaseUtilCommon_SQL
                 {
                     m_errorCode = ErrorCode.DLL_NOT_FOUND;
                     m_errorMessage = "The following dll's are not found in SQL Server Installation Path" + "\n\n"
-                                        + string.Format(string.Join(Environment.NewLine, dllNotFoundList));
+                                        + string.Join(Environment.NewLine, dllNotFoundList);
                     Logger.Error(m_errorMessage);
                     dllNotFoundList.Clear();
                     return;

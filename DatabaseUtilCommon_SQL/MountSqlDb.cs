@@ -451,7 +451,7 @@ namespace DatabaseUtilCommon_SQL
             ManagementClass win32Share = new ManagementClass("Win32_Share");
             foreach (ManagementBaseObject shareObj in win32Share.GetInstances())
             {
-                if (((ManagementObject)shareObj)["Name"].ToString().Equals(sharedName))
+                if (shareObj["Name"].ToString().Equals(sharedName))
                 {
                     isExisted = true;
                     break;
