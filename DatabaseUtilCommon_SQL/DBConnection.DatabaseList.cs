@@ -20,7 +20,7 @@ namespace DatabaseUtilCommon_SQL
             {
                 obj = null;
                 Logger.Error(ex);
-                throw new SQLException("EX005");
+                throw new SQLException(ErrorCode.EXCEPTION_IN_RELEASE);
 
             }
             finally
@@ -82,17 +82,17 @@ namespace DatabaseUtilCommon_SQL
                 {
                     
                     Logger.Info("Going to fetch database list from server");
-                    foreach (dynamic sServer in server.Databases)
+                    foreach (dynamic database in server.Databases)
                     {
                         //159297: STIG RED HAT::database matching 'l_fileNameAlone' is skipped -- start
-                        if (!(l_fileNameAlone != string.Empty && l_fileNameAlone.CompareTo(sServer.Name) == 0))
+                        if (!(l_fileNameAlone != string.Empty && l_fileNameAlone.CompareTo(database.Name) == 0))
                         {
-                            if (sServer.IsSystemObject == false)
-                                dbList.Add(sServer.Name);
+                            if (database.IsSystemObject == false)
+                                dbList.Add(database.Name);
                             else
                             {
                                 //161285: STIG SQL : Changes for WHERE clause getting changed in code -- start
-                                SystemDatabases.Add(sServer.Name);
+                                SystemDatabases.Add(database.Name);
                                 //161285: STIG SQL : Changes for WHERE clause getting changed in code -- end
                             }
                         }
@@ -104,7 +104,7 @@ namespace DatabaseUtilCommon_SQL
                 }
                 else
                 {
-                    m_errorCode = 125005;
+                    m_errorCode = ErrorCode.EMPTY_SQL_SERVER_OBJECT;
                     Logger.Error("Server Object is Null/Empty");
                     return false;
                 }
@@ -113,7 +113,7 @@ namespace DatabaseUtilCommon_SQL
             catch (Exception er)
             {
                 Logger.Error("Exception occured while fetching database list from server --> " + er);
-                m_errorCode = 125022;
+                m_errorCode = ErrorCode.UNABLE_TO_LIST_DB_LIST;
                 if (isdisconnect && server != null)
                     server.ConnectionContext.Disconnect();
                 return false;

@@ -12,7 +12,7 @@ namespace DatabaseUtilCommon_SQL
 {
     public partial class DBConnection
     {
-        public bool RestoreDataToServer(string dest_db, string objName, string parentName, int expmethod, string Newname, bool isStagingInstance, Object newServer, string _userName, string _passWord, string _istanceName,int _auth)
+        public bool RestoreDataToServer(string dest_db, string objName, string parentName, int expmethod, string Newname, bool isStagingInstance, Object newServer, string _userName, string _passWord, string _instanceName,int _auth)
         {
             try
             {
@@ -45,12 +45,12 @@ namespace DatabaseUtilCommon_SQL
                             {
                                 isNewTable = false;
                                 Logger.Info("Going to create new table for existing table case");
-                                string sqlTableToBcpCmd;
-                                CreateNewTable(parentName, objName, odb, destDb, out sqlTableToBcpCmd);
-                                if (expmethod == 2)
+                                string newTableName;
+                                CreateNewTable(parentName, objName, odb, destDb, out newTableName);
+                                if (expmethod == EXPORTASDATA)
                                 {
                                     Logger.Info("Going to restore data by SqlBulkCopy");
-                                    RestoreDataBySqlBulkCopyTransaction(oServer, objName, _auth, _istanceName, _userName, _passWord, dest_db, sqlTableToBcpCmd);
+                                    RestoreDataBySqlBulkCopyTransaction(oServer, objName, _auth, _instanceName, _userName, _passWord, dest_db, newTableName);
                                     Logger.Info("Data Restored Successfully by SqlBulkCopy");
                                 }
                                 
@@ -75,12 +75,12 @@ namespace DatabaseUtilCommon_SQL
                                 transfer.Options.EnforceScriptingOptions = true;
                                 transfer.DestinationDatabase = destDb.Name;
 
-                                transfer.DestinationServer = _istanceName;
+                                transfer.DestinationServer = _instanceName;
 
                                 transfer.Options.Permissions = true; //include database object level permissions
                                 transfer.Options.ScriptOwner = true; //include database object level permission owner
 
-                                if (_auth == 0)
+                                if (_auth == USE_WINDOWS_AUTHENTICATION)
                                 {
                                     transfer.DestinationLoginSecure = true;//uses windows authentication credentials for login
                                     Logger.Info("configured with windows Authentication.");
@@ -96,10 +96,10 @@ namespace DatabaseUtilCommon_SQL
 
                                 transfer.CopySchema = true;
 
-                                if (expmethod == 1)
+                                if (expmethod == EXPORTSCHEMA)
                                     transfer.CopyData = false;
 
-                                if (expmethod == 2)
+                                if (expmethod == EXPORTASDATA)
                                     transfer.CopyData = true;
 
                                 transfer.Options.ContinueScriptingOnError = true; //any errors that are encountered during scripting will write their exception but will not stop the rest of the script
@@ -146,32 +146,32 @@ namespace DatabaseUtilCommon_SQL
                                         refDbs = newServer;
 
                                     if (refDbs == null)
-                                        m_errorCode = 125005;
+                                        m_errorCode = ErrorCode.EMPTY_SQL_SERVER_OBJECT;
 
                                     dynamic restoreDB = refDbs.Databases[destDb.Name];
 
                                     if (parentName.CompareTo(TABLE) == 0)
                                     {
                                         if (restoreDB.Tables.Contains(objName))
-                                            m_errorCode = 125023;
+                                            m_errorCode = ErrorCode.OBJECT_ALREADY_EXISTS;
                                     }
                                     else if (parentName.CompareTo(VIEW) == 0)
                                     {
                                         if (restoreDB.Views.Contains(objName))
-                                            m_errorCode = 125023;
+                                            m_errorCode = ErrorCode.OBJECT_ALREADY_EXISTS;
                                     }
 
                                     else if (parentName.CompareTo(STORED_PROCEDURE) == 0)
                                     {
                                         if (restoreDB.StoredProcedures.Contains(objName))
-                                            m_errorCode = 125023;
+                                            m_errorCode = ErrorCode.OBJECT_ALREADY_EXISTS;
                                     }
 
                                     else if (parentName.CompareTo(USER) == 0)
                                     {
                                         bool isUserName = restoreDB.UserName.Contains(objName);
                                         if (restoreDB.Users.Contains(objName))
-                                            m_errorCode = 125023;
+                                            m_errorCode = ErrorCode.OBJECT_ALREADY_EXISTS;
                                     }
 
                                     throw;
@@ -187,7 +187,7 @@ namespace DatabaseUtilCommon_SQL
                     else
                     {
                         Logger.Error("Database is not available in server");
-                        m_errorCode = 125043;
+                        m_errorCode = ErrorCode.DB_NOT_AVAILABLE_IN_SERVER;
                         return false;
                     }
                     
@@ -196,7 +196,7 @@ namespace DatabaseUtilCommon_SQL
                 else
                 {
                     Logger.Error("Server object is Null/Empty");
-                    m_errorCode = 125005;
+                    m_errorCode = ErrorCode.EMPTY_SQL_SERVER_OBJECT;
                     return false;
                 }
             }
@@ -204,7 +204,7 @@ namespace DatabaseUtilCommon_SQL
             catch (Exception ex)
             {
                 if (m_errorCode == 0)
-                    m_errorCode = 125024;
+                    m_errorCode = ErrorCode.ERROR_IN_RESTORE_OBJECT;
 
                 Logger.Error("Exception occured in RestoreData to Server --> " + ex);
                 return false;

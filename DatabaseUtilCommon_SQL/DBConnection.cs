@@ -54,7 +54,7 @@ namespace DatabaseUtilCommon_SQL
         protected dynamic oServer;
         protected Dictionary<string, string> filePathWithSharedFolderName = new Dictionary<string, string>();
         protected Dictionary<string, string> filePathWithMappedDrive = new Dictionary<string, string>();
-        public List<Renametabl> renameTableList = new List<Renametabl>();
+        public List<RenameTable> renameTableList = new List<RenameTable>();
         private List<string> matchingTable = new List<string>();
         private static string ServerInstanceName;
         private string microsoftSqlServerSmoPath = "";
@@ -95,14 +95,13 @@ namespace DatabaseUtilCommon_SQL
 
             try
             {
-                string l_executingPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                if (string.IsNullOrEmpty(l_executingPath))
+                string l_applicationPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                if (string.IsNullOrEmpty(l_applicationPath))
                 {
                     m_errorMessage = "Granular Application Path is empty";
                     Logger.Error(m_errorMessage);
                     return;
                 }
-                string l_applicationPath = l_executingPath;
 
                 if (MicrosoftSqlServerSmoPath == string.Empty)
                 {
@@ -190,9 +189,9 @@ namespace DatabaseUtilCommon_SQL
 
                 if (dllNotFoundList.Count != 0)
                 {
-                    m_errorCode = 125001;
+                    m_errorCode = ErrorCode.DLL_NOT_FOUND;
                     m_errorMessage = "The following dll's are not found in SQL Server Installation Path" + "\n\n"
-                                        + string.Format(string.Join(Environment.NewLine, dllNotFoundList));
+                                        + string.Join(Environment.NewLine, dllNotFoundList);
                     Logger.Error(m_errorMessage);
                     dllNotFoundList.Clear();
                     return;
@@ -210,7 +209,7 @@ namespace DatabaseUtilCommon_SQL
             catch (Exception ex)
             {
                 Logger.Error(" ERROR :: Exception occured while creating DB connection " + ex.Message);
-                m_errorCode = 125001;
+                m_errorCode = ErrorCode.DLL_NOT_FOUND;
                 m_errorMessage = ex.Message;
             }
 
@@ -220,14 +219,13 @@ namespace DatabaseUtilCommon_SQL
             try
             {
               
-                string l_executingPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                if (string.IsNullOrEmpty(l_executingPath))
+                string l_applicationPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                if (string.IsNullOrEmpty(l_applicationPath))
                 {
                     m_errorMessage = "Granular Application Path is empty";
                     Logger.Error(m_errorMessage);
                     return;
                 }
-                string l_applicationPath = l_executingPath;
 
                 if (MicrosoftSqlServerSmoPath == string.Empty)
                 {
@@ -315,9 +313,9 @@ namespace DatabaseUtilCommon_SQL
 
                 if (dllNotFoundList.Count != 0)
                 {
-                    m_errorCode = 125001;
+                    m_errorCode = ErrorCode.DLL_NOT_FOUND;
                     m_errorMessage = "The following dll's are not found in SQL Server Installation Path" + "\n\n"
-                                        + string.Format(string.Join(Environment.NewLine, dllNotFoundList));
+                                        + string.Join(Environment.NewLine, dllNotFoundList);
                     Logger.Error(m_errorMessage);
                     dllNotFoundList.Clear();
                     return;
@@ -364,7 +362,7 @@ namespace DatabaseUtilCommon_SQL
             catch (Exception ex)
             {
                 Logger.Error(" ERROR :: Exception occured while creating DB connection " + ex.Message);
-                m_errorCode = 125005;
+                m_errorCode = ErrorCode.EMPTY_SQL_SERVER_OBJECT;
                 m_errorMessage = ex.Message;
             }
         }

@@ -50,7 +50,7 @@ namespace DatabaseUtilCommon_SQL
 
 
 
-                          Int32 _expMehod,
+                          Int32 _expMethod,
 
 
 
@@ -80,7 +80,7 @@ namespace DatabaseUtilCommon_SQL
 
                         {
 
-                            sname = (string.IsNullOrEmpty(sname) ? s_objName : sname).Replace(item.Key.ToString(), item.Value.ToString());
+                            sname = (string.IsNullOrEmpty(sname) ? s_objName : sname).Replace(item.Key, item.Value);
 
                         }
 
@@ -120,7 +120,7 @@ namespace DatabaseUtilCommon_SQL
 
 
 
-                if (_expOption == 1)
+                if (_expOption == EXPORTASSQL)
 
                 {
 
@@ -132,7 +132,7 @@ namespace DatabaseUtilCommon_SQL
 
 
 
-                else if (_expOption == 2)
+                else if (_expOption == EXPORTASXLS)
 
                 {
 
@@ -142,7 +142,7 @@ namespace DatabaseUtilCommon_SQL
 
 
 
-                if (_expMehod == 2 && _expOption == 2)
+                if (_expMethod == EXPORTASDATA && _expOption == EXPORTASXLS)
 
                 {
 
@@ -157,7 +157,7 @@ namespace DatabaseUtilCommon_SQL
 
                 {
 
-                    m_errorCode = 125005;
+                    m_errorCode = ErrorCode.EMPTY_SQL_SERVER_OBJECT;
 
                     throw new Exception("Server object is Null/Empty");
 
@@ -241,7 +241,7 @@ namespace DatabaseUtilCommon_SQL
 
 
 
-                    if (_expMehod == 1)
+                    if (_expMethod == EXPORTSCHEMA)
 
                     {
 
@@ -455,7 +455,7 @@ namespace DatabaseUtilCommon_SQL
 
 
 
-                    else if (_expMehod == 2)
+                    else if (_expMethod == EXPORTASDATA)
 
 
 
@@ -499,17 +499,13 @@ namespace DatabaseUtilCommon_SQL
 
 
 
-                                    foreach (object s in oScripter.EnumScript((oUrnCollection)))
+                                    foreach (object s in oScripter.EnumScript(oUrnCollection))
 
                                     {
 
 
 
-                                        string data = ((string)(s));
-
-
-
-                                        file.WriteLine(data);
+                                        file.WriteLine((string)s);
 
                                     }
 
@@ -581,9 +577,7 @@ namespace DatabaseUtilCommon_SQL
                                 {
                                     foreach (object s in oScripter.EnumScript(oUrnCollection))
                                     {
-                                        string data = ((string)(s));
-
-                                        file.WriteLine(data);                                        
+                                        file.WriteLine((string)s);                                        
                                     }
                                 }
                                 catch (Exception ex)
@@ -613,9 +607,7 @@ namespace DatabaseUtilCommon_SQL
                                 {
                                     foreach (object s in sp.Script())
                                     {
-                                        string data = ((string)(s));
-
-                                        file.WriteLine(data);
+                                        file.WriteLine((string)s);
                                         file.WriteLine("GO");
                                     }
                                 }
@@ -654,9 +646,7 @@ namespace DatabaseUtilCommon_SQL
                                 {
                                     foreach (string s in usr.Script())
                                     {
-                                        string data = ((string)(s));
-
-                                        file.WriteLine(data);
+                                        file.WriteLine(s);
                                         file.WriteLine("GO");
                                     }
                                 }
@@ -682,7 +672,7 @@ namespace DatabaseUtilCommon_SQL
 
                     Logger.Error("Database is not available in server");
 
-                    m_errorCode = 125043;
+                    m_errorCode = ErrorCode.DB_NOT_AVAILABLE_IN_SERVER;
 
                     return false;
 
@@ -698,7 +688,7 @@ namespace DatabaseUtilCommon_SQL
 
                 if (m_errorCode == 0)
 
-                    m_errorCode = 125024;
+                    m_errorCode = ErrorCode.ERROR_IN_RESTORE_OBJECT;
 
                 if (file != null)
 
