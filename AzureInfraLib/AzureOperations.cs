@@ -322,7 +322,7 @@ namespace AzureInfraLib
                         resList.Add(resGroup);
                         resObj.ResourceGrpName = resGroup.Name;
                         resObj.Location = resGroup.Location;
-                        Task<List<STORAGEGACCOUNT>> storeObjTask = ListStorageAccount(resGroup.Name, location);
+                        Task<List<STORAGEACCOUNT>> storeObjTask = ListStorageAccount(resGroup.Name, location);
                         storeObjTask.Wait();
                         resObj.storageAccountList = storeObjTask.Result;
 
@@ -350,11 +350,11 @@ namespace AzureInfraLib
         /// List all storage account in the selected azure account in the selected subscription id & region
         /// </summary>
         /// <param name="location">azure region/location name</param>
-        public static async Task<List<STORAGEGACCOUNT>> ListStorageAccount(string resourceGroupName, string location)
+        public static async Task<List<STORAGEACCOUNT>> ListStorageAccount(string resourceGroupName, string location)
         {
             StorageAccountsOperations storageAccountsClient = m_StorageClient.StorageAccounts;
 
-            List<STORAGEGACCOUNT> storageAccList = new List<STORAGEGACCOUNT>();
+            List<STORAGEACCOUNT> storageAccList = new List<STORAGEACCOUNT>();
 
             try
             {
@@ -364,7 +364,7 @@ namespace AzureInfraLib
                 {
                     if (storageAcc.Location == location)
                     {
-                        STORAGEGACCOUNT storageAccObj = new STORAGEGACCOUNT();
+                        STORAGEACCOUNT storageAccObj = new STORAGEACCOUNT();
                         Console.WriteLine("Storage :: " + storageAcc.Name);
                         resList.Add(storageAcc);
                         storageAccObj.StorageAccountName = storageAcc.Name;

@@ -5,7 +5,7 @@ namespace AzureInfraLib {
         public RESOURCEGROUP() { }
         public string ResourceGrpName { get; set; }
         public string Location { get; set; }
-        public List<STORAGEGACCOUNT> storageAccountList = new List<STORAGEGACCOUNT>();
+        public List<STORAGEACCOUNT> storageAccountList = new List<STORAGEACCOUNT>();
         public List<VNETWORK> virtualNetworkList = new List<VNETWORK>();
         public List<NETWORKSECURITYGROUP> networkSecurityGroupList = new List<NETWORKSECURITYGROUP>();
     }

@@ -1,6 +1,6 @@
 namespace AzureInfraLib {
-    public class STORAGEGACCOUNT {
-        public STORAGEGACCOUNT() { }
+    public class STORAGEACCOUNT {
+        public STORAGEACCOUNT() { }
 
         public string StorageAccountName { get; set; }
         public string Location { get; set; }
