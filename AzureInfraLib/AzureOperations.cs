@@ -502,7 +502,7 @@ namespace AzureInfraLib
         {
             m_ProxyVmName = proxyVmName;
             m_ProxyResourceGroup = proxyResourceGroup;
-            m_AzProxyVirtualMachine = (VirtualMachine)m_ComputeClient.VirtualMachines.Get(m_ProxyResourceGroup, m_ProxyVmName);
+            m_AzProxyVirtualMachine = m_ComputeClient.VirtualMachines.Get(m_ProxyResourceGroup, m_ProxyVmName);
             if (m_AzProxyVirtualMachine == null)
             {
                 logger.Error("Failed to Set ProxyVM in Azure....");
@@ -2558,7 +2558,7 @@ namespace AzureInfraLib
                 if (_strAzProxyIP == dnsNameValue)
                 {
                     status = true;
-                    m_AzProxyVirtualMachine = (VirtualMachine)m_ComputeClient.VirtualMachines.Get(_resourceGroup, _vmName);
+                    m_AzProxyVirtualMachine = m_ComputeClient.VirtualMachines.Get(_resourceGroup, _vmName);
                     if (m_AzProxyVirtualMachine == null)
                     {
                         logger.Error("Failed to Set ProxyVM in Azure.");
@@ -2582,7 +2582,7 @@ namespace AzureInfraLib
             try
             {
                 logger.Info("Setting AzProxyVM Name: {0}|ResourceGrp: {1}", _VMName, _ResourceGrp);
-                m_AzProxyVirtualMachine = (VirtualMachine)m_ComputeClient.VirtualMachines.Get(_ResourceGrp, _VMName);
+                m_AzProxyVirtualMachine = m_ComputeClient.VirtualMachines.Get(_ResourceGrp, _VMName);
                 if (m_AzProxyVirtualMachine == null)
                 {
                     logger.Error("Failed to Set ProxyVM in Azure.");
