@@ -236,14 +236,12 @@ namespace AzureInfraLib
             try
             {
                 AsyncPageable<VirtualNetwork> response = virtualNetworksClient.ListAsync(resourceGroupName);
-                List<VirtualNetwork> resList = new List<VirtualNetwork>();
                 await foreach (VirtualNetwork vnet in response)
                 {
                     if (vnet.Location == location)
                     {
                         VNETWORK vnetObj = new VNETWORK();
                         Console.WriteLine("VNET :: " + vnet.Name);
-                        resList.Add(vnet);
                         vnetObj.vNetworkId = vnet.Id;
                         vnetObj.vNetworkName = vnet.Name;
                         foreach (var sn in vnet.Subnets)
@@ -312,14 +310,12 @@ namespace AzureInfraLib
             try
             {
                 AsyncPageable<ResourceGroup> response = resourceGroupClient.ListAsync(null, null);
-                List<ResourceGroup> resList = new List<ResourceGroup>();
                 await foreach (ResourceGroup resGroup in response)
                 {
                     if (resGroup.Location == location)
                     {
                         RESOURCEGROUP resObj = new RESOURCEGROUP();
                         Console.WriteLine("Resourec :: " + resGroup.Name);
-                        resList.Add(resGroup);
                         resObj.ResourceGrpName = resGroup.Name;
                         resObj.Location = resGroup.Location;
                         Task<List<STORAGEACCOUNT>> storeObjTask = ListStorageAccount(resGroup.Name, location);
@@ -359,25 +355,21 @@ namespace AzureInfraLib
             try
             {
                 AsyncPageable<StorageAccount> response = storageAccountsClient.ListByResourceGroupAsync(resourceGroupName);
-                List<StorageAccount> resList = new List<StorageAccount>();
                 await foreach (StorageAccount storageAcc in response)
                 {
                     if (storageAcc.Location == location)
                     {
                         STORAGEACCOUNT storageAccObj = new STORAGEACCOUNT();
                         Console.WriteLine("Storage :: " + storageAcc.Name);
-                        resList.Add(storageAcc);
                         storageAccObj.StorageAccountName = storageAcc.Name;
                         Console.WriteLine("name ::" + storageAcc.Name);
                         storageAccObj.Kind = storageAcc.Kind.ToString();
                         Console.WriteLine("kind ::" + storageAcc.Kind.ToString());
                         storageAccObj.Location = storageAcc.Location;
                         Console.WriteLine("location ::" + storageAcc.Location);
-                        var name = storageAcc.Sku.Name.ToString();
-                        var tier = storageAcc.Sku.Tier.ToString();
                         STORAGESKU skuVal = new STORAGESKU();
-                        skuVal.Name = name;
-                        skuVal.Tier = tier;
+                        skuVal.Name = storageAcc.Sku.Name.ToString();
+                        skuVal.Tier = storageAcc.Sku.Tier.ToString();
                         storageAccObj.Sku = skuVal;
                         storageAccList.Add(storageAccObj);
                         
@@ -406,11 +398,9 @@ namespace AzureInfraLib
             {
                 Console.WriteLine("List Size in location : " + location);
                 AsyncPageable<VirtualMachineSize> response = virtualMachineSizesClient.ListAsync(location);
-                List<VirtualMachineSize> resList = new List<VirtualMachineSize>();
                 await foreach (VirtualMachineSize vmSize in response)
                 {
                     VMSIZE vmSizeObj = new VMSIZE();
-                    resList.Add(vmSize);
                     vmSizeObj.VmSizeName = vmSize.Name;
                     vmSizeObj.Memory = vmSize.MemoryInMB.Value;
                     vmSizeObj.Cores = vmSize.NumberOfCores.Value;
@@ -552,12 +542,7 @@ namespace AzureInfraLib
                 logger.Info("Fetching azure storage account access Key. ");
 
                 Response<StorageAccountListKeysResult> keysResponse = await storageAccountsClient.ListKeysAsync(resourceGroup, m_StorageAccountName);
-                List<StorageAccountKey> resList = new List<StorageAccountKey>();
-                foreach (StorageAccountKey elem in keysResponse.Value.Keys)
-                {
-                    resList.Add(elem);
-                }
-                foreach (var data in resList)
+                foreach (var data in keysResponse.Value.Keys)
                 {
                     if (data.Permissions == KeyPermission.Full)
                     {
@@ -795,8 +780,7 @@ namespace AzureInfraLib
                 string publicIPName = "";
                 foreach (NetworkInterfaceIPConfiguration ipConfig in ipConfigList)
                 {
-                    PublicIPAddress pubIPRef = ipConfig.PublicIPAddress;
-                    string pubIPrerfID = pubIPRef.Id;
+                    string pubIPrerfID = ipConfig.PublicIPAddress.Id;
                     int index = pubIPrerfID.LastIndexOf("/");
                     publicIPName = pubIPrerfID.Substring(index + 1, pubIPrerfID.Length - index - 1);
                 }
@@ -2384,13 +2368,10 @@ namespace AzureInfraLib
                 logger.Info("New Length :: " + newLength.ToString());
 
                 byte[] footer = new byte[512];
-                using (var ms = new MemoryStream())
-                {
-                    HttpRange sourceRange = new HttpRange(offset: oldLength - 512, length: 512);
-                    Response<BlobDownloadStreamingResult> downloadedVal = blob.DownloadStreaming(sourceRange);
-                    downloadedVal.Value.Content.Read(footer, 0, 512);
-                    downloadedVal.Value.Content.Close();
-                }
+                HttpRange sourceRange = new HttpRange(offset: oldLength - 512, length: 512);
+                Response<BlobDownloadStreamingResult> downloadedVal = blob.DownloadStreaming(sourceRange);
+                downloadedVal.Value.Content.Read(footer, 0, 512);
+                downloadedVal.Value.Content.Close();
                 Footer f = Footer.FromBytes(footer, 0);
 
                 blob.Resize(newLength + 512);
@@ -3090,22 +3071,20 @@ namespace AzureInfraLib
 
                 if (subObj.Count > 0)
                 {
-                    int status = 1;
                     jsonResponse = JsonConvert.SerializeObject(new
                     {
                         subscriptionDetails = subObj,
-                        responseStatus = status,
+                        responseStatus = 1,
                     });
                 }
                 else
                 {
                     Console.WriteLine("No subscriptions");
-                    string error_message = "No subscriptions listed";
                     jsonResponse = JsonConvert.SerializeObject(new
                     {
                         subscriptionDetails = new FAILED_STATUS
                         {
-                            ErrorMessage = error_message,
+                            ErrorMessage = "No subscriptions listed",
                             status = 0,
                         }
                     });
@@ -3145,11 +3124,10 @@ namespace AzureInfraLib
             resourceListObj.resourceGroupList = resGrps.Result;
             resourceListObj.vmSizeList = vmsizes.Result;
 
-            int status = 1;
             return JsonConvert.SerializeObject(new
             {
                 resources = resourceListObj,
-                responseStatus = status,
+                responseStatus = 1,
             });
         }
 
