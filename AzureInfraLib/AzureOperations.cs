@@ -271,7 +271,7 @@ namespace AzureInfraLib
         public async static Task<List<NETWORKSECURITYGROUP>> ListNetworkSecurityGroup(string resourceGroupName, string location)
         {
             NetworkSecurityGroupsOperations networkSecurityClient = m_NetworkClient.NetworkSecurityGroups;
-            List<NETWORKSECURITYGROUP> resourceListObj = new List<NETWORKSECURITYGROUP>();
+            List<NETWORKSECURITYGROUP> nsgList = new List<NETWORKSECURITYGROUP>();
             try
             {
                 Azure.Pageable<NetworkSecurityGroup> response = networkSecurityClient.List(resourceGroupName);
@@ -279,20 +279,20 @@ namespace AzureInfraLib
                 {
                     if (group.Location == location)
                     {
-                        NETWORKSECURITYGROUP inbObj = new NETWORKSECURITYGROUP();
+                        NETWORKSECURITYGROUP nsgObj = new NETWORKSECURITYGROUP();
                         Console.WriteLine("NSG :: " + group.Name);
-                        inbObj.Name = group.Name;
-                        inbObj.Id = group.Id;
-                        resourceListObj.Add(inbObj);
+                        nsgObj.Name = group.Name;
+                        nsgObj.Id = group.Id;
+                        nsgList.Add(nsgObj);
                     }
                 }
             }
             catch (Exception ex)
             {
                 Console.WriteLine("Failed to list storage account. Ex - " + ex.Message);
-                return resourceListObj;
+                return nsgList;
             }
-            return resourceListObj;
+            return nsgList;
         }
 
         /// <summary>
@@ -780,9 +780,9 @@ namespace AzureInfraLib
                 string publicIPName = "";
                 foreach (NetworkInterfaceIPConfiguration ipConfig in ipConfigList)
                 {
-                    string pubIPrerfID = ipConfig.PublicIPAddress.Id;
-                    int index = pubIPrerfID.LastIndexOf("/");
-                    publicIPName = pubIPrerfID.Substring(index + 1, pubIPrerfID.Length - index - 1);
+                    string pubIPRefId = ipConfig.PublicIPAddress.Id;
+                    int index = pubIPRefId.LastIndexOf("/");
+                    publicIPName = pubIPRefId.Substring(index + 1, pubIPRefId.Length - index - 1);
                 }
 
                 PublicIPAddressesOperations publicIPClient = m_NetworkClient.PublicIPAddresses;
@@ -812,9 +812,9 @@ namespace AzureInfraLib
                 Console.WriteLine("GET FQDN OF NEW VM :: RESOURCE GROUP " + resourceGroup + " VM NAME " + vmName);
                 if (m_NetworkClient != null)
                 {
-                    PublicIPAddressesOperations networkOpertaionClient = m_NetworkClient.PublicIPAddresses;
-                    PublicIPAddress networkDetails = networkOpertaionClient.Get(resourceGroup, vmName).Value;
-                    return networkDetails.DnsSettings.Fqdn;
+                    PublicIPAddressesOperations publicIPClient = m_NetworkClient.PublicIPAddresses;
+                    PublicIPAddress publicIP = publicIPClient.Get(resourceGroup, vmName).Value;
+                    return publicIP.DnsSettings.Fqdn;
                 }
                 return "";
             }
@@ -1560,26 +1560,26 @@ namespace AzureInfraLib
 
                 logger.Info("Going to create OS disk");
                 Response<Snapshot> snapRes = m_ComputeClient.Snapshots.Get(_strGroupName, m_snapShotName);
-                Disk m1;
-                m1 = new Disk(_LocationRegion);
+                Disk osDiskData;
+                osDiskData = new Disk(_LocationRegion);
 
-                m1.CreationData = new CreationData(DiskCreateOption.Copy);
-                m1.CreationData.CreateOption = DiskCreateOption.Copy;
-                m1.CreationData.SourceResourceId = snapRes.Value.Id;
-                m1.Sku = _DiskSku;
+                osDiskData.CreationData = new CreationData(DiskCreateOption.Copy);
+                osDiskData.CreationData.CreateOption = DiskCreateOption.Copy;
+                osDiskData.CreationData.SourceResourceId = snapRes.Value.Id;
+                osDiskData.Sku = _DiskSku;
                 if (hypervVMGenerationType == 2)
                 {
-                    m1.HyperVGeneration = HyperVGeneration.V2;
+                    osDiskData.HyperVGeneration = HyperVGeneration.V2;
                 }
                 else
                 {
-                    m1.HyperVGeneration = HyperVGeneration.V1;
+                    osDiskData.HyperVGeneration = HyperVGeneration.V1;
                 }
 
                 string osDiskName = _strVMName + "_osDisk_";
                 osDiskName = ResourceNamer.RandomResourceName(osDiskName, osDiskName.Length + 3);
                 logger.Info("DiskName : " + osDiskName);
-                op = m_ComputeClient.Disks.StartCreateOrUpdate(_strGroupName, osDiskName, m1);
+                op = m_ComputeClient.Disks.StartCreateOrUpdate(_strGroupName, osDiskName, osDiskData);
                 logger.Info("Started creating  OS disks.");
 
                 while (!op.HasCompleted)
@@ -1608,16 +1608,16 @@ namespace AzureInfraLib
 
                 };
 
-                VirtualMachine m = new VirtualMachine(_LocationRegion);
-                m.NetworkProfile = new Azure.ResourceManager.Compute.Models.NetworkProfile();
-                m.NetworkProfile.NetworkInterfaces.Add(nRef);
+                VirtualMachine vm = new VirtualMachine(_LocationRegion);
+                vm.NetworkProfile = new Azure.ResourceManager.Compute.Models.NetworkProfile();
+                vm.NetworkProfile.NetworkInterfaces.Add(nRef);
 
-                m.StorageProfile = new StorageProfile();
-                m.StorageProfile.OsDisk = disk1;
+                vm.StorageProfile = new StorageProfile();
+                vm.StorageProfile.OsDisk = disk1;
 
-                m.HardwareProfile = new HardwareProfile();
+                vm.HardwareProfile = new HardwareProfile();
                 logger.Info("Assgining VMSize :: " + _VMSizeType);
-                m.HardwareProfile.VmSize = _VMSizeType;
+                vm.HardwareProfile.VmSize = _VMSizeType;
 
                 logger.Info("Done assigning hardware and network profiles");
 
@@ -1654,14 +1654,14 @@ namespace AzureInfraLib
                         dataDisk2.ManagedDisk = new ManagedDiskParameters();
                         dataDisk2.ManagedDisk.Id = managedDisk.Value.Id;
                         dataDisk2.Caching = CachingTypes.ReadWrite;
-                        m.StorageProfile.ImageReference = null;
-                        m.StorageProfile.DataDisks.Add(dataDisk2);
+                        vm.StorageProfile.ImageReference = null;
+                        vm.StorageProfile.DataDisks.Add(dataDisk2);
                     }
                     i += 1;
                 }
 
 
-                VirtualMachinesCreateOrUpdateOperation op1 = m_ComputeClient.VirtualMachines.StartCreateOrUpdate(_strGroupName, _strVMName, m);
+                VirtualMachinesCreateOrUpdateOperation op1 = m_ComputeClient.VirtualMachines.StartCreateOrUpdate(_strGroupName, _strVMName, vm);
                 while (!op1.HasCompleted)
                 {
                     Console.WriteLine("Waiting to create VM with restored disk ....");
@@ -1871,20 +1871,20 @@ namespace AzureInfraLib
                     Id = m_NetworkInterface.Id,
                     Primary = true,
                 };
-                VirtualMachine m = new VirtualMachine(_LocationRegion);
-                m.HardwareProfile = new HardwareProfile();
-                m.NetworkProfile = new Azure.ResourceManager.Compute.Models.NetworkProfile();
-                m.StorageProfile = new StorageProfile();
-                m.StorageProfile.OsDisk = new OSDisk(DiskCreateOptionTypes.Attach)
+                VirtualMachine vm = new VirtualMachine(_LocationRegion);
+                vm.HardwareProfile = new HardwareProfile();
+                vm.NetworkProfile = new Azure.ResourceManager.Compute.Models.NetworkProfile();
+                vm.StorageProfile = new StorageProfile();
+                vm.StorageProfile.OsDisk = new OSDisk(DiskCreateOptionTypes.Attach)
                 {
                     Name = ResourceNamer.RandomResourceName(_strVMName, _strVMName.Length + 3),
                     Vhd = new VirtualHardDisk()
                 };
-                m.NetworkProfile.NetworkInterfaces.Add(nRef);
-                if (windows) { m.StorageProfile.OsDisk.OsType = OperatingSystemTypes.Windows; }
-                else { m.StorageProfile.OsDisk.OsType = OperatingSystemTypes.Linux; }
-                m.StorageProfile.OsDisk.Vhd.Uri = ConstructOSBlobPath(diskList.First());
-                m.HardwareProfile.VmSize = _VMSizeType;
+                vm.NetworkProfile.NetworkInterfaces.Add(nRef);
+                if (windows) { vm.StorageProfile.OsDisk.OsType = OperatingSystemTypes.Windows; }
+                else { vm.StorageProfile.OsDisk.OsType = OperatingSystemTypes.Linux; }
+                vm.StorageProfile.OsDisk.Vhd.Uri = ConstructOSBlobPath(diskList.First());
+                vm.HardwareProfile.VmSize = _VMSizeType;
                 int i = 0;
                 foreach (string str in diskList)
                 {
@@ -1903,13 +1903,13 @@ namespace AzureInfraLib
                         dataDisk.Name = ResourceNamer.RandomResourceName(_strVMName, _strVMName.Length + 3);
                         dataDisk.Caching = CachingTypes.ReadWrite;
 
-                        m.StorageProfile.ImageReference = null;
-                        m.StorageProfile.DataDisks.Add(dataDisk);
+                        vm.StorageProfile.ImageReference = null;
+                        vm.StorageProfile.DataDisks.Add(dataDisk);
                     }
                     i += 1;
                 }
 
-                op = m_ComputeClient.VirtualMachines.StartCreateOrUpdate(_strGroupName, _strVMName, m);
+                op = m_ComputeClient.VirtualMachines.StartCreateOrUpdate(_strGroupName, _strVMName, vm);
                 while (!op.HasCompleted)
                 {
                     logger.Info("Creating VM ... waiting for completion...");
@@ -1946,20 +1946,20 @@ namespace AzureInfraLib
         /// <param name="_vmName">virtual machine name</param>
         private static string GetRemoteConnectionDetailsOfTheRestoredVM(string _resourceGroup, string _vmName)
         {
-            string isConnectionAvailable = "";
+            string connectionDetails = "";
             try
             {
                 logger.Info("Going to get restored VM remote connection details for :: VM :: ");
 
                 string dnsVal = GetDNSNameForVM(_resourceGroup, _vmName);
                 logger.Info("Restored VM FQDN for RDP :: " + dnsVal);
-                isConnectionAvailable = dnsVal;
+                connectionDetails = dnsVal;
             }
             catch (System.Exception ex)
             {
                 logger.Error("Failed to get VM remote connection details -ex:" + ex.Message);
             }
-            return isConnectionAvailable;
+            return connectionDetails;
         }
 
         /// <summary>
@@ -2091,7 +2091,7 @@ namespace AzureInfraLib
             try
             {
                 // Create an inbound security rule to deny internet access incoming.
-                var defaultDenyInbizRule = new SecurityRule()
+                var defaultDenyInboundRule = new SecurityRule()
                 {
                     Name = "DenyInternetInComing",
                     Priority = 700,
@@ -2105,7 +2105,7 @@ namespace AzureInfraLib
                 };
 
                 // Create an outbound security rule to deny outgoing traffic.
-                var defaultDenyOutbizRule = new SecurityRule()
+                var defaultDenyOutboundRule = new SecurityRule()
                 {
                     Name = "DenyInternetOutGoing",
                     Priority = 701,
@@ -2123,8 +2123,8 @@ namespace AzureInfraLib
                 {
                     Location = locationRegion,
                 };
-                networkSecurityGroupParameters.SecurityRules.Add(defaultDenyInbizRule);
-                networkSecurityGroupParameters.SecurityRules.Add(defaultDenyOutbizRule);
+                networkSecurityGroupParameters.SecurityRules.Add(defaultDenyInboundRule);
+                networkSecurityGroupParameters.SecurityRules.Add(defaultDenyOutboundRule);
 
                 logger.Info("Creating network security group .... " + nsgName);
                 if (!await CheckIfResourceExistAsync(nsgName, resourceGroup, AZURE_NSG))
@@ -2178,9 +2178,9 @@ namespace AzureInfraLib
                     case AZURE_STORAGE_ACCOUNT:
                         AsyncPageable<StorageAccount> responseStorage = m_StorageClient.StorageAccounts.ListByResourceGroupAsync(_resourceGroup);
                         List<StorageAccount> resStorList = new List<StorageAccount>();
-                        await foreach (StorageAccount resGroup in responseStorage)
+                        await foreach (StorageAccount resStorage in responseStorage)
                         {
-                            resStorList.Add(resGroup);
+                            resStorList.Add(resStorage);
                         }
                         StorageAccount resStorResult = resStorList.FirstOrDefault(StorageAccount => StorageAccount.Name.Equals(_resourceName, StringComparison.OrdinalIgnoreCase));
                         if (resStorResult != null)
@@ -2221,9 +2221,9 @@ namespace AzureInfraLib
 
                         break;
                     case AZURE_SUBNET:
-                        var subnetNames = m_VirtualNetwork.Subnets.ToList();
-                        var network = subnetNames.FirstOrDefault(Subnet => Subnet.Name.Equals(_resourceName, StringComparison.OrdinalIgnoreCase));
-                        if (network != null)
+                        var subnets = m_VirtualNetwork.Subnets.ToList();
+                        var subnet = subnets.FirstOrDefault(Subnet => Subnet.Name.Equals(_resourceName, StringComparison.OrdinalIgnoreCase));
+                        if (subnet != null)
                         {
                             isExist = true;
                         }
@@ -2453,15 +2453,15 @@ namespace AzureInfraLib
                 logger.Info("Created disk ID : " + d.Id);
                 m_OSDiskId = d.Id;
                 m_OSDiskName = d.Name;
-                DataDisk dD = new DataDisk(lun, DiskCreateOptionTypes.Attach);
-                dD.Name = m_OSDiskName;
-                dD.CreateOption = DiskCreateOptionTypes.Attach;
-                dD.ManagedDisk = new ManagedDiskParameters();
-                dD.ManagedDisk.Id = d.Id;
-                dD.Caching = CachingTypes.ReadWrite;
+                DataDisk dataDisk = new DataDisk(lun, DiskCreateOptionTypes.Attach);
+                dataDisk.Name = m_OSDiskName;
+                dataDisk.CreateOption = DiskCreateOptionTypes.Attach;
+                dataDisk.ManagedDisk = new ManagedDiskParameters();
+                dataDisk.ManagedDisk.Id = d.Id;
+                dataDisk.Caching = CachingTypes.ReadWrite;
                 logger.Info("Attaching the disk to data disk : " + d.Name);
                 m_AzProxyVirtualMachine.StorageProfile.ImageReference = null;
-                m_AzProxyVirtualMachine.StorageProfile.DataDisks.Add(dD);
+                m_AzProxyVirtualMachine.StorageProfile.DataDisks.Add(dataDisk);
                 logger.Info("Assigned the data disk to Virtual Machine. Going to update it.");
                 VirtualMachinesCreateOrUpdateOperation op1 = m_ComputeClient.VirtualMachines.StartCreateOrUpdate(m_ProxyResourceGroup, m_AzProxyVirtualMachine.Name, m_AzProxyVirtualMachine);
                 logger.Info("Started attaching the disk");
@@ -2759,9 +2759,9 @@ namespace AzureInfraLib
 
         public static bool CheckIfAddressPrefixExists(List<Subnet> resList, string addressPrefix)
         {
-            foreach (Subnet prefix in resList)
+            foreach (Subnet subnet in resList)
             {
-                if (prefix.AddressPrefix == addressPrefix)
+                if (subnet.AddressPrefix == addressPrefix)
                 {
                     return false;
                 }
