@@ -388,8 +388,8 @@ namespace AzureInfraLib
         /// List all available virtual network sizes in the selected azure account in the selected subscription id & region
         /// </summary>
         /// <param name="location">azure region/location name</param>
-        /// <param name="subsciptionId">subscription id of the azure account</param>
-        public static async Task<List<VMSIZE>> ListAzureVMSizes(string subsciptionId, string location)
+        /// <param name="subscriptionId">subscription id of the azure account</param>
+        public static async Task<List<VMSIZE>> ListAzureVMSizes(string subscriptionId, string location)
         {
             VirtualMachineSizesOperations virtualMachineSizesClient = m_ComputeClient.VirtualMachineSizes;
             List<VMSIZE> vmSizeList = new List<VMSIZE>();
