@@ -579,13 +579,6 @@ namespace AzureInfraLib
             logger.Info("Creating Container.... name: " + _containerName);
             try
             {
-                StringBuilder primaryConnectionStringBuilder = new StringBuilder();
-                primaryConnectionStringBuilder.Append("DefaultEndpointsProtocol=https;AccountName=");
-                primaryConnectionStringBuilder.Append(m_StorageAccountName);
-                primaryConnectionStringBuilder.Append(";AccountKey=");
-                primaryConnectionStringBuilder.Append(m_StorageAccessKey);
-                var primaryConnectionString = primaryConnectionStringBuilder.ToString();
-
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 BlobClientOptions blobClientOptions = new BlobClientOptions(BlobClientOptions.ServiceVersion.V2020_08_04);
                 blobClientOptions.Retry.MaxRetries = 0;
@@ -605,10 +598,8 @@ namespace AzureInfraLib
                 VISWindowsInstallScriptFileUris[0] = m_StorageContainer + "/" + VIS_version;
 
                 //FOR DEBUG PURPOSE 
-                List<BlobItem> blobData = new List<BlobItem>();
                 await foreach (BlobItem blob in m_BlobContainerClient.GetBlobsAsync())
                 {
-                    blobData.Add(blob);
                     logger.Info("BLOB :: " + blob.Name);
                 }
 
