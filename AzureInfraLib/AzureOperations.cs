@@ -236,14 +236,12 @@ namespace AzureInfraLib
             try
             {
                 AsyncPageable<VirtualNetwork> response = virtualNetworksClient.ListAsync(resourceGroupName);
-                List<VirtualNetwork> resList = new List<VirtualNetwork>();
                 await foreach (VirtualNetwork vnet in response)
                 {
                     if (vnet.Location == location)
                     {
                         VNETWORK vnetObj = new VNETWORK();
                         Console.WriteLine("VNET :: " + vnet.Name);
-                        resList.Add(vnet);
                         vnetObj.vNetworkId = vnet.Id;
                         vnetObj.vNetworkName = vnet.Name;
                         foreach (var sn in vnet.Subnets)
@@ -273,7 +271,7 @@ namespace AzureInfraLib
         public async static Task<List<NETWORKSECURITYGROUP>> ListNetworkSecurityGroup(string resourceGroupName, string location)
         {
             NetworkSecurityGroupsOperations networkSecurityClient = m_NetworkClient.NetworkSecurityGroups;
-            List<NETWORKSECURITYGROUP> resourceListObj = new List<NETWORKSECURITYGROUP>();
+            List<NETWORKSECURITYGROUP> nsgList = new List<NETWORKSECURITYGROUP>();
             try
             {
                 Azure.Pageable<NetworkSecurityGroup> response = networkSecurityClient.List(resourceGroupName);
@@ -281,20 +279,20 @@ namespace AzureInfraLib
                 {
                     if (group.Location == location)
                     {
-                        NETWORKSECURITYGROUP inbObj = new NETWORKSECURITYGROUP();
+                        NETWORKSECURITYGROUP nsgObj = new NETWORKSECURITYGROUP();
                         Console.WriteLine("NSG :: " + group.Name);
-                        inbObj.Name = group.Name;
-                        inbObj.Id = group.Id;
-                        resourceListObj.Add(inbObj);
+                        nsgObj.Name = group.Name;
+                        nsgObj.Id = group.Id;
+                        nsgList.Add(nsgObj);
                     }
                 }
             }
             catch (Exception ex)
             {
                 Console.WriteLine("Failed to list storage account. Ex - " + ex.Message);
-                return resourceListObj;
+                return nsgList;
             }
-            return resourceListObj;
+            return nsgList;
         }
 
         /// <summary>
@@ -312,17 +310,15 @@ namespace AzureInfraLib
             try
             {
                 AsyncPageable<ResourceGroup> response = resourceGroupClient.ListAsync(null, null);
-                List<ResourceGroup> resList = new List<ResourceGroup>();
                 await foreach (ResourceGroup resGroup in response)
                 {
                     if (resGroup.Location == location)
                     {
                         RESOURCEGROUP resObj = new RESOURCEGROUP();
                         Console.WriteLine("Resourec :: " + resGroup.Name);
-                        resList.Add(resGroup);
                         resObj.ResourceGrpName = resGroup.Name;
                         resObj.Location = resGroup.Location;
-                        Task<List<STORAGEGACCOUNT>> storeObjTask = ListStorageAccount(resGroup.Name, location);
+                        Task<List<STORAGEACCOUNT>> storeObjTask = ListStorageAccount(resGroup.Name, location);
                         storeObjTask.Wait();
                         resObj.storageAccountList = storeObjTask.Result;
 
@@ -350,34 +346,30 @@ namespace AzureInfraLib
         /// List all storage account in the selected azure account in the selected subscription id & region
         /// </summary>
         /// <param name="location">azure region/location name</param>
-        public static async Task<List<STORAGEGACCOUNT>> ListStorageAccount(string resourceGroupName, string location)
+        public static async Task<List<STORAGEACCOUNT>> ListStorageAccount(string resourceGroupName, string location)
         {
             StorageAccountsOperations storageAccountsClient = m_StorageClient.StorageAccounts;
 
-            List<STORAGEGACCOUNT> storageAccList = new List<STORAGEGACCOUNT>();
+            List<STORAGEACCOUNT> storageAccList = new List<STORAGEACCOUNT>();
 
             try
             {
                 AsyncPageable<StorageAccount> response = storageAccountsClient.ListByResourceGroupAsync(resourceGroupName);
-                List<StorageAccount> resList = new List<StorageAccount>();
                 await foreach (StorageAccount storageAcc in response)
                 {
                     if (storageAcc.Location == location)
                     {
-                        STORAGEGACCOUNT storageAccObj = new STORAGEGACCOUNT();
+                        STORAGEACCOUNT storageAccObj = new STORAGEACCOUNT();
                         Console.WriteLine("Storage :: " + storageAcc.Name);
-                        resList.Add(storageAcc);
                         storageAccObj.StorageAccountName = storageAcc.Name;
                         Console.WriteLine("name ::" + storageAcc.Name);
                         storageAccObj.Kind = storageAcc.Kind.ToString();
                         Console.WriteLine("kind ::" + storageAcc.Kind.ToString());
                         storageAccObj.Location = storageAcc.Location;
                         Console.WriteLine("location ::" + storageAcc.Location);
-                        var name = storageAcc.Sku.Name.ToString();
-                        var tier = storageAcc.Sku.Tier.ToString();
                         STORAGESKU skuVal = new STORAGESKU();
-                        skuVal.Name = name;
-                        skuVal.Tier = tier;
+                        skuVal.Name = storageAcc.Sku.Name.ToString();
+                        skuVal.Tier = storageAcc.Sku.Tier.ToString();
                         storageAccObj.Sku = skuVal;
                         storageAccList.Add(storageAccObj);
                         
@@ -396,8 +388,8 @@ namespace AzureInfraLib
         /// List all available virtual network sizes in the selected azure account in the selected subscription id & region
         /// </summary>
         /// <param name="location">azure region/location name</param>
-        /// <param name="subsciptionId">subscription id of the azure account</param>
-        public static async Task<List<VMSIZE>> ListAzureVMSizes(string subsciptionId, string location)
+        /// <param name="subscriptionId">subscription id of the azure account</param>
+        public static async Task<List<VMSIZE>> ListAzureVMSizes(string subscriptionId, string location)
         {
             VirtualMachineSizesOperations virtualMachineSizesClient = m_ComputeClient.VirtualMachineSizes;
             List<VMSIZE> vmSizeList = new List<VMSIZE>();
@@ -406,11 +398,9 @@ namespace AzureInfraLib
             {
                 Console.WriteLine("List Size in location : " + location);
                 AsyncPageable<VirtualMachineSize> response = virtualMachineSizesClient.ListAsync(location);
-                List<VirtualMachineSize> resList = new List<VirtualMachineSize>();
                 await foreach (VirtualMachineSize vmSize in response)
                 {
                     VMSIZE vmSizeObj = new VMSIZE();
-                    resList.Add(vmSize);
                     vmSizeObj.VmSizeName = vmSize.Name;
                     vmSizeObj.Memory = vmSize.MemoryInMB.Value;
                     vmSizeObj.Cores = vmSize.NumberOfCores.Value;
@@ -502,7 +492,7 @@ namespace AzureInfraLib
         {
             m_ProxyVmName = proxyVmName;
             m_ProxyResourceGroup = proxyResourceGroup;
-            m_AzProxyVirtualMachine = (VirtualMachine)m_ComputeClient.VirtualMachines.Get(m_ProxyResourceGroup, m_ProxyVmName);
+            m_AzProxyVirtualMachine = m_ComputeClient.VirtualMachines.Get(m_ProxyResourceGroup, m_ProxyVmName);
             if (m_AzProxyVirtualMachine == null)
             {
                 logger.Error("Failed to Set ProxyVM in Azure....");
@@ -552,12 +542,7 @@ namespace AzureInfraLib
                 logger.Info("Fetching azure storage account access Key. ");
 
                 Response<StorageAccountListKeysResult> keysResponse = await storageAccountsClient.ListKeysAsync(resourceGroup, m_StorageAccountName);
-                List<StorageAccountKey> resList = new List<StorageAccountKey>();
-                foreach (StorageAccountKey elem in keysResponse.Value.Keys)
-                {
-                    resList.Add(elem);
-                }
-                foreach (var data in resList)
+                foreach (var data in keysResponse.Value.Keys)
                 {
                     if (data.Permissions == KeyPermission.Full)
                     {
@@ -594,13 +579,6 @@ namespace AzureInfraLib
             logger.Info("Creating Container.... name: " + _containerName);
             try
             {
-                StringBuilder primaryConnectionStringBuilder = new StringBuilder();
-                primaryConnectionStringBuilder.Append("DefaultEndpointsProtocol=https;AccountName=");
-                primaryConnectionStringBuilder.Append(m_StorageAccountName);
-                primaryConnectionStringBuilder.Append(";AccountKey=");
-                primaryConnectionStringBuilder.Append(m_StorageAccessKey);
-                var primaryConnectionString = primaryConnectionStringBuilder.ToString();
-
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 BlobClientOptions blobClientOptions = new BlobClientOptions(BlobClientOptions.ServiceVersion.V2020_08_04);
                 blobClientOptions.Retry.MaxRetries = 0;
@@ -620,10 +598,8 @@ namespace AzureInfraLib
                 VISWindowsInstallScriptFileUris[0] = m_StorageContainer + "/" + VIS_version;
 
                 //FOR DEBUG PURPOSE 
-                List<BlobItem> blobData = new List<BlobItem>();
                 await foreach (BlobItem blob in m_BlobContainerClient.GetBlobsAsync())
                 {
-                    blobData.Add(blob);
                     logger.Info("BLOB :: " + blob.Name);
                 }
 
@@ -795,10 +771,9 @@ namespace AzureInfraLib
                 string publicIPName = "";
                 foreach (NetworkInterfaceIPConfiguration ipConfig in ipConfigList)
                 {
-                    PublicIPAddress pubIPRef = ipConfig.PublicIPAddress;
-                    string pubIPrerfID = pubIPRef.Id;
-                    int index = pubIPrerfID.LastIndexOf("/");
-                    publicIPName = pubIPrerfID.Substring(index + 1, pubIPrerfID.Length - index - 1);
+                    string pubIPRefId = ipConfig.PublicIPAddress.Id;
+                    int index = pubIPRefId.LastIndexOf("/");
+                    publicIPName = pubIPRefId.Substring(index + 1, pubIPRefId.Length - index - 1);
                 }
 
                 PublicIPAddressesOperations publicIPClient = m_NetworkClient.PublicIPAddresses;
@@ -828,9 +803,9 @@ namespace AzureInfraLib
                 Console.WriteLine("GET FQDN OF NEW VM :: RESOURCE GROUP " + resourceGroup + " VM NAME " + vmName);
                 if (m_NetworkClient != null)
                 {
-                    PublicIPAddressesOperations networkOpertaionClient = m_NetworkClient.PublicIPAddresses;
-                    PublicIPAddress networkDetails = networkOpertaionClient.Get(resourceGroup, vmName).Value;
-                    return networkDetails.DnsSettings.Fqdn;
+                    PublicIPAddressesOperations publicIPClient = m_NetworkClient.PublicIPAddresses;
+                    PublicIPAddress publicIP = publicIPClient.Get(resourceGroup, vmName).Value;
+                    return publicIP.DnsSettings.Fqdn;
                 }
                 return "";
             }
@@ -1576,26 +1551,26 @@ namespace AzureInfraLib
 
                 logger.Info("Going to create OS disk");
                 Response<Snapshot> snapRes = m_ComputeClient.Snapshots.Get(_strGroupName, m_snapShotName);
-                Disk m1;
-                m1 = new Disk(_LocationRegion);
+                Disk osDiskData;
+                osDiskData = new Disk(_LocationRegion);
 
-                m1.CreationData = new CreationData(DiskCreateOption.Copy);
-                m1.CreationData.CreateOption = DiskCreateOption.Copy;
-                m1.CreationData.SourceResourceId = snapRes.Value.Id;
-                m1.Sku = _DiskSku;
+                osDiskData.CreationData = new CreationData(DiskCreateOption.Copy);
+                osDiskData.CreationData.CreateOption = DiskCreateOption.Copy;
+                osDiskData.CreationData.SourceResourceId = snapRes.Value.Id;
+                osDiskData.Sku = _DiskSku;
                 if (hypervVMGenerationType == 2)
                 {
-                    m1.HyperVGeneration = HyperVGeneration.V2;
+                    osDiskData.HyperVGeneration = HyperVGeneration.V2;
                 }
                 else
                 {
-                    m1.HyperVGeneration = HyperVGeneration.V1;
+                    osDiskData.HyperVGeneration = HyperVGeneration.V1;
                 }
 
                 string osDiskName = _strVMName + "_osDisk_";
                 osDiskName = ResourceNamer.RandomResourceName(osDiskName, osDiskName.Length + 3);
                 logger.Info("DiskName : " + osDiskName);
-                op = m_ComputeClient.Disks.StartCreateOrUpdate(_strGroupName, osDiskName, m1);
+                op = m_ComputeClient.Disks.StartCreateOrUpdate(_strGroupName, osDiskName, osDiskData);
                 logger.Info("Started creating  OS disks.");
 
                 while (!op.HasCompleted)
@@ -1624,16 +1599,16 @@ namespace AzureInfraLib
 
                 };
 
-                VirtualMachine m = new VirtualMachine(_LocationRegion);
-                m.NetworkProfile = new Azure.ResourceManager.Compute.Models.NetworkProfile();
-                m.NetworkProfile.NetworkInterfaces.Add(nRef);
+                VirtualMachine vm = new VirtualMachine(_LocationRegion);
+                vm.NetworkProfile = new Azure.ResourceManager.Compute.Models.NetworkProfile();
+                vm.NetworkProfile.NetworkInterfaces.Add(nRef);
 
-                m.StorageProfile = new StorageProfile();
-                m.StorageProfile.OsDisk = disk1;
+                vm.StorageProfile = new StorageProfile();
+                vm.StorageProfile.OsDisk = disk1;
 
-                m.HardwareProfile = new HardwareProfile();
+                vm.HardwareProfile = new HardwareProfile();
                 logger.Info("Assgining VMSize :: " + _VMSizeType);
-                m.HardwareProfile.VmSize = _VMSizeType;
+                vm.HardwareProfile.VmSize = _VMSizeType;
 
                 logger.Info("Done assigning hardware and network profiles");
 
@@ -1670,14 +1645,14 @@ namespace AzureInfraLib
                         dataDisk2.ManagedDisk = new ManagedDiskParameters();
                         dataDisk2.ManagedDisk.Id = managedDisk.Value.Id;
                         dataDisk2.Caching = CachingTypes.ReadWrite;
-                        m.StorageProfile.ImageReference = null;
-                        m.StorageProfile.DataDisks.Add(dataDisk2);
+                        vm.StorageProfile.ImageReference = null;
+                        vm.StorageProfile.DataDisks.Add(dataDisk2);
                     }
                     i += 1;
                 }
 
 
-                VirtualMachinesCreateOrUpdateOperation op1 = m_ComputeClient.VirtualMachines.StartCreateOrUpdate(_strGroupName, _strVMName, m);
+                VirtualMachinesCreateOrUpdateOperation op1 = m_ComputeClient.VirtualMachines.StartCreateOrUpdate(_strGroupName, _strVMName, vm);
                 while (!op1.HasCompleted)
                 {
                     Console.WriteLine("Waiting to create VM with restored disk ....");
@@ -1887,20 +1862,20 @@ namespace AzureInfraLib
                     Id = m_NetworkInterface.Id,
                     Primary = true,
                 };
-                VirtualMachine m = new VirtualMachine(_LocationRegion);
-                m.HardwareProfile = new HardwareProfile();
-                m.NetworkProfile = new Azure.ResourceManager.Compute.Models.NetworkProfile();
-                m.StorageProfile = new StorageProfile();
-                m.StorageProfile.OsDisk = new OSDisk(DiskCreateOptionTypes.Attach)
+                VirtualMachine vm = new VirtualMachine(_LocationRegion);
+                vm.HardwareProfile = new HardwareProfile();
+                vm.NetworkProfile = new Azure.ResourceManager.Compute.Models.NetworkProfile();
+                vm.StorageProfile = new StorageProfile();
+                vm.StorageProfile.OsDisk = new OSDisk(DiskCreateOptionTypes.Attach)
                 {
                     Name = ResourceNamer.RandomResourceName(_strVMName, _strVMName.Length + 3),
                     Vhd = new VirtualHardDisk()
                 };
-                m.NetworkProfile.NetworkInterfaces.Add(nRef);
-                if (windows) { m.StorageProfile.OsDisk.OsType = OperatingSystemTypes.Windows; }
-                else { m.StorageProfile.OsDisk.OsType = OperatingSystemTypes.Linux; }
-                m.StorageProfile.OsDisk.Vhd.Uri = ConstructOSBlobPath(diskList.First());
-                m.HardwareProfile.VmSize = _VMSizeType;
+                vm.NetworkProfile.NetworkInterfaces.Add(nRef);
+                if (windows) { vm.StorageProfile.OsDisk.OsType = OperatingSystemTypes.Windows; }
+                else { vm.StorageProfile.OsDisk.OsType = OperatingSystemTypes.Linux; }
+                vm.StorageProfile.OsDisk.Vhd.Uri = ConstructOSBlobPath(diskList.First());
+                vm.HardwareProfile.VmSize = _VMSizeType;
                 int i = 0;
                 foreach (string str in diskList)
                 {
@@ -1919,13 +1894,13 @@ namespace AzureInfraLib
                         dataDisk.Name = ResourceNamer.RandomResourceName(_strVMName, _strVMName.Length + 3);
                         dataDisk.Caching = CachingTypes.ReadWrite;
 
-                        m.StorageProfile.ImageReference = null;
-                        m.StorageProfile.DataDisks.Add(dataDisk);
+                        vm.StorageProfile.ImageReference = null;
+                        vm.StorageProfile.DataDisks.Add(dataDisk);
                     }
                     i += 1;
                 }
 
-                op = m_ComputeClient.VirtualMachines.StartCreateOrUpdate(_strGroupName, _strVMName, m);
+                op = m_ComputeClient.VirtualMachines.StartCreateOrUpdate(_strGroupName, _strVMName, vm);
                 while (!op.HasCompleted)
                 {
                     logger.Info("Creating VM ... waiting for completion...");
@@ -1962,20 +1937,20 @@ namespace AzureInfraLib
         /// <param name="_vmName">virtual machine name</param>
         private static string GetRemoteConnectionDetailsOfTheRestoredVM(string _resourceGroup, string _vmName)
         {
-            string isConnectionAvailable = "";
+            string connectionDetails = "";
             try
             {
                 logger.Info("Going to get restored VM remote connection details for :: VM :: ");
 
                 string dnsVal = GetDNSNameForVM(_resourceGroup, _vmName);
                 logger.Info("Restored VM FQDN for RDP :: " + dnsVal);
-                isConnectionAvailable = dnsVal;
+                connectionDetails = dnsVal;
             }
             catch (System.Exception ex)
             {
                 logger.Error("Failed to get VM remote connection details -ex:" + ex.Message);
             }
-            return isConnectionAvailable;
+            return connectionDetails;
         }
 
         /// <summary>
@@ -2107,7 +2082,7 @@ namespace AzureInfraLib
             try
             {
                 // Create an inbound security rule to deny internet access incoming.
-                var defaultDenyInbizRule = new SecurityRule()
+                var defaultDenyInboundRule = new SecurityRule()
                 {
                     Name = "DenyInternetInComing",
                     Priority = 700,
@@ -2121,7 +2096,7 @@ namespace AzureInfraLib
                 };
 
                 // Create an outbound security rule to deny outgoing traffic.
-                var defaultDenyOutbizRule = new SecurityRule()
+                var defaultDenyOutboundRule = new SecurityRule()
                 {
                     Name = "DenyInternetOutGoing",
                     Priority = 701,
@@ -2139,8 +2114,8 @@ namespace AzureInfraLib
                 {
                     Location = locationRegion,
                 };
-                networkSecurityGroupParameters.SecurityRules.Add(defaultDenyInbizRule);
-                networkSecurityGroupParameters.SecurityRules.Add(defaultDenyOutbizRule);
+                networkSecurityGroupParameters.SecurityRules.Add(defaultDenyInboundRule);
+                networkSecurityGroupParameters.SecurityRules.Add(defaultDenyOutboundRule);
 
                 logger.Info("Creating network security group .... " + nsgName);
                 if (!await CheckIfResourceExistAsync(nsgName, resourceGroup, AZURE_NSG))
@@ -2194,9 +2169,9 @@ namespace AzureInfraLib
                     case AZURE_STORAGE_ACCOUNT:
                         AsyncPageable<StorageAccount> responseStorage = m_StorageClient.StorageAccounts.ListByResourceGroupAsync(_resourceGroup);
                         List<StorageAccount> resStorList = new List<StorageAccount>();
-                        await foreach (StorageAccount resGroup in responseStorage)
+                        await foreach (StorageAccount resStorage in responseStorage)
                         {
-                            resStorList.Add(resGroup);
+                            resStorList.Add(resStorage);
                         }
                         StorageAccount resStorResult = resStorList.FirstOrDefault(StorageAccount => StorageAccount.Name.Equals(_resourceName, StringComparison.OrdinalIgnoreCase));
                         if (resStorResult != null)
@@ -2237,9 +2212,9 @@ namespace AzureInfraLib
 
                         break;
                     case AZURE_SUBNET:
-                        var subnetNames = m_VirtualNetwork.Subnets.ToList();
-                        var network = subnetNames.FirstOrDefault(Subnet => Subnet.Name.Equals(_resourceName, StringComparison.OrdinalIgnoreCase));
-                        if (network != null)
+                        var subnets = m_VirtualNetwork.Subnets.ToList();
+                        var subnet = subnets.FirstOrDefault(Subnet => Subnet.Name.Equals(_resourceName, StringComparison.OrdinalIgnoreCase));
+                        if (subnet != null)
                         {
                             isExist = true;
                         }
@@ -2384,13 +2359,10 @@ namespace AzureInfraLib
                 logger.Info("New Length :: " + newLength.ToString());
 
                 byte[] footer = new byte[512];
-                using (var ms = new MemoryStream())
-                {
-                    HttpRange sourceRange = new HttpRange(offset: oldLength - 512, length: 512);
-                    Response<BlobDownloadStreamingResult> downloadedVal = blob.DownloadStreaming(sourceRange);
-                    downloadedVal.Value.Content.Read(footer, 0, 512);
-                    downloadedVal.Value.Content.Close();
-                }
+                HttpRange sourceRange = new HttpRange(offset: oldLength - 512, length: 512);
+                Response<BlobDownloadStreamingResult> downloadedVal = blob.DownloadStreaming(sourceRange);
+                downloadedVal.Value.Content.Read(footer, 0, 512);
+                downloadedVal.Value.Content.Close();
                 Footer f = Footer.FromBytes(footer, 0);
 
                 blob.Resize(newLength + 512);
@@ -2472,15 +2444,15 @@ namespace AzureInfraLib
                 logger.Info("Created disk ID : " + d.Id);
                 m_OSDiskId = d.Id;
                 m_OSDiskName = d.Name;
-                DataDisk dD = new DataDisk(lun, DiskCreateOptionTypes.Attach);
-                dD.Name = m_OSDiskName;
-                dD.CreateOption = DiskCreateOptionTypes.Attach;
-                dD.ManagedDisk = new ManagedDiskParameters();
-                dD.ManagedDisk.Id = d.Id;
-                dD.Caching = CachingTypes.ReadWrite;
+                DataDisk dataDisk = new DataDisk(lun, DiskCreateOptionTypes.Attach);
+                dataDisk.Name = m_OSDiskName;
+                dataDisk.CreateOption = DiskCreateOptionTypes.Attach;
+                dataDisk.ManagedDisk = new ManagedDiskParameters();
+                dataDisk.ManagedDisk.Id = d.Id;
+                dataDisk.Caching = CachingTypes.ReadWrite;
                 logger.Info("Attaching the disk to data disk : " + d.Name);
                 m_AzProxyVirtualMachine.StorageProfile.ImageReference = null;
-                m_AzProxyVirtualMachine.StorageProfile.DataDisks.Add(dD);
+                m_AzProxyVirtualMachine.StorageProfile.DataDisks.Add(dataDisk);
                 logger.Info("Assigned the data disk to Virtual Machine. Going to update it.");
                 VirtualMachinesCreateOrUpdateOperation op1 = m_ComputeClient.VirtualMachines.StartCreateOrUpdate(m_ProxyResourceGroup, m_AzProxyVirtualMachine.Name, m_AzProxyVirtualMachine);
                 logger.Info("Started attaching the disk");
@@ -2558,7 +2530,7 @@ namespace AzureInfraLib
                 if (_strAzProxyIP == dnsNameValue)
                 {
                     status = true;
-                    m_AzProxyVirtualMachine = (VirtualMachine)m_ComputeClient.VirtualMachines.Get(_resourceGroup, _vmName);
+                    m_AzProxyVirtualMachine = m_ComputeClient.VirtualMachines.Get(_resourceGroup, _vmName);
                     if (m_AzProxyVirtualMachine == null)
                     {
                         logger.Error("Failed to Set ProxyVM in Azure.");
@@ -2582,7 +2554,7 @@ namespace AzureInfraLib
             try
             {
                 logger.Info("Setting AzProxyVM Name: {0}|ResourceGrp: {1}", _VMName, _ResourceGrp);
-                m_AzProxyVirtualMachine = (VirtualMachine)m_ComputeClient.VirtualMachines.Get(_ResourceGrp, _VMName);
+                m_AzProxyVirtualMachine = m_ComputeClient.VirtualMachines.Get(_ResourceGrp, _VMName);
                 if (m_AzProxyVirtualMachine == null)
                 {
                     logger.Error("Failed to Set ProxyVM in Azure.");
@@ -2778,9 +2750,9 @@ namespace AzureInfraLib
 
         public static bool CheckIfAddressPrefixExists(List<Subnet> resList, string addressPrefix)
         {
-            foreach (Subnet prefix in resList)
+            foreach (Subnet subnet in resList)
             {
-                if (prefix.AddressPrefix == addressPrefix)
+                if (subnet.AddressPrefix == addressPrefix)
                 {
                     return false;
                 }
@@ -3090,22 +3062,20 @@ namespace AzureInfraLib
 
                 if (subObj.Count > 0)
                 {
-                    int status = 1;
                     jsonResponse = JsonConvert.SerializeObject(new
                     {
                         subscriptionDetails = subObj,
-                        responseStatus = status,
+                        responseStatus = 1,
                     });
                 }
                 else
                 {
                     Console.WriteLine("No subscriptions");
-                    string error_message = "No subscriptions listed";
                     jsonResponse = JsonConvert.SerializeObject(new
                     {
                         subscriptionDetails = new FAILED_STATUS
                         {
-                            ErrorMessage = error_message,
+                            ErrorMessage = "No subscriptions listed",
                             status = 0,
                         }
                     });
@@ -3145,11 +3115,10 @@ namespace AzureInfraLib
             resourceListObj.resourceGroupList = resGrps.Result;
             resourceListObj.vmSizeList = vmsizes.Result;
 
-            int status = 1;
             return JsonConvert.SerializeObject(new
             {
                 resources = resourceListObj,
-                responseStatus = status,
+                responseStatus = 1,
             });
         }
 
